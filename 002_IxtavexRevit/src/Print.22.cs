@@ -1,0 +1,165 @@
+using System.Reflection.Metadata;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.DB.Structure.StructuralSections;
+using Ixtavex.Core;
+using Document = Autodesk.Revit.DB.Document;
+using Element = Autodesk.Revit.DB.Element;
+using Y = Ixtavex.Revit.Query;
+
+namespace Ixtavex.Revit;
+
+public static partial class Print
+{
+    public static object? Execute(JsonNode? parameters)
+    {
+        var p = ArgObject(parameters);
+        var doc = Doc;
+        double z0 = p["level"].GetValue<double>();
+        var c = new Ctx(doc, z0, p["beam_pitch"]?.GetValue<double>() ?? 1.2);
+        // Checked before any transaction opens, so a refusal here leaves the model untouched.
+        Check(doc, z0);
+
+        var failed = new List<object>();
+        var deletes = Searched(doc, p["delete_search"]);
+        using var tx = new Transaction(doc, "Ixtavex.print");
+        tx.Start();
+        try
+        {
+            Setup(c, p?["setup"], failed);
+            foreach (Wall w in new FilteredElementCollector(doc).OfClass(typeof(Wall)))
+                if (w.GroupId == ElementId.InvalidElementId && w.Location is LocationCurve l)
+                    c.Lines[w.Id] = l.Curve.Clone();
+            // Snapshot of wall curves from before any delete or rebuild; the catch below restores
+            // entries from it after a rollback.
+            var lines = new Dictionary<ElementId, Curve>(c.Lines);
+            c.Load(p?["families"], failed);
+
+            foreach (var e in deletes.Where(y => y is not Opening))
+            {
+                // Each delete gets its own subtransaction, so one refusal rolls back only that
+                // element and the print goes on.
+                using var sub = new SubTransaction(doc);
+                // Id and names are read before removal, because the element can't be queried once
+                // deleted.
+                var id = e.UniqueId;
+                (string Family, string Type) gone = (e.Category?.Name, e.Name);
+                sub.Start();
+                try
+                {
+                    if (e is Group g) g.UngroupMembers();
+                    else Remove(c, e);
+                    doc.Regenerate();
+                    sub.Commit();
+                }
+                catch (Exception ex) when (Refused(ex))
+                {
+                    sub.RollBack();
+                    failed.Add(new { id, error = $"not deleted: Revit refused it ({gone.Family} {gone.Type}): {ex.Message}" });
+                }
+            }
+            foreach (var o in objects.Except(later))
+            {
+                var id = o["id"]!.GetValue<string>();
+                using var sub = new SubTransaction(doc);
+                sub.Start();
+                try
+                {
+                    var was = Unpinned(o, Old(doc, o));
+                    // keep is true when an old element exists but can't be changed in place, so it
+                    // must be deleted and built anew.
+                    var keep = was is not null && !InPlace(c, o, was);
+                    if (keep && o["rebuild"]?.GetValue<bool>() == false)
+                        throw new InvalidOperationException(
+                            "Revit can't change it in place here, and rebuilding it would take down what stands on it");
+                    var others = keep ? Remove(c, Loose(was)) : new();
+                    // The old element is reused only when it was changed in place; otherwise a new
+                    // one is built.
+                    var made = was is not null && !keep ? was : InOption(o, Build(c, o));
+                    Reteed(c, id, others);
+                    Fields(c, o, made);
+                    doc.Regenerate();
+                    if (made != was) Unmark(made);
+                    sub.Commit();
+                    // Recorded only after Commit, so a refused object leaves no entry.
+                    c.Made[id] = made;
+                    c.MadeIds[id] = made.Id;
+                    if (keep) rebuilt.Add(id);
+                }
+                catch (Exception ex) when (Refused(ex))
+                {
+                    sub.RollBack();
+                    c.Pieces.Remove(id);
+                    // The rollback restores the old wall; [Lines] still points at the curve of the
+                    // one this attempt already deleted, which no longer exists, and every join after
+                    // it would keep that gap.
+                    var gone = Old(doc, o);
+                    if (gone is not null && lines.TryGetValue(gone.Id, out var curve))
+                        c.Lines[gone.Id] = curve;
+                    // A rollback invalidates element handles made by earlier objects; they are
+                    // fetched again by their saved ids.
+                    foreach (var k in c.Made.Keys.Where(k => !c.Made[k].IsValidObject && c.MadeIds.ContainsKey(k)).ToList())
+                        c.Made[k] = doc.GetElement(c.MadeIds[k])!;
+                    failed.Add(new { id, error = ex.Message });
+                }
+            }
+            // Counts only rebuilds the script didn't ask for by setting "rebuild". With room 2,
+            // three such rebuilds throw, and the uncommitted transaction is never kept.
+            if (p?["rebuild_room"]?.GetValue<int>() is int room
+                && objects.Count(o => o["rebuild"] == null && rebuilt.Contains(o["id"]!.GetValue<string>())) is var rebuilds
+                && rebuilds > room)
+                throw new JsonRpcDispatchException("REVIT.ROLLED_BACK",
+                    $"Not printed, nothing changed: it would also rebuild {rebuilds} bar sets, " +
+                    $"past the {room} more deletes or rebuilds a print makes unasked. " +
+                    "If that is meant, print again with confirm_deletes: true.");
+
+            foreach (var (id, team) in c.Pieces)
+                foreach (var piece in team.Select(doc.GetElement).OfType<Element>()) c.Whose[piece.Id] = id;
+            // Written after the pieces, so a made element maps to its own id even if it is also
+            // listed as a piece.
+            foreach (var (id, element) in c.Made) c.Whose[element.Id] = id;
+
+            foreach (var id in c.Pieces.Keys.Union(c.Made.Keys))
+            {
+                var rc = c.Get(id);
+                if (rc is MEPCurve run)
+                {
+                    var o = objects.FirstOrDefault(y => y["id"]!.GetValue<string>() == id);
+                    // An id with no script object keeps the run's current Mark and Comments.
+                    var mark = o is null
+                        ? new() { ["Mark"] = run.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString(),
+                                  ["Comments"] = run.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString() }
+                        : o["params"]?.AsObject() ?? new JsonObject();
+                    // The run keeps its mark; with mark D4, the first extra segment gets D4.2, the
+                    // next D4.3.
+                    var n = 1;
+                    foreach (var part in Parts(c, id, run).Where(x => x.Id != run.Id))
+                    {
+                        if (doc.IsWorkshared && part.WorksetId != run.WorksetId)
+                            part.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM).Set(run.WorksetId.IntegerValue);
+                        // Every part takes the run's workset, but only segments are numbered.
+                        if (part is not MEPCurve) continue;
+                        n++;
+                        foreach (var (key, value) in mark.Where(x => x.Key is "Mark" or "Comments"))
+                            Assign(part, key, key == "Mark" && value?.ToString() is { Length: > 0 } m
+                                ? $"{m}.{n}" : value);
+                    }
+                }
+            }
+            Joins(c, p, failed);
+            Physics(c, objects, failed);
+            tx.Commit();
+        }
+        catch (Exception ex) when (Refused(ex)) { tx.RollBack(); throw; }
+
+        var result = new { printed = Pieces(doc), failed };
+        return new Response(true, "REVIT.PRINTED",
+            $"{result.printed["building_times"]!.GetValue<int>()} pieces of building, " +
+            $"{result.printed["run_segments"]!.GetValue<int>()} of runs, " +
+            $"{result.printed["reinforcement_bars"]!.GetValue<int>()} of reinforcement" +
+            (failed.Count is 0 ? "" : $"; {failed.Count} of the script not accepted"), result);
+    }
+}

@@ -1,0 +1,138 @@
+using System.Text.Json.Nodes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Structure;
+namespace Ixtavex.Revit;
+public static partial class Print
+{
+    /// <summary>
+    /// Order sets cut priority: a category earlier in this list should cut any category later in
+    /// it. Categories not listed are never reordered.
+    /// </summary>
+    static readonly BuiltInCategory[] Cuts =
+    [
+        BuiltInCategory.OST_FabricationHangerTags, BuiltInCategory.OST_FabricationHangers,
+        BuiltInCategory.OST_FabricationPipework, BuiltInCategory.OST_FabricationDuctwork,
+        BuiltInCategory.OST_Parts, BuiltInCategory.OST_Hole, BuiltInCategory.OST_CableTray,
+        BuiltInCategory.OST_Conduit, BuiltInCategory.OST_Wire, BuiltInCategory.OST_ElectricalCircuit,
+        BuiltInCategory.OST_GenericAnnotation, BuiltInCategory.OST_IOSModelGroups, BuiltInCategory.OST_MassOpening,
+        BuiltInCategory.OST_Ramps, BuiltInCategory.OST_SWallRectOpening,
+        BuiltInCategory.OST_Sketch, BuiltInCategory.OST_Stair,
+        BuiltInCategory.OST_StairsLandings, BuiltInCategory.OST_StairsRailing,
+        BuiltInCategory.OST_StairsRuns, BuiltInCategory.OST_StairsSupports, BuiltInCategory.OST_StructuralStiffener,
+        BuiltInCategory.OST_DuctCurves, BuiltInCategory.OST_FlexDuctCurves,
+        BuiltInCategory.OST_DuctFitting, BuiltInCategory.OST_DuctSystem,
+        BuiltInCategory.OST_DuctInsulations, BuiltInCategory.OST_DuctLinings,
+        BuiltInCategory.OST_DuctTerminal, BuiltInCategory.OST_StructConnectionHoles,
+        BuiltInCategory.OST_FlexPipeCurves, BuiltInCategory.OST_PipeAccessory,
+        BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting,
+        BuiltInCategory.OST_PipeSegments, BuiltInCategory.OST_PipingSystem,
+        BuiltInCategory.OST_Layers, BuiltInCategory.OST_Cornices, BuiltInCategory.OST_Ceilings,
+        BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows, BuiltInCategory.OST_Curtainwallmullions,
+        BuiltInCategory.OST_CurtainWallPanels, BuiltInCategory.OST_CurtaSystem,
+        BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs, BuiltInCategory.OST_Walls
+    ];
+    /// <summary>
+    /// Revit lengths are in feet, so 1 mm is 1 / 304.8 ft.
+    /// </summary>
+    const double MmPerFt = 304.8;
+    static void Joins(Ctx c, JsonNode? p, List<object> failed)
+    {
+        foreach (var (d, join) in new[] { (p?["joins"], true), (p?["unjoins"], false) })
+            foreach (var j in d?.AsArray() ?? [])
+            {
+                var a = j![0]!.GetValue<string>();
+                string b = j[1]!.GetValue<string>();
+                var x = c.Get(a);
+                // Missing elements are skipped without being reported.
+                if (x is null) continue;
+                var y = c.Get(b);
+                if (y is null) continue;
+                // Skip pairs already in the wanted state. A kept join is skipped only when its cut
+                // order is already right.
+                if (JoinGeometryUtils.AreElementsJoined(c.Doc, x, y) == join
+                    && (!join || !Switched(c.Doc, x, y))) continue;
+                // Only new joins must meet. An existing join may just need its cut order switched.
+                if (join && !JoinGeometryUtils.AreElementsJoined(c.Doc, x, y) && !Meet(x, y))
+                { failed.Add(new { id = a, reason = "not joined to " + b + ": they do not meet" }); continue; }
+                using SubTransaction st = new(c.Doc);
+                st.Start();
+                try
+                {
+                    if (!join) JoinGeometryUtils.UnjoinGeometry(c.Doc, x, y);
+                    else if (!JoinGeometryUtils.AreElementsJoined(c.Doc, x, y)) JoinGeometryUtils.JoinGeometry(c.Doc, x, y);
+                    if (join && Switched(c.Doc, x, y)) JoinGeometryUtils.SwitchJoinOrder(c.Doc, x, y);
+                    st.Commit();
+                }
+                catch (Exception e) when (Refused(e))
+                { st.RollBack(); failed.Add(new { id = a, reason = $"not {(join ? "joined to" : "unjoined from")} {b}: {e.Message}" }); }
+            }
+    }
+    /// <summary>
+    /// Meeting means the bounding boxes overlap within 1 mm and a solid of x, unmoved or shifted 1
+    /// mm along any axis, intersects y. This lets faces that only touch count.
+    /// </summary>
+    static bool Meet(Element x, Element y)
+    {
+        var b = x.get_BoundingBox(null);
+        return b is not null
+            && new BoundingBoxIntersectsFilter(new Outline(b.Min, b.Max), 1 / MmPerFt).PassesFilter(y)
+            && ModelCheck.Solids(x.get_Geometry(new Options())).Any(s =>
+                new[] { XYZ.Zero, XYZ.BasisX, -XYZ.BasisX, XYZ.BasisY, -XYZ.BasisY, XYZ.BasisZ, -XYZ.BasisZ }
+                    .Any(v => new ElementIntersectsSolidFilter(SolidUtils.CreateTransformed(s, Transform.CreateTranslation(v / MmPerFt))).PassesFilter(y)));
+    }
+    static bool Switched(Document doc, Element x, Element y)
+    {
+        int Rank(Element e) => Array.IndexOf(Cuts, e.Category?.BuiltInCategory ?? BuiltInCategory.INVALID);
+        var (a, b) = (Rank(x), Rank(y));
+        // True only when both elements are ranked with different ranks, both are valid rebar
+        // hosts, they are joined, and the later-ranked one is cutting the earlier one.
+        return a >= 0 && b >= 0 && a != b
+            && RebarHostData.IsValidHost(x) && RebarHostData.IsValidHost(y)
+            && JoinGeometryUtils.AreElementsJoined(doc, x, y)
+            && JoinGeometryUtils.IsCuttingElementInJoin(doc, a < b ? y : x, a < b ? x : y);
+    }
+    static Element MakeFixture(Ctx c, JsonObject o)
+    {
+        var at = c.Xy(o["at"], c.LevelOf(o["level"]).ProjectElevation + (c.Ft(o["offset"]) ?? 0));
+        var symbol = c.Symbol(o);
+        if (symbol.Family.FamilyPlacementType == FamilyPlacementType.WorkPlaneBased) return OnFace(c, o, at);
+        if (o["host"] is not null) return MakeHosted(c, o);
+        var f = MakePoint(c, o);
+        // Regenerate so the location reports where the placement really put the point.
+        c.Doc.Regenerate();
+        // Example: target Z 10.0 ft and placed Z 9.5 ft gives a 0.5 ft move up.
+        double rise = at.Z - ((LocationPoint)f.Location).Point.Z;
+        if (Math.Abs(rise) > 1e-9)
+            ElementTransformUtils.MoveElement(c.Doc, f.Id, XYZ.BasisZ * rise);
+        return f;
+    }
+    static Element OnSystem(Ctx c, JsonObject o, Element e)
+    {
+        if (o["system"]?.GetValue<string>() is not string s) return e;
+        var type = (MEPSystemType)c.Doc.GetElement(Route.SystemType(c.Doc, null, s));
+        Connector? at = o["serves"]?.GetValue<string>() is string near
+            ? Route.Ends(c.Find(near)).FirstOrDefault(k => k.Domain == Domain.DomainHvac
+                && k.DuctSystemType.ToString() == type.SystemClassification.ToString())
+              ?? throw Bad(near + " has no " + s + " duct connector")
+            : null;
+        var already = at?.MEPSystem;
+        if (already is not null && already.GetTypeId() != type.Id)
+            throw Bad($"{o["serves"]} is on {already.Name}, a {c.Doc.GetElement(already.GetTypeId()).Name} "
+                + $"system, not {s}: give its system type");
+        // Reuse the served connector's system, else an unowned system of this type, else create
+        // one.
+        var system = (at is not null
+                ? at.MEPSystem as MechanicalSystem
+                : new FilteredElementCollector(c.Doc).OfClass(typeof(MechanicalSystem)).Cast<MechanicalSystem>()
+                    .FirstOrDefault(s0 => s0.GetTypeId() == type.Id && s0.BaseEquipment is null))
+            ?? MechanicalSystem.Create(c.Doc, type.Id);
+        var more = new ConnectorSet();
+        foreach (var k in Route.Ends(e).Where(k => k.Domain == Domain.DomainHvac)) more.Insert(k);
+        system.Add(more);
+        // The served connector becomes base equipment only if it had no system before.
+        if (at is not null && at.MEPSystem is null) system.BaseEquipmentConnector = at;
+        return e;
+    }
+}

@@ -1,0 +1,170 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using System.Text.Json;
+using View = Autodesk.Revit.DB.View;
+
+namespace Ixtavex.Revit
+{
+    public static partial class TagView
+    {
+        static Twinned Twins(Document doc, View view, View twin, Category? cat,
+            HashSet<long>? ids, List<Element> labels)
+        {
+            Dictionary<ElementId, (double X, double Y)> corners = new()
+                { [view.Id] = Box(view), [twin.Id] = Box(twin) };
+            HashSet<(ElementId, ElementId)> pairsAll = labels
+                .SelectMany(l => Tagged(l).Select(t => (t.HostElementId, l.GetTypeId())))
+                .ToHashSet();
+
+            Dictionary<ElementId, List<(Element Inst, XYZ At, (double X, double Y))>> shown = new();
+            Dictionary<string, List<long>> missed = new();
+            List<(IndependentTag Tag, Element Inst, XYZ At, double Dist)> twins = new();
+            foreach (Element a in new FilteredElementCollector(doc, twin.Id)
+                .OfClass(typeof(SpatialElementTag))
+                .Where(d => (cat is not null || ids is not null || missed.Count <= 5)
+                    && (ids is null || ids.Contains(d.GetTypeId().Value))))
+                Miss("a room, area or space tag: like copies element tags and bending details only", a.Id);
+            foreach (IndependentTag t in new FilteredElementCollector(doc, twin.Id)
+                .OfClass(typeof(IndependentTag)).Cast<IndependentTag>())
+            {
+                Element? e = Tagged(t).Select(l => doc.GetElement(l.HostElementId)).FirstOrDefault();
+                Category? ec = e?.Category;
+                if (ec is null || (cat is not null && ec.Id != cat.Id)) continue;
+                XYZ? anchor = Anchor(e!, twin);
+                if (anchor is null) continue;
+                (double dx, double dy) = P(At(t) - anchor, twin);
+                List<(IndependentTag, Element, XYZ, double)> insts = Shown(ec.Id)
+                    .Select(o => (t, o.Inst, o.At, Math.Pow(o.At.X - dx, 2) + Math.Pow(o.At.Y - dy, 2)))
+                    .Where(o => o.Item4 <= 1.6404199475065615).ToList();
+                if (insts.Count == 0) Miss("a twin label with no element of its category at its place here", t.Id);
+                twins.AddRange(insts);
+            }
+            List<ElementId> kinds = [.. shown.Keys];
+            List<(IndependentTag Tag, Element Inst, XYZ At)> labeled = [];
+            HashSet<(ElementId Host, ElementId Type)> taken = new();
+            HashSet<ElementId> paired = new();
+            int tagged = 0;
+            // Shortest distances go first, so each twin label takes its nearest element, and each
+            // element and label type pair is used once. A label left with no element is reported
+            // below.
+            foreach (var (t, e, at, _) in twins.OrderBy(o => o.Dist))
+                if (!paired.Contains(t.Id) && taken.Add((e.Id, t.GetTypeId())))
+                {
+                    paired.Add(t.Id);
+                    // A pair that already has a label among the given labels counts as done; only
+                    // pairs without one are queued to be placed.
+                    if (pairsAll.Contains((e.Id, t.GetTypeId()))) tagged++; else labeled.Add((t, e, at));
+                }
+            foreach (ElementId id in twins.Select(o => o.Tag.Id).Distinct()
+                .Where(id => !paired.Contains(id)))
+                Miss("a twin label whose elements here all went to nearer twin labels", id);
+            // Hosts that are already labelled or were just paired are not reported as unlabelled.
+            HashSet<ElementId> hosts = taken.Select(h => h.Host).Concat(pairsAll.Select(h => h.Item1))
+                .ToHashSet();
+            foreach (var (e, at, _) in kinds
+                .SelectMany(k => shown[k].Where(o => o.Inst.Category is not null && o.Inst.Category.Id == k))
+                .Where(o => !hosts.Contains(o.Inst.Id) && Drawing(o.Inst)))
+                Miss("no twin label: not labelled", e.Id);
+            List<(Line Curve, ReferenceArray Refs, DimensionType Type, Dimension Twin)> labelled = [];
+            List<ElementId> orphans = [];
+            (double X, double Y) patchedAt = default;
+            if (cat is null && ids is null)
+            {
+                List<Element> before = new FilteredElementCollector(doc)
+                    .OwnedByView(twin.Id).WhereElementIsNotElementType().ToList();
+                List<Dimension> dims = before.OfType<Dimension>().Where(d => d is not SpotDimension).ToList();
+                Dictionary<ElementId, Element> fixed_ = new();
+                HashSet<ElementId> fixedElem = new();
+                // Each drawn element referenced by a dimension is snapped to its closest match
+                // within the same squared limit, nearest first. Both sides are matched at most
+                // once, so no two elements share a counterpart.
+                foreach (var (d, o, _) in dims.SelectMany(dim => dim.References.Cast<Reference>())
+                    .Select(doc.GetElement).OfType<Element>().GroupBy(e => e.Id).Select(g => g.First())
+                    .Where(Drawing).SelectMany(e => Snap(e))
+                    .Where(s => s.Item3 <= 1.6404199475065615).OrderBy(s => s.Item3))
+                    if (!fixed_.ContainsKey(d.Id) && fixedElem.Add(o.Id)) fixed_[d.Id] = o;
+                HashSet<string> twinDims = new FilteredElementCollector(doc).OwnedByView(view.Id)
+                    .OfClass(typeof(Dimension)).Cast<Dimension>().Select(Key).ToHashSet();
+                foreach (Dimension d in dims)
+                    if (!d.References.Cast<Reference>().Any(r => !fixed_.ContainsKey(r.ElementId)) && d.Curve is Line curve)
+                    {
+                        // A dimension with the same key already in the view is counted as done,
+                        // not copied again.
+                        if (twinDims.Contains(Key(d,
+                            d.References.Cast<Reference>().Select(Keys))))
+                            tagged++;
+                        else
+                        {
+                            ReferenceArray refs = new();
+                            try
+                            {
+                                List<(Reference o, Reference t)> map = d.References.Cast<Reference>()
+                                    .Select(r => (o: r, t: fixed_.TryGetValue(r.ElementId!, out Element f)
+                                        && f.Id == twin.Id ? r : Translate(r, fixed_[r.ElementId!], twin))).ToList();
+                                // All references must translate to a face with the same key, or
+                                // the whole dimension is skipped. Partial reference arrays are
+                                // never built.
+                                if (!map.All(m => m.t is not null && Key(m.t) == Key(m.o)))
+                                {
+                                    Miss("a dimension whose elements here have no face like the twin's", d.Id);
+                                    continue;
+                                }
+                                foreach (var (_, to) in map) refs.Append(to);
+                                labelled.Add((Line.CreateBound(Move(curve.Origin),
+                                    Move(curve.Origin + curve.Direction)), refs,
+                                    (DimensionType)doc.GetElement(d.GetTypeId()), d));
+                            }
+                            catch (Autodesk.Revit.Exceptions.ApplicationException)
+                            {
+                                Miss("a dimension whose elements here have no face like the twin's", d.Id);
+                            }
+                        }
+                    }
+                    else
+                        Miss("a dimension whose elements are not all paired here", d.Id);
+                // Only the first point of each drawn element is used to find its copy.
+                List<(string Key, (double X, double Y) Drawn)> held = new FilteredElementCollector(doc)
+                    .OwnedByView(view.Id).WhereElementIsNotElementType()
+                    .Where(Drawing).Select(e => (Key: Other(e), At: Points(e).FirstOrDefault())).Where(x => x.At is not null)
+                    .Select(x => (x.Key, Drawn: P(x.At!, view))).ToList();
+                List<(double X, double Y)> dug = [];
+                foreach (Element e in before.Where(Drawing))
+                {
+                    XYZ? near = Anchor(e, twin);
+                    if (near is null) continue;
+                    (double X, double Y) q = Blocked(twin, near);
+                    // A drawn twin element counts as already present when an element with the same
+                    // key lies within 0.1 of its expected spot, offset by the view's corner. Each
+                    // match is removed so it cannot be claimed twice.
+                    int match = held.FindIndex(h => h.Key == Other(e)
+                        && Math.Sqrt(Math.Pow(h.Drawn.X - q.X - corners[view.Id].X, 2)
+                            + Math.Pow(h.Drawn.Y - q.Y - corners[view.Id].Y, 2)) <= 0.1);
+                    if (match >= 0) { held.RemoveAt(match); tagged++; continue; }
+                    orphans.Add(e.Id);
+                    dug.Add((q.X + corners[view.Id].X, q.Y + corners[view.Id].Y));
+                }
+                // patchedAt stays at its default (0, 0) when nothing is orphaned. Otherwise it is
+                // the mean position of the orphans.
+                if (dug.Count > 0) patchedAt = (dug.Average(p => p.X), dug.Average(p => p.Y));
+            }
+
+            bool Drawing(Element e) =>
+                e is TextNote
+                || (e is DetailCurve && e.Category?.BuiltInCategory == BuiltInCategory.OST_Lines)
+                || (e is FamilyInstance && e.Category?.BuiltInCategory == BuiltInCategory.OST_DetailComponents);
+
+            // Each miss reason reports its full count but at most five ids.
+            return new Twinned(labeled,
+                tagged, missed.Select(m => new { m.Key,
+                    Count = m.Value.Count, Ids = m.Value.Take(5) }).ToList<object>(), twin,
+                labelled, orphans, patchedAt);
+        }
+        static void Words(Dimension from, Dimension to)
+        {
+            // Only the text around the value is copied, not the geometry or the type.
+            to.Prefix = from.Prefix; to.Suffix = from.Suffix;
+            to.Above = from.Above; to.Below = from.Below; to.ValueOverride = from.ValueOverride;
+        }
+    }
+}
