@@ -7,7 +7,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
-using Ixtavex.Acad;
 using Ixtavex.Core;
 using DBObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
 using Entity = Autodesk.Civil.DatabaseServices.Entity;
@@ -38,8 +37,8 @@ namespace Ixtavex.Civil3d
             // Squared because it scales an area; with one unit equal to one foot the factor is 1.
             double factor = Math.Pow(FeetPerUnit(), 2);
             var faces = tin.GetTriangles(false).Cast<TinSurfaceTriangle>()
-                .Select(t => (a: Flat(t.Vertex1), b: Flat(t.Vertex2),
-                              c: Flat(t.Vertex3), slope: SlopePercent(t)))
+                .Select(t => (a: Plan(t.Vertex1), b: Plan(t.Vertex2),
+                              c: Plan(t.Vertex3), slope: Gradient(t)))
                 .ToList();
             var results = new List<ZoneResult>();
             foreach (var z in zones)
@@ -308,7 +307,7 @@ namespace Ixtavex.Civil3d
             {
                 // Civil values are written after the base's, so they replace any base value under
                 // the same key.
-                foreach (KeyValuePair<string, object> key in Civil(o))
+                foreach (KeyValuePair<string, object> key in CivilOf(o))
                     d[key.Key] = key.Value;
 
                 string name = o is CogoPoint point ? point.PointName

@@ -16,7 +16,7 @@ public partial class CivilScriptContext : ScriptContext
 {
     // --- kinds: each object reported as its type and the properties that identify it --
 
-    private Dictionary<string, object?> Civil(DBObject o)
+    private Dictionary<string, object?> CivilOf(DBObject o)
     {
         switch (o)
         {
@@ -216,8 +216,8 @@ public partial class CivilScriptContext : ScriptContext
         "pipe" => MakePipe(o, name),
         "pressure_network" => MakePressureNetwork(o, name),
         "pressure_pipe" => MakePressurePipe(o),
-        "fitting" => MakePressurePart(o, PressurePartDomainType.PressureFitting),
-        "appurtenance" => MakePressurePart(o, PressurePartDomainType.PressureAppurtenance),
+        "fitting" => MakePressurePart(o, PressurePartDomainType.Fitting),
+        "appurtenance" => MakePressurePart(o, PressurePartDomainType.Appurtenance),
         "label_style" => MakeLabelStyle(o, name),
         "label" => MakeLabel(o),
         "earthwork" => MakeEarthwork(o, name),

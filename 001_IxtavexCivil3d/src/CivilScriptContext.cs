@@ -149,6 +149,14 @@ namespace Ixtavex.Civil3d {
 
       // Structures are keyed by plan coordinates, so runs that share a vertex share one structure.
       var nodes = new Dictionary<(double, double), Node>();
+      // The structure at a vertex, made on first sight with its rim on the ground there.
+      Node Node(Point2d p) {
+        if (nodes.TryGetValue((p.X, p.Y), out Node known)) return known;
+        double rim = Ground(ground, p);
+        ObjectId id = ObjectId.Null;
+        net.AddStructure(structureFamily, structureSize, new Point3d(p.X, p.Y, rim), 0, ref id, false);
+        return nodes[(p.X, p.Y)] = new Node(id, p, rim);
+      }
       List<(Pipe pipe, Node from, Node to)> made = new List<(Pipe, Node, Node)>();
       foreach (List<Point2d> chain in runs)
         for (int i = 0; i + 1 < chain.Count; i++) {
@@ -225,6 +233,23 @@ namespace Ixtavex.Civil3d {
       // These tests are written negated so that NaN fails them too.
       if (!(spacing > 0) || !(stray > 0))
         throw new System.ArgumentException("max_spacing and max_stray must be above 0");
+      // The point at a station, offset from the alignment.
+      Point2d Axis(double station) {
+        double x = 0, y = 0;
+        a.PointLocation(station, offset, ref x, ref y);
+        return new Point2d(x, y);
+      }
+      // Whether the offset line between two stations keeps within max_stray of the chord joining its
+      // ends, tried at seven points between them.
+      bool WithinStray(double lo, double hi) {
+        Point2d p = Axis(lo), q = Axis(hi);
+        Vector2d chord = q - p;
+        double run = chord.X * chord.X + chord.Y * chord.Y;
+        return Enumerable.Range(1, 7).Select(k => Axis(lo + k * (hi - lo) / 8)).All(m => {
+          double t = run == 0 ? 0 : Math.Max(0, Math.Min(1, ((m.X - p.X) * chord.X + (m.Y - p.Y) * chord.Y) / run));
+          return m.GetDistanceTo(p + chord * t) <= stray;
+        });
+      }
       List<Point2d> points = new List<Point2d> { Axis(a.StartingStation) };
       double from = a.StartingStation;
       // The end station is merged into the incremental stations and sorted, so the last interval
@@ -240,6 +265,9 @@ namespace Ixtavex.Civil3d {
           points.AddRange(Enumerable.Range(1, n).Select(k => Axis(from + k * (to - from) / n)));
           from = to;
         }
+
+      // The index of the point whose ground, times sign, is least: 1 finds the lowest, -1 the highest.
+      int Start(int sign) => Enumerable.Range(0, points.Count).OrderBy(i => sign * Ground(ground, points[i])).First();
 
       // If the last point lands within 0.1 m, converted to drawing units, of the first, the
       // alignment is closed. The loop is then rotated so that it starts at the vertex Start(-1)

@@ -64,7 +64,7 @@ public static class CivilExecution
         // Registered so pending waits and their ages can be seen. It is removed when the callback
         // starts or when the wait is abandoned.
         PluginRuntime.Waiting[done] = stopwatch;
-        Task host = InCommandContextAsync(async _ =>
+        Task host = InCommandContextAsync(async __ =>
         {
             PluginRuntime.Waiting.TryRemove(done, out _);
             T result = default!;

@@ -248,7 +248,7 @@ public static class DrawingSession
         Document? previous = await SwitchToAsync(path);
         try
         {
-        return await CivilExecution.OnDocumentAsync(doc =>
+        return await CivilExecution.OnDocumentAsync<object>(doc =>
         {
             // Checked again on the active drawing, since another save could have cleaned it while
             // this call was switching.

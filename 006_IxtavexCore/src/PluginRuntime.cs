@@ -90,7 +90,9 @@ public static class PluginRuntime
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         Console.WriteLine($"{App} JSON-RPC server listening on 127.0.0.1:{Port}");
         PluginLog.Info($"{App} JSON-RPC server listening on 127.0.0.1:{Port}");
-        _ = AcceptAsync(_listener, _stop.Token);
+        // Off the host thread, so no await in the server waits for the host's message loop.
+        var listener = _listener;
+        _ = Task.Run(() => AcceptAsync(listener, _stop.Token));
     }
 
     public static void StopServer()

@@ -29,7 +29,7 @@ public static class TypeDescriber
 
     private static string Member(MemberInfo m) => m switch
     {
-        PropertyInfo p => $"property {p.PropertyType.Name} {p.Name} {{{(p.CanRead ? " get;" : "")}{(p.CanWrite ? " set;" : "")} }}",
+        PropertyInfo p => $"property {p.PropertyType.Name} {p.Name} {{{(p.GetGetMethod() != null ? " get;" : "")}{(p.GetSetMethod() != null ? " set;" : "")} }}",
         MethodInfo f => $"{(f.IsStatic ? "static " : "")}method {f.ReturnType.Name} {f.Name}({Parameters(f)})",
         ConstructorInfo c => $"constructor {c.DeclaringType!.Name}({Parameters(c)})",
         FieldInfo f => $"{(f.IsStatic ? "static " : "")}field {f.FieldType.Name} {f.Name}",

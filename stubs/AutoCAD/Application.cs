@@ -154,7 +154,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public IEnumerator GetEnumerator() { lock (documents) return documents.ToList().GetEnumerator(); }
     }
 
-    public sealed class Document
+    public sealed partial class Document
     {
         int locks;
         internal ViewTableRecord View = new();

@@ -10,6 +10,9 @@ using Autodesk.Civil.DatabaseServices.Styles;
 
 namespace Autodesk.Civil.DatabaseServices;
 
+/// <summary>A section: only named by the scripts' usings.</summary>
+public class Section : Entity { }
+
 /// <summary>A named Civil object in model space.</summary>
 public abstract class Entity : Autodesk.Aec.DatabaseServices.Entity
 {

@@ -31,6 +31,9 @@ public abstract class Curve : Entity
         Enumerable.Range(0, 65).Select(i => GetPointAtParameter(EndParam * i / 64));
 }
 
+/// <summary>A table entity: only named by the scripts' usings.</summary>
+public class Table : Entity { }
+
 public sealed class Arc : Curve
 {
     public Arc(Point3d center, double radius, double startAngle, double endAngle)
