@@ -42,7 +42,7 @@ public partial class CivilScriptContext : ScriptContext
                 if (!near.IsNull && Transaction.GetObject(near, OpenMode.ForRead) is PressurePipe)
                     { other.UpgradeOpen(); other.DisconnectAt(end); }
             }
-        var pipes = net.GetPipeIds().Cast<ObjectId>().Select(p => (PressurePipe)Transaction.GetObject(p, OpenMode.ForRead)).Where(p => !p.IsErased).ToList();
+        var pipes = net.GetPipeIds().Cast<ObjectId>().Select(p => (PressurePipe)Transaction.GetObject(p, OpenMode.ForRead)).Where(p => !p.IsErased && (On(p.StartPoint, on) || On(p.EndPoint, on))).ToList();
         // With more than two pipes, the pair whose directions lie farthest from a right angle is
         // moved to the front, so those two take ports before the rest and the others get what is
         // left.

@@ -41,12 +41,19 @@ public static class CommandDispatcher
             "closeDrawing" => await DrawingSession.CloseAsync(parameters),
             "quit" => await DrawingSession.QuitAsync(),
             "plot" => await PlotSession.PlotAsync(parameters),
+            "print" => await CivilExecution.WriteAsync((doc, db, tr) =>
+            {
+                ScriptContext context = Civil.Context(doc, db, tr);
+                context.Cancellation = cancellationToken;
+                return context.Print(parameters);
+            }),
+            "drawings" => await CivilExecution.ReadAsync((doc, db, tr) => Civil.Context(doc, db, tr).Drawings()),
             "postCommand" => await PostCommandAsync(PluginRuntime.GetRequiredString(parameters, "command")),
             "describeType" => TypeDescriber.Describe(PluginRuntime.GetRequiredString(parameters, "type"),
                 PluginRuntime.GetOptionalString(parameters, "filter")),
             _ => throw new JsonRpcDispatchException("CIVIL3D.INVALID_INPUT",
                 $"Unknown method '{method}'. Available: executeCode, getCivil3dHealth, listDrawings, openDrawing, " +
-                "newDrawing, activateDrawing, saveDrawing, checkpoint, isModified, closeDrawing, quit, plot, postCommand, describeType"),
+                "newDrawing, activateDrawing, saveDrawing, checkpoint, isModified, closeDrawing, quit, plot, print, drawings, postCommand, describeType"),
         };
 
     /// <summary>Runs a script on the active drawing inside one transaction, committed unless

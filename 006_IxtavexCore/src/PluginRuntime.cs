@@ -218,11 +218,13 @@ public static class PluginRuntime
     public static Task<T> OnServeThreadAsync<T>(Func<T> action)
     {
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        ServeQueue!.Add(() =>
+        // The request's flow (its chat, connection and timing) goes with the work.
+        var flow = ExecutionContext.Capture();
+        ServeQueue!.Add(() => ExecutionContext.Run(flow!, _ =>
         {
             try { done.SetResult(action()); }
             catch (Exception e) { done.SetException(e); }
-        });
+        }, null));
         return done.Task;
     }
 

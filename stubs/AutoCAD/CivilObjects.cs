@@ -228,12 +228,24 @@ public sealed class Parcel : Entity { }
 public sealed class CatchmentGroup : DBObject
 {
     public string Name { get; set; }
+
+    public static ObjectId Create(CivilDocument document, string name) => document.Database.Add(new CatchmentGroup { Name = name });
+
     public ObjectIdCollection GetAllCatchmentIds() => Db.Ids<Catchment>(c => c.GroupId == ObjectId);
 }
 
 public sealed class Catchment : Entity
 {
     internal ObjectId GroupId;
+
+    /// <summary>A catchment of the group inside a closed boundary: its area is the boundary's plan area.</summary>
+    public static ObjectId Create(string name, ObjectId groupId, ObjectId boundaryId)
+    {
+        var ring = ((Autodesk.AutoCAD.DatabaseServices.Entity)boundaryId.Database.Find(boundaryId.Value)).Outline.ToList();
+        double twice = ring.Select((p, i) => p.X * ring[(i + 1) % ring.Count].Y - ring[(i + 1) % ring.Count].X * p.Y).Sum();
+        return Add(groupId.Database, new Catchment { GroupId = groupId, Area2d = Math.Abs(twice) / 2 }, "Catchment", name);
+    }
+
     public double Area2d { get; set; }
     public Point3d DischargePoint { get; set; }
     public double TimeOfConcentration { get; set; }

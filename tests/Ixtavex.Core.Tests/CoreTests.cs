@@ -13,9 +13,9 @@ public class CoreTests
     [Fact]
     public void ACompileErrorNamesTheNearestName()
     {
-        var error = Refused("Consol.WriteLine(Answr);");
+        var error = Refused("Mathh.Abs(Answr);");
         Assert.StartsWith("TEST.COMPILATION_ERROR", error);
-        Assert.Contains("Did you mean: Console?", error);
+        Assert.True(error.Contains("Did you mean: Math,"), error);
         Assert.Contains("Did you mean: Answer?", error);
     }
 
