@@ -81,7 +81,7 @@ public static partial class Answers
 
     public static void Watch(Autodesk.Revit.ApplicationServices.ControlledApplication app)
     {
-        EventHandler<DocumentClosingEventArgs> gone = (_, e) =>
+        EventHandler<DocumentClosingEventArgs> gone = (s, e) =>
         {
             // The change number and cached model are forgotten together, so a reopened document
             // starts with a fresh build.
@@ -90,7 +90,7 @@ public static partial class Answers
         };
         app.DocumentClosing += gone;
         // Saving under a new name changes the key, so the old change number is dropped.
-        app.DocumentSavingAs += (_, e) => PluginRuntime.Changes.TryRemove(Key(e.Document), out _);
+        app.DocumentSavingAs += (s, e) => PluginRuntime.Changes.TryRemove(Key(e.Document), out _);
     }
 
     /// Maintains the JSONL file beside the given path. The first call with a
@@ -205,6 +205,40 @@ public static partial class Answers
         // always reflects the latest state.
         foreach (var stem in m.Stems)
             File.AppendAllLines(stem + Rows, lines.Append(Meta(doc, m, false)));
+    }
+
+    /// Rows of the loaded links' instances, in host coordinates: id -(link instance id * 10^9 + element id),
+    /// uniqueId "link:" and that id. Notes which link instances there are and which are loaded.
+    static IEnumerable<string> Linked(Document doc, Model m)
+    {
+        m.Links.Clear();
+        m.Loaded.Clear();
+        foreach (var l in Of<RevitLinkInstance>(doc))
+        {
+            m.Links.Add(Query.Id(l.Id));
+            if (l.GetLinkDocument() is not { } linked) continue;
+            m.Loaded.Add(Query.Id(l.Id));
+            var t = l.GetTotalTransform();
+            foreach (var e in new FilteredElementCollector(linked).WherePasses(Instances).Where(e => e.Category != null))
+            {
+                var id = -(Query.Id(l.Id) * 1_000_000_000 + Query.Id(e.Id));
+                var value = Columns.ToDictionary(c => c.Out, c => Query.Field(e, c.From, null));
+                value["id"] = id;
+                // Where it is, moved into the host's frame.
+                value["location"] = e.Location switch
+                {
+                    LocationPoint p => Query.Point(t.OfPoint(p.Point)),
+                    LocationCurve { Curve.IsBound: true } c => Arcs.Points([c.Curve.CreateTransformed(t)], false),
+                    _ => null,
+                };
+                value["bbox"] = e.get_BoundingBox(null) is { } b && ModelCheck.Box(b, t.Multiply(b.Transform)) is var o
+                    ? new[] { Query.Point(o.MinimumPoint), Query.Point(o.MaximumPoint) } : null;
+                value["uniqueId"] = "link:" + id;
+                value["bic"] = e.Category.BuiltInCategory.ToString();
+                value["link"] = l.Name;
+                yield return JsonSerializer.Serialize(value);
+            }
+        }
     }
 
     static string Meta(Document doc, Model m, bool full) =>
@@ -476,8 +510,8 @@ public static partial class Answers
             name = t.Name,
             family = t.FamilyName,
             category = t.Category.Name,
-            width = Length(t, BuiltInParameter.STRUCTURAL_SECTION_SHAPE_NAME, BuiltInParameter.CASING_WIDTH),
-            depth = Length(t, BuiltInParameter.FAMILY_WIDTH_PARAM, BuiltInParameter.EQUIPMENT_MODEL_WIDTH_PARAM),
+            width = Length(t, BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH, BuiltInParameter.CASING_WIDTH, BuiltInParameter.FAMILY_WIDTH_PARAM, BuiltInParameter.EQUIPMENT_MODEL_WIDTH_PARAM),
+            depth = Length(t, BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT),
             height = Named(t, "Height", "h", "High", "Half Depth", "d"),
             diameter = Named(t, "Diameter", "d") ?? (t is PipeType pt && pt.get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is { } d ? Query.Mm(d.AsDouble()) : (double?)null),
             size = Size(t),

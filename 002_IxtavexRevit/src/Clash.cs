@@ -218,7 +218,7 @@ public static class Clash
         static object Of(Body x) => new
         {
             id = ModelCheck.Id(x.E.Id), category = x.E.Category?.Name,
-            family = x.E.Name, model = x.File
+            family = Query.Type(x.E)?.FamilyName, model = x.File
         };
         // For gap rows, the reported location uses the per-axis overlap of the two boxes. Along
         // the gap axis its midpoint lies between them.

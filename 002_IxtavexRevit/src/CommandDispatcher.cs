@@ -92,7 +92,7 @@ public static class CommandDispatcher
                 PluginRuntime.GetOptionalString(parameters, "filter")),
             _ => throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", $"Unknown method '{method}'. " +
                 "Available: executeCode, getRevitHealth, captureView, exportSheetPdf, openDocument, newProject, " +
-                "saveDocument, closeDocument, isModified, modelCheck, place, tagView, sheets, print, postCommand, describeType"),
+                "saveDocument, closeDocument, isModified, modelCheck, reloadLinks, query, place, dependents, tagView, sheets, print, drawings, postCommand, describeType"),
         };
 
     /// <summary><see cref="RevitExecution.OnMainThread"/> with the stop switch fit to it.</summary>
@@ -223,7 +223,7 @@ public static class CommandDispatcher
                 // An abandoned edit scope is reported as a failure, so it forces the wrapped
                 // result shape below.
                 if (!string.IsNullOrEmpty(abandoned))
-                    Failures.Seen.Add(new { problems = abandoned.Trim(), fixed_ = "cancelled" });
+                    Failures.Seen.Add(new { problems = abandoned.Trim(), fix = "cancelled" });
 
                 // Failures and dialogs ride along with the result whenever there are any.
                 object rest2 = Failures.Seen.Count == 0 && DocumentSession.Dialogs.Count == 0 ? rest
@@ -331,7 +331,7 @@ public static class CommandDispatcher
             // an open one, it is saved only when modified.
             if (doc is null) DocumentSession.SaveAs(path);
             else if (modified) doc.Save();
-            return new { title = Path.GetFileName(path), path, look = modified };
+            return new { title = Path.GetFileName(path), path, look = DocumentSession.Looks.Contains(path) };
         });
     }
 
@@ -373,8 +373,8 @@ public static class CommandDispatcher
                     && e.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) is { IsReadOnly: false } p
                     && p.AsInteger() != id_of[ws])
                     moved += p.Set(id_of[ws]) ? 1 : 0;
-            // When the commit fails, moved is reported as 0. The flag marks that the workset
-            // changes did not settle.
+            // When the commit fails, moved is reported as 0. The flag says whether the workset
+            // changes settled.
             settled = move.Commit() == TransactionStatus.Committed;
         }
         // A second central save is required so the workset creation and moves reach the central
@@ -386,7 +386,7 @@ public static class CommandDispatcher
         return new { title = Path.GetFileName(path), path, central = true,
             location = ModelPathUtils.ConvertModelPathToUserVisiblePath(doc.GetWorksharingCentralModelPath()),
             worksets = new FilteredWorksetCollector(doc).OfKind(WorksetKind.UserWorkset).Select(w => w.Name).ToList(),
-            moved = settled ? moved : 0, workset_changes_kept = !settled };
+            moved = settled ? moved : 0, workset_changes_kept = settled };
     }
 
     private static Task<object> CloseAsync(JsonObject parameters)
@@ -508,7 +508,7 @@ public static class CommandDispatcher
         });
 
     private static Autodesk.Revit.DB.View Default(Autodesk.Revit.DB.Document doc) =>
-        Views<View3D>(doc).FirstOrDefault()
+        Views<View3D>(doc).FirstOrDefault<View>()
             ?? Views<ViewPlan>(doc).FirstOrDefault()
             ?? throw new JsonRpcDispatchException("REVIT.NO_VIEW", "This model has no 3D or plan view to capture.");
 

@@ -115,7 +115,7 @@ public static partial class Print
             List<Solid> own = Solids(m.E.get_Geometry(new Options())).ToList();
             foreach (Body x in all.Where(b => !ReferenceEquals(b, m)))
             {
-                (string, string) pair = (id, $"{x.File} {Id(x.E.Id)}");
+                (string, string) pair = (id, $"{x.File} {Query.Id(x.E.Id)}");
                 // A pair is reported once. An overlap is allowed when either side accepts the
                 // other. Ceilings, roofs and walls are never checked.
                 if (found.ContainsKey(pair) || ok.Any(a => ReferenceEquals(a.E, x.E))
@@ -129,8 +129,8 @@ public static partial class Print
                 // mm below its top is checked against the floor.
                 if (floor && upright && (m.Box.MinimumPoint.Z <= x.Box.MinimumPoint.Z
                     || m.Box.MaximumPoint.Z >= x.Box.MaximumPoint.Z - 1 / MmPerFt)) continue;
-                (bool hit, Outline? at) = Overlap(own, Solids(x.E.get_Geometry(new Options())).Select(s => SolidUtils.CreateTransformed(s, x.By)).ToList(), Transform.Identity);
-                if (hit) found[pair] = $"{id}: {(floor ? "lies in" : "clashes with")} {x.E.Category.Name} {x.E.Name} ({x.File}, id {Id(x.E.Id)}) at "
+                (bool hit, Outline? at) = Overlap(own, Solids(x.E.get_Geometry(new Options())).Select(s => SolidUtils.CreateTransformed(s, x.T)).ToList(), Transform.Identity);
+                if (hit) found[pair] = $"{id}: {(floor ? "lies in" : "clashes with")} {x.E.Category.Name} {x.E.Name} ({x.File}, id {Query.Id(x.E.Id)}) at "
                     + $"{Where(at ?? m.Box)} mm";
             }
         }
@@ -184,7 +184,7 @@ public static partial class Print
                 // it lies outside the concrete. A 1000 mm bar of 12 mm needs 988 mm inside in all
                 // seven positions.
                 if (!shifts.Any(t => Inside(own.Concat(joined.Value), line.CreateTransformed(t)) < line.Length - d)) continue;
-                return $"a bar leaves the concrete of {host.Category.Name} {host.Name} (id {Id(host.Id)}), less its {cover * MmPerFt:F0} mm "
+                return $"a bar leaves the concrete of {host.Category.Name} {host.Name} (id {Query.Id(host.Id)}), less its {cover * MmPerFt:F0} mm "
                     + $"cover, at {Where(line.Evaluate(0.5, true))} mm (its {line.GetType().Name.ToLowerInvariant()} {Where(line.GetEndPoint(0))} to {Where(line.GetEndPoint(1))}): "
                     + "no bar, hook or lap may stick out of the concrete";
             }

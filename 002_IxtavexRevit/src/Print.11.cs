@@ -26,7 +26,7 @@ public static partial class Print
         c.Runs.AddRange(alreadyThere);
         // Groups come down before anything else.
         var deletes = (p?["deletes"]?.AsArray() ?? []).Select(n => Old(doc, n!.AsObject())).OfType<Element>()
-            .OrderBy(e => e is not Group).ToList();
+            .OrderBy(e => e is not Autodesk.Revit.DB.Group).ToList();
         using var g = new TransactionGroup(doc, "Ixtavex print");
         g.Start();
         var placed = Held(doc, p, objects);
@@ -37,12 +37,12 @@ public static partial class Print
         {
             // Outlines and toposolids are reshaped even when they no longer stay put; other
             // sketched objects only when they do.
-            var keep = Sketched(o) && Old(doc, o) is { } old && (Stays(c, o, old) || Builder(o) is "outline" or "toposolid");
-            if (keep && Resketch(c, o, old!)) c.Resketched.Add(old!.Id);
+            if (Sketched(o) && Old(doc, o) is { } old && (Stays(c, o, old) || Builder(o) is "outline" or "toposolid")
+                && Resketch(c, o, old)) c.Resketched.Add(old.Id);
         }
         // Only a rollback is reported as REVIT.ROLLED_BACK; any other exception passes through
         // unchanged.
-        try { new ScriptContext { UIApp = ui }.Transact("Ixtavex print", () => Rebuild(ui, doc, c, objects, deletes)); }
+        try { new ScriptContext { UIApp = ui }.Transact("Ixtavex print", () => Rebuild(doc, c, p, objects, later, deletes, failed, rebuilt)); }
         catch (InvalidOperationException ex) when (ex.Message.Contains("was not committed"))
         {
             // Revit rolled the whole print back; name the objects whose elements it failed on.

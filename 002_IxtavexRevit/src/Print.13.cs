@@ -158,7 +158,7 @@ public static partial class Print {
         e = stair;
        } else {
         var made = MakeOnLater(c, o, old, out var kind);
-        c.Doc.Delete(old!.Id);
+        if (old is not null) c.Doc.Delete(old.Id);
         // A stair carries its railings, so it is never rebuilt around them
         if (Builder(o) != "platform_railing" && Builder(o) != "stair" && stair is null
          && kind != RailingPlacement.Auto) {
@@ -261,6 +261,15 @@ public static partial class Print {
   }
   if (r is not null && r.GetTypeId() != c.Type(o).Id) r.ChangeTypeId(c.Type(o).Id);
   return r;
+ }
+ /// <summary>How a later railing came to be: claimed from the stair that made it (Auto), or drawn from its line.</summary>
+ enum RailingPlacement { Auto, Drawn }
+ /// <summary>A railing of a stair made in this run is the stair's own, claimed by where it sits; any other is drawn anew
+ /// from its line.</summary>
+ static Element MakeOnLater(Ctx c, JsonObject o, Element? old, out RailingPlacement kind) {
+  if (Claim(c, o, old) is { } own && own.Id != old?.Id) { kind = RailingPlacement.Auto; return own; }
+  kind = RailingPlacement.Drawn;
+  return MakeRailing(c, o);
  }
  static XYZ Middle(Railing x) { var p = x.GetPath(); return (p.First().GetEndPoint(0) + p.Last().GetEndPoint(1)) / 2; }
  static XYZ Flat(XYZ p) => new(p.X, p.Y, 0);

@@ -176,9 +176,12 @@ public static partial class Print
         // call.
         c.Doc.Regenerate();
         var k = rb.GetTransformedCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, 0);
-        var bar = f.OfPoint(c.LineOf(o, k.OrderByDescending(x => x.Length).First().Evaluate(0.5, true)).Origin.WithZ(lo.Z));
+        var bar = f.Inverse.OfPoint(k.OrderByDescending(x => x.Length).First().Evaluate(0.5, true)).WithZ(lo.Z);
         return make.Select(e => new XYZ(lo.X + (e == 0 ? 0.04 : 0.3), bar.Y + 0.15, lo.Z + 0.2)).Any(p => f.Inverse.OfPoint(p).IsAlmostEqualTo(bar));
     }
+
+    /// <summary>The same point at another height.</summary>
+    internal static XYZ WithZ(this XYZ p, double z) => new XYZ(p.X, p.Y, z);
 
     /// <summary>Lays one placing's bars in a document, with what is already known about it.</summary>
     public static Rebar LayBars(Document doc, Nodes.JsonObject o, Nodes.JsonObject known) =>

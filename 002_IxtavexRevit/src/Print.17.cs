@@ -224,9 +224,9 @@ public static partial class Print
                 double x = sp["x"]?.GetValue<double>() ?? Query.Mm(p.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble()),
                     y = sp["y"]?.GetValue<double>() ?? Query.Mm(p.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble()),
                     z = sp["elevation"]?.GetValue<double>() ?? Query.Mm(p.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble());
-                pbp.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).Set(x / 304.8);
-                pbp.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).Set(y / 304.8);
-                pbp.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).Set(z / 304.8);
+                p.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).Set(x / 304.8);
+                p.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).Set(y / 304.8);
+                p.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).Set(z / 304.8);
             });
 
         if (s["base_point"] is { } bp)
@@ -248,7 +248,8 @@ public static partial class Print
             failed.Attempt("true_north_deg", () => pbp.get_Parameter(BuiltInParameter.BASEPOINT_ANGLETON_PARAM).Set(north.GetValue<double>() * Math.PI / 180.0));
 
         foreach (var name in Names(s["worksets"]))
-            failed.Attempt($"workset {name}", () => Workset.Create(doc, name));
+            // An existing workset name is left alone, so repeats are no-ops.
+            failed.Attempt($"workset {name}", () => { if (!doc.IsWorkshared) throw new KeyNotFoundException("the model is not workshared"); if (WorksetTable.IsWorksetNameUnique(doc, name)) Workset.Create(doc, name); });
 
         // Existing phases are skipped. A missing one is recorded as a failure directly rather than
         // attempted.
@@ -276,6 +277,51 @@ public static partial class Print
         if (defs is { Count: > 0 })
             Params(c, defs, failed.Attempt);
     }
+
+    /// <summary>
+    /// A failing change rolls back only its own sub-transaction and is logged under "setup".
+    /// Exceptions that Refused rejects still propagate.
+    /// </summary>
+    internal static void Attempt(this List<object?> failed, string what, Action change) { using SubTransaction st = new SubTransaction(DocumentSession.Require()); st.Start(); try { change(); st.Commit(); } catch (Exception e) when (Refused(e)) { st.RollBack(); failed.Add(new { op = "setup", error = what + ": " + e.Message }); } }
+
+    /// <summary>
+    /// Each colour channel must fit a byte (0–255), or reading it throws.
+    /// </summary>
+    static void ApplyRgb(Element material, JsonNode col) => ((Material)material).Color = new Autodesk.Revit.DB.Color(col[0]!.GetValue<byte>(), col[1]!.GetValue<byte>(), col[2]!.GetValue<byte>());
+
+    /// <summary>A part reported as belonging to its owner, which takes it down with it.</summary>
+    static Dictionary<string, object?> Owned(Element e, ElementId owner) => new() { ["partOf"] = e.Document.Gid(owner) };
+
+    /// <summary>
+    /// The settings a reinforcement reads from its host: the host's common cover in mm, and on a stair the flight or
+    /// landing it lies in, counted from 1 as <see cref="Part"/> counts them.
+    /// </summary>
+    static Dictionary<string, object?> Host(Element e, ElementId host)
+    {
+        var h = e.Document.GetElement(host);
+        var settings = new Dictionary<string, object?>();
+        if (h is not null && RebarHostData.GetRebarHostData(h)?.GetCommonCoverType() is { } cover)
+            settings["cover"] = Query.Mm(cover.CoverDistance);
+        if (h is Autodesk.Revit.DB.Architecture.StairsRun run && run.GetStairs() is { } st)
+            settings["flight"] = Runs(st).FindIndex(r => r.Id == run.Id) + 1;
+        if (h is Autodesk.Revit.DB.Architecture.StairsLanding landing && landing.GetStairs() is { } sl)
+            settings["landing"] = sl.GetStairsLandings().Select(((Element)sl).Document.GetElement)
+                .OrderBy(l => ((Autodesk.Revit.DB.Architecture.StairsLanding)l).BaseElevation).ToList().FindIndex(l => l.Id == landing.Id) + 1;
+        return settings;
+    }
+
+    /// <summary>A type as "Family: Type", or null.</summary>
+    static string? TypeOf(Element e, ElementId type) => e.Document.GetElement(type) is ElementType t ? $"{t.FamilyName}: {t.Name}" : null;
+
+    /// <summary>A length parameter in mm, or null when it has no value.</summary>
+    static double? Length(Element e, BuiltInParameter p) =>
+        e.get_Parameter(p) is { HasValue: true, StorageType: StorageType.Double } v ? Query.Mm(v.AsDouble()) : null;
+
+    /// <summary>The curve of one of the element's curve elements.</summary>
+    static Curve CurveOf(Element e, ElementId curve) => ((CurveElement)e.Document.GetElement(curve)).GeometryCurve;
+
+    /// <summary>The name of the hook at one end of a bar, or null.</summary>
+    static string? Hook(Rebar rebar, int end) => rebar.Document.GetElement(rebar.GetHookTypeId(end))?.Name;
 
     static IEnumerable<string> Names(JsonNode? list) => (list?.AsArray() ?? new JsonArray()).Select(n => n!.GetValue<string>());
 

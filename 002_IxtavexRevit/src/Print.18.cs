@@ -126,8 +126,8 @@ public static partial class Print
         var want = points.GroupBy(Key)
             .ToDictionary(g => g.Key, g => g.First());
         var have = editor.SlabShapeVertices.Cast<SlabShapeVertex>().ToList();
-        // Edge vertices always stay; every other vertex not at a listed place is deleted.
-        foreach (var v in have.Where(v => v.VertexType != SlabShapeVertexType.Edge &&
+        // Corner vertices always stay; every other vertex not at a listed place is deleted.
+        foreach (var v in have.Where(v => v.VertexType != SlabShapeVertexType.Corner &&
             !want.ContainsKey(Key(v.Position))))
             editor.DeletePoint(v);
         // A boundary corner is the shape's too: only listed places that are neither a

@@ -113,6 +113,9 @@ public static partial class Print
             return new XYZ(p[0]!.GetValue<double>() / MmPerFt, p[1]!.GetValue<double>() / MmPerFt, z);
         }
 
+        /// <summary>A plan point given in mm, at z 0, in feet.</summary>
+        public XYZ At(double[] mm) => new XYZ(mm[0] / MmPerFt, mm[1] / MmPerFt, 0);
+
         public Line LineOf(JsonObject o, double z)
         {
             return Line.CreateBound(Xy(o["line"]![0]!, z), Xy(o["line"]![1]!, z));

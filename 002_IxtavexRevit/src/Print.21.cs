@@ -305,7 +305,7 @@ public static partial class Print
     private static bool Covers(List<List<int>> n, int d, int i, int x)
         => n[d][0] <= i && i < n[d].Last() && n[1 - d][0] <= x && !(x > n[1 - d].Last());
 
-    private static Connector Nearest(FamilyInstance made, Connector back)
+    private static Connector Facing(FamilyInstance made, Connector back)
         => Route.Ends(made).OrderBy(k => k.Origin.DistanceTo(back.Origin)).First();
 
     /// <summary>

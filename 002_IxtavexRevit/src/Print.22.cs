@@ -14,20 +14,13 @@ namespace Ixtavex.Revit;
 
 public static partial class Print
 {
-    public static object? Execute(JsonNode? parameters)
+    /// <summary>
+    /// The print's one transaction: setup, families, deletes, then each object in its own sub-transaction, then
+    /// pieces, marks, joins and physics. Runs inside <see cref="Run"/>'s Transact.
+    /// </summary>
+    static void Rebuild(Document doc, Ctx c, JsonObject? p, List<JsonObject> objects, List<JsonObject> later,
+        List<Element> deletes, List<object> failed, List<string> rebuilt)
     {
-        var p = ArgObject(parameters);
-        var doc = Doc;
-        double z0 = p["level"].GetValue<double>();
-        var c = new Ctx(doc, z0, p["beam_pitch"]?.GetValue<double>() ?? 1.2);
-        // Checked before any transaction opens, so a refusal here leaves the model untouched.
-        Check(doc, z0);
-
-        var failed = new List<object>();
-        var deletes = Searched(doc, p["delete_search"]);
-        using var tx = new Transaction(doc, "Ixtavex.print");
-        tx.Start();
-        try
         {
             Setup(c, p?["setup"], failed);
             foreach (Wall w in new FilteredElementCollector(doc).OfClass(typeof(Wall)))
@@ -151,15 +144,6 @@ public static partial class Print
             }
             Joins(c, p, failed);
             Physics(c, objects, failed);
-            tx.Commit();
         }
-        catch (Exception ex) when (Refused(ex)) { tx.RollBack(); throw; }
-
-        var result = new { printed = Pieces(doc), failed };
-        return new Response(true, "REVIT.PRINTED",
-            $"{result.printed["building_times"]!.GetValue<int>()} pieces of building, " +
-            $"{result.printed["run_segments"]!.GetValue<int>()} of runs, " +
-            $"{result.printed["reinforcement_bars"]!.GetValue<int>()} of reinforcement" +
-            (failed.Count is 0 ? "" : $"; {failed.Count} of the script not accepted"), result);
     }
 }

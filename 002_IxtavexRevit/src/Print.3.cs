@@ -8,6 +8,12 @@ namespace Ixtavex.Revit;
 
 /// <summary>The other direction: what exists, back into the spec's vocabulary.</summary>
 public static partial class Print {
+    /// <summary>The UniqueId of an element of this document, or null where there is none.</summary>
+    internal static string? Gid(this Document doc, ElementId id) => doc.GetElement(id)?.UniqueId;
+    /// <summary>The UniqueId of the element a dimension reference points at.</summary>
+    internal static string? RefGid(this Document doc, Reference r) => doc.Gid(r.ElementId);
+    /// <summary>The UniqueId of the grid or wall an angular dimension's reference points at.</summary>
+    internal static string? AngleGid(this Document doc, Reference r) => doc.Gid(r.ElementId);
     /// <summary>One element read back as its builder's spec; whatever is not recognized here is handed on
     /// to the electrical reader.</summary>
     static Dictionary<string, object?> Read(Element e) {
@@ -39,10 +45,13 @@ public static partial class Print {
             new Dictionary<string, object?> {
                 ["builder"] = "schedule", ["name"] = s.Name, ["category"] = ((BuiltInCategory)Query.Id(s.Definition.CategoryId!)).ToString(),
                 ["fields"] = Enumerable.Range(0, s.Definition.GetFieldCount()).Select(i => s.Definition.GetField(i).GetName()).ToList(),
+                // Doubles on length fields are scaled by MmPerFt; other doubles are passed through unchanged. A filter
+                // holding none of the three value kinds reports null.
                 ["filters"] = s.Definition.GetFilters().Select(f => new Dictionary<string, object?> {
-                    ["parameter"] = (BuiltInParameter)Query.Id(f.FieldId), ["condition"] = f.FilterType.ToString(), ["value"] = f.IsStringValue ? f.GetStringValue() : f.GetDoubleValue(),
+                    ["field"] = s.Definition.GetField(f.FieldId).GetName(), ["is"] = f.FilterType.ToString(),
+                    ["value"] = f.IsStringValue ? f.GetStringValue() : f.IsIntegerValue ? f.GetIntegerValue() : f.IsDoubleValue ? f.GetDoubleValue() * (s.Definition.GetField(f.FieldId).GetSpecTypeId().Equals(SpecTypeId.Length) ? MmPerFt : 1) : null,
                 }).ToList(),
-                ["sorting"] = s.Definition.GetSortGroupFields().Select(g => $"{(BuiltInParameter)Query.Id(g.FieldId)} {g.SortOrder}".ToLowerInvariant()).ToList(),
+                ["sorting"] = s.Definition.GetSortGroupFields().Select(g => s.Definition.GetField(g.FieldId).GetName()).ToList(),
             },
             View v when !v.IsTemplate && ViewBuilder(v) is string b => new Dictionary<string, object?> {
                 ["builder"] = b, ["name"] = v.Name, ["scale"] = v.Scale,

@@ -155,8 +155,42 @@ public static partial class Print
             && g.Pinned && touched.Contains(g.Id)).ToList();
         var parked = new List<Parked>();
         if (groups.Count > 0) // a step that does nothing must not close anyone's editing group: no transaction there
-            new ScriptContext { UIApp = ui }.Transact("Ixtavex print groups", () => OpenGroups(c, groups, touched, parked));
+            new ScriptContext { UIApp = ui }.Transact("Ixtavex print groups", () => OpenGroups(c, objects, groups, touched, parked));
         return parked;
+    }
+
+    /// <summary>
+    /// Only groups whose type has other instances are split. A "unique" group is ungrouped instead.
+    /// Otherwise the older instances move to a duplicated type, and members are relinked by
+    /// position: the i-th old member maps to the i-th new member, and surplus members on either
+    /// side are not relinked.
+    /// </summary>
+    private static void OpenGroups(Ctx c, List<JsonObject> objects, List<JsonObject> groups, HashSet<ElementId> touched, List<Parked> parked)
+    {
+        foreach (JsonObject o in groups)
+        {
+            Group g = (Group)Old(c.Doc, o);
+            List<Group> older = g.GroupType.Groups.Cast<Group>().Where(x => x.Id != g.Id).ToList();
+            if (older.Count == 0 || parked.Any(p => p.Others.Any(x => x.Item1.Id == g.Id))) continue;
+            if (o["unique"]?.GetValue<bool>() ?? false)
+            {
+                c.Alone.Add((g.UniqueId, $"{g.GroupType.Name} ({o["id"]})", g.GetMemberIds()));
+                g.UngroupMembers();
+                objects.Remove(o);
+                continue;
+            }
+            foreach (Group x in older) Same(g, x);
+            GroupType placed = (GroupType)g.GroupType.Duplicate($"{g.GroupType.Name} ({o["id"]})");
+            Parked p = new Parked(g, placed, older.Select(x => (x, x.GetMemberIds().Select(i => c.Doc.GetElement(i).UniqueId).ToList(),
+                Turn(x) - Turn(g))).ToList(), g.GetMemberIds(), o["unique"]?.GetValue<bool>() ?? false, o);
+            parked.Add(p);
+            foreach ((Group x, List<string> was, double _) in p.Others)
+            {
+                x.GroupType = placed;
+                var now = x.GetMemberIds();
+                for (int i = 0; i < was.Count && i < now.Count; i++) c.Relink(was[i], c.Doc.GetElement(now[i]));
+            }
+        }
     }
 
     private static void Unpark(UIApplication ui, Ctx c, List<Parked> parked)

@@ -33,10 +33,6 @@ public static partial class Print
         BuiltInCategory.OST_CurtainWallPanels, BuiltInCategory.OST_CurtaSystem,
         BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs, BuiltInCategory.OST_Walls
     ];
-    /// <summary>
-    /// Revit lengths are in feet, so 1 mm is 1 / 304.8 ft.
-    /// </summary>
-    const double MmPerFt = 304.8;
     static void Joins(Ctx c, JsonNode? p, List<object> failed)
     {
         foreach (var (d, join) in new[] { (p?["joins"], true), (p?["unjoins"], false) })
@@ -108,10 +104,43 @@ public static partial class Print
             ElementTransformUtils.MoveElement(c.Doc, f.Id, XYZ.BasisZ * rise);
         return f;
     }
+    /// <summary>
+    /// A work-plane-based family on the nearest face at its point: of its host when given, else of any element whose
+    /// face lies within reach (300 mm). A column host with the point more than 1 mm (1/304.8 ft) in front of its face
+    /// is swapped for a reference plane at the point. PlaneAt reuses any plane with the same normal that passes
+    /// within 1 mm of the point. The new plane is flipped if its normal points the other way.
+    /// </summary>
+    static Element OnFace(Ctx c, JsonObject o, XYZ at)
+    {
+        XYZ reach = new XYZ(1, 1, 1) * 300 / MmPerFt;
+        double deg = (o["settings"]?["rotation_deg"]?.GetValue<double>() ?? 0) * Math.PI / 180;
+        Element host = o["host"] is null ? null : c.Host(o);
+        bool InReach((Face, double, XYZ, XYZ) x) => o["host"] != null || x.Item2 < reach.X;
+        IEnumerable<((Face, double, XYZ, XYZ), Element)> Hit(Element h) => Ixtavex.Revit.Place.Hits(h, at).Where(InReach).Select(x => (x, h));
+        List<Element> near = host is not null ? [host] : new FilteredElementCollector(c.Doc).WhereElementIsNotElementType()
+            .WherePasses(new BoundingBoxIntersectsFilter(new Outline(at - reach, at + reach))).ToList();
+        var ((face, _, p, normal), by) = near.SelectMany(Hit).OrderBy(x => x.Item1.Item2).FirstOrDefault();
+        if (face is null) throw Bad($"{o["id"]}: no face within 300 mm of its point to place {o["type"]} on: give its host");
+        Reference r = face.Reference;
+        if (by?.Category?.BuiltInCategory is BuiltInCategory b && (b == BuiltInCategory.OST_StructuralColumns || b == BuiltInCategory.OST_Columns) && (at - p).DotProduct(normal) > 1 / 304.8) { r = PlaneAt(normal); p = at; }
+        FamilyInstance f = c.Doc.Create.NewFamilyInstance(r, p, Math.Abs(normal.Z) > .9 ? Transform.CreateRotation(XYZ.BasisZ, deg).OfVector(XYZ.BasisX) : XYZ.BasisZ.CrossProduct(normal).Normalize(), c.Symbol(o));
+        Parameter L = f.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
+        if (L != null && !L.IsReadOnly) L.Set(c.LevelOf(o["level"]).Id);
+        return f;
+        Reference PlaneAt(XYZ normal)
+        {
+            string name = $"Ixtavex plane {normal.X:F6} {normal.Y:F6} {normal.Z:F6} {normal.DotProduct(at) * MmPerFt:F1}";
+            XYZ up = Math.Abs(normal.Z) > .9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(normal);
+            ReferencePlane plane = new FilteredElementCollector(c.Doc).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>().FirstOrDefault(x => x.Name.StartsWith("Ixtavex plane ") && x.Normal.IsAlmostEqualTo(normal) && Math.Abs(x.Normal.DotProduct(at - x.BubbleEnd)) < 1 / 304.8);
+            if (plane == null) { plane = c.Doc.Create.NewReferencePlane(at - up, at + up, normal.CrossProduct(up), null); if (plane.Normal.DotProduct(normal) < 0) plane.Flip(); plane.Name = name; }
+            return plane.GetReference();
+        }
+    }
+
     static Element OnSystem(Ctx c, JsonObject o, Element e)
     {
         if (o["system"]?.GetValue<string>() is not string s) return e;
-        var type = (MEPSystemType)c.Doc.GetElement(Route.SystemType(c.Doc, null, s));
+        var type = (MEPSystemType)c.Doc.GetElement(Route.SystemType(c.Doc, null, s, null));
         Connector? at = o["serves"]?.GetValue<string>() is string near
             ? Route.Ends(c.Find(near)).FirstOrDefault(k => k.Domain == Domain.DomainHvac
                 && k.DuctSystemType.ToString() == type.SystemClassification.ToString())

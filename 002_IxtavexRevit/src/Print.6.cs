@@ -60,7 +60,7 @@ public static partial class Print
 				// open ends facing against the run (dot below -0.99) sort last, then the nearest.
 				// On a member that is not a run any matching end will do. On a run the end must be
 				// at the point, or face the run's way with the point past it on its axis.
-				plugs[y] = open.Where(k => found is MEPCurve || agm(k) == cls || any.Contains(agm(k)) || any.Contains(cls))
+				plugs[y] = open.Where(k => found is MEPCurve || SystemName(k) == cls || any.Contains(SystemName(k)) || any.Contains(cls))
 					.OrderBy(k => k.CoordinateSystem.BasisZ.DotProduct(way) < -0.99).ThenBy(k => k.Origin.DistanceTo(at))
 					.FirstOrDefault(k => found is not MEPCurve || k.Origin.DistanceTo(at) < Near || k.CoordinateSystem.BasisZ.DotProduct(way) > 0.9999
 						&& (at - k.Origin).DotProduct(way) > 0 // a face of the right way that the run goes beyond
@@ -78,7 +78,7 @@ public static partial class Print
 						?? throw Bad($"{name} {from}: the end at [{at.X * MmPerFt:F0}, {at.Y * MmPerFt:F0}, {at.Z * MmPerFt:F0}] is on no piece of {from}");
 				else
 					// a member with no open end the run may join is an error
-					throw Bad($"{name} {from}: it has no open end a {type.Name} on {cls} joins (one on {cls}, Global or Other); its open ends: {(open.Count == 0 ? "none" : string.Join(", ", open.Select(k => $"{k.Description} {agm(k)}".Trim())))}");
+					throw Bad($"{name} {from}: it has no open end a {type.Name} on {cls} joins (one on {cls}, Global or Other); its open ends: {(open.Count == 0 ? "none" : string.Join(", ", open.Select(k => $"{k.Description} {SystemName(k)}".Trim())))}");
 			}
 		}
 		// an end on equipment or a terminal (not a fitting) leaves straight

@@ -118,6 +118,40 @@ public static partial class Print
         var type = (MEPCurveType)doc.GetElement(main.GetTypeId());
         (double width, double height, bool round) = SizeOf(Route.EndOf(main, at));
         FamilyInstance? wye = null;
+        // The branch's tee at that size: made on a short riser along the branch, which is then deleted, and turned to the
+        // branch's angle or its supplement.
+        FamilyInstance Conform((double Spin, double Turn, bool Bud) of, MEPCurve down, MEPCurve up)
+        {
+            FamilyInstance tee = TeeOn(of, down, up);
+            TeeTurned(tee);
+            return tee;
+        }
+        FamilyInstance TeeOn((double Spin, double Turn, bool Bud) of, MEPCurve down, MEPCurve up)
+        {
+            MEPCurve riser = Route.Create(doc,
+              type, system, main.ReferenceLevel.Id, at, at + (d - axis * d.DotProduct(axis)).Normalize() * 300 / MmPerFt,
+              of);
+            // Regenerate so the new riser's connectors exist before the tee is joined to them.
+            doc.Regenerate();
+            // The riser is deleted even when the tee cannot be made.
+            try
+            {
+                FamilyInstance fitting = doc.Create.NewTeeFitting(
+                  Route.EndOf(up, at), Route.EndOf(down, at), Route.EndOf(riser, at));
+                if (Partner(Route.EndOf(riser, at))?.Owner is FamilyInstance oldFitting && oldFitting.Id != fitting.Id)
+                    doc.Delete(oldFitting.Id);
+                return fitting;
+            }
+            finally { doc.Delete(riser.Id); }
+        }
+        // The tee counts as turned at either the angle or its supplement.
+        bool TeeTurned(FamilyInstance t) =>
+            Angled(t, degrees, d) || Angled(t, 180 - degrees, d);
+        // The tee's run ends sit on down and up, and its free end leans along the branch.
+        bool Pair(FamilyInstance t, MEPCurve down, MEPCurve up) =>
+            Route.Ends(t).Where(k => k.IsConnected).Select(k => Partner(k)?.Owner.Id).ToList() is var on
+            && on.Contains(down.Id) && on.Contains(up.Id)
+            && Route.Ends(t).Single(k => !k.IsConnected).CoordinateSystem.BasisZ.DotProduct(d) > 0.99;
         // First the wye is conformed to the branch size. If Revit throws or the ends do not pair,
         // it is retried at the main's size.
         try { wye = Conform(SizeOf(branch), down, up); }

@@ -9,6 +9,10 @@ namespace Ixtavex.Revit;
 
 public static partial class Print
 {
+    /// <summary>An element's physical ends, as <see cref="Route.Ends"/> gives them.</summary>
+    internal static IEnumerable<Connector> Ends(this Element e) => Route.Ends(e);
+    /// <summary>The end of a run piece nearest a point.</summary>
+    internal static Connector EndOf(this MEPCurve c, XYZ near) => Route.EndOf(c, near);
     static void Merge(Ctx c, Connector a, Connector b)
     {
         var far = !c.Linked(b.Owner) ? b : a;

@@ -105,7 +105,7 @@ public static partial class Print
     {
         var doc = c.Doc;
         var level = c.LevelOf(o["level"]);
-        var path = o["path"]!.AsArray().Select(p => c.Xy(p, level.ProjectElevation)).ToList();
+        var path = o["path"]!.AsArray().Select(p => c.Xy(p, level.ProjectElevation + c.Ft(p[2])!.Value)).ToList();
         var type = c.Type(o) as MEPCurveType;
         var own = Parts(c, o["id"]!.GetValue<string>(), old);
         if (old is not MEPCurve base_
@@ -177,8 +177,8 @@ public static partial class Print
     // named runs by their written system, before the walk; the factory only writes the graph
     private static void Named(UIApplication ui, Ctx c)
     {
-        var runs = c.Runs.Where(o => Builder(o) is "pipe" or "duct")
-            .Select(o => (c.Doc.GetElement(o["id"]!.GetValue<string>()) as MEPSystem, o["system"]?.GetValue<string>()))
+        var runs = c.Runs.Where(o => o["system"] is not null)
+            .Select(o => ((c.Get(o["id"]!.GetValue<string>()) as MEPCurve)?.MEPSystem, o["system"]?.GetValue<string>()))
             .Where(x => x.Item1 is not null).GroupBy(x => x.Item1!.Id).Select(g => g.First()).ToList();
         // Returning early avoids opening an empty transaction.
         if (runs.Count == 0) return;
@@ -205,6 +205,12 @@ public static partial class Print
     /// </summary>
     private static Connector? Partner(Connector k)
         => k.AllRefs.Cast<Connector>().FirstOrDefault(r => (r.ConnectorType & ConnectorType.Physical) != 0 && r.Owner.Id != k.Owner.Id);
+
+    /// <summary>The same point to within <see cref="Near"/> (5 mm).</summary>
+    internal static bool AprXyz(this XYZ p, XYZ q) => p.DistanceTo(q) < Near;
+
+    /// <summary>How well a leg runs along a to b: 1 along it either way, 0 across it.</summary>
+    private static double Reach(MEPCurve m, XYZ a, XYZ b) => Math.Abs(Axis(m).Direction.DotProduct((b - a).Normalize()));
 
     private static JsonRpcDispatchException Bad(string message)
         => new("REVIT.INVALID_INPUT", message);

@@ -46,11 +46,10 @@ public static partial class Print
     Autodesk.Revit.DB.HostedSweep s when On(s) is { Count: > 0 } all => ((Func<Dictionary<string, object>>)(() =>
     {
       double z = all.Min(h => LevelZ(h.Item1));
-      // Only the chord length of each edge is kept, as a line along X from the origin; with
-      // MmPerFt at 304.8, a 2 ft edge becomes [[0,0],[609.6,0]].
+      // Points are measured in mm from z, the lowest host's level: each edge is its two ends.
+      double[] Local(XYZ p) => [Query.Mm(p.X), Query.Mm(p.Y), Query.Mm(p.Z - z)];
       return OnHosts(all.Select(h => h.Item1.Id).ToList(), new() { ["edges"] = all.SelectMany(h => h.Item2).Select(k =>
-        new double[][] { [0, 0], [(k.AsCurve().GetEndPoint(1) - k.AsCurve().GetEndPoint(0)).GetLength() * MmPerFt,
-          0] }).ToList() });
+        new double[][] { Local(k.AsCurve().GetEndPoint(0)), Local(k.AsCurve().GetEndPoint(1)) }).ToList() });
     }))(),
     WallSweep w => ((Func<Dictionary<string, object>>)(() =>
     {
@@ -70,7 +69,7 @@ public static partial class Print
         ["settings"] = new Dictionary<string, object>()
         {
           ["points"] = t.GetSlabShapeEditor().SlabShapeVertices
-            .Cast<SlabShapeVertex>().Select(q => new[] { Query.Mm(q.Position.X), Query.Mm(q.Position.Y) }).ToList()
+            .Cast<SlabShapeVertex>().Select(q => new[] { Query.Mm(q.Position.X), Query.Mm(q.Position.Y), Query.Mm(q.Position.Z - level) }).ToList()
         }
       };
     }))(),
@@ -87,7 +86,7 @@ public static partial class Print
       ["settings"] = settings
     };
   }
-  internal static string FamilyAndType(Element x) => Query.Type(x) is { } type ? $"{type.FamilyName}: {type.Name}" : null;
+  internal static string Type(Element x) => Query.Type(x) is { } type ? $"{type.FamilyName}: {type.Name}" : null;
   internal static double[] PlanMm(XYZ q) => [Query.Mm(q.X), Query.Mm(q.Y)];
   internal static double[][] PlanPoints(IEnumerable<Curve> curves) => curves.SelectMany(k =>
   {
@@ -99,10 +98,10 @@ public static partial class Print
   /// <summary>
   /// Throws if the element is missing, is not a family instance or has no electrical connector.
   /// </summary>
-  static Connector WireEnd(string key, ref lp a) => (Find(a.c, a.o, key) as FamilyInstance)?.MEPModel?.ConnectorManager?
+  static Connector End(Ctx c, JsonObject o, string key) => (Find(c, o, key) as FamilyInstance)?.MEPModel?.ConnectorManager?
     .Connectors.Cast<Connector>().FirstOrDefault(k => k.Domain == Domain.DomainElectrical) ??
-      throw Bad($"{a.o[key]} has no electrical connector for a wire");
-  static string UniqueIdOf(ElementId id, ref lq a) => id == null ? null : a.doc.GetElement(id)?.UniqueId;
+      throw Bad($"{o[key]} has no electrical connector for a wire");
+  static string Ref(ElementId id, Document doc) => id == null ? null : doc.GetElement(id)?.UniqueId;
   internal static string SystemName(Connector k)
   {
     if (k.GetMEPConnectorInfo() is MEPFamilyConnectorInfo info && info.GetConnectorParameterValue(new ElementId(
@@ -113,30 +112,7 @@ public static partial class Print
     return k.Domain == Domain.DomainPiping ? k.PipeSystemType.ToString() :
       k.Domain == Domain.DomainHvac ? k.DuctSystemType.ToString() : "";
   }
-  static FamilyInstance TeeOn((double Spin, double Turn, bool Bud) of, ref gb a)
-  {
-    MEPCurve riser = Route.Create(a.doc,
-      a.type, a.system, a.main.ReferenceLevel.Id, a.at, a.at + (a.d - a.axis * a.d.DotProduct(a.axis)).Normalize() * 300 / MmPerFt,
-      of);
-    // Regenerate so the new riser's connectors exist before the tee is joined to them.
-    a.doc.Regenerate();
-    // The riser is deleted even when the tee cannot be made.
-    try
-    {
-      FamilyInstance fitting = a.doc.Create.NewTeeFitting(
-        Route.EndOf(a.up, a.at), Route.EndOf(a.down, a.at), Route.EndOf(riser, a.at));
-      if (Partner(Route.EndOf(riser, a.at))?.Owner is FamilyInstance oldFitting && oldFitting.Id != fitting.Id)
-        a.doc.Delete(oldFitting.Id);
-      return fitting;
-    }
-    finally { a.doc.Delete(riser.Id); }
-  }
-  /// <summary>
-  /// The tee counts as turned at either the angle or its supplement.
-  /// </summary>
-  static bool TeeTurned(FamilyInstance t, ref gb a) =>
-    Angled(t, a.degrees, a.d) || Angled(t, 180 - a.degrees, a.d);
-  internal static Line AxisOf(MEPCurve m) => (Line)((LocationCurve)m.Location).Curve;
+  internal static Line Axis(MEPCurve m) => (Line)((LocationCurve)m.Location).Curve;
   /// <summary>
   /// "Level 3" matches stem "Level", but "Level", "Level3" and "Level 3a" do not.
   /// </summary>
@@ -153,25 +129,26 @@ public static partial class Print
   /// </summary>
   internal static double SideOf(Line along, XYZ p) => along.Direction.CrossProduct(p - along.GetEndPoint(0)).Z;
   internal static (double, double) RunAndOffset(XYZ run, XYZ d) => (run.DotProduct(d), run.CrossProduct(d).Z);
-  static (Autodesk.Revit.DB.Structure.Rebar, bool) BarsByRule(bool mirrored, ref jb a)
+  static (Autodesk.Revit.DB.Structure.Rebar, bool) LayBars(Ctx c, JsonObject o, Element host,
+    Autodesk.Revit.DB.Structure.RebarBarType bar, bool mirrored)
   {
-    (List<Curve> row, XYZ out_, double stack, Transform basis, bool mirror) = Rule(a.c, a.o, mirrored);
-    Autodesk.Revit.DB.Structure.Rebar r = Bars(a.c, Shape(a.c, a.o), mirror ?
+    (List<Curve> row, XYZ out_, double stack, Transform basis, bool mirror) = Rule(c, o, mirrored);
+    Autodesk.Revit.DB.Structure.Rebar r = Bars(c, Shape(c, o), mirror ?
       Autodesk.Revit.DB.Structure.RebarStyle.StirrupTie :
-      Autodesk.Revit.DB.Structure.RebarStyle.Standard, a.bar, a.host, out_, row,
-      Hook(a.c, a.o, 0), Hook(a.c, a.o, 1)) ??
+      Autodesk.Revit.DB.Structure.RebarStyle.Standard, bar, host, out_, row,
+      Hook(c, o, 0), Hook(c, o, 1)) ??
       throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", "Revit made no bars from this rule");
-    Layout(a.o, r.GetShapeDrivenAccessor(), stack);
-    return (r, !mirror && Away(a.c, a.o, r));
+    Layout(o, r.GetShapeDrivenAccessor(), stack);
+    return (r, !mirror && Away(c, o, r));
   }
-  static List<XYZ> RulePoints(IEnumerable<Curve> k, ref jh a) =>
-    k.SelectMany(x => new[] { x.GetEndPoint(0), x.GetEndPoint(1) }).Select(a.rule.Item4.Inverse.OfPoint).ToList();
+  static List<XYZ> Points(IEnumerable<Curve> k, (List<Curve> Curves, XYZ Normal, double Length, Transform F, bool Sectional) rule) =>
+    k.SelectMany(x => new[] { x.GetEndPoint(0), x.GetEndPoint(1) }).Select(rule.Item4.Inverse.OfPoint).ToList();
   /// <summary>
   /// Gives X min and max, plus Y min and max only when the rule's fifth item is true.
   /// </summary>
-  static double[] RuleExtent(List<XYZ> x, ref jh a) =>
-    [x.Min(p => p.X), x.Max(p => p.X), .. a.rule.Item5 ? new[] { x.Min(p => p.Y), x.Max(p => p.Y) } : []];
-  internal static (double, double) PlanKey(XYZ p) => (Math.Round(p.X * MmPerFt), Math.Round(p.Y * MmPerFt));
+  static double[] Extents(List<XYZ> x, (List<Curve> Curves, XYZ Normal, double Length, Transform F, bool Sectional) rule) =>
+    [x.Min(p => p.X), x.Max(p => p.X), .. rule.Item5 ? new[] { x.Min(p => p.Y), x.Max(p => p.Y) } : []];
+  internal static (double, double) Key(XYZ p) => (Math.Round(p.X * MmPerFt), Math.Round(p.Y * MmPerFt));
 
   sealed record Drawing(
     Func<Ctx, JsonObject, Element> New, Action<Ctx, JsonObject, Element> Fill = null,
@@ -184,12 +161,5 @@ public static partial class Print
       if (Stays?.Invoke(c, o, e) != true) return false;
       Fill?.Invoke(c, o, e); return true;
     }
-  }
-  sealed partial record Parked(Group park, GroupType type)
-  {
-    public List<(Group place, List<string> copy, double place1)> place { get; init; } = [];
-    public IList<ElementId> from { get; init; }
-    public bool fromOk { get; init; }
-    public JsonObject into { get; init; }
   }
 }

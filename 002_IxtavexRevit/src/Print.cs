@@ -12,7 +12,44 @@ namespace Ixtavex.Revit;
 
 public static partial class Print
 {
-    static readonly Dictionary<string, Drawing> Drawn = [];
+    /// <summary>
+    /// The view and annotation builders, each as it is made, brought up to date, and told to stay: the builders
+    /// <see cref="Drawings"/> reads back, and group.
+    /// </summary>
+    static readonly Dictionary<string, Drawing> Drawn = new()
+    {
+        ["sheet"] = new(NewSheet, FillSheet, Always),
+        ["schedule"] = new(NewSchedule, FillSchedule, SameSchedule),
+        ["plan"] = new(NewFloorPlan, Dress, OnLevel),
+        ["ceiling"] = new(NewCeilingPlan, Dress, OnLevel),
+        ["area_plan"] = new(NewAreaPlan, Dress, SameAreaPlan),
+        ["section"] = new(MakeSection, MoveAndDress, Always),
+        ["elevation"] = new(MakeElevation, Dress, Always),
+        ["3d"] = new(New3d, Aim, Same3d),
+        ["drafting"] = new(NewDrafting, Dress, Always),
+        ["legend"] = new(NewLegend, Dress, Always),
+        ["callout"] = new(NewCallout, Dress, SameCallout),
+        ["viewport"] = new(PlaceOnSheet, MoveOnSheet, SameOnSheet),
+        ["revision"] = new(NewRevision, UpdateRevision, Always),
+        ["spot"] = new(MakeSpot, UpdateSpot, SameSpot),
+        ["radial"] = new(MakeRadial, Retype, SameDimension),
+        ["dimension"] = new(MakeDimension, Retype, SameRefs),
+        ["angular"] = new(MakeAngle, Retype, SameRefs),
+        ["tag"] = new(MakeTag, FillTag, StaysTag),
+        ["keynote"] = new(MakeTag, FillTag, StaysTag),
+        ["room_tag"] = SpatialTag,
+        ["area_tag"] = SpatialTag,
+        ["space_tag"] = SpatialTag,
+        ["text"] = new(NewText, UpdateText, SameView),
+        ["detail_line"] = new(NewDetailLine, UpdateDetailLine, SameView),
+        ["region"] = new(NewFilledRegion, UpdateFilledRegion, Redrawn),
+        ["component"] = new(NewDetailItem, UpdateDetailItem, SameView),
+        ["cloud"] = new(NewCloud, UpdateCloud, Redrawn),
+        ["circuit"] = CircuitDrawing,
+        ["wire"] = WireDrawing,
+        ["panel_schedule"] = PanelScheduleDrawing,
+        ["group"] = new(MakeGroup, MoveGroup, Always),
+    };
     const double Near = 0.016404199475065617;
     /// <summary>
     /// There are exactly 304.8 mm to the foot, and Revit holds lengths in feet.
@@ -30,16 +67,7 @@ public static partial class Print
         BuiltInCategory.OST_Roofs,
         BuiltInCategory.OST_Ceilings,
     ];
-    /// Whose pocket is cut in something here and needs plaster put back. Floors
-    /// and the rest end up filled by Revit itself from what they join, and a
-    /// steel column is never stood behind, or not by these stairs.
-    static readonly BuiltInCategory[] Cuts =
-    [
-        BuiltInCategory.OST_Walls,
-        BuiltInCategory.OST_StructuralFraming,
-        BuiltInCategory.OST_Ceilings,
-    ];
-    static readonly string[] Placing = ["on a level", "on a host", "inside these rails", "cast into this host"];
+    static readonly string[] Placing = ["layer", "along", "zone", "extend", "legs", "inset", "at", "lap"];
     static readonly Guid Placings = Guid.Parse("62d4e7a1-3a2c-4c8b-9c1d-57a8e0a2f103");
 
     static void Curtain(Ctx c, JsonObject o, Wall w)
@@ -62,7 +90,7 @@ public static partial class Print
                 }
                 List<double> want = [.. a.Select(v => v!.GetValue<double>())];
                 List<(CurtainGridLine L, double position)> lines = Lines(w, horizontal);
-                List<(CurtainGridLine L, double position)> keep = [.. lines.Where(l => want.Contains(l.position))];
+                List<(CurtainGridLine L, double position)> keep = [.. lines.Where(l => !want.Contains(l.position))];
                 List<double> add = [.. want.Where(p => !lines.Any(l => l.position == p))];
                 Curve along = ((LocationCurve)w.Location).Curve;
                 // A point on the wall, `ft` along it from its start and at

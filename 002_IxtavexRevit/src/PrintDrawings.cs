@@ -7,9 +7,22 @@ namespace Ixtavex.Revit;
 
 public static partial class Print
 {
+    /// <summary>The start points of a filled region's first boundary or of a revision cloud's sketch.</summary>
+    private static IEnumerable<XYZ> Outline(Ctx c, Element e)
+        => (e is FilledRegion f ? f.GetBoundaries()[0].Cast<Curve>() : ((RevisionCloud)e).GetSketchCurves()).Select(k => k.GetEndPoint(0));
+
     private static Element MakeAngle(Ctx c, JsonObject o)
     {
-        var refs = o["refs"]!.AsArray().Select(d => DimRef(Find(c, d!.AsObject(), "ref"))).ToList();
+        var refs = o["refs"]!.AsArray().Select(d => DimRef(c.Find(d!.GetValue<string>()))).ToList();
+        // A point on a straight grid or wall face and its direction in plan. For a face this gives a horizontal
+        // direction inside it: a wall face with normal (1,0,0) crossed with Z gives (0,-1,0).
+        (XYZ, XYZ) DimLine(Ctx c, Reference r)
+        {
+            Element el = c.Doc.GetElement(r);
+            return el is Grid g && g.Curve is Line a ? (a.Origin, a.Direction)
+                : el.GetGeometryObjectFromReference(r) is PlanarFace f ? (f.Origin, f.FaceNormal.CrossProduct(XYZ.BasisZ))
+                : throw new InvalidOperationException($"{o["id"]}: an angular dimension is between straight grids or walls");
+        }
         var lines = refs.Select(r => DimLine(c, r)).ToList();
         double Cross(XYZ q, XYZ r) => q.X * r.Y - q.Y * r.X;
         var at = c.Xy(o["at"], 0.0);

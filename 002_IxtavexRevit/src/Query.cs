@@ -80,7 +80,7 @@ public static class Query
                     .GroupBy(e => Text(show.Select(f => Field(e, f, on)).ToList()))
                     .ToDictionary(g => g.Key!, g => (Row: show.Select(f => Field(g.First(), f, on)), Count: g.Count()));
             }).ToList();
-            int Count(int side, string key) => sides[side].TryGetValue(key, out var x) ? x.Count : 0;
+            int Count(int side, string key) => sides.ElementAtOrDefault(side) is { } one && one.TryGetValue(key, out var x) ? x.Count : 0;
             // Keys whose counts are equal on both sides are not listed. A key missing from one
             // side counts 0 there.
             var keys = sides.SelectMany(x => x.Keys).Distinct().Where(k => Count(0, k) != Count(1, k)).ToList();

@@ -36,6 +36,9 @@ public static class Route
                 $"No system type \"{name}\" for a {(pipe ? "pipe" : "duct")}. This model has: {string.Join(", ", candidates.Select(t => t.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase))}.");
     }
 
+    /// <summary>The element that carries a run's system name: the duct or piping system itself.</summary>
+    internal static Element? SystemClass(MEPSystem? system) => system;
+
     /// <summary>"100" or "400x200", mm, to feet, and whether it is round.</summary>
     internal static (double A, double B, bool Round) Size(string mm)
     {

@@ -12,7 +12,7 @@ namespace Ixtavex.Revit
             HashSet<long>? ids, List<Element> labels)
         {
             Dictionary<ElementId, (double X, double Y)> corners = new()
-                { [view.Id] = Box(view), [twin.Id] = Box(twin) };
+                { [view.Id] = Origin(view), [twin.Id] = Origin(twin) };
             HashSet<(ElementId, ElementId)> pairsAll = labels
                 .SelectMany(l => Tagged(l).Select(t => (t.HostElementId, l.GetTypeId())))
                 .ToHashSet();
@@ -23,7 +23,7 @@ namespace Ixtavex.Revit
             foreach (Element a in new FilteredElementCollector(doc, twin.Id)
                 .OfClass(typeof(SpatialElementTag))
                 .Where(d => (cat is not null || ids is not null || missed.Count <= 5)
-                    && (ids is null || ids.Contains(d.GetTypeId().Value))))
+                    && (ids is null || Tagged(d).Any(l => ids.Contains(Id(l.HostElementId))))))
                 Miss("a room, area or space tag: like copies element tags and bending details only", a.Id);
             foreach (IndependentTag t in new FilteredElementCollector(doc, twin.Id)
                 .OfClass(typeof(IndependentTag)).Cast<IndependentTag>())
@@ -76,6 +76,9 @@ namespace Ixtavex.Revit
                 List<Dimension> dims = before.OfType<Dimension>().Where(d => d is not SpotDimension).ToList();
                 Dictionary<ElementId, Element> fixed_ = new();
                 HashSet<ElementId> fixedElem = new();
+                // A twin reference's key with the element here that it was paired with.
+                string Keys(Reference r) =>
+                    $"{(fixed_.TryGetValue(r.ElementId, out var f) ? f.Id : r.ElementId)}|{Key(r)}";
                 // Each drawn element referenced by a dimension is snapped to its closest match
                 // within the same squared limit, nearest first. Both sides are matched at most
                 // once, so no two elements share a counterpart.
@@ -154,12 +157,65 @@ namespace Ixtavex.Revit
                 || (e is DetailCurve && e.Category?.BuiltInCategory == BuiltInCategory.OST_Lines)
                 || (e is FamilyInstance && e.Category?.BuiltInCategory == BuiltInCategory.OST_DetailComponents);
 
+            void Miss(string why, ElementId id) =>
+                (missed.TryGetValue(why, out var list) ? list : missed[why] = new()).Add(Id(id));
+
+            // This view's elements of a category with their anchors, read once per category.
+            IEnumerable<(Element Inst, XYZ At, (double X, double Y))> Shown(ElementId c) =>
+                shown.TryGetValue(c, out var list) ? list : shown[c] = new FilteredElementCollector(doc, view.Id)
+                    .OfCategoryId(c).WhereElementIsNotElementType().Select(e => (Inst: e, At: Anchor(e, view)))
+                    .Where(x => x.At is not null).Select(x => (x.Inst, x.At, Blocked(view, x.At))).ToList();
+
+            // The drawn elements here like a twin's drawn element, each with its squared distance
+            // from the twin's place.
+            IEnumerable<(Element, Element, double)> Snap(Element e) => Anchor(e, twin) is not { } a ? [] :
+                new FilteredElementCollector(doc).OwnedByView(view.Id).WhereElementIsNotElementType()
+                    .Where(o => Drawing(o) && Other(o) == Other(e)).Select(o => (o, at: Anchor(o, view))).Where(x => x.at is not null)
+                    .Select(x => (e, x.o, Math.Pow(Blocked(view, x.at).X - Blocked(twin, a).X, 2)
+                        + Math.Pow(Blocked(view, x.at).Y - Blocked(twin, a).Y, 2)));
+
+            // The reference on the element here that is like the twin's reference: the element
+            // itself, or its first curve or face of the same kind.
+            Reference? Translate(Reference r, Element here, View at) =>
+                Key(r) == Key(new Reference(here)) ? new Reference(here)
+                : here.get_Geometry(new Options { View = at, ComputeReferences = true })?.Select(g => g switch
+                {
+                    Curve c => c.Reference,
+                    Solid s => s.Faces.Cast<Face>().FirstOrDefault()?.Reference,
+                    _ => null
+                }).FirstOrDefault(t => t is not null && Key(t) == Key(r));
+
+            // A twin's point, at the same place relative to this view's corner.
+            XYZ Move(XYZ p) => p + Faced(view, new XYZ(corners[view.Id].X - corners[twin.Id].X,
+                corners[view.Id].Y - corners[twin.Id].Y, 0));
+
+            string Other(Element e) => Signature(e, view);
+
+            IEnumerable<XYZ> Points(Element e) => e switch
+            {
+                TextNote t => [t.Coord],
+                CurveElement { GeometryCurve: { } c } => [c.GetEndPoint(0), c.GetEndPoint(1)],
+                _ => Anchor(e, view) is { } a ? [a] : []
+            };
+
+            // A point in a view, relative to that view's corner.
+            (double X, double Y) Blocked(View v, XYZ p) =>
+                (P(p, v).Item1 - corners[v.Id].X, P(p, v).Item2 - corners[v.Id].Y);
+
             // Each miss reason reports its full count but at most five ids.
             return new Twinned(labeled,
                 tagged, missed.Select(m => new { m.Key,
                     Count = m.Value.Count, Ids = m.Value.Take(5) }).ToList<object>(), twin,
                 labelled, orphans, patchedAt);
         }
+        /// A reference's key without the element: what it is to, a face, a curve or the whole.
+        static string Key(Reference r) => r.ElementReferenceType.ToString();
+
+        static string Key(Dimension d) =>
+            Key(d, d.References.Cast<Reference>().Select(r => $"{r.ElementId}|{Key(r)}"));
+
+        static string Key(Dimension d, IEnumerable<string> faces) => DimensionKey(d, faces);
+
         static void Words(Dimension from, Dimension to)
         {
             // Only the text around the value is copied, not the geometry or the type.

@@ -89,6 +89,8 @@ namespace Ixtavex.Revit
                 // Rebar-in-system elements come first, then anchors from greatest X down; the
                 // first element of each group is always kept, and each later one only if every_m
                 // is set and it lies at least that far from every anchor already kept.
+                // A run shorter than min_length_m gets no label.
+                if (min is not null && column.Sum(e => (e.Location as LocationCurve)?.Curve.Length ?? 0) < min / 0.3048) continue;
                 foreach (var e in column.OrderByDescending(e => e is RebarInSystem).ThenByDescending(e => Anchor(e, link is null ? view : null)!.X))
                 {
                     var a = Anchor(e, link is null ? view : null);
@@ -234,18 +236,39 @@ namespace Ixtavex.Revit
         {
             // With no labels, nothing is shifted and the result is empty.
             if (labels.Count == 0) return new Dictionary<ElementId, Box>();
-            var right = Shift(doc, view, labels, view.RightDirection);
-            var left = Shift(doc, view, labels, -view.RightDirection);
-            var up = Shift(doc, view, labels, view.UpDirection);
-            var down = Shift(doc, view, labels, -view.UpDirection);
-            // Only labels measured in all four directions are kept; up and down limit just X and Y
-            // respectively, and an empty resulting box drops the label.
-            return right.Keys.Where(id => left.ContainsKey(id) && up.ContainsKey(id) && down.ContainsKey(id))
-                .Select(id => (Id: id, Box: right[id].Minus(left[id])
-                .Minus(new Box(up[id].X0, 0, up[id].X1, 0))
-                .Minus(new Box(0, down[id].Y0, 0, down[id].Y1))))
-                .Where(x => x.Box.X0 < x.Box.X1 && x.Box.Y0 < x.Box.Y1)
-                .ToDictionary(x => x.Id, x => x.Box);
+            var right = Shift(view.RightDirection);
+            var left = Shift(-view.RightDirection);
+            var up = Shift(view.UpDirection);
+            var down = Shift(-view.UpDirection);
+            // A combined box can only be built once all four pushes measured this label.
+            // Each side comes from the push toward that side, less the 300 push. For example, a
+            // left-push X0 of 1000 gives a box edge at 1300.
+            return right.Keys.Where(id => left.ContainsKey(id) && up.ContainsKey(id)
+                        && down.ContainsKey(id))
+                .ToDictionary(id => id, id => new Box(
+                left[id].X0 + 300, down[id].Y0 + 300, right[id].X1 - 300, up[id].Y1 - 300));
+
+            Dictionary<ElementId, Box> Shift(XYZ by)
+            {
+                // The transaction is always rolled back, so pushing labels only serves to measure
+                // where they would land; the model is left unchanged.
+                using var t = new Transaction(doc, "Ixtavex tag: measure");
+                t.Start();
+                foreach (var l in labels)
+                    push(l, by * 300);
+                // Regenerate must run before measuring, or the boxes would still show the unpushed
+                // positions.
+                doc.Regenerate();
+                // Labels whose box cannot be measured are dropped, so the result may hold fewer
+                // entries than labels.
+                var measured = labels.Select(l => (l.Id, box: Measure(l, view)))
+                                     .Where(x => x.box != null).ToDictionary(x => x.Id, x => x.box!.Value);
+                t.RollBack();
+                return measured;
+            }
         }
+
+        /// A wall's thickness; anything else has none.
+        static double Width(Element e) => e is Wall w ? w.Width : 0;
     }
 }

@@ -293,6 +293,10 @@ public static partial class Print {
     return new() { ["top_level"] = top?.Name, ["settings"] = settings };
   }
 
+  /// <summary>A point family's offset from its base level: a column's base offset, else its elevation.</summary>
+  static Parameter? Base(Element e) => e.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM)
+    ?? e.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM);
+
   static Element MakePoint(Ctx c, JsonObject o) {
     var lv = c.LevelOf(o["level"]);
     var symbol = c.Symbol(o);

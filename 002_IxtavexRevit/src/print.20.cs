@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Ixtavex.Revit;
-using static Ixtavex.Core.Json;
 using Ixtavex.Core;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Mechanical;

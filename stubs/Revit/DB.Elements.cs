@@ -37,7 +37,7 @@ public class Wall : HostObject
     internal bool flipped;
     internal CurtainGrid Grid;
     public WallType WallType => Document.GetElement(TypeId) as WallType;
-    internal double Width => WallType?.Width ?? 0;
+    public double Width => WallType?.Width ?? 0;
     XYZ Direction => ((LocationCurve)Location).Curve is var c ? (c.GetEndPoint(1) - c.GetEndPoint(0)).Normalize() : XYZ.BasisX;
     /// The side the wall faces: to the right of its line, or the left when flipped.
     public XYZ Orientation => Direction.CrossProduct(XYZ.BasisZ).Normalize() * (flipped ? -1 : 1);

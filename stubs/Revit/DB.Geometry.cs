@@ -369,6 +369,7 @@ public class GeometryInstance : GeometryObject
     internal GeometryElement Symbol = new();
     public Transform Transform { get; internal set; } = Transform.Identity;
     public GeometryElement GetSymbolGeometry() => Symbol;
+    public GeometryElement GetInstanceGeometry() => Symbol.GetTransformed(Transform);
 }
 
 /// A reference to an element, or to one face or edge of its geometry.
@@ -379,7 +380,10 @@ public class Reference
     internal GeometryObject Geometry;
     internal int Index = -1;
     public ElementId ElementId { get; }
+    /// What the reference is to: a face, an edge or curve, or the whole element.
+    public ElementReferenceType ElementReferenceType => Geometry switch { Face => ElementReferenceType.REFERENCE_TYPE_SURFACE, Edge or Curve => ElementReferenceType.REFERENCE_TYPE_LINEAR, _ => ElementReferenceType.REFERENCE_TYPE_NONE };
 }
+public enum ElementReferenceType { REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE }
 
 public static class SolidUtils { public static Solid CreateTransformed(Solid s, Transform t) => new(s.Min, s.Max, t.Multiply(s.T), s.Of); }
 

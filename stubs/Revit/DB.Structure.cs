@@ -63,6 +63,7 @@ namespace Autodesk.Revit.DB.Structure
         public ElementId GetHostId() => HostIdOf;
         public ElementId GetShapeId() => Shape;
         public void SetHookTypeId(int end, ElementId hookTypeId) { Hooks[end] = hookTypeId; Touch(); }
+        public ElementId GetHookTypeId(int end) => Hooks[end];
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => new(this);
         internal IList<Curve> At(int position) => DoesBarExistAtPosition(position) ? Curves.Select(c => c.CreateTransformed(Transform.CreateTranslation(Normal.Normalize() * (Spacing * position)))).ToList() : throw Err.Arg("There is no bar at that position.");
         public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius, MultiplanarOption multiplanarOption, int barPositionIndex) => At(barPositionIndex);

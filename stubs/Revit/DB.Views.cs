@@ -40,6 +40,7 @@ public class View : Element
     public ElementId GetCalloutParentId() => Parent;
     public bool CanCategoryBeHidden(ElementId categoryId) => Category.GetCategory(Document, categoryId) is not null;
     public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
+    public void SetCategoryHidden(ElementId categoryId, bool hide) { if (hide) HiddenCategories.Add(categoryId); else HiddenCategories.Remove(categoryId); Touch(); }
     public bool CanViewBeDuplicated(ViewDuplicateOption option) => this is not ViewSheet && (this is not ViewSchedule || option == ViewDuplicateOption.Duplicate);
     /// A copy of this view; with its detailing, its annotation is copied too.
     public ElementId Duplicate(ViewDuplicateOption option)

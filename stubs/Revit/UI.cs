@@ -125,6 +125,32 @@ namespace Autodesk.Revit.UI
         }
         /// Asks for the view to become active at the loop's next pass.
         public void RequestViewChange(View view) => Document.AskedView = view;
+        /// The window of the active view; it keeps its zoom while the document stays open.
+        public IList<UIView> GetOpenUIViews()
+        {
+            if (Document.ActiveView is not { } v) return new List<UIView>();
+            lock (Windows) return new List<UIView> { Windows.TryGetValue(v.Id.Value, out var w) ? w : Windows[v.Id.Value] = new UIView(v) };
+        }
+        readonly Dictionary<long, UIView> Windows = new();
+    }
+
+    /// A view's window: the rectangle it shows, in model coordinates; it starts round everything in the document.
+    public class UIView
+    {
+        XYZ lo, hi;
+        internal UIView(View view)
+        {
+            ViewId = view.Id;
+            var boxes = view.Document.Elements.Values.Select(e => e.Extent()).Where(b => b is not null).Select(b => b.Value).ToList();
+            (lo, hi) = boxes.Count == 0 ? (XYZ.Zero, XYZ.Zero) : (new XYZ(boxes.Min(b => b.Item1.X), boxes.Min(b => b.Item1.Y), boxes.Min(b => b.Item1.Z)), new XYZ(boxes.Max(b => b.Item2.X), boxes.Max(b => b.Item2.Y), boxes.Max(b => b.Item2.Z)));
+        }
+        public ElementId ViewId { get; }
+        public IList<XYZ> GetZoomCorners() => new List<XYZ> { lo, hi };
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2)
+        {
+            lo = new XYZ(Math.Min(viewCorner1.X, viewCorner2.X), Math.Min(viewCorner1.Y, viewCorner2.Y), Math.Min(viewCorner1.Z, viewCorner2.Z));
+            hi = new XYZ(Math.Max(viewCorner1.X, viewCorner2.X), Math.Max(viewCorner1.Y, viewCorner2.Y), Math.Max(viewCorner1.Z, viewCorner2.Z));
+        }
     }
 
     public class DockablePaneId { public DockablePaneId(Guid guid) { Guid = guid; } public Guid Guid { get; } }
