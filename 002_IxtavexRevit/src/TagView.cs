@@ -154,7 +154,7 @@ public static partial class TagView
             // Existing tags join the ones to clear only when tidy is set; placed labels that no
             // longer exist in the document are left out.
             var ours = drawn.Where(_ => tidy).Select(t => (label: t, id: Id(t.Id)))
-                .Concat(placed.Where(l => like is null && doc.GetElement(l.label.Id) is not null)).ToList();
+                .Concat(placed.Where(l => like is null && l.label is SpotDimension or not Dimension && doc.GetElement(l.label.Id) is not null)).ToList();
             var mine = ours.Select(static x => x.label.Id).ToHashSet();
             var shown = drawn.Concat(placed.Select(static l => l.label)).ToList();
             bool hideText = !look && ours.Count > 0;
@@ -553,10 +553,11 @@ public static partial class TagView
     static double Along(Document doc, View view, List<(Element label, long id)> placed)
     {
         double slid = 0;
-        /// Projects a model point onto the view plane as (right, up, 0). Depth along the view
-        /// direction is discarded.
+        // Projects a model point onto the view plane as (right, up, 0). Depth along the view
+        // direction is discarded.
         XYZ Flat(XYZ q) => new(q.DotProduct(view.RightDirection),
                               q.DotProduct(view.UpDirection), 0);
+        (XYZ, XYZ) Ends(Curve c) => (Flat(c.GetEndPoint(0)), Flat(c.GetEndPoint(1)));
         foreach (var (label, _) in placed)
         {
             if (label.InOwner(doc) is not Rebar rebar || Measure(label, view) is not { } box) continue;
@@ -565,7 +566,8 @@ public static partial class TagView
             int n = rebar.NumberOfBarPositions;
             // The longest leg of bar 0 gives the direction along the bars in the view.
             var first = Curves(0).OrderByDescending(c => Flat(c.GetEndPoint(0)).DistanceTo(Flat(c.GetEndPoint(1)))).First();
-            XYZ s0 = Flat(first.GetEndPoint(0)), d = (Flat(first.GetEndPoint(1)) - s0).Normalize();
+            var (s0, e0) = Ends(first);
+            var d = (e0 - s0).Normalize();
             XYZ across = n > 1 ? Flat(Curves(1)[0].GetEndPoint(0)) - Flat(Curves(0)[0].GetEndPoint(0)) : XYZ.Zero;
             double Ahead(XYZ q) => (q - s0).DotProduct(d);
             // Picks the longest projected segment of bar i and returns its ends as distances
