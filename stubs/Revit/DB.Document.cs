@@ -57,7 +57,8 @@ public class Document
         e.Id = new ElementId(id != 0 ? id : next++);
         if (id >= next) next = id + 1;
         e.UniqueId = uid ?? Guid.NewGuid() + "-" + e.Id.Value.ToString("x8");
-        if (bic != BuiltInCategory.INVALID) e.Category = Settings.Categories.Of(bic);
+        if (bic != BuiltInCategory.INVALID && e is Family f) f.Kind = Settings.Categories.Of(bic);
+        else if (bic != BuiltInCategory.INVALID) e.Category = Settings.Categories.Of(bic);
         if (e.Location is { } l) l.Owner = e;
         if (IsWorkshared && e.WorksetId == WorksetId.InvalidWorksetId) e.WorksetId = ActiveWorkset;
         Elements[e.Id.Value] = e;
@@ -346,7 +347,8 @@ public static class WorksharingUtils
 
 public class ExternalFileReference { readonly string path; internal ExternalFileReference(string p) { path = p; } public ModelPath GetAbsolutePath() => new(path); }
 public enum LinkLoadResultType { LinkLoaded, LinkNotFound }
-public class LinkLoadResult { public LinkLoadResultType LoadResult { get; internal set; } }
+public class LinkLoadResult { public LinkLoadResultType LoadResult { get; internal set; } public ElementId ElementId { get; internal set; } }
+public class RevitLinkOptions { public RevitLinkOptions(bool relative) { } }
 
 /// A linked model's type: its file, loaded or not.
 public class RevitLinkType : ElementType
@@ -356,6 +358,12 @@ public class RevitLinkType : ElementType
     public bool IsNestedLink { get; internal set; }
     public ExternalFileReference GetExternalFileReference() => new(File);
     public static bool IsLoaded(Document doc, ElementId id) => doc.GetElement(id) is RevitLinkType { Loaded: true };
+    /// A link type for the file, loaded when the file is there.
+    public static LinkLoadResult Create(Document document, ModelPath path, RevitLinkOptions options)
+    {
+        var t = document.Add(new RevitLinkType { Name = System.IO.Path.GetFileName(path.Path), File = path.Path, Loaded = System.IO.File.Exists(path.Path) }, BuiltInCategory.OST_RvtLinks);
+        return new() { ElementId = t.Id, LoadResult = t.Loaded ? LinkLoadResultType.LinkLoaded : LinkLoadResultType.LinkNotFound };
+    }
     public LinkLoadResult Reload() => new() { LoadResult = (Loaded = System.IO.File.Exists(File)) ? LinkLoadResultType.LinkLoaded : LinkLoadResultType.LinkNotFound };
 }
 
@@ -366,6 +374,8 @@ public class RevitLinkInstance : Element
     public Document GetLinkDocument()
         => Document.GetElement(TypeId) is RevitLinkType { Loaded: true } t ? Document.App.Docs.FirstOrDefault(d => d.IsLinked && Application.Same(d.PathName, t.File)) ?? Document.App.Link(t.File) : null;
     public Transform GetTotalTransform() => new(Placement);
+    public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
+        => document.Add(new RevitLinkInstance { TypeId = revitLinkTypeId, Name = document.GetElement(revitLinkTypeId)?.Name ?? "" }, BuiltInCategory.OST_RvtLinks);
 }
 
 /// The project's own record: its parameters are the project parameters bound to its category.

@@ -257,7 +257,9 @@ public enum FamilyPlacementType { OneLevelBased, OneLevelBasedHosted, ViewBased,
 public class Family : Element
 {
     internal FamilyPlacementType PlacementType;
-    public Category FamilyCategory { get => Category; set { Category = value; Touch(); } }
+    /// A family is of its category but not in it: a category filter finds its types and instances, not it.
+    internal Category Kind;
+    public Category FamilyCategory { get => Kind; set { Kind = value; Touch(); } }
     public bool IsInPlace { get; internal set; }
     public FamilyPlacementType FamilyPlacementType => PlacementType;
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (the content of a new project or family document): plain behaviour so the add-in's code runs here.
 // A new project holds two levels with a plan each, a 3D view, the view types, a wall, curtain wall, floor, roof and
-// ceiling type, a door family with a type, a title block, tag types for doors, walls and rooms, the annotation types
+// ceiling type, a duct type and a supply air system type, a beam family and a door family with a type each, a title block, tag types for doors, walls and rooms, the annotation types
 // the defaults name, line styles, two phases, the base points and an area scheme.
 using Autodesk.Revit.ApplicationServices;
 
@@ -31,6 +31,10 @@ namespace Autodesk.Revit.DB
             var floor = d.Add(new FloorType { Name = "Generic 150mm", FamilyText = "Floor", Thickness = 150 * Mm }, BuiltInCategory.OST_Floors);
             var roof = d.Add(new RoofType { Name = "Generic - 400mm", FamilyText = "Basic Roof", Thickness = 400 * Mm }, BuiltInCategory.OST_Roofs);
             d.Add(new CeilingType { Name = "Generic", FamilyText = "Compound Ceiling", Thickness = 50 * Mm }, BuiltInCategory.OST_Ceilings);
+            d.Add(new Mechanical.DuctType { Name = "Default", FamilyText = "Rectangular Duct" }, BuiltInCategory.OST_DuctCurves);
+            d.Add(new Mechanical.MechanicalSystemType { Name = "Supply Air", SystemClassification = MEPSystemClassification.SupplyAir }, BuiltInCategory.OST_DuctSystem);
+            var beams = d.Add(new Family { Name = "M_W Shapes", PlacementType = FamilyPlacementType.CurveBased }, BuiltInCategory.OST_StructuralFraming);
+            d.Add(new FamilySymbol { Name = "W310X60", FamilyId = beams.Id, Size = new XYZ(1, 203 * Mm, 303 * Mm) }, BuiltInCategory.OST_StructuralFraming);
 
             var door = d.Add(new Family { Name = "M_Single-Flush", PlacementType = FamilyPlacementType.OneLevelBasedHosted }, BuiltInCategory.OST_Doors);
             d.Add(new FamilySymbol { Name = "0915 x 2134mm", FamilyId = door.Id, Size = new XYZ(915 * Mm, 200 * Mm, 2134 * Mm) }, BuiltInCategory.OST_Doors);
@@ -49,7 +53,7 @@ namespace Autodesk.Revit.DB
             Default(ElementTypeGroup.RadialDimensionType, d.Add(new DimensionType { Name = "Radial - 2.5mm Arial" }, BuiltInCategory.OST_Dimensions));
             Default(ElementTypeGroup.DiameterDimensionType, d.Add(new DimensionType { Name = "Diameter - 2.5mm Arial" }, BuiltInCategory.OST_Dimensions));
             Default(ElementTypeGroup.SpotElevationType, d.Add(new SpotDimensionType { Name = "Target (Project)" }, BuiltInCategory.OST_SpotElevations));
-            Default(ElementTypeGroup.TextNoteType, d.Add(new TextNoteType { Name = "2.5mm Arial" }, BuiltInCategory.OST_TextNotes));
+            Default(ElementTypeGroup.TextNoteType, d.Add(new TextNoteType { Name = "2.5mm Arial", FamilyText = "Text" }, BuiltInCategory.OST_TextNotes));
             Default(ElementTypeGroup.FilledRegionType, d.Add(new FilledRegionType { Name = "Solid Black" }, BuiltInCategory.OST_DetailComponents));
             Default(ElementTypeGroup.GridType, d.Add(new ElementType { Name = "6.5mm Bubble", FamilyText = "Grid" }, BuiltInCategory.OST_Grids));
             foreach (var name in new[] { "Thin Lines", "Medium Lines", "Wide Lines" }) d.Add(new GraphicsStyle { Name = name }, BuiltInCategory.OST_LineStyles);

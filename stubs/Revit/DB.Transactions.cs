@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB transactions, sub-transactions, groups, edit scopes, failures and updaters): plain behaviour so the add-in's code runs here.
-// Each scope remembers which elements the document held when it started: rolling back drops what was added since and
-// brings back what was deleted. A transaction's commit runs the registered updaters, settles the failures posted in it
+// Each scope remembers which elements the document held when it started, and their fields: rolling back drops what was
+// added since, brings back what was deleted and puts back the fields of what was changed. A transaction's commit runs the registered updaters, settles the failures posted in it
 // (its preprocessor, then the application's FailuresProcessing event; errors left unresolved roll it back) and raises
 // DocumentChanged. A group or edit scope rolled back raises DocumentChanged for what its transactions had changed.
 namespace Autodesk.Revit.DB;
@@ -14,11 +14,12 @@ sealed class Scope
     internal TransactionStatus Status;
     internal readonly HashSet<ElementId> Touched = new();
     Dictionary<long, Element> at;
+    List<(Element, object[])> was;
     internal Scope(Document doc, string name, object owner) { Doc = doc; Name = name; Owner = owner; }
     internal TransactionStatus Open()
     {
         if (Status == TransactionStatus.Started) throw Err.Op($"\"{Name}\" has already started.");
-        at = new(Doc.Elements); Doc.Scopes.Add(this);
+        at = new(Doc.Elements); was = at.Values.Select(e => (e, Fields.Get(e))).ToList(); Doc.Scopes.Add(this);
         return Status = TransactionStatus.Started;
     }
     internal TransactionStatus Close(TransactionStatus how)
@@ -31,7 +32,7 @@ sealed class Scope
     /// Ids added and deleted since the start.
     internal (List<ElementId> added, List<ElementId> deleted) Diff()
         => (Doc.Elements.Keys.Where(k => !at.ContainsKey(k)).Select(k => new ElementId(k)).ToList(), at.Keys.Where(k => !Doc.Elements.ContainsKey(k)).Select(k => new ElementId(k)).ToList());
-    internal TransactionStatus RollBack() { Doc.Elements.Clear(); foreach (var (k, v) in at) Doc.Elements[k] = v; return Close(TransactionStatus.RolledBack); }
+    internal TransactionStatus RollBack() { Doc.Elements.Clear(); foreach (var (k, v) in at) Doc.Elements[k] = v; foreach (var (e, v) in was) Fields.Put(e, v); return Close(TransactionStatus.RolledBack); }
     /// Rolls back, telling DocumentChanged what committed transactions inside had changed.
     internal TransactionStatus Undo()
     {
@@ -39,6 +40,28 @@ sealed class Scope
         RollBack();
         if (added.Count + deleted.Count + Touched.Count > 0) Doc.App.Changed(Doc, deleted, Touched.Where(i => Doc.Elements.ContainsKey(i.Value) && !deleted.Contains(i)).ToList(), added, Events.UndoOperation.TransactionGroupRolledBack, Name);
         return Status;
+    }
+}
+
+/// An element's own fields and its parameters' stored values, read and put back; a collection is kept as a copy, so changes
+/// made in it since are undone too.
+static class Fields
+{
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, System.Reflection.FieldInfo[]> of = new();
+    static System.Reflection.FieldInfo[] Of(Type type) => of.GetOrAdd(type, t =>
+    {
+        var all = new List<System.Reflection.FieldInfo>();
+        for (; t != typeof(object); t = t.BaseType) all.AddRange(t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly));
+        return all.ToArray();
+    });
+    static object Copy(System.Reflection.FieldInfo f, object v) => v is System.Collections.IEnumerable and not string && v.GetType().IsGenericType && f.FieldType.GetConstructor(new[] { v.GetType() }) is { } copy ? copy.Invoke(new[] { v }) : v;
+    static readonly System.Reflection.FieldInfo stored = typeof(Parameter).GetField("value", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+    internal static object[] Get(Element e) => Of(e.GetType()).Select(f => Copy(f, f.GetValue(e))).Append(e.Params.Values.Select(p => (p, stored.GetValue(p))).ToList()).ToArray();
+    internal static void Put(Element e, object[] values)
+    {
+        var fields = Of(e.GetType());
+        for (int i = 0; i < fields.Length; i++) fields[i].SetValue(e, Copy(fields[i], values[i]));
+        foreach (var (p, v) in (List<(Parameter, object)>)values[^1]) stored.SetValue(p, v);
     }
 }
 
@@ -155,7 +178,7 @@ public class FailureHandlingOptions
 
 public class FailureDefinitionId { readonly Guid guid; public FailureDefinitionId(Guid guid) { this.guid = guid; } public override bool Equals(object o) => o is FailureDefinitionId f && f.guid == guid; public override int GetHashCode() => guid.GetHashCode(); }
 
-/// A kind of failure: how grave it is and what it says; the stand-in's have no resolutions.
+/// A kind of failure: how grave it is and what it says; resolutions come with the message (AddResolution).
 public class FailureDefinition
 {
     internal static readonly Dictionary<FailureDefinitionId, FailureDefinition> All = new();
@@ -174,10 +197,15 @@ public class FailureMessage
     public FailureSeverity GetSeverity() => def.Severity;
     public ICollection<ElementId> GetFailingElements() => failing.ToList();
     public ICollection<ElementId> GetFailingElementIds() => failing.ToList();
-    public bool HasResolutions() => false;
-    public bool HasResolutionOfType(FailureResolutionType t) => false;
-    public FailureResolutionType GetCurrentResolutionType() => FailureResolutionType.Invalid;
-    public void SetCurrentResolutionType(FailureResolutionType t) => throw Err.Arg($"The failure has no resolution {t}.");
+    readonly Dictionary<FailureResolutionType, FailureResolution> fixes = new();
+    FailureResolutionType current;
+    /// The first resolution added is the current one.
+    public FailureMessage AddResolution(FailureResolutionType type, FailureResolution resolution) { fixes[type] = resolution; if (current == FailureResolutionType.Invalid) current = type; return this; }
+    public bool HasResolutions() => fixes.Count > 0;
+    public bool HasResolutionOfType(FailureResolutionType t) => fixes.ContainsKey(t);
+    public FailureResolutionType GetCurrentResolutionType() => current;
+    public void SetCurrentResolutionType(FailureResolutionType t) => current = fixes.ContainsKey(t) ? t : throw Err.Arg($"The failure has no resolution {t}.");
+    internal void Resolve() => fixes[current].Apply();
 }
 
 public class FailuresAccessor
@@ -191,9 +219,19 @@ public class FailuresAccessor
     public FailureSeverity GetSeverity() => Open.Select(f => f.GetSeverity()).DefaultIfEmpty().Max();
     public void DeleteWarning(FailureMessage f) { if (f.GetSeverity() == FailureSeverity.Warning) Open.Remove(f); }
     public void DeleteAllWarnings() => Open.RemoveAll(f => f.GetSeverity() == FailureSeverity.Warning);
-    public void ResolveFailure(FailureMessage f) { if (!f.HasResolutions()) throw Err.Op("The failure has no resolution."); }
+    public void ResolveFailure(FailureMessage f) { if (!f.HasResolutions()) throw Err.Op("The failure has no resolution."); f.Resolve(); Open.Remove(f); }
     public FailureHandlingOptions GetFailureHandlingOptions() => options;
     public void SetFailureHandlingOptions(FailureHandlingOptions o) => options = o;
+}
+
+/// How a failure is settled when resolved.
+public abstract class FailureResolution { internal abstract void Apply(); }
+/// Resolves by deleting the given elements.
+public class DeleteElements : FailureResolution
+{
+    readonly Document doc; readonly List<ElementId> ids;
+    public DeleteElements(Document document, ICollection<ElementId> elementIds) { doc = document; ids = elementIds.ToList(); }
+    internal override void Apply() => doc.Delete(ids.Where(i => doc.GetElement(i) != null).ToList());
 }
 
 public class AddInId { public AddInId(Guid id) { } }

@@ -49,9 +49,16 @@ namespace Autodesk.Revit.UI
         public static void Pump()
         {
             var ui = UIApplication;
-            while (raised.TryDequeue(out var e)) e.Run(ui);
+            while (raised.TryDequeue(out var e)) { e.Run(ui); EndOfCall(ui); }
             ui.RunPosted();
             ui.IdlingHandlers?.Invoke(ui, new IdlingEventArgs());
+            EndOfCall(ui);
+        }
+        /// As the host does when an add-in's handler returns: transactions and groups it left open are rolled back (edit scopes may stay).
+        static void EndOfCall(UIApplication ui)
+        {
+            foreach (var d in ui.Application.Docs.ToList())
+                while (d.Scopes.LastOrDefault() is { Owner: not EditScope } s) { if (s.Owner is TransactionGroup) s.Undo(); else s.RollBack(); }
         }
         /// Pumps about every 100 ms (at once when an external event is raised) until stop is cancelled.
         public static void Run(CancellationToken stop)

@@ -1,0 +1,154 @@
+using System.Text.Json.Nodes;
+
+namespace Ixtavex.Revit.Tests;
+
+/// <summary>The print, drawings and sheets jobs, asked over the socket of the add-in started by OnStartup.</summary>
+public class PrintTests(Host host) : IClassFixture<Host>
+{
+    const string Wall = "Basic Wall: Generic - 200mm";
+
+    string Uid(string path, string code) => (string)host.Result("executeCode", new() { ["path"] = path, ["code"] = code })!;
+
+    /// <summary>The template's Level 1 as the diagram id L1.</summary>
+    JsonObject Known(string path) => new()
+    {
+        ["L1"] = Uid(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == \"Level 1\").UniqueId;"),
+    };
+
+    JsonObject Print(string path, string objects, JsonObject? known = null, JsonArray? deletes = null) => host.Result("print", new()
+    {
+        ["path"] = path,
+        ["known"] = known?.DeepClone() ?? Known(path),
+        ["objects"] = JsonNode.Parse(objects),
+        ["deletes"] = deletes ?? [],
+    }).AsObject();
+
+    int Count(string path, string category) => (int)host.Result("query", new() { ["path"] = path, ["category"] = category })["count"]!;
+
+    static string[] Failed(JsonObject reply) => [.. reply["failed"]!.AsArray().Select(f => (string)f!["id"]!)];
+
+    [Fact]
+    public void WallsAndAFloorPrintedThenOneUpdatedInPlaceAndOneDeleted()
+    {
+        var path = host.Project();
+        var first = Print(path, $$$"""
+            [{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}},
+             {"id":"W2","order":2,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[6000,0],[6000,4000]],"settings":{"height":3000}},
+             {"id":"W3","order":3,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,4000],[0,0]]},
+             {"id":"F1","order":4,"builder":"outline","type":"Floor: Generic 150mm","level":"L1","outline":[[0,0],[6000,0],[6000,4000],[0,4000]]}]
+            """);
+        var made = first["made"]!.AsObject();
+        Assert.Equal(["W1", "W2", "F1"], made.Select(p => p.Key));
+        Assert.Contains("give its height or top_level", (string)first["failed"]![0]!["error"]!);
+        Assert.Equal(["W3"], Failed(first));
+        Assert.Equal(2, Count(path, "Walls"));
+        Assert.Equal(1, Count(path, "Floors"));
+
+        var w1 = (string)made["W1"]!;
+        var second = Print(path, $$$"""
+            [{"id":"W1","order":1,"builder":"line","revit_id":"{{{w1}}}","type":"{{{Wall}}}","level":"L1","line":[[0,0],[8000,0]],"settings":{"height":3500}}]
+            """, deletes: [new JsonObject { ["revit_id"] = (string)made["W2"]! }]);
+        Assert.Equal(w1, (string)second["made"]!["W1"]!);
+        Assert.Empty(Failed(second));
+        var walls = host.Result("query", new() { ["path"] = path, ["category"] = "Walls", ["show"] = new JsonArray("length") });
+        Assert.Equal(1, (int)walls["count"]!);
+        Assert.Equal(8000, (double)walls["rows"]![0]![1]!, 3);
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void ViewsAndAnnotationsPrintedAreReadBackByDrawingsAndUpdated()
+    {
+        var path = host.Project();
+        var known = Known(path);
+        var made = Print(path, """
+            [{"id":"P1","order":1,"builder":"plan","level":"L1","name":"Ground Plan","scale":50},
+             {"id":"S1","order":2,"builder":"sheet","type":"A1 metric: A1","number":"A101","name":"Plans"},
+             {"id":"V1","order":3,"builder":"viewport","sheet":"S1","view":"P1","at":[400,300]},
+             {"id":"T1","order":4,"builder":"text","view":"P1","at":[1000,2000],"text":"Kitchen"}]
+            """, known)["made"]!.AsObject();
+        string Of(string id) => (string)made[id]!;
+        var read = host.Result("drawings", new() { ["path"] = path });
+        Assert.Equal("""{"builder":"plan","name":"Ground Plan","scale":50,"level":"LEVEL"}""".Replace("LEVEL", (string)known["L1"]!), read[Of("P1")]!.ToJsonString());
+        Assert.Equal("""{"builder":"sheet","number":"A101","name":"Plans","type":"A1 metric: A1"}""", read[Of("S1")]!.ToJsonString());
+        Assert.Equal(Of("S1"), (string)read[Of("V1")]!["sheet"]!);
+        Assert.Equal(Of("P1"), (string)read[Of("V1")]!["view"]!);
+        var text = read[Of("T1")]!.AsObject();
+        Assert.Equal("Kitchen", (string)text["text"]!);
+        Assert.Equal("[1000,2000]", text["at"]!.ToJsonString());
+        Assert.Equal("Text: 2.5mm Arial", (string)text["type"]!);
+
+        // What drawings read is printed back, changed, and stays the same element.
+        known["P1"] = Of("P1");
+        text["id"] = "T1"; text["order"] = 1; text["revit_id"] = Of("T1"); text["view"] = "P1"; text["text"] = "Dining";
+        var again = Print(path, new JsonArray(text.DeepClone()).ToJsonString(), known);
+        Assert.Equal(Of("T1"), (string)again["made"]!["T1"]!);
+        Assert.Equal("Dining", (string)host.Result("drawings", new() { ["path"] = path })[Of("T1")]!["text"]!);
+
+        Print(path, "[]", known, [new JsonObject { ["revit_id"] = Of("T1") }]);
+        Assert.Null(host.Result("drawings", new() { ["path"] = path })[Of("T1")]);
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void ASheetIsMadeWithATitleBlockAndAPlanAndRefusedWithout()
+    {
+        var path = host.Project();
+        var made = host.Result("sheets", new()
+        {
+            ["path"] = path,
+            ["sheets"] = JsonNode.Parse("""[{"number":"A101","title":"Ground Floor","title_block":"A1 metric","views":["Level 1"]}]"""),
+        });
+        Assert.Equal("[\"A101\"]", made["made"]!.ToJsonString());
+        Assert.Equal(1, (int)made["placed"]!);
+        var refused = host.Ask("sheets", new()
+        {
+            ["path"] = path,
+            ["sheets"] = JsonNode.Parse("""[{"number":"A102","title":"First Floor","views":["Level 2"]}]"""),
+        });
+        Assert.Equal("REVIT.INVALID_INPUT", Host.Code(refused));
+        Assert.Contains("needs a title block", (string)refused["error"]!["message"]!);
+
+        var specs = host.Result("drawings", new() { ["path"] = path }).AsObject().Select(p => p.Value!).ToList();
+        var sheet = Assert.Single(specs, s => (string)s["builder"]! == "sheet");
+        Assert.Equal(("A101", "Ground Floor", "A1 metric: A1"), ((string)sheet["number"]!, (string)sheet["name"]!, (string)sheet["type"]!));
+        var port = Assert.Single(specs, s => (string)s["builder"]! == "viewport");
+        Assert.Equal(sheet.Parent!.AsObject().Single(p => p.Value == sheet).Key, (string)port["sheet"]!);
+        Assert.Equal("Level 1", (string)host.Result("drawings", new() { ["path"] = path })[(string)port["view"]!]!["name"]!);
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void EachObjectIsRolledBackAloneLengthsAreMmAndIdsMustBeKnown()
+    {
+        var path = host.Project();
+        var reply = Print(path, $$$"""
+            [{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[3048,0]],"settings":{"height":3000}},
+             {"id":"W2","order":2,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,1000],[3000,1000]],"settings":{"height":3000},"params":{"Nope":5}},
+             {"id":"W3","order":3,"builder":"line","type":"Basic Wall: Generic - 300mm","level":"L1","line":[[0,2000],[3000,2000]],"settings":{"height":3000}},
+             {"id":"W4","order":4,"builder":"line","type":"{{{Wall}}}","level":"L9","line":[[0,3000],[3000,3000]],"settings":{"height":3000}}]
+            """);
+        // W2 was made and then failed on its parameter: its own sub-transaction took it away, W1 stayed.
+        Assert.Equal(["W1"], reply["made"]!.AsObject().Select(p => p.Key));
+        Assert.Equal(["W2", "W3", "W4"], Failed(reply));
+        var errors = reply["failed"]!.AsArray().Select(f => (string)f!["error"]!).ToList();
+        Assert.Equal("no settable parameter Nope", errors[0]);
+        Assert.Equal("type Basic Wall: Generic - 300mm is not loaded in this model", errors[1]);
+        Assert.Equal("L9 is not in the model yet", errors[2]);
+        Assert.Equal(1, Count(path, "Walls"));
+
+        // 3048 mm is 10 ft inside Revit, 3000 mm of height too.
+        var w1 = (string)reply["made"]!["W1"]!;
+        Assert.Equal("10 3000", Uid(path, $$$"""var w = (Wall)Doc.GetElement("{{{w1}}}"); return Math.Round(((LocationCurve)w.Location).Curve.Length, 6) + " " + Math.Round(w.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble() * 304.8, 6);"""));
+
+        // A diagram id made earlier in the same print is found before `known`; one named nowhere is not.
+        var level = Print(path, $$$"""
+            [{"id":"L5","order":0,"builder":"level","name":"Roof","elevation":6000},
+             {"id":"W5","order":1,"builder":"line","type":"{{{Wall}}}","level":"L5","line":[[0,0],[1000,0]],"settings":{"height":1000}}]
+            """);
+        Assert.Equal(2, level["made"]!.AsObject().Count);
+        var rows = host.Result("query", new() { ["path"] = path, ["category"] = "Walls", ["show"] = new JsonArray("level") })["rows"]!.AsArray();
+        Assert.Equal(["Level 1", "Roof"], rows.Select(r => (string)r![1]!).Order());
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+}
