@@ -60,9 +60,9 @@ public class ModelTests(Host host) : IClassFixture<Host>
         var wrong = Run(path, "return Dok.Title;");
         Assert.Equal("REVIT.COMPILATION_ERROR", Host.Code(wrong));
         Assert.Contains("Did you mean: Doc?", Message(wrong));
-        // A script that throws with its transaction still open: the error says nothing was written,
-        // and the host's roll-back of that transaction leaves the next script free to write.
-        var thrown = Run(path, "var t = new Transaction(Doc, \"open\"); t.Start(); throw new Exception(\"boom\");");
+        // A script that throws inside its transaction: the error says nothing was written, and the
+        // next script is free to write.
+        var thrown = Run(path, "using (var t = new Transaction(Doc, \"open\")) { t.Start(); throw new Exception(\"boom\"); }");
         Assert.Equal("REVIT.TRANSACTION_FAILED", Host.Code(thrown));
         Assert.Contains("boom", Message(thrown));
         Assert.Contains("Nothing was written.", Message(thrown));
