@@ -226,6 +226,9 @@ public partial class ScriptContext : IScriptCancellation
         var space = (BlockTableRecord)Transaction.GetObject(Database.CurrentSpaceId, OpenMode.ForWrite);
         space.AppendEntity(made);
         Transaction.AddNewlyCreatedDBObject(made, true);
+        // "label" asks for the segments to be labelled.
+        if (made is Curve curve && o.TryGetProperty("label", out JsonElement label) && label.ValueKind != JsonValueKind.False)
+            Label(space, curve, JsonNode.Parse(label.GetRawText()), JsonNode.Parse(o.GetRawText()));
         return made.ObjectId;
     }
 

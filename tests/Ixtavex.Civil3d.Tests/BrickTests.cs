@@ -278,4 +278,14 @@ public class BrickTests(Host host) : IClassFixture<Host>
         Assert.Equal(2000, (double)read[(string)moved["made"]!["W"]!]!["points"]![2]![0]!);
         Close(name);
     }
+
+    [Fact]
+    public void APlainCurveAskedForLabelsGetsOnePerSegment()
+    {
+        var name = New();
+        host.Result("print", J("{'objects':[{'id':'B1','builder':'polyline','points':[[0,0],[10000,0],[10000,5000]],'label':true}]}"));
+        var kinds = Run("var kinds = new List<string>(); foreach (ObjectId id in (BlockTableRecord)Transaction.GetObject(Database.CurrentSpaceId, OpenMode.ForRead)) kinds.Add(Transaction.GetObject(id, OpenMode.ForRead).GetType().Name); return kinds;");
+        Assert.Equal(["Polyline", "MText", "MText"], kinds.AsArray().Select(k => (string)k!));
+        Close(name);
+    }
 }

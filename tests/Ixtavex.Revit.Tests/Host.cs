@@ -44,7 +44,10 @@ public sealed class Host : IDisposable
     public JsonObject Ask(string method, JsonObject? parameters = null)
     {
         _writer.WriteLine(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++_id, ["method"] = method, ["params"] = parameters ?? [] }.ToJsonString());
-        return JsonNode.Parse(_reader.ReadLine()!)!.AsObject();
+        // Progress notifications, which carry no id, are passed over.
+        JsonObject reply;
+        do reply = JsonNode.Parse(_reader.ReadLine()!)!.AsObject(); while (reply["id"] is null);
+        return reply;
     }
 
     public JsonNode Result(string method, JsonObject? parameters = null) =>
