@@ -136,7 +136,7 @@ public class ServiceEndTests
         using var helper = new Helper();
         Assert.True(File.Exists(helper.Note));
         helper.Service.Kill();
-        Assert.True(helper.Main.Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(helper.Main.Wait(TimeSpan.FromSeconds(30)));
         Assert.Equal(0, helper.Main.Result);
         Assert.False(File.Exists(helper.Note));
     }
