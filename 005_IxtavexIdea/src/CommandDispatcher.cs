@@ -41,7 +41,8 @@ public static class CommandDispatcher
             {
                 Implementation = "IDEA StatiCa",
                 Port = PluginRuntime.Port,
-                Open = _active
+                // A closed project is named by none: closing leaves _active as it was.
+                Open = _active is { } open && Projects.ContainsKey(open) ? open : null
             },
             "openProject" => await OpenAsync(Full(parameters)),
             "newProject" => await NewAsync(Full(parameters), PluginRuntime.GetRequiredString(parameters, "code")),

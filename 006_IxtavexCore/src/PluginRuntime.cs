@@ -137,7 +137,11 @@ public static class PluginRuntime
         {
             using var reader = new StreamReader(connection.Client.GetStream(), new UTF8Encoding(false));
             while (await reader.ReadLineAsync() is { } line)
-                if (line.Trim().Length > 0) _ = Task.Run(() => HandleAsync(connection, line, closed.Token));
+            {
+                // Stamped as read, so a cancel that comes after the request stops it however late its handler starts.
+                var at = DateTime.UtcNow;
+                if (line.Trim().Length > 0) _ = Task.Run(() => HandleAsync(connection, line, at, closed.Token));
+            }
         }
         catch (Exception) when (stop.IsCancellationRequested) { }
         catch (IOException) { }
@@ -148,7 +152,7 @@ public static class PluginRuntime
         }
     }
 
-    private static async Task HandleAsync(Connection connection, string line, CancellationToken closed)
+    private static async Task HandleAsync(Connection connection, string line, DateTime at, CancellationToken closed)
     {
         JsonObject request;
         try { request = JsonNode.Parse(line)?.AsObject() ?? throw new JsonException("null"); }
@@ -161,7 +165,7 @@ public static class PluginRuntime
         var method = request["method"] is JsonValue named && named.TryGetValue<string>(out var m) ? m : "";
         var parameters = request["params"] as JsonObject ?? new JsonObject();
         Current.Value = connection;
-        At.Value = DateTime.UtcNow;
+        At.Value = at;
         PluginLog.Timing.Value = new PluginLog.Split();
         var clock = Stopwatch.StartNew();
         var key = Interlocked.Increment(ref _sequence);

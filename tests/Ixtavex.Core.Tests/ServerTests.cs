@@ -80,6 +80,16 @@ public sealed class ServerTests : IDisposable
     }
 
     [Fact]
+    public void ACancelSentRightAfterItsRequestStopsIt()
+    {
+        // One write, so the cancel's line is read at once after the request's.
+        _writer.Write("""{"jsonrpc":"2.0","id":1,"method":"run","params":{"chat":"c2","code":"for (;;) { }"}}""" + "\n" +
+            """{"jsonrpc":"2.0","id":2,"method":"cancel","params":{"chat":"c2"}}""" + "\n");
+        var replies = new[] { Read(), Read() };
+        Assert.Equal("TEST.CANCELLED", (string)replies.Single(r => (int)r["id"]! == 1)["error"]!["data"]!["code"]!);
+    }
+
+    [Fact]
     public void AScriptPastItsLimitTimesOut()
     {
         var reply = Ask("""{"jsonrpc":"2.0","id":1,"method":"run","params":{"code":"while (true);","timeoutS":0.5}}""");

@@ -64,7 +64,9 @@ public class HelperTests(Helper helper) : IClassFixture<Helper>
         var note = JsonNode.Parse(File.ReadAllText(helper.Note))!;
         Assert.Equal(PluginRuntime.Port, (int)note["port"]!);
         Assert.Contains(sample, note["files"]!.AsArray().Select(f => (string)f!));
+        Assert.Equal(sample, (string)helper.Ask("getIdeaHealth")["result"]!["Open"]!);
         helper.Ask("closeProject", new() { ["path"] = sample });
+        Assert.Null(helper.Ask("getIdeaHealth")["result"]!["Open"]);
     }
 
     [Fact]
