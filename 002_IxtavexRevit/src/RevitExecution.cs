@@ -36,6 +36,8 @@ public static class RevitExecution
             PluginRuntime.Waiting.TryRemove(done, out _);
             void Run(object? _)
             {
+                // The request's timing is the flow's own here: it waited from queueing until now.
+                if (PluginLog.Timing.Value is { } split) split.WaitMs = waited.ElapsedMilliseconds;
                 try { done.SetResult(job(ui)); }
                 catch (Exception e) { done.SetException(e); }
             }
@@ -49,12 +51,15 @@ public static class RevitExecution
     {
         // A job that pumps the main thread may come back here; it must not start the next one.
         if (Working) return;
-        while (Jobs.TryDequeue(out var job))
+        // One job a call: the host rolls back what a job left open when the call returns, before the
+        // next job runs in a call of its own.
+        if (Jobs.TryDequeue(out var job))
         {
             Volatile.Write(ref working, 1);
             try { job(ui); }
             finally { Volatile.Write(ref working, 0); }
         }
+        if (!Jobs.IsEmpty) raised?.Raise();
     }
 
     sealed class Handler : IExternalEventHandler

@@ -50,6 +50,18 @@ public sealed class Host : IDisposable
         return reply;
     }
 
+    /// <summary>Requests sent together, without waiting; their replies in the same order.</summary>
+    public JsonObject[] AskAll(params (string Method, JsonObject Params)[] asks)
+    {
+        var first = _id + 1;
+        foreach (var (method, parameters) in asks)
+            _writer.WriteLine(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++_id, ["method"] = method, ["params"] = parameters }.ToJsonString());
+        var replies = new JsonObject[asks.Length];
+        for (var n = 0; n < asks.Length;)
+            if (JsonNode.Parse(_reader.ReadLine()!)!.AsObject() is { } reply && reply["id"] is { } id) { replies[(int)id - first] = reply; n++; }
+        return replies;
+    }
+
     public JsonNode Result(string method, JsonObject? parameters = null) =>
         Ask(method, parameters) is var reply && reply["result"] is { } result ? result : throw new Exception(reply.ToJsonString());
 

@@ -60,13 +60,16 @@ public class ModelTests(Host host) : IClassFixture<Host>
         var wrong = Run(path, "return Dok.Title;");
         Assert.Equal("REVIT.COMPILATION_ERROR", Host.Code(wrong));
         Assert.Contains("Did you mean: Doc?", Message(wrong));
-        // A script that throws inside its transaction: the error says nothing was written, and the
-        // next script is free to write.
-        var thrown = Run(path, "using (var t = new Transaction(Doc, \"open\")) { t.Start(); throw new Exception(\"boom\"); }");
+        // A script that throws with its transaction open, sent with the next, while a busy one runs: the
+        // error says nothing was written, and the host's roll-back leaves the next script free to write.
+        JsonObject Code(string code) => new() { ["path"] = path, ["code"] = code };
+        var replies = host.AskAll(("executeCode", Code("var s = DateTime.Now; while ((DateTime.Now - s).TotalMilliseconds < 500) { } return 0;")),
+            ("executeCode", Code("var t = new Transaction(Doc, \"open\"); t.Start(); throw new Exception(\"boom\");")), ("executeCode", Code(Wall)));
+        var thrown = replies[1];
+        Assert.True(replies[2]["result"] is not null, replies[2].ToJsonString());
         Assert.Equal("REVIT.TRANSACTION_FAILED", Host.Code(thrown));
         Assert.Contains("boom", Message(thrown));
         Assert.Contains("Nothing was written.", Message(thrown));
-        Value(path, Wall);
         Assert.Equal(1, (int)Value(path, Walls));
         Close(path);
     }
