@@ -179,7 +179,9 @@ public class Document
     /// The central takes this copy's content; the copy is saved after when asked.
     public void SynchronizeWithCentral(TransactWithCentralOptions transact, SynchronizeWithCentralOptions options)
     {
-        if (App.Raise(nameof(App.DocumentSynchronizingWithCentral), new DocumentSynchronizingWithCentralEventArgs(this))) throw Err.Op("The synchronization was cancelled.");
+        // A cancelled sync still raises the post-event (cancelled) before it throws, as the host does.
+        if (App.Raise(nameof(App.DocumentSynchronizingWithCentral), new DocumentSynchronizingWithCentralEventArgs(this)))
+        { App.Raise(nameof(App.DocumentSynchronizedWithCentral), new DocumentSynchronizedWithCentralEventArgs(this)); throw Err.Op("The synchronization was cancelled."); }
         Central();
         Write(CentralPath, "synchronized");
         if (options?.SaveLocalAfter != false && PathName != "") Write(PathName);

@@ -195,6 +195,8 @@ public class ModelTests(Host host) : IClassFixture<Host>
         Close(path);
         var local = Path.ChangeExtension(path, ".local.rvt");
         host.Result("openDocument", new() { ["path"] = local, ["central"] = path, ["worksets"] = new JsonArray("Arch") });
+        // A sync a script asks for is refused; the guard stays on after it.
+        Assert.Contains("cancelled", Message(Run(local, "Doc.SynchronizeWithCentral(new TransactWithCentralOptions(), new SynchronizeWithCentralOptions()); return 0;")));
         var refused = Run(local, "var w = new FilteredElementCollector(Doc).OfClass(typeof(Wall)).First(); Transact(\"c\", () => w.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).Set(\"x\")); return 0;");
         Assert.Contains("is on workset MEP", Message(refused));
         Assert.Contains("rolled back", Message(refused));
