@@ -211,6 +211,7 @@ public class Level : DatumPlane
     /// Elevation from the project base point, which stays at zero here.
     public double ProjectElevation => elevation;
     internal override Curve Datum => Line.CreateBound(new XYZ(-50, 0, elevation), new XYZ(50, 0, elevation));
+    internal override void Moved(Transform t, XYZ by) { elevation = t.OfPoint(XYZ.BasisZ * elevation).Z; base.Moved(t, by); }
     public static Level Create(Document document, double elevation) => document.Add(new Level { elevation = elevation, Name = "Level " + (document.Elements.Values.OfType<Level>().Count() + 1) }, BuiltInCategory.OST_Levels);
 }
 

@@ -149,6 +149,10 @@ public class PrintTests(Host host) : IClassFixture<Host>
         Assert.Equal(2, level["made"]!.AsObject().Count);
         var rows = host.Result("query", new() { ["path"] = path, ["category"] = "Walls", ["show"] = new JsonArray("level") })["rows"]!.AsArray();
         Assert.Equal(["Level 1", "Roof"], rows.Select(r => (string)r![1]!).Order());
+        // Printed again by its handle at a new elevation, the level is moved there in place.
+        var roof = (string)level["made"]!["L5"]!;
+        Assert.Equal(roof, (string)Print(path, $$$"""[{"id":"L5","order":0,"builder":"level","revit_id":"{{{roof}}}","name":"Roof","elevation":3000}]""")["made"]!["L5"]!);
+        Assert.Equal("3000", Uid(path, $$$"""return Math.Round(((Level)Doc.GetElement("{{{roof}}}")).Elevation * 304.8, 6).ToString();"""));
         host.Result("closeDocument", new() { ["path"] = path });
     }
 }
