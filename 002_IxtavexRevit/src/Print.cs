@@ -286,7 +286,8 @@ public static partial class Print
         return [.. w.CurtainGrid.GetPanelIds().Select(w.Document.GetElement)
             .Select(p =>
             {
-                XYZ at = ((LocationPoint)p.Location).Point;
+                // The panel's middle: its box's centre, else its transform's origin.
+                XYZ at = p.get_BoundingBox(null) is BoundingBoxXYZ b ? (b.Min + b.Max) / 2 : ((FamilyInstance)p).GetTransform().Origin;
                 double x = On(w, at, false), z = On(w, at, true);
                 // The column is read from the verticals at x, and the row from the horizontals at
                 // z.
@@ -301,12 +302,15 @@ public static partial class Print
     /// past its last, or `0` where it is one.
     static string Span(Wall w, List<(CurtainGridLine L, double position)> lines, double mm, double across, bool up)
     {
+        // Only a line with a segment spanning the middle, at `across` on the other axis, bounds it.
+        bool Spans(CurtainGridLine l) => l.ExistingSegmentCurves.Cast<Curve>().Select(k => (On(w, k.GetEndPoint(0), !up), On(w, k.GetEndPoint(1), !up)))
+            .Any(e => Math.Min(e.Item1, e.Item2) <= across && across <= Math.Max(e.Item1, e.Item2));
         // The last line below it and the first above it.
-        int lo = lines.FindLastIndex(l => l.position <= mm - 1e-3) + 1;
+        int lo = lines.FindLastIndex(l => l.position <= mm - 1e-3 && Spans(l.L)) + 1;
         // A line within 0.001 mm of the middle counts as neither below nor above it. With lines at
         // 1000 and 2000, a middle at 1500 gives "1", and a middle at 1000, where columns 0 and 1
         // are merged, gives "0-1".
-        int hi = lines.FindIndex(l => l.position >= mm + 1e-3);
+        int hi = lines.FindIndex(l => l.position >= mm + 1e-3 && Spans(l.L));
         // With no line above, the span runs to the last column or row.
         hi = hi >= 0 ? hi : lines.Count;
         return lo != hi ? $"{lo}-{hi}" : $"{lo}";

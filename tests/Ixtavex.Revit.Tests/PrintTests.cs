@@ -57,6 +57,18 @@ public class PrintTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void CurtainPanelsAreNamedByTheirCells()
+    {
+        var path = host.Project();
+        var wall = JsonNode.Parse("""{"id":"C1","order":1,"builder":"line","type":"Curtain Wall: Curtain Wall","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000,"verticals":[2000,4000],"horizontals":[1000,2000]}}""")!;
+        wall["revit_id"] = (string)Print(path, new JsonArray(wall.DeepClone()).ToJsonString())["made"]!["C1"]!;
+        // Cells are column,row from 0; with two lines each way, 1,1 is the middle cell and 2,2 the top one at the end.
+        wall["settings"]!["panels"] = new JsonObject { ["1,1"] = null, ["2,2"] = null };
+        Assert.Empty(Failed(Print(path, new JsonArray(wall).ToJsonString())));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
     public void ViewsAndAnnotationsPrintedAreReadBackByDrawingsAndUpdated()
     {
         var path = host.Project();
