@@ -220,6 +220,8 @@ public static partial class Print {
    _ = t.Commit();
   }
   _ = edit.Commit(new Failures());
+  // Its railings are its own, claimed by where they sit rather than drawn again.
+  c.Stairs.Add(stair.Id);
   return stair;
  }
  /// <summary>
