@@ -170,7 +170,9 @@ public static partial class Print
             }
             t.Commit();
             // The inner transaction must be committed before the edit scope itself is committed.
+            var commitWatch = System.Diagnostics.Stopwatch.StartNew();
             scope.Commit(new Failures());
+            if (PluginLog.Timing.Value is { } split) split.CommitMs += commitWatch.ElapsedMilliseconds;
             if (scope.IsActive) { scope.Cancel(); return false; }     // the sketch refused the edit; rebuild instead
             // Check that the committed sketch holds every curve asked for.
             keeper = doc.GetElement(sketch.Id) as Sketch;

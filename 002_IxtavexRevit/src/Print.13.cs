@@ -219,7 +219,10 @@ public static partial class Print {
    }
    _ = t.Commit();
   }
+  // The edit scope's commit is where the stair's changes land: it counts as the request's commit time.
+  var commitWatch = System.Diagnostics.Stopwatch.StartNew();
   _ = edit.Commit(new Failures());
+  if (PluginLog.Timing.Value is { } split) split.CommitMs += commitWatch.ElapsedMilliseconds;
   // Its railings are its own, claimed by where they sit rather than drawn again.
   c.Stairs.Add(stair.Id);
   return stair;
