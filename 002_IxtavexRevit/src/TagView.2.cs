@@ -33,9 +33,9 @@ namespace Ixtavex.Revit
                 if (ec is null || (cat is not null && ec.Id != cat.Id)) continue;
                 XYZ? anchor = Anchor(e!, twin);
                 if (anchor is null) continue;
-                (double dx, double dy) = P(At(t) - anchor, twin);
+                (double dx, double dy) = Blocked(twin, anchor);
                 List<(IndependentTag, Element, XYZ, double)> insts = Shown(ec.Id)
-                    .Select(o => (t, o.Inst, o.At, Math.Pow(o.At.X - dx, 2) + Math.Pow(o.At.Y - dy, 2)))
+                    .Select(o => (t, o.Inst, o.At, Math.Pow(o.Item3.X - dx, 2) + Math.Pow(o.Item3.Y - dy, 2)))
                     .Where(o => o.Item4 <= 1.6404199475065615).ToList();
                 if (insts.Count == 0) Miss("a twin label with no element of its category at its place here", t.Id);
                 twins.AddRange(insts);

@@ -136,14 +136,14 @@ public static partial class TagView
             var hidden = new List<ElementId>();
             Lap(lap, "read");
             if (toPlace) ctx.Transact("Ixtavex tag: place",
-                () => placed.AddRange(Automatic.Write(doc, view, todo, kind, tagType!, hide, leader, labelled, ref hidden, t => labelled.Add(t))));
+                () => placed.AddRange(Automatic.Write(doc, view, todo, kind, tagType!, hide, leader, labelled, ref hidden, t => labelled.Add(t))
+                    .Concat(like is null ? [] : Twin.Tags(doc, view, like))));
             // The tag categories found hidden while placing are shown, in the view's template when it has one.
             if (hidden.Count > 0) ctx.Transact("Ixtavex tag: show", () =>
             {
                 foreach (var c in hidden) (doc.GetElement(template) as View ?? view).SetCategoryHidden(c, false);
             });
-            if (toTwin) ctx.Transact("Ixtavex tag: like", () =>
-                placed.AddRange(Twin.Write(doc, view, like!, couldNot, ref dims)));
+            if (toTwin) ctx.Transact("Ixtavex tag: like", () => Twin.Write(doc, view, like!, couldNot, ref dims));
             // This transaction is always opened, even when along is false; the step inside then
             // does nothing.
             ctx.Transact("Ixtavex tag: along", () =>
@@ -450,14 +450,16 @@ public static partial class TagView
     /// </summary>
     static class Twin
     {
-        internal static List<(Element, long)> Write(Document doc, View view, Twinned like, List<object> couldNot, ref int dims)
-        {
-            // Each paired twin tag is copied onto its element here, its head as far from the
-            // element as the twin's is from the twin's element.
-            var placed = like.Pairs.Select(x => (Copy(doc, view, x.Item1, x.Item2,
+        // Each paired twin tag is copied onto its element here, its head as far from the
+        // element as the twin's is from the twin's element.
+        internal static List<(Element, long)> Tags(Document doc, View view, Twinned like) =>
+            like.Pairs.Select(x => (Copy(doc, view, x.Item1, x.Item2,
                 Tagged(x.Item1).Select(l => doc.GetElement(l.HostElementId)).OfType<Element>()
                     .Select(e => Anchor(e, like.View)).FirstOrDefault(q => q is not null) is { } from
                     ? x.Item3 + (At(x.Item1) - from) : x.Item3), Id(x.Item2.Id))).ToList();
+
+        internal static void Write(Document doc, View view, Twinned like, List<object> couldNot, ref int dims)
+        {
             try
             {
                 // CopyElements is skipped when there is nothing to copy, which keeps the empty
@@ -495,7 +497,6 @@ public static partial class TagView
                     couldNot.Add(new { id = Id(source.Id), why = "Revit would not draw the dimension again: " + dimError.Message.Trim() });
                 }
             }
-            return placed;
         }
     }
 

@@ -38,11 +38,21 @@ public class ViewTests(Host host) : IClassFixture<Host>
         var tagged = host.Result("tagView", Ask(true));
         Assert.Equal((2, 2), ((int)tagged["placed"]!, (int)tagged["moved"]!));
         // With leaders they step off the wall, one label height (and a gap) up: clear of its 100 mm half.
-        Assert.Equal("2000 229, 4500 229", (string)Run(path, "return string.Join(\", \", new FilteredElementCollector(Doc).OfClass(typeof(IndependentTag))"
-            + ".Cast<IndependentTag>().Select(t => t.TagHeadPosition * 304.8).OrderBy(p => p.X).Select(p => $\"{p.X:F0} {p.Y:F0}\"));")!);
+        string Heads() => (string)Run(path, "return string.Join(\", \", new FilteredElementCollector(Doc).OfClass(typeof(IndependentTag))"
+            + ".Cast<IndependentTag>().Select(t => t.TagHeadPosition * 304.8).OrderBy(p => p.X).Select(p => $\"{p.X:F0} {p.Y:F0}\"));")!;
+        Assert.Equal("2000 229, 4500 229", Heads());
         Assert.Equal(2, (int)host.Result("query", new() { ["path"] = path, ["category"] = "Door Tags" })["count"]!);
         var again = host.Result("tagView", Ask(true));
         Assert.Equal((0, 2), ((int)again["placed"]!, (int)again["already"]!));
+        // Level 2's plan of the same layout, tagged like Level 1's: each tag lands on its own door there.
+        var known = new JsonObject { ["L2"] = (string)Run(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == \"Level 2\").UniqueId;")! };
+        host.Result("print", new() { ["path"] = path, ["known"] = known, ["objects"] = JsonNode.Parse("""
+            [{"id":"W2","order":1,"builder":"line","type":"Basic Wall: Generic - 200mm","level":"L2","line":[[0,0],[6000,0]],"settings":{"height":3000}},
+             {"id":"D3","order":2,"builder":"hosted","type":"M_Single-Flush: 0915 x 2134mm","host":"W2","level":"L2","at":[2000,0]},
+             {"id":"D4","order":3,"builder":"hosted","type":"M_Single-Flush: 0915 x 2134mm","host":"W2","level":"L2","at":[4500,0]}]
+            """) });
+        Assert.Equal(2, (int)host.Result("tagView", new() { ["path"] = path, ["view"] = "Level 2", ["category"] = "Doors", ["like"] = "Level 1" })["placed"]!);
+        Assert.Equal("2000 229, 2000 229, 4500 229, 4500 229", Heads());
 
         var nope = Ask(true);
         nope["tag"] = "Door Tag: Nope";
