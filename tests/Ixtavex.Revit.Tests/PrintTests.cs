@@ -57,6 +57,18 @@ public class PrintTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void CurtainPanelsAreNamedByTheirCells()
+    {
+        var path = host.Project();
+        var wall = JsonNode.Parse("""{"id":"C1","order":1,"builder":"line","type":"Curtain Wall: Curtain Wall","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000,"verticals":[2000,4000],"horizontals":[1000,2000]}}""")!;
+        wall["revit_id"] = (string)Print(path, new JsonArray(wall.DeepClone()).ToJsonString())["made"]!["C1"]!;
+        // Cells are column,row from 0; with two lines each way, 1,1 is the middle cell and 2,2 the top one at the end.
+        wall["settings"]!["panels"] = new JsonObject { ["1,1"] = null, ["2,2"] = null };
+        Assert.Empty(Failed(Print(path, new JsonArray(wall).ToJsonString())));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
     public void ViewsAndAnnotationsPrintedAreReadBackByDrawingsAndUpdated()
     {
         var path = host.Project();
@@ -149,6 +161,10 @@ public class PrintTests(Host host) : IClassFixture<Host>
         Assert.Equal(2, level["made"]!.AsObject().Count);
         var rows = host.Result("query", new() { ["path"] = path, ["category"] = "Walls", ["show"] = new JsonArray("level") })["rows"]!.AsArray();
         Assert.Equal(["Level 1", "Roof"], rows.Select(r => (string)r![1]!).Order());
+        // Printed again by its handle at a new elevation, the level is moved there in place.
+        var roof = (string)level["made"]!["L5"]!;
+        Assert.Equal(roof, (string)Print(path, $$$"""[{"id":"L5","order":0,"builder":"level","revit_id":"{{{roof}}}","name":"Roof","elevation":3000}]""")["made"]!["L5"]!);
+        Assert.Equal("3000", Uid(path, $$$"""return Math.Round(((Level)Doc.GetElement("{{{roof}}}")).Elevation * 304.8, 6).ToString();"""));
         host.Result("closeDocument", new() { ["path"] = path });
     }
 }
