@@ -47,6 +47,7 @@ namespace Ixtavex.Civil3d {
       GeneralSegmentLabel label = (GeneralSegmentLabel)Transaction.GetObject(
         GeneralSegmentLabel.Create(curve.ObjectId, 0.5), OpenMode.ForWrite);
       label.StyleId = style;
+      Put(curve, Labels, label.Handle.ToString());
       return 1;
     }
 
@@ -220,7 +221,7 @@ namespace Ixtavex.Civil3d {
       Pipe leader = rows.FirstOrDefault();
       return new { kind = "network", name = net.Name, handle = net.Handle.ToString(), partsList = kit.Name,
         partDescription = leader?.PartDescription, structures = nodes.Count, pipes = rows.Count,
-        totalLength = rows.Sum(p => p.Length2D), steepest = rows.Count > 0 ? rows.Min(p => Math.Abs(p.Slope)) : 0,
+        totalLength = rows.Sum(p => p.Length2D), steepest = rows.Count > 0 ? rows.Max(p => Math.Abs(p.Slope)) : 0,
         deepest = nodes.Values.Count > 0 ? nodes.Values.Max(n => n.Rim - n.In.Concat(n.Out).Min(p => p.Item2)) : 0,
         disorderly };
     }

@@ -12,7 +12,8 @@ public partial class ScriptContext
     /// <summary>
     /// Prints a scene into the drawing: erases each of its deletes ({handle}) with what hangs on it, then makes
     /// each object in the order given, or, when it names the handle of one made before, edits that one in place
-    /// or, where Edit refuses, erases it and makes it again. Each delete and each object is a step of its own,
+    /// or, where Edit refuses, erases it with what hangs on it, makes it again, then makes again, each from its
+    /// kept brick and in the order they were made, what hung on it. Each delete and each object is a step of its own,
     /// so a failing one is reported and undone while the rest stand. Known ({id: handle}) names what the
     /// objects may refer to besides what this print makes.
     /// </summary>
@@ -27,8 +28,7 @@ public partial class ScriptContext
         foreach (JsonElement d in Arr(p, "deletes"))
             Step(Str(d, "handle"), failed, step =>
             {
-                ObjectId id = ByHandle(Str(d, "handle")!);
-                foreach (ObjectId gone in step.Dependents(id).Prepend(id).Distinct().ToList())
+                foreach (ObjectId gone in step.Hung(ByHandle(Str(d, "handle")!), new HashSet<ObjectId>()))
                     if (!gone.IsErased) step.Erase(gone);
             });
         foreach (JsonElement given in Arr(p, "objects"))
@@ -37,10 +37,12 @@ public partial class ScriptContext
             JsonElement o = JsonSerializer.SerializeToElement(
                 given.EnumerateObject().Where(k => k.Name != "handle").ToDictionary(k => k.Name, k => k.Value));
             string id = Str(o, "id")!;
+            var hanging = new List<(string handle, string? brick, string? named)>();
             Step(id, failed, step =>
             {
                 string name = Str(o, "name") ?? id;
                 bool again = false;
+                var found = new List<(string handle, string? brick, string? named)>();
                 ObjectId at;
                 if (Str(given, "handle") is string handle)
                 {
@@ -51,18 +53,71 @@ public partial class ScriptContext
                     step.Before = default;
                     if (again)
                     {
-                        step.Erase(at);
+                        // What hangs on it is read before it goes; one kept with no brick is reported unless a
+                        // brick-made one among them takes it with it.
+                        var covered = new HashSet<ObjectId>();
+                        List<ObjectId> hung = step.Hung(at, covered);
+                        foreach (ObjectId h in hung.Skip(1).OrderBy(h => Convert.ToInt64(h.Handle.ToString(), 16)))
+                            if (step.Transaction.GetObject(h, OpenMode.ForRead) is var kept && (step.Get(kept, Mine) != null || !covered.Contains(h)))
+                                found.Add((h.Handle.ToString(), step.Get(kept, Mine), step.Get(kept, Named)));
+                        foreach (ObjectId gone in hung)
+                            if (!gone.IsErased) step.Erase(gone);
                         at = step.Make(o, name);
                     }
                 }
                 else at = step.Make(o, name);
-                step.Put(step.Transaction.GetObject(at, OpenMode.ForRead), Mine, o.GetRawText());
+                step.Keep(at, o);
                 Known[id] = at;
                 made[id] = at.Handle.ToString();
                 if (again) rebuilt.Add(id);
+                hanging = found;
             });
+            // Each that hung on the old object is made again in a step of its own, naming the new objects
+            // where its brick named the old.
+            var moved = new Dictionary<string, ObjectId>();
+            if (hanging.Count > 0) moved[Str(given, "handle")!] = Known[id];
+            foreach (var (old, brick, named) in hanging)
+            {
+                JsonElement b = brick is null ? default : JsonDocument.Parse(brick).RootElement;
+                string remade = brick is null ? old : Str(b, "id") ?? old;
+                Step(remade, failed, step =>
+                {
+                    if (brick is null) throw new ArgumentException("it hung on a rebuilt object and keeps no brick to be made again from");
+                    step.Known = JsonDocument.Parse(named ?? "{}").RootElement.EnumerateObject().ToDictionary(n => n.Name,
+                        n => moved.TryGetValue(n.Value.GetString()!, out ObjectId now) ? now : ByHandle(n.Value.GetString()!));
+                    ObjectId at = step.Make(b, Str(b, "name") ?? remade);
+                    step.Keep(at, b);
+                    moved[old] = at;
+                    made[remade] = at.Handle.ToString();
+                    rebuilt.Add(remade);
+                });
+            }
         }
+        CommandDispatcher.Follow(Document, Transaction, made.Values.Select(ByHandle));
         return new { made, failed, rebuilt };
+    }
+
+    /// <summary>The object, then everything that hangs on it, to the end; covered gets what a brick-made one
+    /// among them (the object aside) has hanging on it.</summary>
+    private List<ObjectId> Hung(ObjectId id, HashSet<ObjectId> covered)
+    {
+        var hung = new List<ObjectId> { id };
+        for (int i = 0; i < hung.Count; i++)
+        {
+            List<ObjectId> next = Dependents(hung[i]).ToList();
+            if (i > 0 && Get(Transaction.GetObject(hung[i], OpenMode.ForRead), Mine) != null) covered.UnionWith(next);
+            hung.AddRange(next.Where(n => !hung.Contains(n)).Distinct().ToList());
+        }
+        return hung;
+    }
+
+    /// <summary>Keeps on the object the brick it was made from, and, by id, the object each name in it stood for.</summary>
+    private void Keep(ObjectId at, JsonElement o)
+    {
+        Put(Transaction.GetObject(at, OpenMode.ForRead), Mine, o.GetRawText());
+        Put(Transaction.GetObject(at, OpenMode.ForRead), Named, JsonSerializer.Serialize(o.EnumerateObject()
+            .Where(k => k.Name != "id" && k.Value.ValueKind == JsonValueKind.String && Known.ContainsKey(k.Value.GetString()!))
+            .Select(k => k.Value.GetString()!).Distinct().ToDictionary(n => n, n => Known[n].Handle.ToString())));
     }
 
     // One step of a print in a transaction of its own: committed when it runs through, else undone and reported.

@@ -60,6 +60,12 @@ public partial class ScriptContext : IScriptCancellation
     /// <summary>The key each object keeps the brick it was made from under.</summary>
     protected const string Mine = "IXTAVEX_BRICK";
 
+    /// <summary>The key each object keeps, by id, the handle of what each name in its brick stood for when it was kept.</summary>
+    protected const string Named = "IXTAVEX_NAMED";
+
+    /// <summary>The key a curve keeps the handles of the labels Label made for it under.</summary>
+    protected const string Labels = "IXTAVEX_LABELS";
+
     // ---- reading a brick ----
 
     protected static string? Str(JsonElement o, string key) =>
@@ -181,6 +187,7 @@ public partial class ScriptContext : IScriptCancellation
             };
             space.AppendEntity(text);
             Transaction.AddNewlyCreatedDBObject(text, true);
+            Put(curve, Labels, $"{Get(curve, Labels)} {text.Handle}".Trim());
         }
         return segments.Count;
     }
@@ -249,7 +256,14 @@ public partial class ScriptContext : IScriptCancellation
             && !Changed(o, o.EnumerateObject().Concat(Before.EnumerateObject()).Select(p => p.Name).ToArray());
     }
 
-    protected virtual void Erase(ObjectId id) => Transaction.GetObject(id, OpenMode.ForWrite).Erase();
+    /// <summary>Erases the object, and the labels Label made for it.</summary>
+    protected virtual void Erase(ObjectId id)
+    {
+        DBObject gone = Transaction.GetObject(id, OpenMode.ForWrite);
+        foreach (string label in (Get(gone, Labels) ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            if (!ByHandle(label).IsErased) Transaction.GetObject(ByHandle(label), OpenMode.ForWrite).Erase();
+        gone.Erase();
+    }
 
     /// <summary>
     /// The object as a brick: the builder it was made by, and a plain AutoCAD object's geometry in
@@ -293,18 +307,17 @@ public partial class ScriptContext : IScriptCancellation
     protected virtual IEnumerable<ObjectId> Dependents(ObjectId id) => ReferenceBlockDependents(id).Skip(1);
 
     /// <summary>
-    /// The object, then every object read from the drawing whose brick names it, by its brick id or
-    /// its handle.
+    /// The object, then every object read from the drawing whose brick names it, by its handle or by an
+    /// id that stood for it when that brick was kept.
     /// </summary>
     protected IEnumerable<ObjectId> ReferenceBlockDependents(ObjectId id)
     {
         string handle = id.Handle.ToString();
-        string? brick = Get(Transaction.GetObject(id, OpenMode.ForRead), Mine) is string mine ? Str(JsonDocument.Parse(mine).RootElement, "id") : null;
-        bool Names(JsonProperty p) => p.Name != "id" && p.Value.ValueKind == JsonValueKind.String
-            && (p.Value.GetString() == handle || p.Value.GetString() == brick);
+        bool Names(JsonProperty p, string? named) => p.Name != "id" && p.Value.ValueKind == JsonValueKind.String
+            && (p.Value.GetString() == handle || named != null && Str(JsonDocument.Parse(named).RootElement, p.Value.GetString()!) == handle);
         return Scanned().Distinct()
-            .Where(other => other != id && Get(Transaction.GetObject(other, OpenMode.ForRead), Mine) is string text
-                && JsonDocument.Parse(text).RootElement.EnumerateObject().Any(Names))
+            .Where(other => other != id && Transaction.GetObject(other, OpenMode.ForRead) is var o && Get(o, Mine) is string text
+                && JsonDocument.Parse(text).RootElement.EnumerateObject().Any(p => Names(p, Get(o, Named))))
             .Prepend(id);
     }
 

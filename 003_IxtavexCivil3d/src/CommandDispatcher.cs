@@ -66,9 +66,27 @@ public static class CommandDispatcher
         TimeSpan? timeout = timeoutS is > 0 ? TimeSpan.FromSeconds(timeoutS.Value) : null;
         // Compiled on the calling thread, so AutoCAD's thread only runs it.
         Roslyn.Prepare(code);
-        return CivilExecution.ExecuteAsync((doc, db, tr) => OnThisThread(() =>
-                Roslyn.ExecuteAsync(code, Civil.Context(doc, db, tr), cancellationToken, timeout)),
-            write: PluginRuntime.GetOptionalBool(parameters, "readOnly") is not true);
+        bool write = PluginRuntime.GetOptionalBool(parameters, "readOnly") is not true;
+        return CivilExecution.ExecuteAsync((doc, db, tr) =>
+        {
+            // What the script adds is noted, so that the view follows it once the script wrote.
+            var added = new List<ObjectId>();
+            ObjectEventHandler note = (_, e) => added.Add(e.DBObject.ObjectId);
+            db.ObjectAppended += note;
+            object? result;
+            try { result = OnThisThread(() => Roslyn.ExecuteAsync(code, Civil.Context(doc, db, tr), cancellationToken, timeout)); }
+            finally { db.ObjectAppended -= note; }
+            if (write) Follow(doc, tr, added);
+            return result;
+        }, write);
+    }
+
+    /// <summary>Frames the entities among the objects a write made, as the Revit add-in does; a camera
+    /// failure is logged and never replaces the call's result.</summary>
+    internal static void Follow(Autodesk.AutoCAD.ApplicationServices.Document doc, Transaction tr, IEnumerable<ObjectId> ids)
+    {
+        try { Camera.Follow(doc, tr, ids.Where(id => !id.IsErased && tr.GetObject(id, OpenMode.ForRead) is Entity).ToList()); }
+        catch (Exception e) { PluginLog.Error("camera follow failed", e); }
     }
 
     /// <summary>Waits for a script on AutoCAD's thread; its continuations run off the thread's

@@ -136,6 +136,14 @@ public sealed class ResultBuffer : IEnumerable<TypedValue>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
+public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
+
+public sealed class ObjectEventArgs : EventArgs
+{
+    internal ObjectEventArgs(DBObject o) { DBObject = o; }
+    public DBObject DBObject { get; }
+}
+
 public sealed class Database
 {
     Dictionary<long, DBObject> objects = new();
@@ -156,6 +164,8 @@ public sealed class Database
     public UnitsValue Insunits { get => insunits; set { insunits = value; Dbmod |= 1; } }
     public IntPtr UnmanagedObject => IntPtr.Zero;
     public SecurityParameters SecurityParameters => null;
+    /// <summary>Raised as each object is added to the drawing.</summary>
+    public event ObjectEventHandler ObjectAppended;
 
     public ObjectId GetObjectId(bool createIfNotFound, Handle objHandle, int identifier) =>
         objects.ContainsKey(objHandle.Value) ? new ObjectId(this, objHandle.Value)
@@ -182,6 +192,7 @@ public sealed class Database
         objects[o.Id] = o;
         TransactionManager.Top?.Added.Add(o);
         Dbmod |= 1;
+        ObjectAppended?.Invoke(this, new ObjectEventArgs(o));
         return o.ObjectId;
     }
 
