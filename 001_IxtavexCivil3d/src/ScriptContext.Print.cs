@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.AutoCAD.DatabaseServices;
+using Ixtavex.Core;
 
 namespace Ixtavex.Civil3d;
 
@@ -131,7 +132,9 @@ public partial class ScriptContext
         try
         {
             run(step);
+            var commit = System.Diagnostics.Stopwatch.StartNew();
             tr.Commit();
+            if (PluginLog.Timing.Value is { } timing) timing.CommitMs += commit.ElapsedMilliseconds;
         }
         // Disposed without Commit, the transaction takes the step back.
         catch (Exception e) when (e is not OperationCanceledException) { failed.Add(new { id, error = e.Message }); }

@@ -23,9 +23,11 @@ public static class CivilExecution
             Database database = doc.Database;
             using Transaction transaction = database.TransactionManager.StartTransaction();
             T result = action(doc, database, transaction);
+            var commit = System.Diagnostics.Stopwatch.StartNew();
             // Without Commit, disposing the transaction aborts it, so reads never change the
             // drawing and a throwing write leaves nothing behind.
             if (write) transaction.Commit();
+            if (PluginLog.Timing.Value is { } timing) timing.CommitMs += commit.ElapsedMilliseconds;
             return result;
         });
     /// <summary>
@@ -41,6 +43,9 @@ public static class CivilExecution
                 "CIVIL3D.NO_DRAWING",
                 "No drawing is open in Civil 3D (Start tab). Use openDrawing or newDrawing first.");
         }
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+        // The request's timing, taken here since a callback on the host's thread may not carry it.
+        PluginLog.Split? timing = PluginLog.Timing.Value;
         // A serve-thread call runs where a command runs: on an existing document's
         // command-line thread, with its lock held. Starting another command while that
         // lock is held is what halts AutoCAD, so there we do the work in place.
@@ -48,6 +53,7 @@ public static class CivilExecution
         {
             return await Ixtavex.Core.PluginRuntime.OnServeThreadAsync(delegate
             {
+                if (timing != null) timing.WaitMs = stopwatch.ElapsedMilliseconds;
                 // Active is read again inside the callback because the active drawing can change
                 // between queueing and running.
                 Document doc = Active
@@ -60,13 +66,14 @@ public static class CivilExecution
         // command-line thread inside the callback.
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         using IDisposable? awake = DrawingSession.KeepAwake();
-        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         // Registered so pending waits and their ages can be seen. It is removed when the callback
         // starts or when the wait is abandoned.
         PluginRuntime.Waiting[done] = stopwatch;
         Task host = InCommandContextAsync(async __ =>
         {
             PluginRuntime.Waiting.TryRemove(done, out _);
+            if (timing != null) timing.WaitMs = stopwatch.ElapsedMilliseconds;
+            PluginLog.Timing.Value = timing!;
             T result = default!;
             // The exception is captured rather than thrown, so Settle always runs and the task
             // always completes.
@@ -100,7 +107,8 @@ public static class CivilExecution
     }
     public static async Task InCommandContextAsync(Func<object , Task> callback)
         => await await DrawingSession.InAppContextAsync(
-            () => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
+            // Handed over to serve mode, the callback runs in place, on the command line serve mode holds.
+            () => PluginRuntime.ServeQueue != null ? callback(null) : Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
                 .ExecuteInCommandContextAsync(callback, null), false);
     public static void Settle ()
     {

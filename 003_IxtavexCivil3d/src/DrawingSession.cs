@@ -91,21 +91,40 @@ public static class DrawingSession
         // Thrown synchronously to the caller, not through the task, when Attach has not run or
         // Detach has.
         if (marshaller == null) throw new JsonRpcDispatchException("CIVIL3D.NOT_READY", "Drawing session marshaller not attached.");
-        marshaller.BeginInvoke(new Action(() =>
+        // The job is handed on until it runs, once: should serve mode take AutoCAD's thread first,
+        // HandOver queues it there.
+        Action job = null!;
+        job = new Action(() =>
         {
+            if (!Handed.TryRemove(job, out _)) return;
             try
             {
-                // Runs the action inline when now is set or no drawing is open, because there is
-                // no document context to enter; otherwise it goes through
+                // Runs the action inline when now is set, no drawing is open or serve mode holds the
+                // thread, because there is no document context to enter; otherwise it goes through
                 // ExecuteInApplicationContext. SetResult is not TrySetResult, so an action
                 // exception after completion cannot happen here.
-                if (now || acAppServ.DocumentManager.Count == 0) tcs.SetResult(action());
+                if (now || acAppServ.DocumentManager.Count == 0 || PluginRuntime.ServeQueue != null) tcs.SetResult(action());
                 else acAppServ.DocumentManager.ExecuteInApplicationContext(
                     (_) => { try { tcs.SetResult(action()); } catch (Exception ex) { tcs.SetException(ex); } }, null);
             }
             catch (Exception ex) { tcs.TrySetException(ex); }
-        }));
+        });
+        Handed[job] = true;
+        marshaller.BeginInvoke(job);
+        HandOver();
         return tcs.Task;
+    }
+
+    // Jobs handed to AutoCAD's thread that have not run yet.
+    static readonly System.Collections.Concurrent.ConcurrentDictionary<Action, bool> Handed = new();
+
+    /// <summary>Once serve mode holds AutoCAD's thread, queues there each job handed to that thread
+    /// that has not run.</summary>
+    internal static void HandOver()
+    {
+        try { if (PluginRuntime.ServeQueue is { } queue) foreach (Action job in Handed.Keys) queue.Add(job); }
+        // Serve mode has ended: the thread's own loop runs the job.
+        catch (InvalidOperationException) { }
     }
 
     static object Describe(Document doc) =>

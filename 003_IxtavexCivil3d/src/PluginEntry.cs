@@ -44,6 +44,8 @@ public sealed class PluginEntry : IExtensionApplication
     public static void Serve()
     {
         var queue = PluginRuntime.ServeQueue = new BlockingCollection<Action>();
+        // What was handed to this thread before serve mode took it runs here first.
+        DrawingSession.HandOver();
         PluginLog.Info("serving on the command line");
         try { foreach (var job in queue.GetConsumingEnumerable()) job(); }
         finally { PluginRuntime.ServeQueue = null; }
