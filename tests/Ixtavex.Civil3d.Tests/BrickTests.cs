@@ -85,13 +85,16 @@ public class BrickTests(Host host) : IClassFixture<Host>
     public void ANetworksInvertsFallFromTheCoverAndAreReadInFeet()
     {
         var name = New();
-        var r = Run(Ground("EG", "0", "0") + Ring("basin", 0, 0, 30, 20) + $$"""
+        // flat, but falling 0.05 along x beyond y = 50
+        var r = Run(Ground("EG", "(j > 5 ? -0.05 : 0)", "0") + Ring("basin", 0, 0, 30, 20) + $$"""
             var made = {{Build("{'kind':'network','name':'Storm','surface':'EG','cover':2,'slope':0.01,'runs':[[[10,10],[50,10]]]}")}};
+            var steep = {{Build("{'kind':'network','surface':'EG','slope':0.01,'runs':[[[10,10],[50,10]],[[10,90],[50,90]]]}")}};
             var c = Catchment.Create("C1", CatchmentGroup.Create(CivilDoc, "Basins"), basin.ObjectId);
             ((Catchment)Transaction.GetObject(c, OpenMode.ForWrite)).DischargePoint = new Point3d(30, 0, 0);
-            return new { made, all = Networks(), pipes = PipeRuns("Storm"), structures = StructuresOf("Storm"), catchments = Catchments() };
+            return new { made, steep, all = Networks(), pipes = PipeRuns("Storm"), structures = StructuresOf("Storm"), catchments = Catchments() };
             """);
         Assert.Equal(1, (int)r["all"]![0]!["Pipes"]!);
+        Assert.Equal(0.05, (double)r["steep"]!["steepest"]!, 6);
         Assert.Equal(2, (int)r["all"]![0]!["Structures"]!);
         var pipe = r["pipes"]![0]!;
         // the centre starts cover plus half the outer height (0.35) below the rim and falls 0.01 over 40 m
@@ -203,6 +206,8 @@ public class BrickTests(Host host) : IClassFixture<Host>
              {'id':'EG','builder':'surface','points':[{{points}}]},
              {'id':'A1','builder':'alignment','points':[[5000,5000],[95000,5000],[95000,95000]],'radius':20000},
              {'id':'FG','builder':'profile','alignment':'A1','pvis':[[0,100000],[90000,103000],[150000,106000]]},
+             {'id':'PV','builder':'profile_view','alignment':'A1','at':[0,-50000]},
+             {'id':'SL','builder':'sample_lines','alignment':'A1','stations':[10000,50000]},
              {'id':'N1','builder':'pipe_network','surface':'EG'},
              {'id':'S1','builder':'pipe_structure','network':'N1','at':[10000,10000]},
              {'id':'S2','builder':'pipe_structure','network':'N1','at':[50000,10000],'type':'Gully'},
@@ -211,7 +216,7 @@ public class BrickTests(Host host) : IClassFixture<Host>
              {'id':'T1','builder':'text','at':[1000,2000],'text':'Outfall'}]}
             """));
         var made = first["made"]!.AsObject().ToDictionary(m => m.Key, m => (string)m.Value!);
-        Assert.Equal(["EG", "A1", "FG", "N1", "S1", "S3", "P1", "T1"], made.Keys);
+        Assert.Equal(["EG", "A1", "FG", "PV", "SL", "N1", "S1", "S3", "P1", "T1"], made.Keys);
         Assert.Equal("S2", (string)first["failed"]![0]!["id"]!);
         Assert.Contains("no Structure in parts list \"Standard\" matches \"Gully\"", (string)first["failed"]![0]!["error"]!);
         var read = host.Result("drawings");
@@ -232,9 +237,13 @@ public class BrickTests(Host host) : IClassFixture<Host>
         Assert.Equal(made["P1"], (string)second["made"]!["P1"]!);
         Assert.Equal(made["T1"], (string)second["made"]!["T1"]!);
         Assert.NotEqual(made["A1"], (string)second["made"]!["A1"]!);
-        Assert.Equal(["A1"], second["rebuilt"]!.AsArray().Select(i => (string)i!));
+        // what hung on A1 is made again on the new one, in the order it was made
+        Assert.Equal(["A1", "FG", "PV", "SL"], second["rebuilt"]!.AsArray().Select(i => (string)i!));
         Assert.Empty(second["failed"]!.AsArray());
         read = host.Result("drawings");
+        Assert.All(new[] { "FG", "PV", "SL" }, k => Assert.Null(read[made[k]]));
+        Assert.Equal(3, read[(string)second["made"]!["FG"]!]!["pvis"]!.AsArray().Count);
+        Assert.Equal(1, (int)Run("return FindAlignment(\"A1\").GetProfileIds().Count;"));
         Assert.Equal("Outlet", (string)read[made["T1"]]!["text"]!);
         Assert.Equal(4, read[(string)second["made"]!["A1"]!]!["points"]!.AsArray().Count);
         Assert.Null(read[made["A1"]]);
@@ -248,6 +257,32 @@ public class BrickTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void ADeleteTakesWhatHangsOnItToTheEndButNotWhatAnotherPrintNamedAlike()
+    {
+        var name = New();
+        string points = string.Join(",", Enumerable.Range(0, 121).Select(k => $"[{k / 11 * 10000},{k % 11 * 10000},100000]"));
+        var made = host.Result("print", J($$"""
+            {'objects':[
+             {'id':'EG','builder':'surface','points':[{{points}}]},
+             {'id':'N1','builder':'pipe_network','surface':'EG'},
+             {'id':'S1','builder':'pipe_structure','network':'N1','at':[10000,10000]},
+             {'id':'S2','builder':'pipe_structure','network':'N1','at':[50000,10000]},
+             {'id':'P1','builder':'pipe','network':'N1','from':'S1','to':'S2'},
+             {'id':'L1','builder':'label','target':'P1'},
+             {'id':'W1','builder':'pressure_network','surface':'EG'},
+             {'id':'F1','builder':'fitting','network':'W1','at':[20000,1000]}]}
+            """))["made"]!;
+        var again = host.Result("print", J("{'objects':[{'id':'S1','builder':'pipe_structure','network':'N1','at':[90000,90000]},{'id':'L2','builder':'label','target':'S1'}]," +
+            $"'known':{{'N1':'{made["N1"]}'}}}}"))["made"]!;
+        host.Result("print", J($"{{'deletes':[{{'handle':'{made["S1"]}'}}]}}"));
+        var read = host.Result("drawings").AsObject();
+        Assert.Equal([(string)made["S2"]!, (string)again["S1"]!, (string)again["L2"]!], read.Select(kv => kv.Key).Intersect(new[] { made["S2"], made["P1"], made["L1"], again["S1"], again["L2"] }.Select(h => (string)h!)));
+        host.Result("print", J($"{{'deletes':[{{'handle':'{made["EG"]}'}}]}}"));
+        Assert.Empty(host.Result("drawings").AsObject());
+        Close(name);
+    }
+
+    [Fact]
     public void BricksAreMillimetresInAnyDrawingUnits()
     {
         foreach (var (units, scale) in new[] { ("Meters", 0.001), ("Millimeters", 1.0) })
@@ -257,6 +292,8 @@ public class BrickTests(Host host) : IClassFixture<Host>
             var handle = (string)host.Result("print", J("{'objects':[{'id':'L1','builder':'line','line':[[0,0],[3000,4000]]}]}"))["made"]!["L1"]!;
             var end = Run($"var l = (Line)Transaction.GetObject(Database.GetObjectId(false, new Handle(0x{handle}), 0), OpenMode.ForRead); return new[] {{ l.EndPoint.X, l.EndPoint.Y }};");
             Assert.Equal([3000 * scale, 4000 * scale], end.AsArray().Select(v => (double)v!));
+            // the view follows what the print made
+            Assert.Equal([1500 * scale, 2000 * scale], Run("var c = Document.Editor.GetCurrentView().CenterPoint; return new[] { c.X, c.Y };").AsArray().Select(v => (double)v!));
             Assert.Equal([3000.0, 4000], host.Result("drawings")[handle]!["line"]![1]!.AsArray().Select(v => (double)v!));
             Close(name);
         }
@@ -286,6 +323,12 @@ public class BrickTests(Host host) : IClassFixture<Host>
         host.Result("print", J("{'objects':[{'id':'B1','builder':'polyline','points':[[0,0],[10000,0],[10000,5000]],'label':true}]}"));
         var kinds = Run("var kinds = new List<string>(); foreach (ObjectId id in (BlockTableRecord)Transaction.GetObject(Database.CurrentSpaceId, OpenMode.ForRead)) kinds.Add(Transaction.GetObject(id, OpenMode.ForRead).GetType().Name); return kinds;");
         Assert.Equal(["Polyline", "MText", "MText"], kinds.AsArray().Select(k => (string)k!));
+        // made again with a longer segment, it gets fresh labels; deleted, it takes them with it
+        var handle = (string)host.Result("drawings").AsObject().First().Key;
+        handle = (string)host.Result("print", J("{'objects':[{'id':'B1','handle':'" + handle + "','builder':'polyline','points':[[0,0],[12000,0]],'label':true}]}"))["made"]!["B1"]!;
+        Assert.Equal(["N 90°00'00\" E\\P12.000"], host.Result("drawings").AsObject().Select(kv => (string?)kv.Value!["text"]).OfType<string>());
+        host.Result("print", J($"{{'deletes':[{{'handle':'{handle}'}}]}}"));
+        Assert.Empty(host.Result("drawings").AsObject());
         Close(name);
     }
 }

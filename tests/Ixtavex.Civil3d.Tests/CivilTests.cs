@@ -48,6 +48,8 @@ public class CivilTests(Host host) : IClassFixture<Host>
         Assert.False((bool)host.Result("isModified", new() { ["name"] = name })["modified"]!);
         var handle = (string)host.Result("executeCode", new() { ["code"] = DrawPolyline })!;
         Assert.Matches("^[0-9A-F]+$", handle);
+        // the view follows what the script added
+        Assert.Equal([5.0, 2.5], host.Result("executeCode", new() { ["code"] = "var c = Document.Editor.GetCurrentView().CenterPoint; return new[] { c.X, c.Y };" }).AsArray().Select(v => (double)v!));
         Assert.True((bool)host.Result("isModified", new() { ["name"] = name })["modified"]!);
         Assert.Equal("CIVIL3D.COMPILATION_ERROR", Host.Code(host.Ask("executeCode", new() { ["code"] = "return Databse;" })));
         host.Result("closeDrawing", new() { ["name"] = name });
@@ -137,7 +139,10 @@ public class CivilTests(Host host) : IClassFixture<Host>
     public void ServeModeRunsTheSameJobsOnTheCommandLine()
     {
         var name = New();
-        host.Result("postCommand", new() { ["command"] = "IXTAVEXSERVE" });
+        // a request sent as serve mode starts is answered too
+        host.Send("postCommand", new() { ["command"] = "IXTAVEXSERVE" });
+        host.Send("listDrawings");
+        Assert.All(new[] { host.Read(), host.Read() }, r => Assert.NotNull(r["result"]));
         for (var i = 0; i < 50 && PluginRuntime.ServeQueue == null; i++) Thread.Sleep(100);
         try
         {
@@ -146,6 +151,20 @@ public class CivilTests(Host host) : IClassFixture<Host>
         }
         finally { PluginRuntime.ServeQueue?.CompleteAdding(); }
         for (var i = 0; i < 50 && PluginRuntime.ServeQueue != null; i++) Thread.Sleep(100);
+        host.Result("closeDrawing", new() { ["name"] = name });
+    }
+
+    [Fact]
+    public void AWriteQueuedBehindAScriptLogsItsWait()
+    {
+        var name = New();
+        host.Send("executeCode", new() { ["code"] = "var t = DateTime.Now; while ((DateTime.Now - t).TotalMilliseconds < 600) { } return 1;" });
+        Thread.Sleep(200);
+        host.Send("executeCode", new() { ["code"] = "return 2;", ["description"] = "queued behind" });
+        host.Read();
+        host.Read();
+        var line = File.ReadLines(Path.Combine(Host.Folder, "plugin.log")).Last(l => l.Contains("description=\"queued behind\""));
+        Assert.InRange(int.Parse(System.Text.RegularExpressions.Regex.Match(line, "waitMs=([0-9]+)").Groups[1].Value), 250, 5000);
         host.Result("closeDrawing", new() { ["name"] = name });
     }
 }

@@ -39,13 +39,25 @@ public sealed class Host : IDisposable
 
     public Host()
     {
+        // A request never answered fails its test rather than hanging it.
+        _client.ReceiveTimeout = 30000;
         _reader = new StreamReader(_client.GetStream());
         _writer = new StreamWriter(_client.GetStream()) { AutoFlush = true, NewLine = "\n" };
     }
 
     public JsonObject Ask(string method, JsonObject? parameters = null)
     {
+        Send(method, parameters);
+        return Read();
+    }
+
+    /// <summary>Sends a request without waiting for its answer.</summary>
+    public void Send(string method, JsonObject? parameters = null) =>
         _writer.WriteLine(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++_id, ["method"] = method, ["params"] = parameters ?? new JsonObject() }.ToJsonString());
+
+    /// <summary>The next answer, whichever request it is for.</summary>
+    public JsonObject Read()
+    {
         // Progress notifications, which carry no id, are passed over.
         JsonObject reply;
         do reply = JsonNode.Parse(_reader.ReadLine()!)!.AsObject(); while (reply["id"] is null);
