@@ -76,7 +76,7 @@ public partial class ScriptContext
             // Each that hung on the old object is made again in a step of its own, naming the new objects
             // where its brick named the old.
             var moved = new Dictionary<string, ObjectId>();
-            if (hanging.Count > 0) moved[Str(given, "handle")!] = Known[id];
+            if (hanging.Count > 0) moved[ByHandle(Str(given, "handle")!).Handle.ToString()] = Known[id];
             foreach (var (old, brick, named) in hanging)
             {
                 JsonElement b = brick is null ? default : JsonDocument.Parse(brick).RootElement;
@@ -112,13 +112,17 @@ public partial class ScriptContext
         return hung;
     }
 
-    /// <summary>Keeps on the object the brick it was made from, and, by id, the object each name in it stood for.</summary>
+    /// <summary>Keeps on the object the brick it was made from, and, by id, the object each name in it stood for;
+    /// a name this print does not know keeps what it stood for before.</summary>
     private void Keep(ObjectId at, JsonElement o)
     {
-        Put(Transaction.GetObject(at, OpenMode.ForRead), Mine, o.GetRawText());
-        Put(Transaction.GetObject(at, OpenMode.ForRead), Named, JsonSerializer.Serialize(o.EnumerateObject()
-            .Where(k => k.Name != "id" && k.Value.ValueKind == JsonValueKind.String && Known.ContainsKey(k.Value.GetString()!))
-            .Select(k => k.Value.GetString()!).Distinct().ToDictionary(n => n, n => Known[n].Handle.ToString())));
+        DBObject kept = Transaction.GetObject(at, OpenMode.ForRead);
+        Put(kept, Mine, o.GetRawText());
+        var named = Get(kept, Named) is string before ? JsonSerializer.Deserialize<Dictionary<string, string>>(before)! : new Dictionary<string, string>();
+        foreach (JsonProperty k in o.EnumerateObject())
+            if (k.Name != "id" && k.Value.ValueKind == JsonValueKind.String && Known.TryGetValue(k.Value.GetString()!, out ObjectId stood))
+                named[k.Value.GetString()!] = stood.Handle.ToString();
+        Put(kept, Named, JsonSerializer.Serialize(named));
     }
 
     // One step of a print in a transaction of its own: committed when it runs through, else undone and reported.

@@ -99,8 +99,9 @@ public static class DrawingSession
             if (!Handed.TryRemove(job, out _)) return;
             try
             {
-                // Runs the action inline when now is set, no drawing is open or serve mode holds the
-                // thread, because there is no document context to enter; otherwise it goes through
+                // Runs the action inline when now is set or no drawing is open, because there is
+                // no document context to enter, and when serve mode holds the thread, where work is
+                // done in place; otherwise it goes through
                 // ExecuteInApplicationContext. SetResult is not TrySetResult, so an action
                 // exception after completion cannot happen here.
                 if (now || acAppServ.DocumentManager.Count == 0 || PluginRuntime.ServeQueue != null) tcs.SetResult(action());

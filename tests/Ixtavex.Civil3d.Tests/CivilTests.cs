@@ -158,8 +158,8 @@ public class CivilTests(Host host) : IClassFixture<Host>
     public void AWriteQueuedBehindAScriptLogsItsWait()
     {
         var name = New();
-        host.Send("executeCode", new() { ["code"] = "var t = DateTime.Now; while ((DateTime.Now - t).TotalMilliseconds < 600) { } return 1;" });
-        Thread.Sleep(200);
+        host.Send("executeCode", new() { ["code"] = "var t = DateTime.Now; while ((DateTime.Now - t).TotalMilliseconds < 1500) { } return 1;" });
+        Thread.Sleep(800);
         host.Send("executeCode", new() { ["code"] = "return 2;", ["description"] = "queued behind" });
         host.Read();
         host.Read();
