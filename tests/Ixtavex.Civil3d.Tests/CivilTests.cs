@@ -139,10 +139,7 @@ public class CivilTests(Host host) : IClassFixture<Host>
     public void ServeModeRunsTheSameJobsOnTheCommandLine()
     {
         var name = New();
-        // a request sent as serve mode starts is answered too
-        host.Send("postCommand", new() { ["command"] = "IXTAVEXSERVE" });
-        host.Send("listDrawings");
-        Assert.All(new[] { host.Read(), host.Read() }, r => Assert.NotNull(r["result"]));
+        host.Result("postCommand", new() { ["command"] = "IXTAVEXSERVE" });
         for (var i = 0; i < 50 && PluginRuntime.ServeQueue == null; i++) Thread.Sleep(100);
         try
         {
@@ -155,16 +152,24 @@ public class CivilTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
-    public void AWriteQueuedBehindAScriptLogsItsWait()
+    public void AWriteHandedOnAsServeModeTakesTheThreadIsAnsweredAndLogsItsWait()
     {
         var name = New();
-        host.Send("executeCode", new() { ["code"] = "var t = DateTime.Now; while ((DateTime.Now - t).TotalMilliseconds < 1500) { } return 1;" });
+        host.Result("executeCode", new() { ["code"] = "return 0;" });
+        // the first script holds AutoCAD's thread, then takes it for serve mode, the second waiting for it
+        host.Send("executeCode", new() { ["code"] = "var t = DateTime.Now; while ((DateTime.Now - t).TotalMilliseconds < 1500) { } Ixtavex.Civil3d.PluginEntry.Serve(); return 1;" });
         Thread.Sleep(800);
         host.Send("executeCode", new() { ["code"] = "return 2;", ["description"] = "queued behind" });
-        host.Read();
-        host.Read();
+        try { Assert.Equal(2, (int)host.Read()["result"]!); }
+        finally
+        {
+            for (var i = 0; i < 50 && PluginRuntime.ServeQueue == null; i++) Thread.Sleep(100);
+            PluginRuntime.ServeQueue?.CompleteAdding();
+        }
+        Assert.Equal(1, (int)host.Read()["result"]!);
         var line = File.ReadLines(Path.Combine(Host.Folder, "plugin.log")).Last(l => l.Contains("description=\"queued behind\""));
         Assert.InRange(int.Parse(System.Text.RegularExpressions.Regex.Match(line, "waitMs=([0-9]+)").Groups[1].Value), 250, 5000);
+        for (var i = 0; i < 50 && PluginRuntime.ServeQueue != null; i++) Thread.Sleep(100);
         host.Result("closeDrawing", new() { ["name"] = name });
     }
 }
