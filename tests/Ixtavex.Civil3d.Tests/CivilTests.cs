@@ -48,6 +48,8 @@ public class CivilTests(Host host) : IClassFixture<Host>
         Assert.False((bool)host.Result("isModified", new() { ["name"] = name })["modified"]!);
         var handle = (string)host.Result("executeCode", new() { ["code"] = DrawPolyline })!;
         Assert.Matches("^[0-9A-F]+$", handle);
+        // the view follows what the script added
+        Assert.Equal([5.0, 2.5], host.Result("executeCode", new() { ["code"] = "var c = Document.Editor.GetCurrentView().CenterPoint; return new[] { c.X, c.Y };" }).AsArray().Select(v => (double)v!));
         Assert.True((bool)host.Result("isModified", new() { ["name"] = name })["modified"]!);
         Assert.Equal("CIVIL3D.COMPILATION_ERROR", Host.Code(host.Ask("executeCode", new() { ["code"] = "return Databse;" })));
         host.Result("closeDrawing", new() { ["name"] = name });
@@ -145,6 +147,28 @@ public class CivilTests(Host host) : IClassFixture<Host>
             Assert.Matches("^[0-9A-F]+$", (string)host.Result("executeCode", new() { ["code"] = DrawPolyline })!);
         }
         finally { PluginRuntime.ServeQueue?.CompleteAdding(); }
+        for (var i = 0; i < 50 && PluginRuntime.ServeQueue != null; i++) Thread.Sleep(100);
+        host.Result("closeDrawing", new() { ["name"] = name });
+    }
+
+    [Fact]
+    public void AWriteHandedOnAsServeModeTakesTheThreadIsAnsweredAndLogsItsWait()
+    {
+        var name = New();
+        host.Result("executeCode", new() { ["code"] = "return 0;" });
+        // the first script holds AutoCAD's thread, then takes it for serve mode, the second waiting for it
+        host.Send("executeCode", new() { ["code"] = "var t = DateTime.Now; while ((DateTime.Now - t).TotalMilliseconds < 1500) { } Ixtavex.Civil3d.PluginEntry.Serve(); return 1;" });
+        Thread.Sleep(800);
+        host.Send("executeCode", new() { ["code"] = "return 2;", ["description"] = "queued behind" });
+        try { Assert.Equal(2, (int)host.Read()["result"]!); }
+        finally
+        {
+            for (var i = 0; i < 50 && PluginRuntime.ServeQueue == null; i++) Thread.Sleep(100);
+            PluginRuntime.ServeQueue?.CompleteAdding();
+        }
+        Assert.Equal(1, (int)host.Read()["result"]!);
+        var line = File.ReadLines(Path.Combine(Host.Folder, "plugin.log")).Last(l => l.Contains("description=\"queued behind\""));
+        Assert.InRange(int.Parse(System.Text.RegularExpressions.Regex.Match(line, "waitMs=([0-9]+)").Groups[1].Value), 250, 5000);
         for (var i = 0; i < 50 && PluginRuntime.ServeQueue != null; i++) Thread.Sleep(100);
         host.Result("closeDrawing", new() { ["name"] = name });
     }
