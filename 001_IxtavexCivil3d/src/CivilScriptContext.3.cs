@@ -304,8 +304,9 @@ namespace Ixtavex.Civil3d
             grading.BreaklinesDefinition.AddStandardBreaklines(traced, MidOrdinate, 0, 0, 0);
             grading.BreaklinesDefinition.AddStandardBreaklines(daylight, MidOrdinate, 0, 0, 0);
             // For a closed line the boundary is the outer of the two loops: the traced line when
-            // grading inside, the daylight line when grading outside.
-            if (closed) grading.BoundariesDefinition.AddBoundaries(side == "inside" ? traced : daylight, MidOrdinate, Civiland.SurfaceBoundaryType.Outer, true);
+            // grading toward the loop's inside (inside, or left or right when that side faces it),
+            // the daylight line when grading away from it.
+            if (closed) grading.BoundariesDefinition.AddBoundaries(s == (area > 0 ? 1 : -1) ? traced : daylight, MidOrdinate, Civiland.SurfaceBoundaryType.Outer, true);
             // Keeps the report to twenty problems plus a count of the remainder. Success is judged
             // before truncation, and the count is still over zero after it.
             if (problems.Count > 20) problems = problems.Take(20).Append($"and {problems.Count - 20} more").ToList();

@@ -47,7 +47,7 @@ public partial class CivilScriptContext : ScriptContext
         // moved to the front, so those two take ports before the rest and the others get what is
         // left.
         if (pipes.Count > 2
-            && pipes.SelectMany(a => pipes.Select(b => (a, b)))
+            && pipes.SelectMany((a, i) => pipes.Skip(i + 1).Select(b => (a, b)))
                     .OrderByDescending(t => Math.Abs((t.a.EndPoint - t.a.StartPoint).GetAngleTo(t.b.EndPoint - t.b.StartPoint) - Math.PI / 2))
                     .First() is var skew)
             pipes = new List<PressurePipe> { skew.a, skew.b }.Concat(pipes.Where(p => !ReferenceEquals(p, skew.a) && !ReferenceEquals(p, skew.b))).ToList();

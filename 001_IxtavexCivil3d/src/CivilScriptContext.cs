@@ -65,7 +65,8 @@ namespace Ixtavex.Civil3d {
     }
 
     public object Build(string spec) {
-      JsonElement s = JsonDocument.Parse(spec).RootElement;
+      using JsonDocument parsed = JsonDocument.Parse(spec);
+      JsonElement s = parsed.RootElement;
       string kind = Str(s, "kind");
       switch (kind) {
         case "alignment": return BuildAlignment(s);

@@ -135,8 +135,8 @@ public static class DrawingSession
             path = doc.Name,
             active = doc == acAppServ.DocumentManager.MdiActiveDocument,
             readOnly = doc.IsReadOnly,
-            modified = doc == acAppServ.DocumentManager.MdiActiveDocument
-                       && Convert.ToInt16(acAppServ.GetSystemVariable("DBMOD")) != 0,
+            // A drawing whose DBMOD can't be read is reported as modified, the cautious answer.
+            modified = Dbmod.Read(doc) is not int dbmod || dbmod != 0,
         };
 
     // Paths compare ignoring case; names match by file name or full path.
@@ -360,6 +360,10 @@ public static class DrawingSession
         {
             Document doc = Find(name);
             string full = doc.Name;
+            // A never-saved drawing is rejected as Save rejects it, before CloseAndSave writes it
+            // to the current directory.
+            if (save && !Path.IsPathRooted(full))
+                throw new JsonRpcDispatchException("CIVIL3D.NEVER_SAVED", full + " has never been saved; ask the engineer where to save it.");
             // Pending work is settled before closing, so the document is not torn down
             // mid-command.
             CivilExecution.Settle();

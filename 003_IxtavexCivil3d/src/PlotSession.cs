@@ -133,11 +133,14 @@ public static class PlotSession
             Application.SetSystemVariable("BACKGROUNDPLOT", 0);
 
             PlotInfo info;
+            PlotSettings? settings = null;
+            try
+            {
             using (var tr = doc.Database.TransactionManager.StartOpenCloseTransaction())
             {
                 var layout = (Layout)tr.GetObject(
                     LayoutManager.Current.GetLayoutId(layoutName), OpenMode.ForRead);
-                var settings = new PlotSettings(layout.ModelType);
+                settings = new PlotSettings(layout.ModelType);
                 // The layout is opened for read and the copy is changed, so the layout's own page
                 // setup stays as it is.
                 settings.CopyFrom(layout);
@@ -179,9 +182,10 @@ public static class PlotSession
                 progress.OnEndPlot();
                 engine.EndPlot(null);
             }
-
-            // The override settings are disposed after the engine is done with them.
-            info.OverrideSettings.Dispose();
+            }
+            // The override settings are disposed after the engine is done with them, or when
+            // the plot fails.
+            finally { settings?.Dispose(); }
             return new { layout = layoutName, @out = outPath };
         }
     }

@@ -163,6 +163,25 @@ public class BrickTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void AFittingJoinsOnlyThePipesThatMeetIt()
+    {
+        var name = New();
+        var r = host.Result("print", J("""
+            {'objects':[
+             {'id':'EG','builder':'surface','points':[[0,0,100000],[50000,0,100000],[0,50000,100000],[50000,50000,100000]]},
+             {'id':'W1','builder':'pressure_network','surface':'EG'},
+             {'id':'P1','builder':'pressure_pipe','network':'W1','line':[[1000,1000],[10000,1000]],'bare':[false,false]},
+             {'id':'P2','builder':'pressure_pipe','network':'W1','line':[[1000,3000],[10000,3000]],'bare':[false,false]},
+             {'id':'P3','builder':'pressure_pipe','network':'W1','line':[[20000,20000],[30000,20000]],'bare':[false,false]},
+             {'id':'F1','builder':'fitting','network':'W1','type':'Elbow 90','at':[20000,20000]}]}
+            """));
+        Assert.Empty(r["failed"]!.AsArray());
+        var read = host.Result("drawings");
+        Assert.Equal([1000.0, 1000, 10000, 1000], read[(string)r["made"]!["P1"]!]!["line"]!.AsArray().SelectMany(p => p!.AsArray()).Select(v => (double)v!));
+        Close(name);
+    }
+
+    [Fact]
     public void APadIsGradedToTheGroundCheckedForSlopeAndMeasured()
     {
         var name = New();

@@ -70,6 +70,7 @@ public class CivilTests(Host host) : IClassFixture<Host>
     {
         var name = New();
         Assert.Equal("CIVIL3D.NEVER_SAVED", Host.Code(host.Ask("saveDrawing")));
+        Assert.Equal("CIVIL3D.NEVER_SAVED", Host.Code(host.Ask("closeDrawing", new() { ["name"] = name, ["save"] = true })));
         var path = Path.Combine(Host.Folder, "site.dwg");
         Assert.Equal("saveas", (string)host.Result("saveDrawing", new() { ["path"] = path })["savedBy"]!);
         Assert.True(File.Exists(path));
@@ -102,6 +103,7 @@ public class CivilTests(Host host) : IClassFixture<Host>
         host.Result("openDrawing", new() { ["path"] = path });
         host.Result("executeCode", new() { ["code"] = DrawPolyline });
         var other = New();
+        Assert.True((bool)host.Result("listDrawings").AsArray().Single(d => (string)d!["path"]! == path)!["modified"]!);
         host.Result("saveDrawing", new() { ["name"] = Path.GetFileName(path) });
         var listed = host.Result("listDrawings").AsArray();
         Assert.Contains(listed, d => (string)d!["name"]! == other && (bool)d["active"]!);
