@@ -64,7 +64,16 @@ public class PrintTests(Host host) : IClassFixture<Host>
         wall["revit_id"] = (string)Print(path, new JsonArray(wall.DeepClone()).ToJsonString())["made"]!["C1"]!;
         // Cells are column,row from 0; with two lines each way, 1,1 is the middle cell and 2,2 the top one at the end.
         wall["settings"]!["panels"] = new JsonObject { ["1,1"] = null, ["2,2"] = null };
+        Assert.Empty(Failed(Print(path, new JsonArray(wall.DeepClone()).ToJsonString())));
+        // Three equal columns merged in the middle row are one cell, named by its span.
+        wall["settings"]!["panels"] = new JsonObject { ["0-2,1"] = null };
+        Assert.Empty(Failed(Print(path, new JsonArray(wall.DeepClone()).ToJsonString())));
+        // The line already at 2000 mm stays; the one at 4000 mm moves to 5000 mm.
+        var verticals = $$"""var g = ((Wall)Doc.GetElement("{{wall["revit_id"]}}")).CurtainGrid; return string.Join(" ", g.GetVGridLineIds().Select(i => i.Value + "@" + Math.Round(((CurtainGridLine)Doc.GetElement(i)).FullCurve.GetEndPoint(0).X * 304.8)));""";
+        var ids = Uid(path, verticals).Split(' ').Select(v => v.Split('@')[0]).ToArray();
+        wall["settings"]!["verticals"] = new JsonArray(2000, 5000);
         Assert.Empty(Failed(Print(path, new JsonArray(wall).ToJsonString())));
+        Assert.Equal($"{ids[0]}@2000 {ids[1]}@5000", Uid(path, verticals));
         host.Result("closeDocument", new() { ["path"] = path });
     }
 
