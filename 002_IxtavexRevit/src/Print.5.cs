@@ -82,10 +82,9 @@ public static partial class Print
     {
         int Rank(Element e) => Array.IndexOf(Cuts, e.Category?.BuiltInCategory ?? BuiltInCategory.INVALID);
         var (a, b) = (Rank(x), Rank(y));
-        // True only when both elements are ranked with different ranks, both are valid rebar
-        // hosts, they are joined, and the later-ranked one is cutting the earlier one.
+        // True only when both elements are ranked with different ranks, they are joined, and the
+        // later-ranked one is cutting the earlier one.
         return a >= 0 && b >= 0 && a != b
-            && RebarHostData.IsValidHost(x) && RebarHostData.IsValidHost(y)
             && JoinGeometryUtils.AreElementsJoined(doc, x, y)
             && JoinGeometryUtils.IsCuttingElementInJoin(doc, a < b ? y : x, a < b ? x : y);
     }

@@ -168,10 +168,10 @@ public static partial class Print
                 ? Line.CreateBound(nw, l.GetEndPoint(1)) : Line.CreateBound(l.GetEndPoint(0), nw);
         }
         doc.Regenerate();
-        // Each leg must end on its two path points. Even-numbered legs must start on the earlier
-        // point, and odd-numbered legs must end on it.
-        return legs.Select((m, i) => (Axis(m), i)).All(m => m.Item1.GetEndPoint(m.i % 2).AprXyz(path[m.i])
-            && m.Item1.GetEndPoint(1 - m.i % 2).AprXyz(path[m.i + 1]));
+        // Each leg must end on its two path points: every leg is drawn along the path, so it starts
+        // on the earlier point and ends on the later one.
+        return legs.Select((m, i) => (Axis(m), i)).All(m => m.Item1.GetEndPoint(0).AprXyz(path[m.i])
+            && m.Item1.GetEndPoint(1).AprXyz(path[m.i + 1]));
     }
 
     // named runs by their written system, before the walk; the factory only writes the graph

@@ -29,7 +29,8 @@ namespace Autodesk.Revit.DB.Structure
         readonly Element host;
         RebarHostData(Element h) { host = h; }
         static readonly BuiltInParameter[] Faces = { BuiltInParameter.CLEAR_COVER_TOP, BuiltInParameter.CLEAR_COVER_BOTTOM, BuiltInParameter.CLEAR_COVER_OTHER };
-        public static bool IsValidHost(Element e) => e is HostObject or Architecture.StairsRun or Architecture.StairsLanding or WallFoundation || e is FamilyInstance { StructuralType: not StructuralType.NonStructural };
+        /// Roofs and ceilings take no rebar.
+        public static bool IsValidHost(Element e) => e is HostObject and not RoofBase and not Ceiling or Architecture.StairsRun or Architecture.StairsLanding or WallFoundation || e is FamilyInstance { StructuralType: not StructuralType.NonStructural };
         public static RebarHostData GetRebarHostData(Element host) => IsValidHost(host) ? new RebarHostData(host) : null;
         /// The cover type when every face has the same one.
         public RebarCoverType GetCommonCoverType() => Faces.Select(f => host.get_Parameter(f)?.AsElementId()).Distinct().ToList() is { Count: 1 } one ? host.Document.GetElement(one[0]) as RebarCoverType : null;

@@ -57,6 +57,75 @@ public class PrintTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void ARoofJoinedToAWallCutsIt()
+    {
+        var path = host.Project();
+        var known = Known(path);
+        known["L2"] = Uid(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == \"Level 2\").UniqueId;");
+        var made = host.Result("print", new()
+        {
+            ["path"] = path,
+            ["known"] = known,
+            ["objects"] = JsonNode.Parse($$$"""
+                [{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}},
+                 {"id":"R1","order":2,"builder":"outline","type":"Basic Roof: Generic - 400mm","level":"L2","outline":[[0,-1000],[6000,-1000],[6000,4000],[0,4000]]}]
+                """),
+            // Joined with the wall first, which makes the wall the cutting one; roofs come before walls in the cut order.
+            ["joins"] = JsonNode.Parse("""[["W1","R1"]]"""),
+        })["made"]!;
+        Assert.Equal("True True", Uid(path, $$"""var w = Doc.GetElement("{{made["W1"]}}"); var r = Doc.GetElement("{{made["R1"]}}"); return JoinGeometryUtils.AreElementsJoined(Doc, w, r) + " " + JoinGeometryUtils.IsCuttingElementInJoin(Doc, r, w);"""));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void ARunOfTwoLegsIsMovedInPlace()
+    {
+        var path = host.Project();
+        // Two ducts along X then Y at 2.8 m, drawn along the run, and a bend between them.
+        var ids = host.Result("executeCode", new()
+        {
+            ["path"] = path,
+            ["code"] = """
+                using Autodesk.Revit.DB.Mechanical;
+                var mm = 1 / 304.8;
+                XYZ P(double x, double y) => new XYZ(x * mm, y * mm, 2800 * mm);
+                var level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == "Level 1").Id;
+                var bend = new FilteredElementCollector(Doc).OfClass(typeof(FamilySymbol)).First(s => s.Name == "W310X60").Id;
+                var duct = new FilteredElementCollector(Doc).OfClass(typeof(DuctType)).Cast<DuctType>().First();
+                var air = new FilteredElementCollector(Doc).OfClass(typeof(MechanicalSystemType)).First().Id;
+                var t = new Transaction(Doc, "run"); t.Start();
+                duct.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Elbows, new RoutingPreferenceRule(bend, "bend"), 0);
+                var a = Duct.Create(Doc, air, duct.Id, level, P(0, 0), P(4000, 0));
+                var b = Duct.Create(Doc, air, duct.Id, level, P(4000, 0), P(4000, 3000));
+                Connector At(Duct d) => d.ConnectorManager.Connectors.Cast<Connector>().First(k => k.Origin.IsAlmostEqualTo(P(4000, 0)));
+                var e = Doc.Create.NewElbowFitting(At(a), At(b));
+                t.Commit();
+                return new[] { a.UniqueId, b.UniqueId, e.UniqueId };
+                """,
+        }).AsArray().Select(n => (string)n!).ToArray();
+        var known = Known(path);
+        (known["A"], known["B"], known["E"]) = (ids[0], ids[1], ids[2]);
+        // The stand-in's boxes make the legs and the bend overlap at the corner, so the run accepts its own pieces.
+        var reply = host.Result("print", new()
+        {
+            ["path"] = path,
+            ["known"] = known,
+            ["pieces"] = new JsonObject { [ids[0]] = new JsonArray(ids[1], ids[2]) },
+            ["objects"] = JsonNode.Parse($$$"""
+                [{"id":"R1","order":1,"builder":"run","revit_id":"{{{ids[0]}}}","in_place":true,"type":"Rectangular Duct: Default","level":"L1","size":"400x200","system":"Supply Air",
+                  "path":[[1000,1000,2800],[5000,1000,2800],[5000,4000,2800]],"accepts":{"A":"its leg","B":"its leg","E":"its bend"}}]
+                """),
+        });
+        Assert.Equal(ids[0], (string)reply["made"]!["R1"]!);
+        Assert.Empty(reply["rebuilt"]!.AsArray());
+        Assert.Equal("1000,1000 5000,1000 5000,1000 5000,4000", Uid(path, $$"""
+            return string.Join(" ", new[] { "{{ids[0]}}", "{{ids[1]}}" }.Select(u => ((LocationCurve)Doc.GetElement(u).Location).Curve)
+                .SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).Select(p => $"{Math.Round(p.X * 304.8)},{Math.Round(p.Y * 304.8)}"));
+            """));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
     public void CurtainPanelsAreNamedByTheirCells()
     {
         var path = host.Project();
