@@ -116,7 +116,7 @@ public static partial class Print
     private static bool Resketch(Ctx c, JsonObject o, Element e)
     {
         var doc = c.Doc;
-        var scope = new SketchEditScope(doc, "Ixtavex print outline");
+        using var scope = new SketchEditScope(doc, "Ixtavex print outline");
         Sketch keeper;
         // Returning false sends the element to be rebuilt instead.
         if (!scope.IsSketchEditingSupportedForSketchBasedElement(e.Id)

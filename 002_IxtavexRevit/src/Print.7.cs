@@ -113,8 +113,8 @@ public static partial class Print
         MEPCurve cut = Break(doc, main, at);
         MEPCurve down, up;
         // The half whose midpoint lies on the side the branch points toward (d) becomes down.
-        if ((((LocationCurve)main.Location).Curve.Evaluate(0.5, true) - at).DotProduct(d) > 0) { down = cut; up = main; }
-        else { down = main; up = cut; }
+        if ((((LocationCurve)main.Location).Curve.Evaluate(0.5, true) - at).DotProduct(d) > 0) { down = main; up = cut; }
+        else { down = cut; up = main; }
         var type = (MEPCurveType)doc.GetElement(main.GetTypeId());
         (double width, double height, bool round) = SizeOf(Route.EndOf(main, at));
         FamilyInstance? wye = null;

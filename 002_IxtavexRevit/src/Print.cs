@@ -362,7 +362,8 @@ public static partial class Print
             // The given objects and their pieces are never walked into or reported.
             foreach (Element n in Joined(e).Where(n => !file.Contains(n.UniqueId) && !seen.Contains(n.Id)))
             {
-                if (!PartOf(n, e))
+                // An element joined to more than one walked element is reported once.
+                if (!PartOf(n, e) && found.All(f => f.E.Id != n.Id))
                 {
                     found.Add((n, At(n)));
                 }
