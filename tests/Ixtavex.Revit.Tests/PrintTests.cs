@@ -57,6 +57,75 @@ public class PrintTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void ARoofJoinedToAWallCutsIt()
+    {
+        var path = host.Project();
+        var known = Known(path);
+        known["L2"] = Uid(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == \"Level 2\").UniqueId;");
+        var made = host.Result("print", new()
+        {
+            ["path"] = path,
+            ["known"] = known,
+            ["objects"] = JsonNode.Parse($$$"""
+                [{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}},
+                 {"id":"R1","order":2,"builder":"outline","type":"Basic Roof: Generic - 400mm","level":"L2","outline":[[0,-1000],[6000,-1000],[6000,4000],[0,4000]]}]
+                """),
+            // Joined with the wall first, which makes the wall the cutting one; roofs come before walls in the cut order.
+            ["joins"] = JsonNode.Parse("""[["W1","R1"]]"""),
+        })["made"]!;
+        Assert.Equal("True True", Uid(path, $$"""var w = Doc.GetElement("{{made["W1"]}}"); var r = Doc.GetElement("{{made["R1"]}}"); return JoinGeometryUtils.AreElementsJoined(Doc, w, r) + " " + JoinGeometryUtils.IsCuttingElementInJoin(Doc, r, w);"""));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void ARunOfTwoLegsIsMovedInPlace()
+    {
+        var path = host.Project();
+        // Two ducts along X then Y at 2.8 m, drawn along the run, and a bend between them.
+        var ids = host.Result("executeCode", new()
+        {
+            ["path"] = path,
+            ["code"] = """
+                using Autodesk.Revit.DB.Mechanical;
+                var mm = 1 / 304.8;
+                XYZ P(double x, double y) => new XYZ(x * mm, y * mm, 2800 * mm);
+                var level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == "Level 1").Id;
+                var bend = new FilteredElementCollector(Doc).OfClass(typeof(FamilySymbol)).First(s => s.Name == "W310X60").Id;
+                var duct = new FilteredElementCollector(Doc).OfClass(typeof(DuctType)).Cast<DuctType>().First();
+                var air = new FilteredElementCollector(Doc).OfClass(typeof(MechanicalSystemType)).First().Id;
+                var t = new Transaction(Doc, "run"); t.Start();
+                duct.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Elbows, new RoutingPreferenceRule(bend, "bend"), 0);
+                var a = Duct.Create(Doc, air, duct.Id, level, P(0, 0), P(4000, 0));
+                var b = Duct.Create(Doc, air, duct.Id, level, P(4000, 0), P(4000, 3000));
+                Connector At(Duct d) => d.ConnectorManager.Connectors.Cast<Connector>().First(k => k.Origin.IsAlmostEqualTo(P(4000, 0)));
+                var e = Doc.Create.NewElbowFitting(At(a), At(b));
+                t.Commit();
+                return new[] { a.UniqueId, b.UniqueId, e.UniqueId };
+                """,
+        }).AsArray().Select(n => (string)n!).ToArray();
+        var known = Known(path);
+        (known["A"], known["B"], known["E"]) = (ids[0], ids[1], ids[2]);
+        // The stand-in's boxes make the legs and the bend overlap at the corner, so the run accepts its own pieces.
+        var reply = host.Result("print", new()
+        {
+            ["path"] = path,
+            ["known"] = known,
+            ["pieces"] = new JsonObject { [ids[0]] = new JsonArray(ids[1], ids[2]) },
+            ["objects"] = JsonNode.Parse($$$"""
+                [{"id":"R1","order":1,"builder":"run","revit_id":"{{{ids[0]}}}","in_place":true,"type":"Rectangular Duct: Default","level":"L1","size":"400x200","system":"Supply Air",
+                  "path":[[1000,1000,2800],[5000,1000,2800],[5000,4000,2800]],"accepts":{"A":"its leg","B":"its leg","E":"its bend"}}]
+                """),
+        });
+        Assert.Equal(ids[0], (string)reply["made"]!["R1"]!);
+        Assert.Empty(reply["rebuilt"]!.AsArray());
+        Assert.Equal("1000,1000 5000,1000 5000,1000 5000,4000", Uid(path, $$"""
+            return string.Join(" ", new[] { "{{ids[0]}}", "{{ids[1]}}" }.Select(u => ((LocationCurve)Doc.GetElement(u).Location).Curve)
+                .SelectMany(c => new[] { c.GetEndPoint(0), c.GetEndPoint(1) }).Select(p => $"{Math.Round(p.X * 304.8)},{Math.Round(p.Y * 304.8)}"));
+            """));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
     public void CurtainPanelsAreNamedByTheirCells()
     {
         var path = host.Project();
@@ -64,7 +133,16 @@ public class PrintTests(Host host) : IClassFixture<Host>
         wall["revit_id"] = (string)Print(path, new JsonArray(wall.DeepClone()).ToJsonString())["made"]!["C1"]!;
         // Cells are column,row from 0; with two lines each way, 1,1 is the middle cell and 2,2 the top one at the end.
         wall["settings"]!["panels"] = new JsonObject { ["1,1"] = null, ["2,2"] = null };
+        Assert.Empty(Failed(Print(path, new JsonArray(wall.DeepClone()).ToJsonString())));
+        // Three equal columns merged in the middle row are one cell, named by its span.
+        wall["settings"]!["panels"] = new JsonObject { ["0-2,1"] = null };
+        Assert.Empty(Failed(Print(path, new JsonArray(wall.DeepClone()).ToJsonString())));
+        // The line already at 2000 mm stays; the one at 4000 mm moves to 5000 mm.
+        var verticals = $$"""var g = ((Wall)Doc.GetElement("{{wall["revit_id"]}}")).CurtainGrid; return string.Join(" ", g.GetVGridLineIds().Select(i => i.Value + "@" + Math.Round(((CurtainGridLine)Doc.GetElement(i)).FullCurve.GetEndPoint(0).X * 304.8)));""";
+        var ids = Uid(path, verticals).Split(' ').Select(v => v.Split('@')[0]).ToArray();
+        wall["settings"]!["verticals"] = new JsonArray(2000, 5000);
         Assert.Empty(Failed(Print(path, new JsonArray(wall).ToJsonString())));
+        Assert.Equal($"{ids[0]}@2000 {ids[1]}@5000", Uid(path, verticals));
         host.Result("closeDocument", new() { ["path"] = path });
     }
 
