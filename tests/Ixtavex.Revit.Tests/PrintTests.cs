@@ -167,4 +167,16 @@ public class PrintTests(Host host) : IClassFixture<Host>
         Assert.Equal("3000", Uid(path, $$$"""return Math.Round(((Level)Doc.GetElement("{{{roof}}}")).Elevation * 304.8, 6).ToString();"""));
         host.Result("closeDocument", new() { ["path"] = path });
     }
+
+    [Fact]
+    public void SetupMovesTheSurveyPointAndLeavesTheProjectBasePoint()
+    {
+        var path = host.Project();
+        host.Result("print", new() { ["path"] = path, ["objects"] = new JsonArray(), ["setup"] = JsonNode.Parse("""{"survey_point":{"x":1000,"y":2000,"elevation":50}}""") });
+        Assert.Equal("1000 2000 50 / 0 0 0", Uid(path, """
+            string At(BasePoint p) => string.Join(" ", new[] { BuiltInParameter.BASEPOINT_EASTWEST_PARAM, BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM, BuiltInParameter.BASEPOINT_ELEVATION_PARAM }.Select(b => Math.Round(p.get_Parameter(b).AsDouble() * 304.8, 6)));
+            return At(BasePoint.GetSurveyPoint(Doc)) + " / " + At(BasePoint.GetProjectBasePoint(Doc));
+            """));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
 }
