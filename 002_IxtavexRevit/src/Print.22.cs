@@ -31,7 +31,9 @@ public static partial class Print
             var lines = new Dictionary<ElementId, Curve>(c.Lines);
             c.Load(p?["families"], failed);
 
-            foreach (var e in deletes.Where(y => y is not Opening))
+            // Each is fetched again by the id it had before any delete: a rollback leaves the handles it touched
+            // stale, and one taken down with an earlier delete is gone already.
+            foreach (var e in deletes.Where(y => y is not Opening).Select(y => y.Id).ToList().Select(doc.GetElement).OfType<Element>())
             {
                 // Each delete gets its own subtransaction, so one refusal rolls back only that
                 // element and the print goes on.

@@ -179,4 +179,20 @@ public class PrintTests(Host host) : IClassFixture<Host>
             """));
         host.Result("closeDocument", new() { ["path"] = path });
     }
+
+    [Fact]
+    public void AWallDeletedWithItsDoorTakesTheListedDoorWithoutAFailure()
+    {
+        var path = host.Project();
+        var made = Print(path, $$$"""
+            [{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}},
+             {"id":"D1","order":2,"builder":"hosted","type":"M_Single-Flush: 0915 x 2134mm","level":"L1","host":"W1","at":[3000,0]}]
+            """)["made"]!.AsObject();
+        Assert.Equal(1, Count(path, "Doors"));
+        var gone = Print(path, "[]", deletes: [new JsonObject { ["revit_id"] = (string)made["W1"]! }, new JsonObject { ["revit_id"] = (string)made["D1"]! }]);
+        Assert.Empty(Failed(gone));
+        Assert.Equal(0, Count(path, "Walls"));
+        Assert.Equal(0, Count(path, "Doors"));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
 }
