@@ -87,8 +87,8 @@ public static partial class Print
                     }
                     ReferencePlane minus, plus;
                     // A line-based box takes its X extent from the template's outermost end
-                    // planes. Its width is then laid across Y from size[0], and size[1] is not
-                    // read.
+                    // planes. Its width is then laid across Y from size[0], and its height is
+                    // size[1].
                     if (!line) (minus, plus) = Pair(XYZ.BasisX, size[0] / 2, "Width");
                     else { minus = ends[0]; plus = ends.Last(); }
                     (ReferencePlane near, ReferencePlane far) = Pair(XYZ.BasisY, (line ? size[0] : size[1]) / 2, line ? "Width" : "Depth");
@@ -99,8 +99,9 @@ public static partial class Print
                     var profiles = new CurveArrArray(); profiles.Append(profile);
                     // A negative height flips the sketch plane so the box extrudes downward. The
                     // extrusion depth and Height always take the absolute value.
-                    var extrusion = fam.FamilyCreate.NewExtrusion(true, profiles, SketchPlane.Create(fam, Plane.CreateByNormalAndOrigin(size[2] < 0 ? -XYZ.BasisZ : XYZ.BasisZ, XYZ.Zero)), Math.Abs(size[2]));
-                    m.AssociateElementParameterToFamilyParameter(extrusion.get_Parameter(BuiltInParameter.EXTRUSION_END_PARAM), Have("Height", Math.Abs(size[2])));
+                    double height = size[line ? 1 : 2];
+                    var extrusion = fam.FamilyCreate.NewExtrusion(true, profiles, SketchPlane.Create(fam, Plane.CreateByNormalAndOrigin(height < 0 ? -XYZ.BasisZ : XYZ.BasisZ, XYZ.Zero)), Math.Abs(height));
+                    m.AssociateElementParameterToFamilyParameter(extrusion.get_Parameter(BuiltInParameter.EXTRUSION_END_PARAM), Have("Height", Math.Abs(height)));
                     // Regenerate so the extrusion's faces carry references for the alignments
                     // below.
                     fam.Regenerate();
@@ -129,7 +130,7 @@ public static partial class Print
                         Reference cap = bar.get_Geometry(new Options { ComputeReferences = true }).OfType<Solid>().SelectMany(s => s.Faces.OfType<PlanarFace>()).First(f => f.FaceNormal.IsAlmostEqualTo(dir)).Reference;
                         Element several = (conductor["domain"]?.GetValue<string>() == "duct" ? ConnectorElement.CreateDuctConnector(fam, Classed<DuctSystemType>(conductor["system"]?.GetValue<string>() ?? "", DuctSystemType.OtherAir), ConnectorProfileType.Round, cap)
                                                                                              : ConnectorElement.CreatePipeConnector(fam, Classed<PipeSystemType>(conductor["system"]?.GetValue<string>() ?? "", PipeSystemType.OtherPipe), cap));
-                        several.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DIAMETER_PARAM).Set(r);
+                        several.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DIAMETER_PARAM).Set(2 * r);
                     }
                     // The transaction is committed before saving, since a document cannot be saved
                     // while a transaction is open.

@@ -211,7 +211,7 @@ public class Document
             family ??= Add(new Family { Name = fam, PlacementType = source.OwnerFamily.PlacementType }, bic);
             var pipes = source.Elements.Values.OfType<ConnectorElement>().ToList();
             foreach (var t in source.FamilyManager.Types.Where(t => !Elements.Values.OfType<FamilySymbol>().Any(s => s.FamilyId == family.Id && s.Name == t.Name)))
-                Add(new FamilySymbol { Name = t.Name, FamilyId = family.Id, Size = t.Size(), Pipes = pipes.Select((c, i) => new Connector(null, i, c.Domain) { At = c.At, Out = c.Out, R = c.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DIAMETER_PARAM)?.AsDouble() ?? 0.25 }).ToList() }, bic);
+                Add(new FamilySymbol { Name = t.Name, FamilyId = family.Id, Size = t.Size(), Pipes = pipes.Select((c, i) => new Connector(null, i, c.Domain) { At = c.At, Out = c.Out, R = c.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DIAMETER_PARAM)?.AsDouble() / 2 ?? 0.25 }).ToList() }, bic);
         }
         else if (File.Exists(path) && family is null)
         {

@@ -195,4 +195,33 @@ public class PrintTests(Host host) : IClassFixture<Host>
         Assert.Equal(0, Count(path, "Doors"));
         host.Result("closeDocument", new() { ["path"] = path });
     }
+
+    [Fact]
+    public void AFamilyBoxIsMadeLineBasedFromWidthAndHeightWithItsConnectorsAtTheirSize()
+    {
+        // The box is drawn from Revit's family template, looked for where Revit installs them.
+        var templates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "RVT 2026", "Family Templates");
+        Directory.CreateDirectory(templates);
+        File.WriteAllText(Path.Combine(templates, "Generic Model line based.rft"), "");
+        var path = host.Project();
+        var reply = host.Result("print", new()
+        {
+            ["path"] = path,
+            ["objects"] = new JsonArray(),
+            ["families"] = JsonNode.Parse("""{"Fan: 300":{"line":true,"size":[300,200],"category":"OST_GenericModel","connectors":[{"at":[0,0,200],"dir":[0,0,1],"size":100}]}}"""),
+        });
+        Assert.Empty(reply["failed"]!.AsArray());
+        // Placed, the box stands 200 mm high and its connector is 100 mm across.
+        Assert.Equal("200 100", Uid(path, """
+            var s = new FilteredElementCollector(Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Single(s => s.Family.Name == "Fan");
+            return Transact("place", () =>
+            {
+                s.Activate();
+                var f = Doc.Create.NewFamilyInstance(XYZ.Zero, s, new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().First(), Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                var b = f.get_BoundingBox(null);
+                return Math.Round((b.Max.Z - b.Min.Z) * 304.8, 6) + " " + Math.Round(f.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Single().Radius * 2 * 304.8, 6);
+            });
+            """));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
 }
