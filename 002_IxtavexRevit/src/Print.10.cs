@@ -89,8 +89,9 @@ public static partial class Print
                                   from b in Bodies((Document)l.GetLinkDocument()!, l.GetTotalTransform())
                                   select b;
         List<Body> all = Bodies(doc, Transform.Identity).Concat(links).ToList();
-        List<Body> built = all.Where(b => whose.ContainsKey(b.E.Id)).ToList();
-        var connected = Connected(all.Where(b => !whose.ContainsKey(b.E.Id)).Select(b => b.E));
+        // Only this document's elements are built here: a linked one may carry the same id number.
+        List<Body> built = all.Where(b => b.E.Document.Equals(doc) && whose.ContainsKey(b.E.Id)).ToList();
+        var connected = Connected(all.Where(b => !built.Contains(b)).Select(b => b.E));
         foreach (Body m in built)
         {
             JsonObject o = whose[m.E.Id];
@@ -118,8 +119,8 @@ public static partial class Print
                 (string, string) pair = (id, $"{x.File} {Query.Id(x.E.Id)}");
                 // A pair is reported once. An overlap is allowed when either side accepts the
                 // other. Ceilings, roofs and walls are never checked.
-                if (found.ContainsKey(pair) || ok.Any(a => ReferenceEquals(a.E, x.E))
-                    || whose.TryGetValue(x.E.Id, out JsonObject? fixture) && Why(fixture, id)
+                if (found.ContainsKey(pair) || ok.Any(a => a.E.Id == x.E.Id && a.E.Document.Equals(x.E.Document))
+                    || x.E.Document.Equals(doc) && whose.TryGetValue(x.E.Id, out JsonObject? fixture) && Why(fixture, id)
                     || x.E.Category.BuiltInCategory is BuiltInCategory.OST_Ceilings
                         or BuiltInCategory.OST_Roofs or BuiltInCategory.OST_Walls) continue;
                 // An upright run that passes through a floor is not checked
@@ -192,7 +193,8 @@ public static partial class Print
         return null;
     }
 
-    static double InWalls(IEnumerable<Body> walls, Line line) => Inside(walls.SelectMany(w => Solids(w.E.get_Geometry(new Options()))), line);
+    static double InWalls(IEnumerable<Body> walls, Line line) => Inside(walls.SelectMany(w => Solids(w.E.get_Geometry(new Options()))
+        .Select(s => SolidUtils.CreateTransformed(s, w.T))), line);
 
     // The length of the curve, in feet, that lies inside any of the solids.
     // A gap shorter than bridge between two pieces counts as inside.
@@ -202,8 +204,8 @@ public static partial class Print
         foreach ((double lo, double hi) in solids.Select(s => s.IntersectWithCurve(k,
                 new SolidCurveIntersectionOptions()))
             .SelectMany(a => Enumerable.Range(0, a.SegmentCount).Select(a.GetCurveSegment))
-            .Select(s => (s.GetEndPoint(0).DistanceTo(k.GetEndPoint(0)) / k.Length,
-                s.GetEndPoint(1).DistanceTo(k.GetEndPoint(0)) / k.Length))
+            .Select(s => (k.ComputeNormalizedParameter(k.Project(s.GetEndPoint(0)).Parameter),
+                k.ComputeNormalizedParameter(k.Project(s.GetEndPoint(1)).Parameter)))
             .Select(t => (Math.Min(t.Item1, t.Item2), Math.Max(t.Item1, t.Item2))).OrderBy(t => t.Item1))
         {
             // Intervals are fractions of the curve from its start, sorted by start; reached is the

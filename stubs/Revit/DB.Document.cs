@@ -376,6 +376,8 @@ public class RevitLinkInstance : Element
     public Document GetLinkDocument()
         => Document.GetElement(TypeId) is RevitLinkType { Loaded: true } t ? Document.App.Docs.FirstOrDefault(d => d.IsLinked && Application.Same(d.PathName, t.File)) ?? Document.App.Link(t.File) : null;
     public Transform GetTotalTransform() => new(Placement);
+    /// Moving or turning a placed link moves the linked model with it.
+    internal override void Moved(Transform t, XYZ by) { Placement = t.Multiply(Placement); base.Moved(t, by); }
     public static RevitLinkInstance Create(Document document, ElementId revitLinkTypeId)
         => document.Add(new RevitLinkInstance { TypeId = revitLinkTypeId, Name = document.GetElement(revitLinkTypeId)?.Name ?? "" }, BuiltInCategory.OST_RvtLinks);
 }

@@ -224,4 +224,59 @@ public class PrintTests(Host host) : IClassFixture<Host>
             """));
         host.Result("closeDocument", new() { ["path"] = path });
     }
+
+    [Fact]
+    public void LinkedWallsAreTakenWhereTheLinkPlacesThemAndNeverForWhatThePrintBuilt()
+    {
+        // A linked model of four parallel walls, 1 m apart along y.
+        var link = host.Project();
+        Print(link, "[" + string.Join(",", Enumerable.Range(0, 4).Select(i => $$$"""{"id":"W{{{i}}}","order":{{{i}}},"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,{{{1000 * i}}}],[6000,{{{1000 * i}}}]],"settings":{"height":3000}}""")) + "]");
+        var walls = Uid(link, "return string.Join(\" \", new FilteredElementCollector(Doc).OfClass(typeof(Wall)).Select(w => w.Id.Value));").Split(' ');
+        host.Result("saveDocument", new() { ["path"] = link });
+        host.Result("closeDocument", new() { ["path"] = link });
+        string Linked(double y)
+        {
+            var path = host.Project();
+            Uid(path, $$$"""
+                return Transact("link", () => { var i = RevitLinkInstance.Create(Doc, RevitLinkType.Create(Doc, ModelPathUtils.ConvertUserVisiblePathToModelPath(@"{{{link}}}"), new RevitLinkOptions(false)).ElementId);
+                    ElementTransformUtils.MoveElement(Doc, i.Id, new XYZ(0, {{{y}}} / 304.8, 0)); return i.UniqueId; });
+                """);
+            return path;
+        }
+        string Duct(double[][] at, bool drain) => $$$"""[{"id":"R1","order":1,"builder":"run","type":"Rectangular Duct: Default","level":"L1","size":"100","system":"Supply Air","drain":{{{(drain ? "true" : "false")}}},"path":{{{System.Text.Json.JsonSerializer.Serialize(at)}}}}]""";
+
+        // Moved 5 m along y, the link's wall W2 stands at y 7000: a drain inside it is in a wall, one at y 2000 is not.
+        var moved = Linked(5000);
+        Assert.True(Print(moved, Duct([[1000, 7000, 500], [5000, 7000, 500]], true))["made"]!.AsObject().ContainsKey("R1"));
+        var above = host.Ask("print", new() { ["path"] = moved, ["known"] = Known(moved), ["objects"] = JsonNode.Parse(Duct([[1000, 2000, 500], [5000, 2000, 500]], true)) });
+        Assert.Equal("REVIT.ROLLED_BACK", Host.Code(above));
+        Assert.Contains("runs above the finish floor", (string)above["error"]!["message"]!);
+        host.Result("closeDocument", new() { ["path"] = moved });
+
+        // A duct across the linked walls, which are never checked, shares its id number with one of them.
+        var across = Linked(0);
+        var reply = Print(across, Duct([[3000, -500, 500], [3000, 3500, 500]], false));
+        Assert.Contains(Uid(across, $$$"""return Doc.GetElement("{{{(string)reply["made"]!["R1"]!}}}").Id.Value.ToString();"""), walls);
+        Assert.Empty(Failed(reply));
+        host.Result("closeDocument", new() { ["path"] = across });
+    }
+
+    [Fact]
+    public void ABarBentWithinTheConcreteStaysInItAndOneBentOutLeavesIt()
+    {
+        var path = host.Project();
+        Print(path, $$$"""[{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}}]""");
+        // A bar in the wall's plane: a leg, a quarter bend of 100 mm radius, a leg up; then the same bar bent out past the wall's end.
+        string Outside(double x) => Uid(path, $$$"""
+            XYZ P(double x, double z) => new XYZ(x / 304.8, 0, z / 304.8);
+            var curves = new List<Curve> { Line.CreateBound(P({{{x}}} - 1000, 500), P({{{x}}}, 500)),
+                Arc.Create(P({{{x}}}, 500), P({{{x}}} + 100, 600), P({{{x}}} + 100 * Math.Sqrt(0.5), 600 - 100 * Math.Sqrt(0.5))), Line.CreateBound(P({{{x}}} + 100, 600), P({{{x}}} + 100, 1500)) };
+            return Transact("bar", () => Ixtavex.Revit.Print.Outside(Autodesk.Revit.DB.Structure.Rebar.CreateFromCurves(Doc, Autodesk.Revit.DB.Structure.RebarStyle.Standard,
+                new Autodesk.Revit.DB.Structure.RebarBarType(), new FilteredElementCollector(Doc).OfClass(typeof(Wall)).First(), XYZ.BasisY, curves,
+                new Autodesk.Revit.DB.Structure.BarTerminationsData(Doc), true, true)) ?? "inside");
+            """);
+        Assert.Equal("inside", Outside(1500));
+        Assert.Contains("its arc [5950, 0, 500] to [6050, 0, 600]", Outside(5950));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
 }
