@@ -165,7 +165,7 @@ public static partial class Print {
          var hostRailing = Claim(c, o, old);
          if (hostRailing is not null) c.Doc.Delete(hostRailing.Id);
         }
-        replaced = true;
+        replaced = old is not null;
         e = made;
        }
       }
