@@ -245,4 +245,116 @@ public class PrintTests(Host host) : IClassFixture<Host>
         Assert.Equal("3000", Uid(path, $$$"""return Math.Round(((Level)Doc.GetElement("{{{roof}}}")).Elevation * 304.8, 6).ToString();"""));
         host.Result("closeDocument", new() { ["path"] = path });
     }
+
+    [Fact]
+    public void SetupMovesTheSurveyPointAndLeavesTheProjectBasePoint()
+    {
+        var path = host.Project();
+        host.Result("print", new() { ["path"] = path, ["objects"] = new JsonArray(), ["setup"] = JsonNode.Parse("""{"survey_point":{"x":1000,"y":2000,"elevation":50}}""") });
+        Assert.Equal("1000 2000 50 / 0 0 0", Uid(path, """
+            string At(BasePoint p) => string.Join(" ", new[] { BuiltInParameter.BASEPOINT_EASTWEST_PARAM, BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM, BuiltInParameter.BASEPOINT_ELEVATION_PARAM }.Select(b => Math.Round(p.get_Parameter(b).AsDouble() * 304.8, 6)));
+            return At(BasePoint.GetSurveyPoint(Doc)) + " / " + At(BasePoint.GetProjectBasePoint(Doc));
+            """));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void AWallDeletedWithItsDoorTakesTheListedDoorWithoutAFailure()
+    {
+        var path = host.Project();
+        var made = Print(path, $$$"""
+            [{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}},
+             {"id":"D1","order":2,"builder":"hosted","type":"M_Single-Flush: 0915 x 2134mm","level":"L1","host":"W1","at":[3000,0]}]
+            """)["made"]!.AsObject();
+        Assert.Equal(1, Count(path, "Doors"));
+        var gone = Print(path, "[]", deletes: [new JsonObject { ["revit_id"] = (string)made["W1"]! }, new JsonObject { ["revit_id"] = (string)made["D1"]! }]);
+        Assert.Empty(Failed(gone));
+        Assert.Equal(0, Count(path, "Walls"));
+        Assert.Equal(0, Count(path, "Doors"));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void AFamilyBoxIsMadeLineBasedFromWidthAndHeightWithItsConnectorsAtTheirSize()
+    {
+        // The box is drawn from Revit's family template, looked for where Revit installs them.
+        var templates = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Autodesk", "RVT 2026", "Family Templates");
+        Directory.CreateDirectory(templates);
+        File.WriteAllText(Path.Combine(templates, "Generic Model line based.rft"), "");
+        var path = host.Project();
+        var reply = host.Result("print", new()
+        {
+            ["path"] = path,
+            ["objects"] = new JsonArray(),
+            ["families"] = JsonNode.Parse("""{"Fan: 300":{"line":true,"size":[300,200],"category":"OST_GenericModel","connectors":[{"at":[0,0,200],"dir":[0,0,1],"size":100}]}}"""),
+        });
+        Assert.Empty(reply["failed"]!.AsArray());
+        // Placed, the box stands 200 mm high and its connector is 100 mm across.
+        Assert.Equal("200 100", Uid(path, """
+            var s = new FilteredElementCollector(Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().Single(s => s.Family.Name == "Fan");
+            return Transact("place", () =>
+            {
+                s.Activate();
+                var f = Doc.Create.NewFamilyInstance(XYZ.Zero, s, new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().First(), Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                var b = f.get_BoundingBox(null);
+                return Math.Round((b.Max.Z - b.Min.Z) * 304.8, 6) + " " + Math.Round(f.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Single().Radius * 2 * 304.8, 6);
+            });
+            """));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
+    public void LinkedWallsAreTakenWhereTheLinkPlacesThemAndNeverForWhatThePrintBuilt()
+    {
+        // A linked model of four parallel walls, 1 m apart along y.
+        var link = host.Project();
+        Print(link, "[" + string.Join(",", Enumerable.Range(0, 4).Select(i => $$$"""{"id":"W{{{i}}}","order":{{{i}}},"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,{{{1000 * i}}}],[6000,{{{1000 * i}}}]],"settings":{"height":3000}}""")) + "]");
+        var walls = Uid(link, "return string.Join(\" \", new FilteredElementCollector(Doc).OfClass(typeof(Wall)).Select(w => w.Id.Value));").Split(' ');
+        host.Result("saveDocument", new() { ["path"] = link });
+        host.Result("closeDocument", new() { ["path"] = link });
+        string Linked(double y)
+        {
+            var path = host.Project();
+            Uid(path, $$$"""
+                return Transact("link", () => { var i = RevitLinkInstance.Create(Doc, RevitLinkType.Create(Doc, ModelPathUtils.ConvertUserVisiblePathToModelPath(@"{{{link}}}"), new RevitLinkOptions(false)).ElementId);
+                    ElementTransformUtils.MoveElement(Doc, i.Id, new XYZ(0, {{{y}}} / 304.8, 0)); return i.UniqueId; });
+                """);
+            return path;
+        }
+        string Duct(double[][] at, bool drain) => $$$"""[{"id":"R1","order":1,"builder":"run","type":"Rectangular Duct: Default","level":"L1","size":"100","system":"Supply Air","drain":{{{(drain ? "true" : "false")}}},"path":{{{System.Text.Json.JsonSerializer.Serialize(at)}}}}]""";
+
+        // Moved 5 m along y, the link's wall W2 stands at y 7000: a drain inside it is in a wall, one at y 2000 is not.
+        var moved = Linked(5000);
+        Assert.True(Print(moved, Duct([[1000, 7000, 500], [5000, 7000, 500]], true))["made"]!.AsObject().ContainsKey("R1"));
+        var above = host.Ask("print", new() { ["path"] = moved, ["known"] = Known(moved), ["objects"] = JsonNode.Parse(Duct([[1000, 2000, 500], [5000, 2000, 500]], true)) });
+        Assert.Equal("REVIT.ROLLED_BACK", Host.Code(above));
+        Assert.Contains("runs above the finish floor", (string)above["error"]!["message"]!);
+        host.Result("closeDocument", new() { ["path"] = moved });
+
+        // A duct across the linked walls, which are never checked, shares its id number with one of them.
+        var across = Linked(0);
+        var reply = Print(across, Duct([[3000, -500, 500], [3000, 3500, 500]], false));
+        Assert.Contains(Uid(across, $$$"""return Doc.GetElement("{{{(string)reply["made"]!["R1"]!}}}").Id.Value.ToString();"""), walls);
+        Assert.Empty(Failed(reply));
+        host.Result("closeDocument", new() { ["path"] = across });
+    }
+
+    [Fact]
+    public void ABarBentWithinTheConcreteStaysInItAndOneBentOutLeavesIt()
+    {
+        var path = host.Project();
+        Print(path, $$$"""[{"id":"W1","order":1,"builder":"line","type":"{{{Wall}}}","level":"L1","line":[[0,0],[6000,0]],"settings":{"height":3000}}]""");
+        // A bar in the wall's plane: a leg, a quarter bend of 100 mm radius, a leg up; then the same bar bent out past the wall's end.
+        string Outside(double x) => Uid(path, $$$"""
+            XYZ P(double x, double z) => new XYZ(x / 304.8, 0, z / 304.8);
+            var curves = new List<Curve> { Line.CreateBound(P({{{x}}} - 1000, 500), P({{{x}}}, 500)),
+                Arc.Create(P({{{x}}}, 500), P({{{x}}} + 100, 600), P({{{x}}} + 100 * Math.Sqrt(0.5), 600 - 100 * Math.Sqrt(0.5))), Line.CreateBound(P({{{x}}} + 100, 600), P({{{x}}} + 100, 1500)) };
+            return Transact("bar", () => Ixtavex.Revit.Print.Outside(Autodesk.Revit.DB.Structure.Rebar.CreateFromCurves(Doc, Autodesk.Revit.DB.Structure.RebarStyle.Standard,
+                new Autodesk.Revit.DB.Structure.RebarBarType(), new FilteredElementCollector(Doc).OfClass(typeof(Wall)).First(), XYZ.BasisY, curves,
+                new Autodesk.Revit.DB.Structure.BarTerminationsData(Doc), true, true)) ?? "inside");
+            """);
+        Assert.Equal("inside", Outside(1500));
+        Assert.Contains("its arc [5950, 0, 500] to [6050, 0, 600]", Outside(5950));
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
 }
