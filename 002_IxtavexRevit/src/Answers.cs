@@ -371,9 +371,9 @@ public static partial class Answers
     static void Own(Model m, IEnumerable<Element> wholes)
     {
         // Only stairs and railings are walked. Their dependent elements, excluding reference
-        // planes, are filed under them.
+        // planes and the whole itself, are filed under them.
         foreach (var w in wholes.Where(w => w is Stairs or Railing))
-            foreach (var part in w.GetDependentElements(new ElementClassFilter(typeof(ReferencePlane))))
+            foreach (var part in w.GetDependentElements(new ElementClassFilter(typeof(ReferencePlane), true)).Where(part => part != w.Id))
                 m.Owned[Query.Id(part)] = Query.Id(w.Id);
     }
 

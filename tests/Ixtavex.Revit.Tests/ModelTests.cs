@@ -258,4 +258,20 @@ public class ModelTests(Host host) : IClassFixture<Host>
         Assert.Contains(File.ReadAllLines(rows), l => JsonNode.Parse(l)!["deleted"] is { } && (long)JsonNode.Parse(l)!["id"]! == id);
         Close(path);
     }
+
+    [Fact]
+    public void TheAnswersFileFilesARailingUnderTheStairsItIsOn()
+    {
+        var path = host.Project();
+        var ids = Value(path, "var l = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation).ToList(); " +
+            "var edit = new StairsEditScope(Doc, \"s\"); var stairs = edit.Start(l[0].Id, l[1].Id); edit.Commit(null); " +
+            "var rail = Transact(\"rail\", () => { var r = Autodesk.Revit.DB.Architecture.Railing.Create(Doc, CurveLoop.Create(new List<Curve> { Line.CreateBound(new XYZ(0,0,0), new XYZ(10,0,0)) }), ElementId.InvalidElementId, l[0].Id); r.HostId = stairs; return r.Id; }); " +
+            "return new[] { stairs.Value, rail.Value };").AsArray().Select(n => (long)n!).ToArray();
+        var dir = Path.Combine(Host.Folder, "answers-" + Guid.NewGuid().ToString("N"));
+        Value(path, "return 0;", new() { ["answersDir"] = dir, ["answersStem"] = "m" });
+        var rows = File.ReadAllLines(Path.Combine(dir, "m.elements.jsonl")).Select(l => JsonNode.Parse(l)!).Where(r => r["id"] is not null).ToList();
+        Assert.Equal(ids[0], (long?)rows.Single(r => (long)r["id"]! == ids[1])["partOf"]);
+        Assert.DoesNotContain(rows, r => (long)r["id"]! == ids[0] && r["partOf"] is not null);
+        Close(path);
+    }
 }
