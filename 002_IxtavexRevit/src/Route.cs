@@ -90,7 +90,7 @@ public static class Route
     internal static MEPCurve Sized(MEPCurve made, MEPCurveType type, (double A, double B, bool Round) size)
     {
         var pars = size.Round
-            ? new[] { (type is PipeType or FlexPipeType ? BuiltInParameter.RBS_PIPE_OUTER_DIAMETER
+            ? new[] { (type is PipeType or FlexPipeType ? BuiltInParameter.RBS_PIPE_DIAMETER_PARAM
                     : type is DuctType or FlexDuctType ? BuiltInParameter.RBS_CURVE_DIAMETER_PARAM : BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, size.A) }
             : type is CableTrayType ? new[] { (BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM, size.A), (BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM, size.B) }
             : new[] { (BuiltInParameter.RBS_CURVE_WIDTH_PARAM, size.A), (BuiltInParameter.RBS_CURVE_HEIGHT_PARAM, size.B) };

@@ -196,6 +196,8 @@ public partial class Element
             if (on.IsInstanceOfType(this) && (this is ElementType) == (typeof(ElementType).IsAssignableFrom(on) || Builtins.TypeSide.Contains(bip)) && !Params.ContainsKey(Builtins.Label(bip)))
                 Params[Builtins.Label(bip)] = new Parameter(this, new InternalDefinition { Name = Builtins.Label(bip), BuiltInParameter = bip, Spec = Builtins.Spec(kind) }, kind, new ElementId(bip));
         foreach (var p in Params.Values.Where(p => p.Definition is InternalDefinition d && Builtins.Levels.Contains(d.BuiltInParameter))) { p.Read = () => LevelId; p.Write = v => LevelId = (ElementId)v; }
+        // A pipe's outer diameter follows from its diameter: it is read, not set.
+        if (get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER) is { } od) { od.IsReadOnly = true; od.Read = () => get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.Value; }
         if (get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM) is { } w) { w.Read = () => WorksetId.IntegerValue; w.Write = v => WorksetId = new WorksetId((int)v); }
         if (get_Parameter(BuiltInParameter.PHASE_CREATED) is { HasValue: false } p2 && Document.Phases.Count > 0) p2.Value = Document.Phases[^1].Id;
     }
@@ -350,7 +352,7 @@ static class Builtins
         On<Structure.AreaReinforcement>(I, "REBAR_SYSTEM_ACTIVE_TOP_DIR_1 REBAR_SYSTEM_ACTIVE_TOP_DIR_2 REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_1 REBAR_SYSTEM_ACTIVE_BOTTOM_DIR_2");
         On<Structure.AreaReinforcement>(E, "REBAR_SYSTEM_BAR_TYPE_TOP_DIR_1 REBAR_SYSTEM_BAR_TYPE_TOP_DIR_2 REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_1 REBAR_SYSTEM_BAR_TYPE_BOTTOM_DIR_2");
         On<Structure.AreaReinforcement>(D, "REBAR_SYSTEM_SPACING_TOP_DIR_1 REBAR_SYSTEM_SPACING_TOP_DIR_2 REBAR_SYSTEM_SPACING_BOTTOM_DIR_1 REBAR_SYSTEM_SPACING_BOTTOM_DIR_2");
-        On<MEPCurve>(D, "RBS_CABLETRAY_HEIGHT_PARAM RBS_CABLETRAY_WIDTH_PARAM RBS_CONDUIT_DIAMETER_PARAM RBS_CURVE_DIAMETER_PARAM RBS_CURVE_HEIGHT_PARAM RBS_CURVE_WIDTH_PARAM RBS_PIPE_OUTER_DIAMETER");
+        On<MEPCurve>(D, "RBS_CABLETRAY_HEIGHT_PARAM RBS_CABLETRAY_WIDTH_PARAM RBS_CONDUIT_DIAMETER_PARAM RBS_CURVE_DIAMETER_PARAM RBS_CURVE_HEIGHT_PARAM RBS_CURVE_WIDTH_PARAM RBS_PIPE_OUTER_DIAMETER RBS_PIPE_DIAMETER_PARAM");
         On<MEPCurve>(S, "RBS_CALCULATED_SIZE"); On<MEPCurve>(E, "RBS_START_LEVEL_PARAM SCHEDULE_LEVEL_PARAM RBS_PIPING_SYSTEM_TYPE_PARAM RBS_DUCT_SYSTEM_TYPE_PARAM");
         On<ConnectorElement>(D, "RBS_CONNECTOR_DIAMETER_PARAM"); On<Structure.RebarBarType>(D, "REBAR_BAR_DIAMETER");
         On<RoofBase>(E, "ROOF_BASE_LEVEL_PARAM"); On<RoofBase>(D, "ROOF_LEVEL_OFFSET_PARAM");

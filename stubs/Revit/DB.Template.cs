@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (the content of a new project or family document): plain behaviour so the add-in's code runs here.
 // A new project holds two levels with a plan each, a 3D view, the view types, a wall, curtain wall, floor, roof and
-// ceiling type, a duct type and a supply air system type, a beam family and a door family with a type each, a title block, tag types for doors, walls and rooms, the annotation types
+// ceiling type, a duct type and a supply air system type, a pipe type and a domestic cold water system type, a beam family and a door family with a type each, a title block, tag types for doors, walls and rooms, the annotation types
 // the defaults name, line styles, two phases, the base points and an area scheme.
 using Autodesk.Revit.ApplicationServices;
 
@@ -33,6 +33,8 @@ namespace Autodesk.Revit.DB
             d.Add(new CeilingType { Name = "Generic", FamilyText = "Compound Ceiling", Thickness = 50 * Mm }, BuiltInCategory.OST_Ceilings);
             d.Add(new Mechanical.DuctType { Name = "Default", FamilyText = "Rectangular Duct" }, BuiltInCategory.OST_DuctCurves);
             d.Add(new Mechanical.MechanicalSystemType { Name = "Supply Air", SystemClassification = MEPSystemClassification.SupplyAir }, BuiltInCategory.OST_DuctSystem);
+            d.Add(new Plumbing.PipeType { Name = "Default", FamilyText = "Pipe Types" }, BuiltInCategory.OST_PipeCurves);
+            d.Add(new Plumbing.PipingSystemType { Name = "Domestic Cold Water", SystemClassification = MEPSystemClassification.DomesticColdWater }, BuiltInCategory.OST_PipingSystem);
             var beams = d.Add(new Family { Name = "M_W Shapes", PlacementType = FamilyPlacementType.CurveBased }, BuiltInCategory.OST_StructuralFraming);
             d.Add(new FamilySymbol { Name = "W310X60", FamilyId = beams.Id, Size = new XYZ(1, 203 * Mm, 303 * Mm) }, BuiltInCategory.OST_StructuralFraming);
 

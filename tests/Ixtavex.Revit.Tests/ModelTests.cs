@@ -274,4 +274,17 @@ public class ModelTests(Host host) : IClassFixture<Host>
         Assert.DoesNotContain(rows, r => (long)r["id"]! == ids[0] && r["partOf"] is not null);
         Close(path);
     }
+
+    [Fact]
+    public void APipeRunIsPrintedAtItsDiameter()
+    {
+        var path = host.Project();
+        var made = host.Result("print", new() { ["path"] = path, ["objects"] = JsonNode.Parse("""
+            [{"id":"L1","order":0,"builder":"level","name":"Level 1","elevation":0},
+             {"id":"P1","order":1,"builder":"run","type":"Pipe Types: Default","system":"Domestic Cold Water","level":"L1","size":"100","path":[[0,0,3000],[4000,0,3000]]}]
+            """) });
+        Assert.Empty(made["failed"]!.AsArray());
+        Assert.Equal(100, (double)Value(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.Pipe)).Single().get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble() * 304.8;"), 3);
+        Close(path);
+    }
 }
