@@ -77,9 +77,9 @@ namespace Ixtavex.Revit
             // rest are returned as they are.
             var picked = elements.Where(e => !done.Contains(e.Id)).ToList();
             if (per is null && every is null) return picked;
-            // Without per = "run", each element is its own run, so spacing applies only among
-            // elements that also share size and category.
-            var run = per == "run" ? Runs(picked) : picked.ToDictionary(e => e.Id, e => e.Id.ToString());
+            // Without per = "run", all elements are one run, so spacing applies among elements
+            // that share size and category.
+            var run = per == "run" ? Runs(picked) : picked.ToDictionary(e => e.Id, e => "");
             var tagged = new List<Element>();
             // Groups are keyed by run, size and category, so elements of different sizes on one
             // run are spaced apart separately.
@@ -91,12 +91,12 @@ namespace Ixtavex.Revit
                 // is set and it lies at least that far from every anchor already kept.
                 // A run shorter than min_length_m gets no label.
                 if (min is not null && column.Sum(e => (e.Location as LocationCurve)?.Curve.Length ?? 0) < min / 0.3048) continue;
-                foreach (var e in column.OrderByDescending(e => e is RebarInSystem).ThenByDescending(e => Anchor(e, link is null ? view : null)!.X))
+                foreach (var e in column.OrderByDescending(e => e is RebarInSystem).ThenByDescending(e => Anchor(e, link is null ? view : null)?.X))
                 {
                     var a = Anchor(e, link is null ? view : null);
                     // An element without an anchor is never picked. With "per" set but no every_m,
                     // only one element per group is labelled.
-                    if (a is not null && (placed.Count == 0 || (every is not null && placed.All(p => p.DistanceTo(a) >= every))))
+                    if (a is not null && (placed.Count == 0 || (every is not null && placed.All(p => p.DistanceTo(a) >= every / 0.3048))))
                     { placed.Add(a); tagged.Add(e); }
                 }
             }

@@ -72,7 +72,7 @@ public static partial class TagView
                 .Where(w => !w.IsOpen).Select(w => w.Name).ToArray()
             : Array.Empty<string>();
         IEnumerable<Category> asked = cat is not null ? [cat]
-            : (ids ?? []).Select(e => doc.GetElement(new ElementId(e))?.Category).OfType<Category>();
+            : (ids ?? []).Select(e => (link?.GetLinkDocument() ?? doc).GetElement(new ElementId(e))?.Category).OfType<Category>();
         // The note is only reported when nothing was found to tag, so a hidden category or closed
         // workset explains an empty result.
         string? unseen = asked.FirstOrDefault(c => !c.get_Visible(view)) is { } h
@@ -198,9 +198,11 @@ public static partial class TagView
                 .Select(x => new { id = x.id, why = "Revit gives its tag no size in this view" }));
             var boxed = sized.Where(x => x.box is not null).Select(x => (x.label, x.id, box: x.box!.Value, own: Own(doc, view, x.label)))
                 .ToList();
-            // Tags that already fit stay where they are and become obstacles for the rest.
-            var clear = boxed.Where(m => Fits(m.box, m.own, taken, strings, model, crop)).ToList();
-            taken.AddRange(clear.Select(m => m.box));
+            // Tags that already fit stay where they are and become obstacles for the rest, one by
+            // one, so of two of ours that overlap only the first stays.
+            var clear = new List<(Element label, long id, Box box, HashSet<ElementId>? own)>();
+            foreach (var m in boxed)
+                if (Fits(m.box, m.own, taken, strings, model, crop)) { clear.Add(m); taken.Add(m.box); }
             var madeId = placed.Select(l => l.label.Id).ToHashSet();
             var drop = new List<Element>();
             var stayed = new List<Element>();

@@ -63,6 +63,33 @@ public class ViewTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void OurOverlappingTagsAreSpreadAndAPickSpacesThemInMetres()
+    {
+        var path = House();
+        JsonObject Doors(double every) => new() { ["path"] = path, ["view"] = "Level 1", ["category"] = "Doors", ["leader"] = true, ["pick"] = new JsonObject { ["every_m"] = every } };
+        // The doors are 2.5 m apart: one label every 3 m tags one of them, every 2 m the other as well.
+        var spaced = host.Result("tagView", Doors(3));
+        Assert.Equal((1, 1), ((int)spaced["placed"]!, (int)spaced["tooClose"]!));
+        var closer = host.Result("tagView", Doors(2));
+        Assert.Equal((1, 1, 0), ((int)closer["placed"]!, (int)closer["already"]!, (int)closer["tooClose"]!));
+        // A stair with no flights has no point to measure from: it is passed over.
+        Run(path, "var l = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation).ToList(); " +
+            "foreach (var k in new[] { 1, 2 }) { var edit = new StairsEditScope(Doc, \"s\"); edit.Start(l[0].Id, l[1].Id); edit.Commit(null); } return 0;");
+        var stairs = host.Result("tagView", new() { ["path"] = path, ["view"] = "Level 1", ["category"] = "Stairs", ["pick"] = new JsonObject { ["every_m"] = 1 } });
+        Assert.Equal((0, 2), ((int)stairs["placed"]!, (int)stairs["tooClose"]!));
+        // Two rooms 400 mm apart: their 610 mm wide tags would overlap each other, so one steps aside.
+        var known = new JsonObject { ["L1"] = (string)Run(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Level)).First(l => l.Name == \"Level 1\").UniqueId;")! };
+        host.Result("print", new() { ["path"] = path, ["known"] = known, ["objects"] = JsonNode.Parse("""
+            [{"id":"R1","order":1,"builder":"room","level":"L1","at":[2000,3000]},{"id":"R2","order":2,"builder":"room","level":"L1","at":[2400,3000]}]
+            """) });
+        var rooms = host.Result("tagView", new() { ["path"] = path, ["view"] = "Level 1", ["category"] = "Rooms", ["leader"] = true });
+        Assert.Equal((2, 1), ((int)rooms["placed"]!, (int)rooms["moved"]!));
+        Assert.False((bool)Run(path, "var b = new FilteredElementCollector(Doc).OfCategory(BuiltInCategory.OST_RoomTags).WhereElementIsNotElementType().Select(t => t.get_BoundingBox(null)).ToList(); " +
+            "return b[0].Min.X < b[1].Max.X && b[1].Min.X < b[0].Max.X && b[0].Min.Y < b[1].Max.Y && b[1].Min.Y < b[0].Max.Y;")!);
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
     public void PlacePutsAnInstanceOnTheNearestFaceWithinReach()
     {
         var path = House();
