@@ -261,9 +261,13 @@ public static class Sheets
 
   // Each view goes where its go-by sits, with the same viewport type,
   // rotation and detail number.
-  foreach (var (from, box) in none.Select(p => (p.OldBox,
+  var boxes = none.Select(p => (p.OldBox,
    Viewport.Create(doc, p.On.Id, p.Copy.Id, centers[p.OldBox.Id])))
-   .ToList())
+   .ToList();
+  // Revit numbers new viewports in the order they are made and refuses a number another on the
+  // sheet holds, so each first lets go of its own: a go-by's numbers out of that order are then free.
+  foreach (var (_, box) in boxes) box.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)!.Set(Guid.NewGuid().ToString("N"));
+  foreach (var (from, box) in boxes)
   {
    if (box.GetTypeId() != from.GetTypeId()) box.ChangeTypeId(from.GetTypeId());
    if (box.Rotation != from.Rotation) box.Rotation = from.Rotation;

@@ -106,6 +106,7 @@ public class Parameter
     {
         if (IsReadOnly) throw Err.Op($"The parameter {Definition.Name} is read-only.");
         if (kind != StorageType) return false;
+        if (Element is Viewport box && Definition is InternalDefinition { BuiltInParameter: BuiltInParameter.VIEWPORT_DETAIL_NUMBER } && box.NumberTaken(v as string)) throw Err.Arg($"Detail number {v} is already in use on this sheet.");
         Value = v; Element?.Touch(); return true;
     }
     public bool Set(double v) => StorageType == StorageType.Integer ? Put((int)v, StorageType.Integer) : Put(v, StorageType.Double);

@@ -252,6 +252,8 @@ public class Viewport : Element
     }
     internal override IEnumerable<ElementId> HangsOn() => base.HangsOn().Append(ViewId);
     internal override void Moved(Transform t, XYZ by) { center = t.OfPoint(center); base.Moved(t, by); }
+    /// Detail numbers are unique on a sheet.
+    internal bool NumberTaken(string number) => Document.Elements.Values.OfType<Viewport>().Any(x => x != this && x.SheetId == SheetId && x.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.AsString() == number);
     /// A view goes on one sheet only (a legend on several); sheets and templates go on none.
     public static bool CanAddViewToSheet(Document document, ElementId sheetId, ElementId viewId)
         => document.GetElement(sheetId) is ViewSheet && document.GetElement(viewId) is View v && v is not ViewSheet && !v.IsTemplate && (v.ViewType == ViewType.Legend || !document.Elements.Values.OfType<Viewport>().Any(p => p.ViewId == viewId));

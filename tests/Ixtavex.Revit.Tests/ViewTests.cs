@@ -177,6 +177,21 @@ public class ViewTests(Host host) : IClassFixture<Host>
     }
 
     [Fact]
+    public void ALevelsCopyOfASheetKeepsDetailNumbersGivenOutOfOrder()
+    {
+        var path = host.Project();
+        host.Result("sheets", new() { ["path"] = path, ["sheets"] = JsonNode.Parse("""[{"number":"A101","title":"Ground Floor","title_block":"A1 metric","views":["Level 1","{3D}"]}]""") });
+        const string boxes = "new FilteredElementCollector(Doc).OfClass(typeof(Viewport)).Cast<Viewport>().OrderBy(v => v.Id.Value)";
+        // The engineer renumbered the go-by's viewports against the order they were placed in.
+        Run(path, $"var n = {boxes}.Select(v => v.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)).ToList(); " +
+            "Transact(\"n\", () => { n[0].Set(\"x\"); n[1].Set(\"1\"); n[0].Set(\"2\"); }); return 0;");
+        host.Result("sheets", new() { ["path"] = path, ["like"] = JsonNode.Parse("""{"level":"Level 2","sheets":[{"from":"A101","number":"A201"}]}""") });
+        Assert.Equal("A101 2, A101 1, A201 2, A201 1", (string)Run(path, $"return string.Join(\", \", {boxes}.Select(v => " +
+            "((ViewSheet)Doc.GetElement(v.SheetId)).SheetNumber + \" \" + v.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString()));")!);
+        host.Result("closeDocument", new() { ["path"] = path });
+    }
+
+    [Fact]
     public void ExportSheetPdfNamesTheFileFromThePattern()
     {
         var path = host.Project();
