@@ -445,9 +445,9 @@ public static class CommandDispatcher
     /// <summary>Prints one sheet, or several into one PDF; no printer install or print-manager pass.</summary>
     private static async Task<object> ExportSheetPdfAsync(JsonObject parameters)
     {
-        // A "sheets" array takes precedence. Without it, a single required "sheet" is used.
-        List<string> numbers = parameters?["sheets"]?.AsArray().Select(n => n!.GetValue<string>()).ToList()
-            ?? [PluginRuntime.GetRequiredString(parameters, "sheet")];
+        // A "sheets" array that names any takes precedence. Without it, a single required "sheet" is used.
+        List<string> numbers = parameters?["sheets"]?.AsArray().Select(n => n!.GetValue<string>()).ToList() is { Count: > 0 } listed
+            ? listed : [PluginRuntime.GetRequiredString(parameters, "sheet")];
         string folder = PluginRuntime.GetRequiredString(parameters, "out");
         string? label = PluginRuntime.GetOptionalString(parameters, "name");
         // A blank name falls back to "sheet-{number}", so sheet A101 becomes "sheet-A101.pdf".

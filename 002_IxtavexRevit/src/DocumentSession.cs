@@ -60,9 +60,9 @@ public static class DocumentSession
             if (Ixtavex.Core.Dialogs.Driving || !Ours) return;
             var message = (e as TaskDialogShowingEventArgs)?.Message ?? (e as MessageBoxShowingEventArgs)?.Message ?? "";
             var lower = message.ToLowerInvariant();
-            // Any listed word in the message marks it destructive, so a dialog that mentions
-            // losing data gets Cancel even if OK would be harmless.
-            var discards = Destructive.Any(lower.Contains);
+            // Any listed word starting a word in the message marks it destructive, so a dialog that
+            // mentions losing data gets Cancel even if OK would be harmless ("close" is not "lose").
+            var discards = Destructive.Any(w => System.Text.RegularExpressions.Regex.IsMatch(lower, @"\b" + w));
             var stopped = e.DialogId == "TaskDialog_Stop_Operation";
             var flushDialog = e.DialogId == "TaskDialog_Really_Print_Or_Export_Temp_View_Modes";
             var task = e is TaskDialogShowingEventArgs;
