@@ -258,4 +258,33 @@ public class ModelTests(Host host) : IClassFixture<Host>
         Assert.Contains(File.ReadAllLines(rows), l => JsonNode.Parse(l)!["deleted"] is { } && (long)JsonNode.Parse(l)!["id"]! == id);
         Close(path);
     }
+
+    [Fact]
+    public void TheAnswersFileFilesARailingUnderTheStairsItIsOn()
+    {
+        var path = host.Project();
+        var ids = Value(path, "var l = new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(x => x.Elevation).ToList(); " +
+            "var edit = new StairsEditScope(Doc, \"s\"); var stairs = edit.Start(l[0].Id, l[1].Id); edit.Commit(null); " +
+            "var rail = Transact(\"rail\", () => { var r = Autodesk.Revit.DB.Architecture.Railing.Create(Doc, CurveLoop.Create(new List<Curve> { Line.CreateBound(new XYZ(0,0,0), new XYZ(10,0,0)) }), ElementId.InvalidElementId, l[0].Id); r.HostId = stairs; return r.Id; }); " +
+            "return new[] { stairs.Value, rail.Value };").AsArray().Select(n => (long)n!).ToArray();
+        var dir = Path.Combine(Host.Folder, "answers-" + Guid.NewGuid().ToString("N"));
+        Value(path, "return 0;", new() { ["answersDir"] = dir, ["answersStem"] = "m" });
+        var rows = File.ReadAllLines(Path.Combine(dir, "m.elements.jsonl")).Select(l => JsonNode.Parse(l)!).Where(r => r["id"] is not null).ToList();
+        Assert.Equal(ids[0], (long?)rows.Single(r => (long)r["id"]! == ids[1])["partOf"]);
+        Assert.DoesNotContain(rows, r => (long)r["id"]! == ids[0] && r["partOf"] is not null);
+        Close(path);
+    }
+
+    [Fact]
+    public void APipeRunIsPrintedAtItsDiameter()
+    {
+        var path = host.Project();
+        var made = host.Result("print", new() { ["path"] = path, ["objects"] = JsonNode.Parse("""
+            [{"id":"L1","order":0,"builder":"level","name":"Level 1","elevation":0},
+             {"id":"P1","order":1,"builder":"run","type":"Pipe Types: Default","system":"Domestic Cold Water","level":"L1","size":"100","path":[[0,0,3000],[4000,0,3000]]}]
+            """) });
+        Assert.Empty(made["failed"]!.AsArray());
+        Assert.Equal(100, (double)Value(path, "return new FilteredElementCollector(Doc).OfClass(typeof(Autodesk.Revit.DB.Plumbing.Pipe)).Single().get_Parameter(BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).AsDouble() * 304.8;"), 3);
+        Close(path);
+    }
 }
