@@ -178,8 +178,8 @@ namespace Ixtavex.Core
         public static T Inside<T>(T target, params string[] folders)
         {
             var text = target as string;
-            // A bare word with no extension is a name, not a file.
-            if (text is not null && !System.IO.Path.IsPathRooted(text) && !System.IO.Path.HasExtension(text))
+            // A bare word with no extension and no folder part is a name, not a file.
+            if (text is not null && !System.IO.Path.IsPathRooted(text) && !System.IO.Path.HasExtension(text) && System.IO.Path.GetFileName(text) == text)
                 return target;
             var path = target as string;
             if (path is not null ? !folders.Any(f => Within(path, f)) : target is { } o && o.GetType().Name.EndsWith("Path")) throw Outside(target.ToString());

@@ -47,6 +47,14 @@ public class CoreTests
     }
 
     [Fact]
+    public void InsidePassesABareNameButChecksARelativePathWithoutAnExtension()
+    {
+        Assert.Equal("draft", ScriptSandbox.Inside("draft", "/project"));
+        // Checked against the folders, not handed back as a name (the check itself is Win32's, so any refusal counts here).
+        Assert.ThrowsAny<Exception>(() => ScriptSandbox.Inside("../../elsewhere/a", "/project"));
+    }
+
+    [Fact]
     public void CommandRefusesLispCodeLoadingAndClosing()
     {
         var aliases = ScriptSandbox.Aliases(["AP, *APPLOAD", "NP, NOTEPAD", "L, *LINE"]);
