@@ -196,12 +196,18 @@ public sealed class RoslynExecutor
         Current.Value = cts.Token;
         Running.TryAdd(stop, PluginRuntime.Chat.Value!);
 
-        // Anything the script writes to the console is captured and returned with its result.
-        var console = Console.Out;
-        var stderr = Console.Error;
+        // Anything the script writes to the console is captured and returned with its result. The
+        // console is routed once and each run names its own writer for its async flow, so
+        // overlapping runs keep their output apart and the host's writer is never swapped out.
         var output = new StringWriter();
-        Console.SetOut(output);
-        Console.SetError(output);
+        lock (Capture)
+            if (Console.Out != _routed)
+            {
+                Console.SetOut(new Routed(Console.Out));
+                Console.SetError(new Routed(Console.Error));
+                _routed = Console.Out;
+            }
+        Capture.Value = output;
         clock.Restart();
 
         try
@@ -236,9 +242,20 @@ public sealed class RoslynExecutor
             // Time spent committing is subtracted, so RunMs counts only script execution.
             if (timing != null) timing.RunMs = clock.ElapsedMilliseconds - timing.CommitMs;
             Running.TryRemove(stop, out _);
-            Console.SetOut(console);
-            Console.SetError(stderr);
         }
+    }
+
+    /// <summary>The writer of the run whose async flow writes to the console; null outside a run.</summary>
+    private static readonly AsyncLocal<TextWriter?> Capture = new();
+    private static TextWriter? _routed;
+
+    /// <summary>The console's writer: to the current run's writer, else to the host's own.</summary>
+    private sealed class Routed(TextWriter host) : TextWriter
+    {
+        public override System.Text.Encoding Encoding => host.Encoding;
+        public override void Write(char value) => (Capture.Value ?? host).Write(value);
+        public override void Write(string? value) => (Capture.Value ?? host).Write(value);
+        public override void Flush() => (Capture.Value ?? host).Flush();
     }
 
     private static string Written(StringWriter output) =>

@@ -103,4 +103,31 @@ public sealed class ServerTests : IDisposable
         Assert.Equal(43, (int)reply["result"]!["result"]!);
         Assert.Equal("hi", (string)reply["result"]!["output"]!);
     }
+
+    [Fact]
+    public void OverlappingScriptsEachAnswerWhatTheyPrintedAndTheConsoleIsTheHostsAfter()
+    {
+        var (host, saved) = (new StringWriter(), Console.Out);
+        Console.SetOut(host);
+        try
+        {
+            // Each prints again only once the other has started, and ends only once the other has printed twice, so
+            // the two runs overlap whichever starts first.
+            var key = "overlap-" + Guid.NewGuid();
+            string Printing(string me, string other) => $"var d = AppDomain.CurrentDomain; Console.Write(\"{me}1\"); d.SetData(\"{key}{me}\", 1); " +
+                $"while (d.GetData(\"{key}{other}\") == null) await System.Threading.Tasks.Task.Delay(10); Console.Write(\"{me}2\"); d.SetData(\"{key}{me}\", 2); " +
+                $"while ((int)d.GetData(\"{key}{other}\") != 2) await System.Threading.Tasks.Task.Delay(10); return 0;";
+            var (a, b) = (Printing("A", "B"), Printing("B", "A"));
+            Roslyn.Prepare(a);
+            Roslyn.Prepare(b);
+            _writer.Write(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 1, ["method"] = "run", ["params"] = new JsonObject { ["code"] = a } }.ToJsonString() + "\n" +
+                new JsonObject { ["jsonrpc"] = "2.0", ["id"] = 2, ["method"] = "run", ["params"] = new JsonObject { ["code"] = b } }.ToJsonString() + "\n");
+            var replies = new[] { Read(), Read() };
+            Assert.Equal("A1A2", (string)replies.Single(r => (int)r["id"]! == 1)["result"]!["output"]!);
+            Assert.Equal("B1B2", (string)replies.Single(r => (int)r["id"]! == 2)["result"]!["output"]!);
+            Console.Write("after");
+            Assert.Equal("after", host.ToString());
+        }
+        finally { Console.SetOut(saved); }
+    }
 }
