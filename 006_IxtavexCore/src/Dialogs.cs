@@ -79,7 +79,7 @@ public static class Dialogs
         BmGetCheck = 0xF0, BmSetCheck = 0xF1, WmLButtonDown = 0x201, WmLButtonUp = 0x202,
         LvmGetItemCount = 0x1004, LvmGetNextItem = 0x100C, LvmSetItemState = 0x102B,
         LvmGetItemText = 0x1073,
-        TvmGetItemRect = 0x1124, TvmEnsureVisible = 0x1114, HdmGetItemRect = 0x1207,
+        TvmGetItemRect = 0x1104, TvmEnsureVisible = 0x1114, HdmGetItemRect = 0x1207,
         TvmExpand = 0x1102, TvmGetNextItem = 0x110A, TvmSelectItem = 0x110B, TvmGetItem = 0x113E;
     private const int BnClicked = 0, SelChange = 1;
     private const int GwlStyle = -16;
@@ -258,8 +258,7 @@ public static class Dialogs
         // The buffer starts as an empty string, so a control that answers without writing reads
         // back as "".
         Marshal.WriteInt16(text, 0, 0);
-        if (!Answered(control, message, wParam, item)) return "";
-        var said = Marshal.PtrToStringUni(text)!;
+        var said = Answered(control, message, wParam, item) ? Marshal.PtrToStringUni(text)! : "";
         Marshal.FreeHGlobal(item);
         Marshal.FreeHGlobal(text);
         return said;
@@ -293,7 +292,11 @@ public static class Dialogs
         // there.
         Marshal.WriteIntPtr(rect, 0, node);
         // wParam 1 asks for the rect around the item's text only, not the whole row width.
-        if (!Answered(list, TvmGetItemRect, 1, rect)) return;
+        if (!Answered(list, TvmGetItemRect, 1, rect))
+        {
+            Marshal.FreeHGlobal(rect);
+            return;
+        }
         // The vertical middle of the row, for example top 40 and bottom 56 give 48.
         var y = (Marshal.ReadInt32(rect, 4) + Marshal.ReadInt32(rect, 12)) / 2;
         var x = Marshal.ReadInt32(rect, 0) + 4;
@@ -307,7 +310,10 @@ public static class Dialogs
             // A send that fails returns here. A header that answers writes a nonzero result into
             // found only when the column exists.
             if (header != IntPtr.Zero && SendMessageTimeout(header, HdmGetItemRect, column, rect, AbortIfHung, WaitMs, out found) == IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(rect);
                 return;
+            }
             if (found == IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(rect);
@@ -362,10 +368,15 @@ public static class Dialogs
             // The mask at 16 covers selected and focused. With the state at 12 still 0, sending to
             // row -1 clears both on every row.
             Marshal.WriteInt32(state, 16, 3); // LVIS_SELECTED | LVIS_FOCUSED
-            if (!Answered(control, LvmSetItemState, -1, state)) return;
+            if (!Answered(control, LvmSetItemState, -1, state))
+            {
+                Marshal.FreeHGlobal(state);
+                return;
+            }
             // Now the state at 12 sets both bits, on the picked row only.
             Marshal.WriteInt32(state, 12, 3);
-            if (Answered(control, LvmSetItemState, by, state)) Marshal.FreeHGlobal(state);
+            Answered(control, LvmSetItemState, by, state);
+            Marshal.FreeHGlobal(state);
         }
         else if (Lists.TryGetValue(cls, out var list))
         {
