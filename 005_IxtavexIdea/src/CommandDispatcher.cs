@@ -141,7 +141,7 @@ public static class CommandDispatcher
     {
         // default is the first name, which is refused as a design code, so an unset or zero code
         // never creates a project; "1" parses too when it names a member.
-        if (!Enum.TryParse(code, ignoreCase: true, out CountryCode design) || design == default)
+        if (!Enum.TryParse(code, ignoreCase: true, out CountryCode design) || design == default || !Enum.IsDefined(design))
             throw new JsonRpcDispatchException("IDEA.INVALID_INPUT",
                 $"No design code '{code}'. One of: " +
                 string.Join(", ", Enum.GetNames<CountryCode>().Skip(1)));
@@ -152,7 +152,9 @@ public static class CommandDispatcher
             CountryCode = design,
         });
         // Registered and made active before the save, since SaveAsync looks the path up in
-        // Projects.
+        // Projects; a project already open on the path is closed in the service first.
+        if (Projects.TryGetValue(path, out var old))
+            await Client.Project.CloseProjectAsync(old);
         Projects[path] = project.ProjectId;
         _active = path;
         Changed.Add(path); // the project exists only in this service until it is saved
