@@ -31,7 +31,7 @@ public static class Dialogs
     /// Each list control's count message, its item text message, its current selection
     /// message, its two select messages (by text, by index), and the style bits: drawn
     /// by its owner, and keeping its strings.
-    private static readonly Dictionary<string, (uint Count, uint Item, uint Make, uint Find, uint Pick, int Bits, int Pickable)> Lists = new()
+    private static readonly Dictionary<string, (uint Count, uint Item, uint Selection, uint Find, uint Pick, int OwnerDrawn, int HasStrings)> Lists = new()
     {
         ["ComboBox"] = (0x146, 0x148, 0x147, 0x14d, 0x14e, 0x30, 0x200),
         ["ListBox"] = (0x18B, 0x189, 0x188, 0x18C, 0x186, 0x30, 0x40),
@@ -165,10 +165,10 @@ public static class Dialogs
             var cls = ClassOf(hwnd);
             var style = GetWindowLong(hwnd, GwlStyle);
             // A list drawn by its owner without its strings has no text to read.
-            var plain = !Lists.TryGetValue(cls, out var list) || (style & list.Bits) is 0 || (style & list.Pickable) is not 0;
+            var plain = !Lists.TryGetValue(cls, out var list) || (style & list.OwnerDrawn) is 0 || (style & list.HasStrings) is not 0;
             // The low four style bits hold the button's kind. Only the kinds listed in CheckBoxes
             // report a check state; other buttons get null.
-            var picks = cls is "Button" && CheckBoxes.Contains(style & 15) ? (int?)(int)Send(hwnd, BmGetCheck) : null;
+            var checkState = cls is "Button" && CheckBoxes.Contains(style & 15) ? (int?)(int)Send(hwnd, BmGetCheck) : null;
             var items = cls switch
             {
                 "SysListView32" => Enumerable.Range(0, (int)Send(hwnd, LvmGetItemCount)).Select(i => RowOf(hwnd, i)),
@@ -180,9 +180,9 @@ public static class Dialogs
             // Starting from -1 with flag 2 gives the first selected row, or -1 when no row is
             // selected.
             int? selected = cls == "SysListView32" ? (int)Send(hwnd, LvmGetNextItem, -1, (IntPtr)2)
-                : Lists.ContainsKey(cls) ? (int)Send(hwnd, list.Make) : null;
+                : Lists.ContainsKey(cls) ? (int)Send(hwnd, list.Selection) : null;
             found.Add(new Control(hwnd, GetDlgCtrlID(hwnd), cls, plain ? Text(hwnd) : "", IsWindowEnabled(hwnd),
-                picks, items?.ToArray(), selected));
+                checkState, items?.ToArray(), selected));
             return true;
         }, IntPtr.Zero);
         return [.. found];
@@ -236,12 +236,12 @@ public static class Dialogs
         Ask(rows, LvmGetItemText, index, _ => { });
 
     private static string NodeText(nint tree, nint node) =>
-        Ask(tree, TvmGetItem, 0, i =>
+        Ask(tree, TvmGetItem, 0, item =>
         {
             // The offsets assume 64-bit pointers. The item handle sits at 8 here, and Ask puts the
             // text pointer at 24 and its length at 32, the same places a list row's item uses.
-            Marshal.WriteInt32(i, 0, 0x11); // TVIF_TEXT | TVIF_HANDLE
-            Marshal.WriteIntPtr(i, 8, node);
+            Marshal.WriteInt32(item, 0, 0x11); // TVIF_TEXT | TVIF_HANDLE
+            Marshal.WriteIntPtr(item, 8, node);
         }).Trim();
 
     /// Sends a message with an item struct that points at a 512 character text
@@ -283,16 +283,16 @@ public static class Dialogs
     /// row's left edge for column 0.
     public static void Cell(long dialog, int id, JsonNode path, int column)
     {
-        var list = Find(dialog, id);
-        var node = Node(list, id, path);
+        var tree = Find(dialog, id);
+        var node = Node(tree, id, path);
         // A cell past the edge is first brought into view: a click there is over nothing.
-        Send(list, TvmEnsureVisible, IntPtr.Zero, node);
+        Send(tree, TvmEnsureVisible, IntPtr.Zero, node);
         var rect = Marshal.AllocHGlobal(16);
         // The item handle goes into the rect's first field, because the message reads it from
         // there.
         Marshal.WriteIntPtr(rect, 0, node);
         // wParam 1 asks for the rect around the item's text only, not the whole row width.
-        if (!Answered(list, TvmGetItemRect, 1, rect))
+        if (!Answered(tree, TvmGetItemRect, 1, rect))
         {
             Marshal.FreeHGlobal(rect);
             return;
@@ -302,8 +302,8 @@ public static class Dialogs
         var x = Marshal.ReadInt32(rect, 0) + 4;
         // The header is the control's own child, or else its sibling.
         var header = column is 0 ? (nint)0
-            : FindWindowEx(list, IntPtr.Zero, "SysHeader32", null) is var inside && inside != IntPtr.Zero
-                ? inside : FindWindowEx(GetParent(list), IntPtr.Zero, "SysHeader32", null);
+            : FindWindowEx(tree, IntPtr.Zero, "SysHeader32", null) is var inside && inside != IntPtr.Zero
+                ? inside : FindWindowEx(GetParent(tree), IntPtr.Zero, "SysHeader32", null);
         if (column is not 0)
         {
             var found = IntPtr.Zero;
@@ -324,11 +324,11 @@ public static class Dialogs
             Marshal.WriteInt32(rect, 0, (Marshal.ReadInt32(rect, 0) + Marshal.ReadInt32(rect, 8)) / 2);
             // Only the first point (left, top) is mapped, and left already holds the column's
             // middle.
-            MapWindowPoints(header, list, rect, 1);
+            MapWindowPoints(header, tree, rect, 1);
             x = Marshal.ReadInt32(rect, 0);
         }
         Marshal.FreeHGlobal(rect);
-        Click(list, x, y);
+        Click(tree, x, y);
     }
 
     /// A tree's node by its path, each level expanded on the way down.
@@ -351,7 +351,7 @@ public static class Dialogs
     {
         var control = Find(dialog, id);
         var cls = ClassOf(control);
-        var by = item.GetValueKind() is JsonValueKind.Number ? item.GetValue<int>() : -1;
+        var index = item.GetValueKind() is JsonValueKind.Number ? item.GetValue<int>() : -1;
         if (cls == "SysTreeView32")
             Send(control, TvmSelectItem, 9, Node(control, id, item));
         else if (cls == "SysListView32")
@@ -361,8 +361,8 @@ public static class Dialogs
             var rows = Enumerable.Range(0, (int)Send(control, LvmGetItemCount)).Select(i => RowOf(control, i)).ToList();
             // A number picks by index. Text picks the first row whose first column starts with it,
             // ignoring case.
-            if (by < 0) by = rows.FindIndex(row => row.StartsWith(item.GetValue<string>(), StringComparison.OrdinalIgnoreCase));
-            if (by < 0 || by >= rows.Count) throw Missing(id, item);
+            if (index < 0) index = rows.FindIndex(row => row.StartsWith(item.GetValue<string>(), StringComparison.OrdinalIgnoreCase));
+            if (index < 0 || index >= rows.Count) throw Missing(id, item);
             var state = Marshal.AllocHGlobal(88);
             for (var i = 0; i < 88; i++) Marshal.WriteByte(state, i, 0);
             // The mask at 16 covers selected and focused. With the state at 12 still 0, sending to
@@ -375,7 +375,7 @@ public static class Dialogs
             }
             // Now the state at 12 sets both bits, on the picked row only.
             Marshal.WriteInt32(state, 12, 3);
-            Answered(control, LvmSetItemState, by, state);
+            Answered(control, LvmSetItemState, index, state);
             Marshal.FreeHGlobal(state);
         }
         else if (Lists.TryGetValue(cls, out var list))
@@ -385,8 +385,8 @@ public static class Dialogs
             nint picked;
             // The select-by-text message searches the whole list from index -1 and matches by
             // prefix, ignoring case.
-            if (by < 0) SendMessageTimeout(control, list.Find, -1, item.GetValue<string>(), AbortIfHung, WaitMs, out picked);
-            else SendMessageTimeout(control, list.Pick, by, IntPtr.Zero, AbortIfHung, WaitMs, out picked);
+            if (index < 0) SendMessageTimeout(control, list.Find, -1, item.GetValue<string>(), AbortIfHung, WaitMs, out picked);
+            else SendMessageTimeout(control, list.Pick, index, IntPtr.Zero, AbortIfHung, WaitMs, out picked);
             if ((int)picked < 0) throw Missing(id, item);
             Notify(control, SelChange);
         }
