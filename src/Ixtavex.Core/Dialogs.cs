@@ -179,7 +179,7 @@ public static class Dialogs
             };
             // Starting from -1 with flag 2 gives the first selected row, or -1 when no row is
             // selected.
-            int? selected = cls == "SysListView32" ? (int)Send(hwnd, LvmGetNextItem, -1, (IntPtr)2)
+            int? selected = cls == "SysListView32" ? (int)Send(hwnd, LvmGetNextItem, -1, 2)
                 : Lists.ContainsKey(cls) ? (int)Send(hwnd, list.Selection) : null;
             found.Add(new Control(hwnd, GetDlgCtrlID(hwnd), cls, plain ? Text(hwnd) : "", IsWindowEnabled(hwnd),
                 checkState, items?.ToArray(), selected));

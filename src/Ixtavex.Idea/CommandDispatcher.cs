@@ -34,7 +34,7 @@ public static class CommandDispatcher
     {
         // Each arm is awaited in turn, so only the named command runs; an unknown name throws
         // before any state is touched.
-        var executed = method switch
+        return method switch
         {
             "executeCode" => await ExecuteCodeAsync(parameters, cancellationToken),
             "getIdeaHealth" => new
@@ -56,7 +56,6 @@ public static class CommandDispatcher
                 $"Unknown method '{method}'. Available: executeCode, getIdeaHealth, openProject, " +
                 "newProject, saveProject, closeProject, capture, describeType"),
         };
-        return executed;
     }
 
     /// <summary>

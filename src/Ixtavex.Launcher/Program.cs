@@ -80,7 +80,7 @@ var size = IntPtr.Zero;
 InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref size);
 SI.attributes = Marshal.AllocHGlobal(size);
 Check(InitializeProcThreadAttributeList(SI.attributes, 1, 0, ref size), "InitializeProcThreadAttributeList");
-Check(UpdateProcThreadAttribute(SI.attributes, 0, (IntPtr)PROC_THREAD_ATTRIBUTE_HANDLE_LIST,
+Check(UpdateProcThreadAttribute(SI.attributes, 0, PROC_THREAD_ATTRIBUTE_HANDLE_LIST,
     handleArray, handles.Length * IntPtr.Size, IntPtr.Zero, IntPtr.Zero), "UpdateProcThreadAttribute");
 
 var raw = Marshal.PtrToStringUni(GetCommandLineW())!;
