@@ -45,8 +45,8 @@ if (!unwalled) {
     // and Everyone get full access.
     Check(ConvertStringSecurityDescriptorToSecurityDescriptorW(
         $"D:(A;;GA;;;{sid})(A;;GA;;;{new SecurityIdentifier(logon).Value})(A;;GA;;;WD)",
-        1, out var sddl, IntPtr.Zero), "ConvertStringSecurityDescriptorToSecurityDescriptor");
-    Check(GetSecurityDescriptorDacl(sddl, out var daclSet, out var newDacl, out var _), "GetSecurityDescriptorDacl");
+        1, out var descriptor, IntPtr.Zero), "ConvertStringSecurityDescriptorToSecurityDescriptor");
+    Check(GetSecurityDescriptorDacl(descriptor, out var daclSet, out var newDacl, out var _), "GetSecurityDescriptorDacl");
     // TOKEN_DEFAULT_DACL holds a single pointer, so it is passed by reference with pointer size.
     Check(SetTokenInformation(token, TokenDefaultDacl, ref newDacl, IntPtr.Size), "SetTokenInformation(TokenDefaultDacl)");
 }
@@ -60,7 +60,7 @@ BitConverter.TryWriteBytes(limits.AsSpan(16), JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE
 Check(SetInformationJobObject(job, JobObjectExtendedLimitInformation, limits, limits.Length), "SetInformationJobObject");
 
 // Only the standard handles are inherited, through an explicit handle list.
-var SI = new StartupInfoEx {
+var startupInfo = new StartupInfoEx {
     info = new StartupInfo {
         cb = Marshal.SizeOf<StartupInfoEx>(),
         flags = 0x100, // STARTF_USESTDHANDLES
@@ -69,7 +69,7 @@ var SI = new StartupInfoEx {
 };
 // Zero and invalid handles are dropped, and duplicates removed, because the handle-list attribute
 // rejects such entries and process creation would fail.
-var handles = new[] { SI.info.stdIn, SI.info.stdOut, SI.info.stdErr }
+var handles = new[] { startupInfo.info.stdIn, startupInfo.info.stdOut, startupInfo.info.stdErr }
     .Where(h => h != IntPtr.Zero && h != new IntPtr(-1)).Distinct().ToArray();
 // Handles in the handle list must also carry the inherit flag, or process creation fails.
 foreach (var h in handles) SetHandleInformation(h, 1, 1);
@@ -78,9 +78,9 @@ Marshal.Copy(handles, 0, handleArray, handles.Length);
 var size = IntPtr.Zero;
 // This first call fails by design and only reports the buffer size needed for one attribute.
 InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref size);
-SI.attributes = Marshal.AllocHGlobal(size);
-Check(InitializeProcThreadAttributeList(SI.attributes, 1, 0, ref size), "InitializeProcThreadAttributeList");
-Check(UpdateProcThreadAttribute(SI.attributes, 0, PROC_THREAD_ATTRIBUTE_HANDLE_LIST,
+startupInfo.attributes = Marshal.AllocHGlobal(size);
+Check(InitializeProcThreadAttributeList(startupInfo.attributes, 1, 0, ref size), "InitializeProcThreadAttributeList");
+Check(UpdateProcThreadAttribute(startupInfo.attributes, 0, PROC_THREAD_ATTRIBUTE_HANDLE_LIST,
     handleArray, handles.Length * IntPtr.Size, IntPtr.Zero, IntPtr.Zero), "UpdateProcThreadAttribute");
 
 var raw = Marshal.PtrToStringUni(GetCommandLineW())!;
@@ -93,9 +93,9 @@ var cmd = new StringBuilder($"\"{claude}\"" + (argStart < 0 ? "" : raw[argStart.
 // can escape the kill-on-close limit.
 var processOk = unwalled
     ? CreateProcessW(claude, cmd, IntPtr.Zero, IntPtr.Zero, true,
-        EXTENDED_STARTUPINFO_PRESENT | CREATE_SUSPENDED, IntPtr.Zero, null, ref SI, out var pi)
+        EXTENDED_STARTUPINFO_PRESENT | CREATE_SUSPENDED, IntPtr.Zero, null, ref startupInfo, out var pi)
     : CreateProcessAsUserW(token, claude, cmd, IntPtr.Zero, IntPtr.Zero, true,
-        EXTENDED_STARTUPINFO_PRESENT | CREATE_SUSPENDED, IntPtr.Zero, null, ref SI, out pi);
+        EXTENDED_STARTUPINFO_PRESENT | CREATE_SUSPENDED, IntPtr.Zero, null, ref startupInfo, out pi);
 Check(processOk, unwalled ? "CreateProcess" : "CreateProcessAsUser");
 Check(AssignProcessToJobObject(job, pi.process), "AssignProcessToJobObject");
 ResumeThread(pi.thread);
