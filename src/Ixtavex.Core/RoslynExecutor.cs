@@ -190,7 +190,7 @@ public sealed class RoslynExecutor
         using var stop = new CancellationTokenSource();
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancel, stop.Token);
         cts.CancelAfter(limit);
-        if (globals is IScriptCancellation sandbox) sandbox.Cancellation = cts.Token;
+        if (globals is IScriptCancellation cancellable) cancellable.Cancellation = cts.Token;
         // Set here without restoring, so Check() inside the script sees this run's token;
         // AsyncLocal keeps it local to this async flow.
         Current.Value = cts.Token;

@@ -312,9 +312,9 @@ namespace Ixtavex.Core
                     || id.Parent is MemberBindingExpressionSyntax;
                 var bare = !member && !(id.Parent is MemberAccessExpressionSyntax || id.Parent is QualifiedNameSyntax || id.Parent is NameColonSyntax);
                 var call = member ? id.Parent : id;
-                var kind = call.Parent is InvocationExpressionSyntax p && p.Expression == call;
+                var invoked = call.Parent is InvocationExpressionSyntax p && p.Expression == call;
                 if (member || bare)
-                    if (!kind || !(member && id.Parent is MemberAccessExpressionSyntax) && Owning.Contains(verb))
+                    if (!invoked || !(member && id.Parent is MemberAccessExpressionSyntax) && Owning.Contains(verb))
                         throw new JsonRpcDispatchException($"{PluginRuntime.App}.OUTSIDE", $"In Project only mode {verb} is called directly, as x.{verb}(...), so the file it writes is checked.");
             }
 
