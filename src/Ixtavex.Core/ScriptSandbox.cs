@@ -177,11 +177,10 @@ namespace Ixtavex.Core
         /// <summary>Throws if a path is outside the project folders; a value of a type named *Path cannot be checked and is refused.</summary>
         public static T Inside<T>(T target, params string[] folders)
         {
-            var text = target as string;
-            // A bare word with no extension and no folder part is a name, not a file.
-            if (text is not null && !System.IO.Path.IsPathRooted(text) && !System.IO.Path.HasExtension(text) && System.IO.Path.GetFileName(text) == text)
-                return target;
             var path = target as string;
+            // A bare word with no extension and no folder part is a name, not a file.
+            if (path is not null && !System.IO.Path.IsPathRooted(path) && !System.IO.Path.HasExtension(path) && System.IO.Path.GetFileName(path) == path)
+                return target;
             if (path is not null ? !folders.Any(f => Within(path, f)) : target is { } o && o.GetType().Name.EndsWith("Path")) throw Outside(target.ToString());
             return target;
         }
