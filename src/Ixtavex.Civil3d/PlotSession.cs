@@ -26,9 +26,8 @@ public static class PlotSession
         if (PluginRuntime.ServeQueue != null)
             return await PluginRuntime.OnServeThreadAsync(() =>
             {
-                var probe = acAppServ.DocumentManager.MdiActiveDocument;
                 // Read before plotting so KeepClean knows whether the drawing was clean.
-                int? before = DbmodOf(probe);
+                int? before = DbmodOf(acAppServ.DocumentManager.MdiActiveDocument);
                 try { return Plot(layoutName, outPath); }
                 finally { KeepClean(before); }
             });
@@ -75,9 +74,8 @@ public static class PlotSession
     // Switch the active drawing to the layout, under a document lock.
     static void Show(string layoutName)
     {
-        const string FailureCode = "CIVIL3D.NO_DRAWING";
         var doc = acAppServ.DocumentManager.MdiActiveDocument
-            ?? throw new JsonRpcDispatchException(FailureCode, "No active drawing is open in Civil 3D.");
+            ?? throw new JsonRpcDispatchException("CIVIL3D.NO_DRAWING", "No active drawing is open in Civil 3D.");
         using (doc.LockDocument())
         {
             // Skipping an unchanged layout avoids a needless regen.
