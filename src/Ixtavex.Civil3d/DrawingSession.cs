@@ -94,7 +94,7 @@ public static class DrawingSession
         // The job is handed on until it runs, once: should serve mode take AutoCAD's thread first,
         // HandOver queues it there.
         Action job = null!;
-        job = new Action(() =>
+        job = () =>
         {
             if (!Handed.TryRemove(job, out _)) return;
             try
@@ -109,7 +109,7 @@ public static class DrawingSession
                     (_) => { try { tcs.SetResult(action()); } catch (Exception ex) { tcs.SetException(ex); } }, null);
             }
             catch (Exception ex) { tcs.TrySetException(ex); }
-        });
+        };
         Handed[job] = true;
         marshaller.BeginInvoke(job);
         HandOver();
