@@ -8,7 +8,6 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using Autodesk.Civil.Settings;
-using ObjectState = Autodesk.AutoCAD.DatabaseServices.OpenMode;
 
 namespace Ixtavex.Civil3d;
 
@@ -178,7 +177,7 @@ public partial class CivilScriptContext : ScriptContext
         PressurePart? joined = null;
         if (!part.IsNull)
         {
-            var found = Transaction.GetObject(part, ObjectState.ForRead);
+            var found = Transaction.GetObject(part, OpenMode.ForRead);
             // Only fittings and appurtenances move the reported end. Any other part keeps the end
             // where it was drawn.
             if (found is PressureFitting || found is PressureAppurtenance) joined = (PressurePart)found;
@@ -229,7 +228,7 @@ public partial class CivilScriptContext : ScriptContext
         // The surface is created first and then opened for write, because the style and
         // definitions can only be set on the opened object.
         var id = TinSurface.Create(Database, name);
-        var surface = (TinSurface)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var surface = (TinSurface)Transaction.GetObject(id, OpenMode.ForWrite)!;
         surface.StyleId = Style(CivilDoc.Styles.SurfaceStyles, o, "type");
         Defined(surface, o, SurfaceKeys);
         return id;
@@ -251,7 +250,7 @@ public partial class CivilScriptContext : ScriptContext
         // A missing elevation puts the point at 0, and a missing description becomes empty text.
         var id = CivilDoc.CogoPoints.Add(new Point3d(at.X, at.Y, Num(o, "elevation", 0) * mm), Str(o, "description") ?? "", true);
 
-        var point = (CogoPoint)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var point = (CogoPoint)Transaction.GetObject(id, OpenMode.ForWrite)!;
         // the drawing names the point unless a brick gives it a name
         if (Str(o, "name") is { } given)
         {
@@ -266,7 +265,7 @@ public partial class CivilScriptContext : ScriptContext
     private ObjectId MakePointGroup(System.Text.Json.JsonElement o, string name)
     {
         var id = CivilDoc.PointGroups.Add(name);
-        var group = (PointGroup)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var group = (PointGroup)Transaction.GetObject(id, OpenMode.ForWrite)!;
         // the group holds the points whose raw description the "include" pattern matches
         group.SetQuery(new StandardPointGroupQuery { IncludeRawDescriptions = Str(o, "include") ?? "" });
 
@@ -285,7 +284,7 @@ public partial class CivilScriptContext : ScriptContext
         // outline its own description gives when it has none yet
         if (o.TryGetProperty("surface", out _))
         {
-            var surface = (TinSurface)Transaction.GetObject(Ref(o, "surface"), ObjectState.ForWrite)!;
+            var surface = (TinSurface)Transaction.GetObject(Ref(o, "surface"), OpenMode.ForWrite)!;
             Built(surface, id);
             // Only a surface carrying its own stored description is completed here. A surface
             // without one is only recorded as built on.
@@ -317,7 +316,7 @@ public partial class CivilScriptContext : ScriptContext
                                   First(styles.LabelSetStyles.AlignmentLabelSetStyles));
 
         // a road with no radius keeps its straights and draws no arcs
-        Curved((Alignment)Transaction.GetObject(id, ObjectState.ForWrite)!, o);
+        Curved((Alignment)Transaction.GetObject(id, OpenMode.ForWrite)!, o);
         return id;
     }
 
@@ -354,7 +353,7 @@ public partial class CivilScriptContext : ScriptContext
         }
 
         var id = Profile.CreateByLayout(name, alignment, Database.Clayer, style, labels);
-        var profile = (Profile)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var profile = (Profile)Transaction.GetObject(id, OpenMode.ForWrite)!;
         foreach (var pvi in Arr(o, "pvis"))
         {
             // Each PVI is a pair of numbers, station then elevation, both in millimetres and

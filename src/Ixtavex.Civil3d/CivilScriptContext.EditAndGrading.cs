@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Acad = Autodesk.AutoCAD.DatabaseServices;
-using Aeco = Autodesk.Aec.DatabaseServices;
 using Civil = Autodesk.Civil.DatabaseServices;
-using Civiland = Autodesk.Civil;
 using Styles = Autodesk.Civil.DatabaseServices.Styles;
 
 namespace Ixtavex.Civil3d
@@ -196,7 +194,7 @@ namespace Ixtavex.Civil3d
             var feature = (Civil.FeatureLine)Transaction.GetObject(featureLine, Acad.OpenMode.ForRead);
             group ??= feature.Name + " grading";
             var ground = FindSurface(surface);
-            var pts = feature.GetPoints(Civiland.FeatureLinePointType.AllPoints).Cast<AcGe.Point3d>().ToList();
+            var pts = feature.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints).Cast<AcGe.Point3d>().ToList();
             // Closed means more than three points with the last one on the first. The repeated
             // point is dropped so that each vertex is counted once in the area sum and in the
             // modulo indexing.
@@ -288,7 +286,7 @@ namespace Ixtavex.Civil3d
                     // between 0 and that step.
                     for (int k = 0; k < 40 && to > 0; k++) { var mid = (from + to) / 2; if (Math.Sign(Gap(mid)) == Math.Sign(ground0)) from = mid; else to = mid; }
                 }
-                catch (Civiland.PointNotOnEntityException) { problems.Add($"ran off {surface} from ({p.X:F2}, {p.Y:F2})"); continue; }
+                catch (Autodesk.Civil.PointNotOnEntityException) { problems.Add($"ran off {surface} from ({p.X:F2}, {p.Y:F2})"); continue; }
                 daylight.Add(new AcGe.Point3d(p.X + to * u.X, p.Y + to * u.Y, p.Z + sign * to / slopeHV));
                 magnitudes.Add(to);
             }
@@ -306,7 +304,7 @@ namespace Ixtavex.Civil3d
             // For a closed line the boundary is the outer of the two loops: the traced line when
             // grading toward the loop's inside (inside, or left or right when that side faces it),
             // the daylight line when grading away from it.
-            if (closed) grading.BoundariesDefinition.AddBoundaries(s == (area > 0 ? 1 : -1) ? traced : daylight, MidOrdinate, Civiland.SurfaceBoundaryType.Outer, true);
+            if (closed) grading.BoundariesDefinition.AddBoundaries(s == (area > 0 ? 1 : -1) ? traced : daylight, MidOrdinate, Autodesk.Civil.SurfaceBoundaryType.Outer, true);
             // Keeps the report to twenty problems plus a count of the remainder. Success is judged
             // before truncation, and the count is still over zero after it.
             if (problems.Count > 20) problems = problems.Take(20).Append($"and {problems.Count - 20} more").ToList();
@@ -322,7 +320,7 @@ namespace Ixtavex.Civil3d
             foreach (var grading in gradingGroups ?? Array.Empty<Acad.ObjectId>()) surface.PasteSurface(grading);
             var breaklines = new Acad.ObjectIdCollection(featureLines.ToArray());
             if (breaklines.Count > 0) surface.BreaklinesDefinition.AddStandardBreaklines(breaklines, MidOrdinate, 0, 0, 0);
-            if (boundary is Acad.ObjectId id) surface.BoundariesDefinition.AddBoundaries(new Acad.ObjectIdCollection { id }, MidOrdinate, Civiland.SurfaceBoundaryType.Outer, true);
+            if (boundary is Acad.ObjectId id) surface.BoundariesDefinition.AddBoundaries(new Acad.ObjectIdCollection { id }, MidOrdinate, Autodesk.Civil.SurfaceBoundaryType.Outer, true);
             return finished;
         }
     }
