@@ -103,8 +103,8 @@ public partial class CivilScriptContext : ScriptContext
     {
         // Entities are read in their order along the road, not in the order they were stored. The
         // leg pairing below depends on that order.
-        var kinds = Enumerable.Range(0, a.Entities.Count).Select(i => a.Entities.GetEntityByOrder(i)).ToList();
-        var legs = kinds.OfType<AlignmentLine>().ToList();
+        var entities = Enumerable.Range(0, a.Entities.Count).Select(i => a.Entities.GetEntityByOrder(i)).ToList();
+        var legs = entities.OfType<AlignmentLine>().ToList();
         if (legs.Count == 0)
         {
             // an arc alone has no legs for a writer to extend
@@ -130,7 +130,7 @@ public partial class CivilScriptContext : ScriptContext
         };
         // Only the first arc's radius is reported. A road built with one radius gives every curve
         // that same radius, so one value describes them all.
-        var arc = kinds.OfType<AlignmentArc>().FirstOrDefault();
+        var arc = entities.OfType<AlignmentArc>().FirstOrDefault();
         if (arc is not null)
         {
             result["radius"] = arc.Radius / mm;
@@ -288,7 +288,7 @@ public partial class CivilScriptContext : ScriptContext
             Built(surface, id);
             // Only a surface carrying its own stored description is completed here. A surface
             // without one is only recorded as built on.
-            if (Get(surface, Mine) is not null)
+            if (Get(surface, BrickKey) is not null)
             {
                 var ops = Get(surface, OpsKey);
                 // The outline is applied only when the recorded operations hold no outline, or an
@@ -298,7 +298,7 @@ public partial class CivilScriptContext : ScriptContext
                 {
                     // Only the "outline" key from the surface's stored description is applied. Its
                     // other definitions are left as they stand.
-                    Defined(surface, System.Text.Json.JsonDocument.Parse(Get(surface, Mine)!).RootElement, new[] { "outline" });
+                    Defined(surface, System.Text.Json.JsonDocument.Parse(Get(surface, BrickKey)!).RootElement, new[] { "outline" });
                 }
             }
         }

@@ -248,10 +248,10 @@ namespace Ixtavex.Civil3d
                 // closing leg back to the first vertex.
                 if (i >= last) continue;
                 var lo = pts[i]; var hi = pts[(i + 1) % n];
-                // Number of pieces this leg is cut into. The inner points j = 1 .. last2 - 1 are
+                // Number of pieces this leg is cut into. The inner points j = 1 .. pieces - 1 are
                 // added here; the two ends come from the vertex samples.
-                var last2 = (int)Math.Ceiling(Math.Sqrt(Math.Pow(hi.X - lo.X, 2) + Math.Pow(hi.Y - lo.Y, 2)) / g);
-                for (var j = 1; j < last2; j++) samples.Add((lo + (hi - lo) * j / last2, Normal(i)));
+                var pieces = (int)Math.Ceiling(Math.Sqrt(Math.Pow(hi.X - lo.X, 2) + Math.Pow(hi.Y - lo.Y, 2)) / g);
+                for (var j = 1; j < pieces; j++) samples.Add((lo + (hi - lo) * j / pieces, Normal(i)));
             }
             var traced = new AcGe.Point3dCollection();
             var daylight = new AcGe.Point3dCollection();
@@ -261,16 +261,16 @@ namespace Ixtavex.Civil3d
             {
                 ThrowIfCancelled();
                 traced.Add(p);
-                var ground0 = p.Z - ground.FindElevationAtXY(p.X, p.Y);
+                var aboveGround = p.Z - ground.FindElevationAtXY(p.X, p.Y);
                 // below the ground the slope rises toward it, above the ground it falls
-                var sign = ground0 < 0 ? 1 : -1;
+                var sign = aboveGround < 0 ? 1 : -1;
                 // Height of the slope above the ground at the given run along the normal. Its sign
-                // matches ground0 until the slope meets the ground.
+                // matches aboveGround until the slope meets the ground.
                 double Gap(double run) => p.Z + sign * run / slopeHV - ground.FindElevationAtXY(p.X + run * u.X, p.Y + run * u.Y);
                 // The search reaches ten times the run the slope would need over flat ground, plus
                 // one sample spacing. With slopeHV 2 and the point 1.5 above the ground, that is
                 // 10 * 2 * 1.5 + g = 30 + g, walked in 200 steps.
-                var limit = 10 * slopeHV * Math.Abs(ground0) + g;
+                var limit = 10 * slopeHV * Math.Abs(aboveGround) + g;
                 var step = limit / 200;
                 var from = 0.0;
                 var to = 0.0;
@@ -279,12 +279,12 @@ namespace Ixtavex.Civil3d
                     // Steps out from the line until the gap between slope and ground changes sign,
                     // which brackets the daylight point between from and to. A point already on
                     // the ground skips the walk and daylights at a run of zero.
-                    while (Math.Abs(ground0) > 1e-9 && Math.Sign(Gap(to)) == Math.Sign(ground0) && to <= limit) { from = to; to += step; }
+                    while (Math.Abs(aboveGround) > 1e-9 && Math.Sign(Gap(to)) == Math.Sign(aboveGround) && to <= limit) { from = to; to += step; }
                     if (to > limit) { problems.Add($"did not reach {surface} within {limit:F1} from ({p.X:F2}, {p.Y:F2})"); continue; }
                     // Forty halvings of the bracket narrow it to about a trillionth of one step.
                     // When the first step already crosses, from stays 0 and the bisection runs
                     // between 0 and that step.
-                    for (int k = 0; k < 40 && to > 0; k++) { var mid = (from + to) / 2; if (Math.Sign(Gap(mid)) == Math.Sign(ground0)) from = mid; else to = mid; }
+                    for (int k = 0; k < 40 && to > 0; k++) { var mid = (from + to) / 2; if (Math.Sign(Gap(mid)) == Math.Sign(aboveGround)) from = mid; else to = mid; }
                 }
                 catch (Autodesk.Civil.PointNotOnEntityException) { problems.Add($"ran off {surface} from ({p.X:F2}, {p.Y:F2})"); continue; }
                 daylight.Add(new AcGe.Point3d(p.X + to * u.X, p.Y + to * u.Y, p.Z + sign * to / slopeHV));

@@ -177,11 +177,11 @@ public partial class CivilScriptContext : ScriptContext
         {
             var enumValue = Enum.Parse(domainType, domain);
 
-            var suiting = partList_GetParts.Invoke(partList, [enumValue]);
+            var listed = partList_GetParts.Invoke(partList, [enumValue]);
             // The template is the first part of this domain that was already in the list before
             // this loop adds anything. When there is none, the catalog part keeps its own style
             // and material.
-            var template = ((System.Collections.IEnumerable)suiting).Cast<object>().FirstOrDefault();
+            var template = ((System.Collections.IEnumerable)listed).Cast<object>().FirstOrDefault();
             var catalogSet = getCatalogParts.Invoke(catalog, [enumValue]);
 
             foreach (var catalogPart in (System.Collections.IEnumerable)catalogSet)

@@ -34,12 +34,12 @@ public partial class CivilScriptContext : ScriptContext
         foreach (var other in net.GetPipeIds().Cast<ObjectId>().Select(p => (PressurePipe)Transaction.GetObject(p, OpenMode.ForRead)))
             for (var end = 0; end <= 1; end++)
             {
-                var ours = end == 0 ? other.StartPoint : other.EndPoint;
-                if (!On(ours, on)) continue;
-                var near = end == 0 ? other.StartPartId : other.EndPartId;
+                var endPoint = end == 0 ? other.StartPoint : other.EndPoint;
+                if (!On(endPoint, on)) continue;
+                var endPart = end == 0 ? other.StartPartId : other.EndPartId;
                 // Only ends that meet another pipe directly are parted. An end already on a
                 // fitting or structure is left joined.
-                if (!near.IsNull && Transaction.GetObject(near, OpenMode.ForRead) is PressurePipe)
+                if (!endPart.IsNull && Transaction.GetObject(endPart, OpenMode.ForRead) is PressurePipe)
                     { other.UpgradeOpen(); other.DisconnectAt(end); }
             }
         var pipes = net.GetPipeIds().Cast<ObjectId>().Select(p => (PressurePipe)Transaction.GetObject(p, OpenMode.ForRead)).Where(p => !p.IsErased && (On(p.StartPoint, on) || On(p.EndPoint, on))).ToList();
@@ -221,8 +221,8 @@ public partial class CivilScriptContext : ScriptContext
 
     private sealed record Node(ObjectId Id, Point2d At, double Rim)
     {
-        public List<(string foot, double run)> In { get; } = new();
-        public List<(string foot, double run)> Out { get; } = new();
+        public List<(string pipe, double invert)> In { get; } = new();
+        public List<(string pipe, double invert)> Out { get; } = new();
         /// <summary>
         /// This starts at the largest double so the first lower value replaces it.
         /// </summary>

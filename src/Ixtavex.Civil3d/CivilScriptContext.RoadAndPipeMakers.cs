@@ -38,8 +38,8 @@ namespace Ixtavex.Civil3d
                     ? Autodesk.Civil.DatabaseServices.SubassemblySideType.Left
                     : Autodesk.Civil.DatabaseServices.SubassemblySideType.Right;
                 if (s.TryGetProperty("params", out JsonElement ps))
-                    foreach (JsonProperty p2 in ps.EnumerateObject())
-                        SetParam(sub, p2.Name, p2.Value);
+                    foreach (JsonProperty parameter in ps.EnumerateObject())
+                        SetParam(sub, parameter.Name, parameter.Value);
                 // The attach point is the one furthest from the centre line, and among equal
                 // offsets the highest. This keeps a stack on one side growing outward from its
                 // predecessor.

@@ -107,11 +107,11 @@ namespace Ixtavex.Civil3d
                 if (pool.Count == 0)
                     throw new InvalidOperationException(
                         $"Zone \"{z.Name}\" has no part of {surface} inside its boundary");
-                double cellFt = cell * cell * factor;
+                double cellSqFt = cell * cell * factor;
                 // A cell exactly at the limit counts in neither area, so under plus over can fall
                 // short of the covered area.
-                double under = pooled.Count(c => c.slope < z.MaxSlope) * cellFt,
-                    over = pooled.Count(c => c.slope > z.MaxSlope) * cellFt;
+                double under = pooled.Count(c => c.slope < z.MaxSlope) * cellSqFt,
+                    over = pooled.Count(c => c.slope > z.MaxSlope) * cellSqFt;
                 var peaks = pool.Where(c => c.slope > z.MaxSlope)
                     .OrderByDescending(c => c.slope).Take(5)
                     .Select(c =>
@@ -120,7 +120,7 @@ namespace Ixtavex.Civil3d
                 // A zone passes only when nothing is over its limit and no lattice point inside it
                 // is bare.
                 results.Add(new ZoneResult(z.Name, pool.Min(c => c.slope),
-                    pool.Max(c => c.slope), under, over, missed * cellFt, peaks,
+                    pool.Max(c => c.slope), under, over, missed * cellSqFt, peaks,
                     peaks.Count == 0 && missed == 0));
             }
             return new SlopeReport(results);
@@ -281,7 +281,7 @@ namespace Ixtavex.Civil3d
                         .SelectMany(p => Dependents(p).Prepend(p)));
                 case SampleLineGroup g:
                     return d.Concat(g.GetSampleLineIds().Cast<ObjectId>()
-                        .SelectMany(ReferenceBlockDependents));
+                        .SelectMany(WithReferrers));
                 default:
                     return d;
             }

@@ -25,7 +25,7 @@ namespace Ixtavex.Civil3d {
     /// <summary>
     /// This returns the number of labels created, one per segment.
     /// </summary>
-    protected override int Label(BlockTableRecord space, Curve curve, JsonNode course, JsonNode input) {
+    protected override int Label(BlockTableRecord space, Curve curve, JsonNode labelSpec, JsonNode input) {
       bool arc = curve is Arc;
       LabelStyleCollection styles = arc ? CivilDoc.Styles.LabelStyles.GeneralCurveLabelStyles
         : CivilDoc.Styles.LabelStyles.GeneralLineLabelStyles;
@@ -42,7 +42,7 @@ namespace Ixtavex.Civil3d {
       ObjectId style = named != null ? styles[named] : styles.Cast<ObjectId>().FirstOrDefault(id => Shows(id, shows));
       if (style.IsNull) {
         Say("No general " + (arc ? "curve label style shows radius and length" : "line label style shows bearing and distance") + " in this drawing: labelled with MText.");
-        return base.Label(space, curve, course, input);
+        return base.Label(space, curve, labelSpec, input);
       }
       GeneralSegmentLabel label = (GeneralSegmentLabel)Transaction.GetObject(
         GeneralSegmentLabel.Create(curve.ObjectId, 0.5), OpenMode.ForWrite);

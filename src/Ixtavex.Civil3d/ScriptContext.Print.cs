@@ -48,7 +48,7 @@ public partial class ScriptContext
                 if (Str(given, "handle") is string handle)
                 {
                     at = ByHandle(handle);
-                    step.Before = step.Get(step.Transaction.GetObject(at, OpenMode.ForRead), Mine) is string before
+                    step.Before = step.Get(step.Transaction.GetObject(at, OpenMode.ForRead), BrickKey) is string before
                         ? JsonDocument.Parse(before).RootElement : default;
                     again = !step.Edit(at, o, name);
                     step.Before = default;
@@ -59,8 +59,8 @@ public partial class ScriptContext
                         var covered = new HashSet<ObjectId>();
                         List<ObjectId> hung = step.Hung(at, covered);
                         foreach (ObjectId h in hung.Skip(1).OrderBy(h => Convert.ToInt64(h.Handle.ToString(), 16)))
-                            if (step.Transaction.GetObject(h, OpenMode.ForRead) is var kept && (step.Get(kept, Mine) != null || !covered.Contains(h)))
-                                found.Add((h.Handle.ToString(), step.Get(kept, Mine), step.Get(kept, Named)));
+                            if (step.Transaction.GetObject(h, OpenMode.ForRead) is var kept && (step.Get(kept, BrickKey) != null || !covered.Contains(h)))
+                                found.Add((h.Handle.ToString(), step.Get(kept, BrickKey), step.Get(kept, Named)));
                         foreach (ObjectId gone in hung)
                             if (!gone.IsErased) step.Erase(gone);
                         at = step.Make(o, name);
@@ -106,7 +106,7 @@ public partial class ScriptContext
         for (int i = 0; i < hung.Count; i++)
         {
             List<ObjectId> next = Dependents(hung[i]).ToList();
-            if (i > 0 && Get(Transaction.GetObject(hung[i], OpenMode.ForRead), Mine) != null) covered.UnionWith(next);
+            if (i > 0 && Get(Transaction.GetObject(hung[i], OpenMode.ForRead), BrickKey) != null) covered.UnionWith(next);
             hung.AddRange(next.Where(n => !hung.Contains(n)).Distinct().ToList());
         }
         return hung;
@@ -117,7 +117,7 @@ public partial class ScriptContext
     private void Keep(ObjectId at, JsonElement o)
     {
         DBObject kept = Transaction.GetObject(at, OpenMode.ForRead);
-        Put(kept, Mine, o.GetRawText());
+        Put(kept, BrickKey, o.GetRawText());
         var named = Get(kept, Named) is string before ? JsonSerializer.Deserialize<Dictionary<string, string>>(before)! : new Dictionary<string, string>();
         foreach (JsonProperty k in o.EnumerateObject())
             if (k.Name != "id" && k.Value.ValueKind == JsonValueKind.String && Known.TryGetValue(k.Value.GetString()!, out ObjectId stood))

@@ -58,7 +58,7 @@ public partial class ScriptContext : IScriptCancellation
     internal JsonElement Before { get; set; }
 
     /// <summary>The key each object keeps the brick it was made from under.</summary>
-    protected const string Mine = "IXTAVEX_BRICK";
+    protected const string BrickKey = "IXTAVEX_BRICK";
 
     /// <summary>The key each object keeps, by id, the handle of what each name in its brick stood for when it was kept.</summary>
     protected const string Named = "IXTAVEX_NAMED";
@@ -153,7 +153,7 @@ public partial class ScriptContext : IScriptCancellation
     /// Labels each segment of the curve with MText at its middle: a straight one with its bearing and
     /// distance, an arc with its radius and length. Returns the number of labels made.
     /// </summary>
-    protected virtual int Label(BlockTableRecord space, Curve curve, JsonNode course, JsonNode input)
+    protected virtual int Label(BlockTableRecord space, Curve curve, JsonNode labelSpec, JsonNode input)
     {
         var segments = new List<(Point3d from, Point3d to, double bulge)>();
         switch (curve)
@@ -273,7 +273,7 @@ public partial class ScriptContext : IScriptCancellation
     {
         double[] Xy(Point3d p) => new[] { p.X / mm, p.Y / mm };
         var d = new Dictionary<string, object>();
-        if (Get(o, Mine) is string brick && Str(JsonDocument.Parse(brick).RootElement, "builder") is string builder)
+        if (Get(o, BrickKey) is string brick && Str(JsonDocument.Parse(brick).RootElement, "builder") is string builder)
             d["builder"] = builder;
         switch (o)
         {
@@ -304,19 +304,19 @@ public partial class ScriptContext : IScriptCancellation
     }
 
     /// <summary>What goes when the object goes: the objects whose bricks name it.</summary>
-    protected virtual IEnumerable<ObjectId> Dependents(ObjectId id) => ReferenceBlockDependents(id).Skip(1);
+    protected virtual IEnumerable<ObjectId> Dependents(ObjectId id) => WithReferrers(id).Skip(1);
 
     /// <summary>
     /// The object, then every object read from the drawing whose brick names it, by its handle or by an
     /// id that stood for it when that brick was kept.
     /// </summary>
-    protected IEnumerable<ObjectId> ReferenceBlockDependents(ObjectId id)
+    protected IEnumerable<ObjectId> WithReferrers(ObjectId id)
     {
         string handle = id.Handle.ToString();
         bool Names(JsonProperty p, string? named) => p.Name != "id" && p.Value.ValueKind == JsonValueKind.String
             && (p.Value.GetString() == handle || named != null && Str(JsonDocument.Parse(named).RootElement, p.Value.GetString()!) == handle);
         return Scanned().Distinct()
-            .Where(other => other != id && Transaction.GetObject(other, OpenMode.ForRead) is var o && Get(o, Mine) is string text
+            .Where(other => other != id && Transaction.GetObject(other, OpenMode.ForRead) is var o && Get(o, BrickKey) is string text
                 && JsonDocument.Parse(text).RootElement.EnumerateObject().Any(p => Names(p, Get(o, Named))))
             .Prepend(id);
     }
