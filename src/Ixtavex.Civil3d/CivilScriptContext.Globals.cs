@@ -255,8 +255,7 @@ public partial class CivilScriptContext : ScriptContext
     {
         // The handle text is read as hexadecimal. Text that is not hexadecimal makes Convert
         // throw.
-        var id = Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
-        return id;
+        return Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
     }
 
     private ObjectId NewPolyline(List<Point2d> points)

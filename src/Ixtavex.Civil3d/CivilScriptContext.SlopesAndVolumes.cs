@@ -243,7 +243,7 @@ namespace Ixtavex.Civil3d
             if (boundary is ObjectId bid)
             {
                 // The boundary's outline, closed on its first point, at elevation zero.
-                System.Collections.Generic.List<Point2d> ring =
+                List<Point2d> ring =
                     Outline((Polyline)Transaction.GetObject(bid, OpenMode.ForRead));
                 // The first point is appended so the bounding loop closes on itself.
                 var loop = new Point3dCollection(ring.Append(ring[0])
