@@ -221,7 +221,7 @@ namespace Ixtavex.Civil3d
             AcGe.Vector2d Normal(int i) { var d = pts[(i + 1) % n] - pts[i]; return new AcGe.Vector2d(-d.Y, d.X).GetNormal() * s; }
             // Sample spacing is a 400th of the whole line's plan length, so longer lines get
             // proportionally coarser sampling.
-            var g = feature.Length2D / 400;
+            var spacing = feature.Length2D / 400;
             var samples = new List<(AcGe.Point3d point, AcGe.Vector2d normal)>();
             for (var i = 0; i < n; i++)
             {
@@ -250,7 +250,7 @@ namespace Ixtavex.Civil3d
                 var lo = pts[i]; var hi = pts[(i + 1) % n];
                 // Number of pieces this leg is cut into. The inner points j = 1 .. pieces - 1 are
                 // added here; the two ends come from the vertex samples.
-                var pieces = (int)Math.Ceiling(Math.Sqrt(Math.Pow(hi.X - lo.X, 2) + Math.Pow(hi.Y - lo.Y, 2)) / g);
+                var pieces = (int)Math.Ceiling(Math.Sqrt(Math.Pow(hi.X - lo.X, 2) + Math.Pow(hi.Y - lo.Y, 2)) / spacing);
                 for (var j = 1; j < pieces; j++) samples.Add((lo + (hi - lo) * j / pieces, Normal(i)));
             }
             var traced = new AcGe.Point3dCollection();
@@ -269,8 +269,8 @@ namespace Ixtavex.Civil3d
                 double Gap(double run) => p.Z + sign * run / slopeHV - ground.FindElevationAtXY(p.X + run * u.X, p.Y + run * u.Y);
                 // The search reaches ten times the run the slope would need over flat ground, plus
                 // one sample spacing. With slopeHV 2 and the point 1.5 above the ground, that is
-                // 10 * 2 * 1.5 + g = 30 + g, walked in 200 steps.
-                var limit = 10 * slopeHV * Math.Abs(aboveGround) + g;
+                // 10 * 2 * 1.5 + spacing = 30 + spacing, walked in 200 steps.
+                var limit = 10 * slopeHV * Math.Abs(aboveGround) + spacing;
                 var step = limit / 200;
                 var from = 0.0;
                 var to = 0.0;

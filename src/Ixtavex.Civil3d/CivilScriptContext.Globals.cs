@@ -168,8 +168,8 @@ public partial class CivilScriptContext : ScriptContext
         var getCatalogParts = catalog.GetType().GetMethods().First(
             m => m.Name == "GetParts" && m.GetParameters()[0].ParameterType.Name == "PressurePartDomainType");
         var domainType = getCatalogParts.GetParameters()[0].ParameterType;
-        var partList_GetParts = partList.GetType().GetMethod("GetParts", [domainType])!;
-        var partList_AddPart = partList.GetType().GetMethod("AddPart")!;
+        var getListParts = partList.GetType().GetMethod("GetParts", [domainType])!;
+        var addPart = partList.GetType().GetMethod("AddPart")!;
 
         var added = new List<string>();
         var catalogHolds = new List<string>();
@@ -177,7 +177,7 @@ public partial class CivilScriptContext : ScriptContext
         {
             var enumValue = Enum.Parse(domainType, domain);
 
-            var listed = partList_GetParts.Invoke(partList, [enumValue]);
+            var listed = getListParts.Invoke(partList, [enumValue]);
             // The template is the first part of this domain that was already in the list before
             // this loop adds anything. When there is none, the catalog part keeps its own style
             // and material.
@@ -201,7 +201,7 @@ public partial class CivilScriptContext : ScriptContext
                 }
                 // Each catalog part whose description matches is added, so one description can add
                 // several parts and appear more than once in the result.
-                partList_AddPart.Invoke(partList, [catalogPart]);
+                addPart.Invoke(partList, [catalogPart]);
                 added.Add(description);
             }
         }

@@ -217,7 +217,7 @@ public partial class CivilScriptContext : ScriptContext
     /// <summary>
     /// Only the text before the first '|' is read. It throws if that text is not an integer.
     /// </summary>
-    internal static int Ok(string mark) => int.Parse(mark.Split('|')[0]);
+    internal static int LeadingNumber(string mark) => int.Parse(mark.Split('|')[0]);
 
     private sealed record Node(ObjectId Id, Point2d At, double Rim)
     {

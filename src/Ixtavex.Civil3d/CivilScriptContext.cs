@@ -165,10 +165,10 @@ namespace Ixtavex.Civil3d {
           ThrowIfCancelled();
           Node from = Node(chain[i]);
           Node to = Node(chain[i + 1]);
-          ObjectId piped = ObjectId.Null;
+          ObjectId pipeId = ObjectId.Null;
           net.AddLinePipe(pipeFamily, pipeSize, new LineSegment3d(
-            new Point3d(from.At.X, from.At.Y, from.Rim), new Point3d(to.At.X, to.At.Y, to.Rim)), ref piped, false);
-          Pipe pipe = (Pipe)Transaction.GetObject(piped, OpenMode.ForWrite);
+            new Point3d(from.At.X, from.At.Y, from.Rim), new Point3d(to.At.X, to.At.Y, to.Rim)), ref pipeId, false);
+          Pipe pipe = (Pipe)Transaction.GetObject(pipeId, OpenMode.ForWrite);
           // Connections are made as each pipe is added, so the In and Out lists later follow the
           // order in which pipes were made.
           pipe.ConnectToStructure(ConnectorPositionType.Start, from.Id, false);
