@@ -8,7 +8,6 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DatabaseServices.Styles;
 using Autodesk.Civil.Settings;
-using ObjectState = Autodesk.AutoCAD.DatabaseServices.OpenMode;
 
 namespace Ixtavex.Civil3d;
 
@@ -104,8 +103,8 @@ public partial class CivilScriptContext : ScriptContext
     {
         // Entities are read in their order along the road, not in the order they were stored. The
         // leg pairing below depends on that order.
-        var kinds = Enumerable.Range(0, a.Entities.Count).Select(i => a.Entities.GetEntityByOrder(i)).ToList();
-        var legs = kinds.OfType<AlignmentLine>().ToList();
+        var entities = Enumerable.Range(0, a.Entities.Count).Select(i => a.Entities.GetEntityByOrder(i)).ToList();
+        var legs = entities.OfType<AlignmentLine>().ToList();
         if (legs.Count == 0)
         {
             // an arc alone has no legs for a writer to extend
@@ -131,7 +130,7 @@ public partial class CivilScriptContext : ScriptContext
         };
         // Only the first arc's radius is reported. A road built with one radius gives every curve
         // that same radius, so one value describes them all.
-        var arc = kinds.OfType<AlignmentArc>().FirstOrDefault();
+        var arc = entities.OfType<AlignmentArc>().FirstOrDefault();
         if (arc is not null)
         {
             result["radius"] = arc.Radius / mm;
@@ -178,7 +177,7 @@ public partial class CivilScriptContext : ScriptContext
         PressurePart? joined = null;
         if (!part.IsNull)
         {
-            var found = Transaction.GetObject(part, ObjectState.ForRead);
+            var found = Transaction.GetObject(part, OpenMode.ForRead);
             // Only fittings and appurtenances move the reported end. Any other part keeps the end
             // where it was drawn.
             if (found is PressureFitting || found is PressureAppurtenance) joined = (PressurePart)found;
@@ -229,7 +228,7 @@ public partial class CivilScriptContext : ScriptContext
         // The surface is created first and then opened for write, because the style and
         // definitions can only be set on the opened object.
         var id = TinSurface.Create(Database, name);
-        var surface = (TinSurface)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var surface = (TinSurface)Transaction.GetObject(id, OpenMode.ForWrite)!;
         surface.StyleId = Style(CivilDoc.Styles.SurfaceStyles, o, "type");
         Defined(surface, o, SurfaceKeys);
         return id;
@@ -251,7 +250,7 @@ public partial class CivilScriptContext : ScriptContext
         // A missing elevation puts the point at 0, and a missing description becomes empty text.
         var id = CivilDoc.CogoPoints.Add(new Point3d(at.X, at.Y, Num(o, "elevation", 0) * mm), Str(o, "description") ?? "", true);
 
-        var point = (CogoPoint)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var point = (CogoPoint)Transaction.GetObject(id, OpenMode.ForWrite)!;
         // the drawing names the point unless a brick gives it a name
         if (Str(o, "name") is { } given)
         {
@@ -266,7 +265,7 @@ public partial class CivilScriptContext : ScriptContext
     private ObjectId MakePointGroup(System.Text.Json.JsonElement o, string name)
     {
         var id = CivilDoc.PointGroups.Add(name);
-        var group = (PointGroup)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var group = (PointGroup)Transaction.GetObject(id, OpenMode.ForWrite)!;
         // the group holds the points whose raw description the "include" pattern matches
         group.SetQuery(new StandardPointGroupQuery { IncludeRawDescriptions = Str(o, "include") ?? "" });
 
@@ -285,11 +284,11 @@ public partial class CivilScriptContext : ScriptContext
         // outline its own description gives when it has none yet
         if (o.TryGetProperty("surface", out _))
         {
-            var surface = (TinSurface)Transaction.GetObject(Ref(o, "surface"), ObjectState.ForWrite)!;
+            var surface = (TinSurface)Transaction.GetObject(Ref(o, "surface"), OpenMode.ForWrite)!;
             Built(surface, id);
             // Only a surface carrying its own stored description is completed here. A surface
             // without one is only recorded as built on.
-            if (Get(surface, Mine) is not null)
+            if (Get(surface, BrickKey) is not null)
             {
                 var ops = Get(surface, OpsKey);
                 // The outline is applied only when the recorded operations hold no outline, or an
@@ -299,7 +298,7 @@ public partial class CivilScriptContext : ScriptContext
                 {
                     // Only the "outline" key from the surface's stored description is applied. Its
                     // other definitions are left as they stand.
-                    Defined(surface, System.Text.Json.JsonDocument.Parse(Get(surface, Mine)!).RootElement, new[] { "outline" });
+                    Defined(surface, System.Text.Json.JsonDocument.Parse(Get(surface, BrickKey)!).RootElement, new[] { "outline" });
                 }
             }
         }
@@ -317,7 +316,7 @@ public partial class CivilScriptContext : ScriptContext
                                   First(styles.LabelSetStyles.AlignmentLabelSetStyles));
 
         // a road with no radius keeps its straights and draws no arcs
-        Curved((Alignment)Transaction.GetObject(id, ObjectState.ForWrite)!, o);
+        Curved((Alignment)Transaction.GetObject(id, OpenMode.ForWrite)!, o);
         return id;
     }
 
@@ -354,7 +353,7 @@ public partial class CivilScriptContext : ScriptContext
         }
 
         var id = Profile.CreateByLayout(name, alignment, Database.Clayer, style, labels);
-        var profile = (Profile)Transaction.GetObject(id, ObjectState.ForWrite)!;
+        var profile = (Profile)Transaction.GetObject(id, OpenMode.ForWrite)!;
         foreach (var pvi in Arr(o, "pvis"))
         {
             // Each PVI is a pair of numbers, station then elevation, both in millimetres and
