@@ -9,7 +9,7 @@ namespace Ixtavex.Revit;
 public static class RevitExecution
 {
     static readonly ConcurrentQueue<Action<UIApplication>> Jobs = new();
-    static ExternalEvent? raised;
+    static ExternalEvent? externalEvent;
     static int working;
 
     /// <summary>True while a job runs on the main thread.</summary>
@@ -17,7 +17,7 @@ public static class RevitExecution
 
     public static void Init(UIControlledApplication app)
     {
-        raised = ExternalEvent.Create(new Handler());
+        externalEvent = ExternalEvent.Create(new Handler());
         // Idling takes up anything an external event left behind, for example a raise that came
         // while the last one was still pending.
         app.Idling += (sender, _) => Drain((UIApplication)sender!);
@@ -43,7 +43,7 @@ public static class RevitExecution
             }
             if (flow is null) Run(null); else ExecutionContext.Run(flow, Run, null);
         });
-        raised?.Raise();
+        externalEvent?.Raise();
         return done.Task;
     }
 
@@ -59,7 +59,7 @@ public static class RevitExecution
             try { job(ui); }
             finally { Volatile.Write(ref working, 0); }
         }
-        if (!Jobs.IsEmpty) raised?.Raise();
+        if (!Jobs.IsEmpty) externalEvent?.Raise();
     }
 
     sealed class Handler : IExternalEventHandler

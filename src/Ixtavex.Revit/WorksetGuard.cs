@@ -20,14 +20,14 @@ public sealed class WorksetGuard : IUpdater
     static readonly Dictionary<string, List<string>> Owned
         = new(StringComparer.OrdinalIgnoreCase);
 
-    readonly AddInId ahp;
+    readonly AddInId addInId;
     /// Where each element's workset stood when the model was last marked, by
     /// model: to roll a change back, Revit hands back the workset as it
     /// stands now, and by then the change has already landed in it.
     static readonly Dictionary<string, Dictionary<ElementId, WorksetId>> Theirs
         = new(StringComparer.OrdinalIgnoreCase);
 
-    public WorksetGuard(AddInId addIn) { ahp = addIn; }
+    public WorksetGuard(AddInId addIn) { addInId = addIn; }
 
     /// Set while a sync, a reload, an open or one of our own tools brings in
     /// changes this window did not make.
@@ -222,7 +222,7 @@ public sealed class WorksetGuard : IUpdater
     static bool Same(string a, string b)
         => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-    public UpdaterId GetUpdaterId() => new(ahp, new Guid("0d4b1b55-7f5e-4f0b-9d7e-2c1a51b0e6a4"));
+    public UpdaterId GetUpdaterId() => new(addInId, new Guid("0d4b1b55-7f5e-4f0b-9d7e-2c1a51b0e6a4"));
     public ChangePriority GetChangePriority() => ChangePriority.Annotations;
     public string GetUpdaterName() => "Ixtavex workset guard";
     public string GetAdditionalInformation() => "Rolls back a change to a workset another of Ixtavex's builders owns.";
