@@ -127,7 +127,7 @@ public static class Route
     /// <summary>Caps on the pipe ends given as points. Revit caps every open end, so the caps elsewhere are removed again.</summary>
     internal static List<FamilyInstance> Cap(IEnumerable<MEPCurve> pipes, params XYZ[] at)
     {
-        var open = pipes.SelectMany(p => Ends(p).Where(c => !c.IsConnected).Select(c => (Pipe: p, Da: c.Origin))).ToList();
+        var open = pipes.SelectMany(p => Ends(p).Where(c => !c.IsConnected).Select(c => (Pipe: p, Origin: c.Origin))).ToList();
         // Checked before any cap is placed, so a non-pipe among the runs leaves the model
         // untouched.
         if (open.FirstOrDefault(o => o.Pipe is not Pipe) is { Pipe: { } wrong }) throw Input($"Element {Id(wrong.Id)} is not a pipe: Revit caps only pipes.");
@@ -140,8 +140,8 @@ public static class Route
         doc.Regenerate();
         // Each open end is matched to the cap now on it; ends within a millimetre of a given point
         // keep their cap, all others are deleted below.
-        var caps = open.Select(o => (o.Da, Fitting: EndOf(o.Pipe, o.Da).AllRefs.Cast<Connector>().Select(r => r.Owner).OfType<FamilyInstance>().FirstOrDefault()
-            ?? throw new JsonRpcDispatchException("REVIT.NO_FITTING", $"Revit put no cap on {Mm2(o.Da)}: give pipe type {doc.GetElement(o.Pipe.GetTypeId()).Name} a Cap in its routing preferences."))).ToLookup(x => at.Any(a => a.DistanceTo(x.Da) < Mm), x => x.Fitting);
+        var caps = open.Select(o => (o.Origin, Fitting: EndOf(o.Pipe, o.Origin).AllRefs.Cast<Connector>().Select(r => r.Owner).OfType<FamilyInstance>().FirstOrDefault()
+            ?? throw new JsonRpcDispatchException("REVIT.NO_FITTING", $"Revit put no cap on {PointInMm(o.Origin)}: give pipe type {doc.GetElement(o.Pipe.GetTypeId()).Name} a Cap in its routing preferences."))).ToLookup(x => at.Any(a => a.DistanceTo(x.Origin) < Mm), x => x.Fitting);
         if (caps[false].Any()) doc.Delete(caps[false].Select(c => c.Id).ToList());
         return [.. caps[true]];
     }
@@ -157,7 +157,7 @@ public static class Route
         {
             throw NoFitting(
                 $"Revit could not join two ends turning {a.CoordinateSystem.BasisZ.AngleTo(b.CoordinateSystem.BasisZ.Negate()) * 180 / Math.PI:F1}° " +
-                $"at {Mm2(a.Origin)} on type {doc.GetElement(a.Owner.GetTypeId()).Name} ({e.Message.Trim()}): the " +
+                $"at {PointInMm(a.Origin)} on type {doc.GetElement(a.Owner.GetTypeId()).Name} ({e.Message.Trim()}): the " +
                 "type's Elbow routing preferences, or its fittings, do not allow it.");
         }
     }
@@ -179,7 +179,7 @@ public static class Route
         return new XYZ(p[0], p[1], p[2]);
     }
 
-    private static string Mm2(XYZ p) => $"[{p.X / Mm:F0}, {p.Y / Mm:F0}, {p.Z / Mm:F0}]";
+    private static string PointInMm(XYZ p) => $"[{p.X / Mm:F0}, {p.Y / Mm:F0}, {p.Z / Mm:F0}]";
 
     /// <summary>
     /// Makes the id a plain number in messages, whatever the width of ElementId.
