@@ -45,7 +45,7 @@ public static class Clash
                 // never paired with itself. Checking the reversed tuple keeps an element that sits
                 // in both sets from being reported twice.
                 if (pairs[i].isA != pairs[j].isA && p != q && Grow(p.Box, clearance).Intersects(q.Box, 0) &&
-                    !found.Contains(((q, p)))) found.Add((p, q));
+                    !found.Contains((q, p))) found.Add((p, q));
             }
         var maps = new Dictionary<Document, Dictionary<ElementId, HashSet<ElementId>>>
             { [doc] = connected };
@@ -109,7 +109,7 @@ public static class Clash
 
             // Bodies are cached per model and transform, so sets a and b reuse the same Body
             // objects. The p != q and found checks depend on that.
-            return fromModels.SelectMany(m => bodies.TryGetValue(m, out var set1) ? set1 : bodies[m] = ModelCheck.Bodies(m.Doc, m.T).ToList())
+            return fromModels.SelectMany(m => bodies.TryGetValue(m, out var cached) ? cached : bodies[m] = ModelCheck.Bodies(m.Doc, m.T).ToList())
                 .Where(b =>
                 {
                     if (categories.Length != 0 && !categories.Any(c =>
@@ -122,13 +122,13 @@ public static class Clash
                         return false;
                     if (level is not null)
                     {
-                        var at = b.E.Document;
+                        var model = b.E.Document;
                         // Elements without a LevelId fall back to their reference level parameter.
                         // Any element with no resolvable level fails the level filter.
                         var id = b.E.LevelId != ElementId.InvalidElementId
                             ? b.E.LevelId
                             : b.E.get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM)?.AsElementId();
-                        if (!string.Equals(at.GetElement(id ?? ElementId.InvalidElementId)?.Name, level, StringComparison.OrdinalIgnoreCase)) return false;
+                        if (!string.Equals(model.GetElement(id ?? ElementId.InvalidElementId)?.Name, level, StringComparison.OrdinalIgnoreCase)) return false;
                     }
                     // Ids are compared in the form ModelCheck.Id produces, the same form used in
                     // output rows.

@@ -364,9 +364,9 @@ public static class Query
         var half = ((Structure.RebarBarType)r.Document.GetElement(r.GetTypeId())).BarNominalDiameter / 2;
         // Each inside segment is sampled at its start, its middle and its end, using normalized
         // parameters.
-        var cts = new[] { 0.0, 0.5, 1.0 };
+        var samples = new[] { 0.0, 0.5, 1.0 };
         var gaps = segments
-            .SelectMany(c => cts.Select(t => (c, t)))
+            .SelectMany(c => samples.Select(t => (c, t)))
             .SelectMany(p => solids.SelectMany(s => s.Faces.Cast<Face>()).Select(f => (p.c, p.t, f)))
             .Select(a => (a.f, hit: a.f.Project(a.c.Evaluate(a.t, true))))
             .Where(a => a.hit is not null && a.hit.Distance > 1.0 / 304.8)
