@@ -185,10 +185,10 @@ public static class CommandDispatcher
                 // committed transaction, so the group has to wrap the code's own transactions.
                 trial_group = trial ? new TransactionGroup(DocumentSession.Require(), "Ixtavex trial") : null;
                 trial_group?.Start();
-                object? rest;
+                object? result;
                 try
                 {
-                    rest = StayOnThread.Run(() => Roslyn.ExecuteAsync(code,
+                    result = StayOnThread.Run(() => Roslyn.ExecuteAsync(code,
                         new ScriptContext { UIApp = ui }, cancellationToken, timeout));
                 }
                 catch (JsonRpcDispatchException code_error)
@@ -215,7 +215,7 @@ public static class CommandDispatcher
                 }
 
                 // A refused sync ran zero lines; the message crossing the wire must say that in words.
-                if (DocumentSession.SyncRefused) rest = "refused: Ixtavex syncs only when the engineer says so";
+                if (DocumentSession.SyncRefused) result = "refused: Ixtavex syncs only when the engineer says so";
 
                 // An edit scope still open when the code ended is a window the engineer would
                 // not otherwise find; say what was cancelled.
@@ -226,8 +226,8 @@ public static class CommandDispatcher
                     Failures.Seen.Add(new { problems = abandoned.Trim(), fix = "cancelled" });
 
                 // Failures and dialogs ride along with the result whenever there are any.
-                object rest2 = Failures.Seen.Count == 0 && DocumentSession.Dialogs.Count == 0 ? rest
-                    : new { result = rest, problems = Failures.Seen.ToList(), dialogs = DocumentSession.Dialogs.ToList() };
+                object answer = Failures.Seen.Count == 0 && DocumentSession.Dialogs.Count == 0 ? result
+                    : new { result, problems = Failures.Seen.ToList(), dialogs = DocumentSession.Dialogs.ToList() };
 
                 // Element ids of added elements are returned only when the caller asked with
                 // made=true and this is not a trial. Ids that no longer resolve to an element are
@@ -236,8 +236,8 @@ public static class CommandDispatcher
                     ? new() : DocumentSession.Added.Select(id => DocumentSession.Current?.GetElement(id)?.UniqueId).OfType<string>().ToList();
                 // With no made ids, the plain result, or the wrapped result with problems, is
                 // returned. Otherwise the result is nested under "result" beside "ixtavexMade".
-                return made.Count == 0 ? rest2
-                    : new Dictionary<string, object> { ["result"] = rest2, ["ixtavexMade"] = made };
+                return made.Count == 0 ? answer
+                    : new Dictionary<string, object> { ["result"] = answer, ["ixtavexMade"] = made };
             }
             finally
             {
@@ -314,7 +314,7 @@ public static class CommandDispatcher
             // A quiet save could write the project's own name over a project this engineer opened
             // rather than made, with no prior for the engineer to approve the new location against.
             if (doc is not null && doc.PathName == "")
-                return (object)new { title = doc.Title, path, look = false, error = $"{doc.Title} has never been saved; ask the engineer where to save it" };
+                return new { title = doc.Title, path, look = false, error = $"{doc.Title} has never been saved; ask the engineer where to save it" };
             if (PluginRuntime.GetOptionalBool(parameters, "central") == true)
                 return SaveCentral(doc ?? DocumentSession.Require(), path,
                     parameters?["worksets"]?.AsArray().Select(n => n!.GetValue<string>()) ?? [],
