@@ -64,11 +64,11 @@ public static class DocumentSession
             // mentions losing data gets Cancel even if OK would be harmless ("close" is not "lose").
             var discards = Destructive.Any(w => System.Text.RegularExpressions.Regex.IsMatch(lower, @"\b" + w));
             var stopped = e.DialogId == "TaskDialog_Stop_Operation";
-            var flushDialog = e.DialogId == "TaskDialog_Really_Print_Or_Export_Temp_View_Modes";
+            var tempViewDialog = e.DialogId == "TaskDialog_Really_Print_Or_Export_Temp_View_Modes";
             var task = e is TaskDialogShowingEventArgs;
             var saving = e.DialogId is "TaskDialog_Local_Changes_Not_Synchronized_With_Central" or "TaskDialog_Changes_Not_Saved";
             var answer = saving ? "Save locally"
-                       : flushDialog ? "Leave the temporary hide/isolate on and export"
+                       : tempViewDialog ? "Leave the temporary hide/isolate on and export"
                        : stopped ? "No"
                        : discards ? "Cancel"
                        : task ? "Close"
@@ -78,7 +78,7 @@ public static class DocumentSession
             // The save dialogs and the temporary-view dialog both take the second command link,
             // which the answer text names.
             if (saving) { e.OverrideResult((int)TaskDialogResult.CommandLink2); return; }
-            if (flushDialog) { e.OverrideResult((int)TaskDialogResult.CommandLink2); return; }
+            if (tempViewDialog) { e.OverrideResult((int)TaskDialogResult.CommandLink2); return; }
             e.OverrideResult(stopped ? (int)TaskDialogResult.No : discards ? (int)TaskDialogResult.Cancel : task ? (int)TaskDialogResult.Close : (int)TaskDialogResult.Ok);
         };
         //  A sync started while a script runs, or while the window is being closed, is refused.
@@ -157,7 +157,7 @@ public static class DocumentSession
         ((Autodesk.Revit.ApplicationServices.Application)sender!).DocumentOpened -= Started;
     }
 
-    static void RefuseLook(object? a, RevitAPIPreDocEventArgs e)
+    static void RefuseLook(object? sender, RevitAPIPreDocEventArgs e)
     { if (Looks.Contains(e.Document.PathName)) e.Cancel(); }
 
     public static Document Require()
@@ -253,7 +253,6 @@ public static class DocumentSession
     public static object Sync(Document doc, bool ours)
     {
         var file = doc.PathName;
-        var on = file;
         var watch = Stopwatch.StartNew();
         // Unsaved changes are saved first so the sync starts from what is on disk.
         if (doc.IsModified) doc.Save();
@@ -265,17 +264,17 @@ public static class DocumentSession
             options.SetRelinquishOptions(new RelinquishOptions(true)); //  relinquish everything borrowed
             // The guard is lifted for the sync so it can touch worksets it would otherwise block.
             WorksetGuard.Unguarded(() => doc.SynchronizeWithCentral(lock_, options));
-            return new { file = Path.GetFileName(file), path = on, saved = true, sync = new { ms = watch.ElapsedMilliseconds, ok = true, at = DateTime.Now.ToString("HH:mm") } };
+            return new { file = Path.GetFileName(file), path = file, saved = true, sync = new { ms = watch.ElapsedMilliseconds, ok = true, at = DateTime.Now.ToString("HH:mm") } };
         }
         catch (Exception e)
         {
-            PluginLog.Error($"sync of {on} failed", e);
+            PluginLog.Error($"sync of {file} failed", e);
             // A sync the engineer asked for propagates its error; a batch sync reports it so the
             // run can go on.
             if (!ours) throw;
             // An archived central version is flagged as orphaned so the caller can tell it apart
             // from a passing failure.
-            return new { file = Path.GetFileName(file), path = on, saved = true, sync = new { ms = watch.ElapsedMilliseconds, ok = false }, error = new { message = e.Message, orphaned = e is Autodesk.Revit.Exceptions.CentralModelVersionArchivedException } };
+            return new { file = Path.GetFileName(file), path = file, saved = true, sync = new { ms = watch.ElapsedMilliseconds, ok = false }, error = new { message = e.Message, orphaned = e is Autodesk.Revit.Exceptions.CentralModelVersionArchivedException } };
         }
     }
 
