@@ -34,7 +34,7 @@ public static class Dbmod
 
     private static (GetDbmod get, SetDbmod set)? Load()
     {
-        // Não recarrego a dll: LoadLibrary devolve o módulo já residente, e só ali existe.
+        // The DLL is not loaded anew: LoadLibrary hands back the module already resident, the only place it exists.
         try
         {
             // First throws when no module matches, which the catch below handles.
