@@ -301,11 +301,7 @@ namespace Ixtavex.Core
                 if (Swapping.Contains(verb))
                     throw new JsonRpcDispatchException($"{PluginRuntime.App}.OUTSIDE",
                         $"In Project only mode a script may not call {verb}: open, start and close models with Ixtavex's own tools.");
-                if (PathAt.ContainsKey(verb) || Owning.Contains(verb) || Typing.Contains(verb)) { }
-                else
-                {
-                    continue;
-                }
+                if (!PathAt.ContainsKey(verb) && !Owning.Contains(verb) && !Typing.Contains(verb)) continue;
 
                 var member = (id.Parent as MemberAccessExpressionSyntax)?.Name == id
                     || id.Parent is MemberBindingExpressionSyntax;

@@ -232,9 +232,7 @@ public static class CommandDispatcher
             ?? throw new JsonRpcDispatchException("IDEA.CAPTURE_FAILED",
                 "IDEA StatiCa's report of the connection held no picture.");
         using var bytes = new MemoryStream();
-        var entryStream = entry.Open();
-        try { await entryStream.CopyToAsync(bytes); }
-        finally { if (entryStream is not null) await entryStream.DisposeAsync(); }
+        await using (var entryStream = entry.Open()) await entryStream.CopyToAsync(bytes);
         // The picture goes back as base64 text inside the JSON reply.
         return new { Name = con.Name, Png = Convert.ToBase64String(bytes.ToArray()) };
     }
