@@ -43,20 +43,20 @@ public static partial class TagView
             ?? throw Input($"No {kind} type \"{tagName}\" is loaded in this model.");
         string? linkName = PluginRuntime.GetOptionalString(p, "link");
         var link = linkName is null ? null : new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance))
-            .Cast<RevitLinkInstance>().FirstOrDefault(i => Namn(i, linkName))
+            .Cast<RevitLinkInstance>().FirstOrDefault(i => Matches(i, linkName))
             ?? throw Input($"No loaded linked model \"{linkName}\" in this model.");
         string? category = PluginRuntime.GetOptionalString(p, "category");
         var cat = category is null ? null : doc.Settings.Categories.Cast<Category>()
-            .FirstOrDefault(c => Namn(c, category))
+            .FirstOrDefault(c => Matches(c, category))
             ?? throw Input($"No category \"{category}\" in this model.");
         // ids narrows to exactly these elements; pick (applied below, when the tagged
         // elements are known) narrows again.
         HashSet<long>? ids = p?["ids"]?.AsArray().Select(static n => n!.GetValue<long>()).ToHashSet();
         // With a link, the collector reads that linked model's elements as seen in this view, so
         // ids and the done set compare linked element ids.
-        var inLink = (link is null ? new FilteredElementCollector(doc, view.Id) : new FilteredElementCollector(doc, view.Id, link.Id))
+        var inView = (link is null ? new FilteredElementCollector(doc, view.Id) : new FilteredElementCollector(doc, view.Id, link.Id))
             .WhereElementIsNotElementType();
-        var elements = (cat is null ? inLink : inLink.OfCategoryId(cat.Id))
+        var elements = (cat is null ? inView : inView.OfCategoryId(cat.Id))
             .Where(e => ids?.Contains(Id(e.Id)) ?? cat is not null).ToList();
         // The tags and spots already drawn on the view.
         var drawn = new FilteredElementCollector(doc, view.Id)
@@ -182,7 +182,7 @@ public static partial class TagView
                     scale = view.Scale,
                     cols = new[] { "id", "of", "x0", "y0", "x1", "y1" },
                     boxes = groups.ToDictionary(g => g.Key, g => g.Select(x =>
-                        new object[] { Id(x.e.Id), x.e.InOwner(doc) is { } o ? Id(o.Id) : null, Mm(x.t.X0), Mm(x.t.Y0), Mm(x.t.X1), Mm(x.t.Y1) })),
+                        new object[] { Id(x.e.Id), x.e.TaggedElement(doc) is { } o ? Id(o.Id) : null, Mm(x.t.X0), Mm(x.t.Y0), Mm(x.t.X1), Mm(x.t.Y1) })),
                     unseen = emptyFirst ? unseen : null
                 };
             }
@@ -227,7 +227,7 @@ public static partial class TagView
                     }
                     else
                     {
-                        couldNot.Add(new { id, why = Bending(label) || Bends(label, leader) ? "no clear spot near it: its tag overlaps another" :
+                        couldNot.Add(new { id, why = Bending(label) || HasLeader(label, leader) ? "no clear spot near it: its tag overlaps another" :
                             "no clear spot on what it marks (no leader may point back to it): its tag overlaps another" });
                         // The tag's own box still counts as taken, so later tags do not move onto
                         // it.
@@ -238,7 +238,7 @@ public static partial class TagView
                 Box placedIn = box.Shift(sp);
                 // The tag's head is where it was put, on the leader where there is one:
                 if (!sp.IsZeroLength()) moves.Add((label, id, At(label) + Faced(view, sp),
-                    Bends(label, leader) && EdgePoint(doc, view, link?.GetTotalTransform(), label) is { } pt && !placedIn.Holds(P(pt, view))));
+                    HasLeader(label, leader) && EdgePoint(doc, view, link?.GetTotalTransform(), label) is { } pt && !placedIn.Holds(P(pt, view))));
                 taken.Add(placedIn);
             }
             Lap(lap, "measure");
@@ -283,7 +283,7 @@ public static partial class TagView
         double Mm(double ft) => Math.Round(ft * 304.8 / view.Scale, 1);
     }
 
-    static bool Namn(RevitLinkInstance l, string linkName)
+    static bool Matches(RevitLinkInstance l, string linkName)
     {
         var d = l.GetLinkDocument();
         // A link matches by instance name, or by its document file name without extension.
@@ -297,7 +297,7 @@ public static partial class TagView
     /// The category can be given by display name, by built-in name, or by built-in name without
     /// the "OST_" prefix.
     /// </summary>
-    static bool Namn(Category c, string category) => Same(c.Name, category)
+    static bool Matches(Category c, string category) => Same(c.Name, category)
                        || Same(c.BuiltInCategory.ToString(), category)
                        || Same(c.BuiltInCategory.ToString(), "OST_" + category);
 
@@ -328,14 +328,14 @@ public static partial class TagView
     /// Labels with leaders may sit anywhere, since the leader keeps them tied to their element.
     /// Bending details are excluded even when leaders are on.
     /// </summary>
-    static bool Bends(Element label, bool leader) => (leader && !Bending(label) && label is IndependentTag or SpatialElementTag)
+    static bool HasLeader(Element label, bool leader) => (leader && !Bending(label) && label is IndependentTag or SpatialElementTag)
         || (label is SpotDimension d && d.HasLeader);
 
     static bool Keeps(View view, Element label, Box to, bool leader)
     {
         // A label without a leader must keep its anchor inside the target box. When no anchor
         // is found, any box is accepted.
-        if (Bending(label) || Bends(label, leader)) return true;
+        if (Bending(label) || HasLeader(label, leader)) return true;
         var hand = label is SpotDimension s ? s.Origin : EdgePoint(label.Document, view, null, label);
         return hand is null || to.Holds(P(hand, view));
     }
@@ -363,7 +363,7 @@ public static partial class TagView
     internal static bool Floats(this IndependentTag tag, View view) => !tag.Pinned && tag.OwnerViewId == view.Id;
 
     /// What a label marks: the first element it tags, in this model or in a link.
-    internal static Element? InOwner(this Element label, Document doc) =>
+    internal static Element? TaggedElement(this Element label, Document doc) =>
         Tagged(label).Select(l => doc.GetElement(l.LinkInstanceId) is RevitLinkInstance ln
             ? ln.GetLinkDocument()?.GetElement(l.LinkedElementId) : doc.GetElement(l.HostElementId))
             .FirstOrDefault(e => e is not null);
@@ -466,7 +466,7 @@ public static partial class TagView
             {
                 // CopyElements is skipped when there is nothing to copy, which keeps the empty
                 // case out of the Revit call.
-                var copies = like.Copies.Count == 0 ? (ICollection<ElementId>)new List<ElementId>() : ElementTransformUtils.CopyElements(like.View, (ICollection<ElementId>)like.Copies, view, Transform.Identity, new CopyPasteOptions());
+                var copies = like.Copies.Count == 0 ? (ICollection<ElementId>)new List<ElementId>() : ElementTransformUtils.CopyElements(like.View, like.Copies, view, Transform.Identity, new CopyPasteOptions());
                 // Copied positions are read after regenerating, so the anchors reflect the pasted
                 // elements.
                 doc.Regenerate();
@@ -563,7 +563,7 @@ public static partial class TagView
         (XYZ, XYZ) Ends(Curve c) => (Flat(c.GetEndPoint(0)), Flat(c.GetEndPoint(1)));
         foreach (var (label, _) in placed)
         {
-            if (label.InOwner(doc) is not Rebar rebar || Measure(label, view) is not { } box) continue;
+            if (label.TaggedElement(doc) is not Rebar rebar || Measure(label, view) is not { } box) continue;
             IList<Curve> Curves(int i) => rebar.GetTransformedCenterlineCurves(
                                 false, true, true, MultiplanarOption.IncludeAllMultiplanarCurves, i);
             int n = rebar.NumberOfBarPositions;
