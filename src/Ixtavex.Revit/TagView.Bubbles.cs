@@ -21,7 +21,7 @@ public XYZ at;
 /// </summary>
 static System.Collections.Generic.IEnumerable<(Element e, double X, double Y, double gap)> Annotations(Document doc, View view)
 {
-var datum = new System.Collections.Generic.List<double>();
+var gaps = new System.Collections.Generic.List<double>();
 foreach (var dp in new FilteredElementCollector(doc, view.Id)
 .WherePasses(new ElementMulticlassFilter([typeof(Grid), typeof(Level)]))
 .Cast<DatumPlane>())
@@ -44,7 +44,7 @@ var length = Math.Sqrt(dx * dx + dy * dy);
 var gap = Measure(dp, view) is { } box && c is Line && ends.Length > 0 && length > 0
 ? (dx >= dy ? box.X1 - box.X0 - dx : box.Y1 - box.Y0 - dy) * length / (ends.Length * (2 * Math.Max(dx, dy) + Math.Min(dx, dy)))
 : 0.01968503937007874 * view.Scale;
-datum.Add(gap);
+gaps.Add(gap);
 foreach (var i in ends)
 {
 var (x, y) = P(c.GetEndPoint(i) + Out(c, i) * gap, view);
@@ -56,7 +56,7 @@ yield return (dp, x, y, gap);
 if (view.GetCategoryHidden(new ElementId(BuiltInCategory.OST_RvtLinks)) || view.GetCategoryHidden(new ElementId(BuiltInCategory.OST_Grids)))
 yield break;
 // Linked grids use the largest host gap, or the fallback when the view has no host datums.
-var maxGap = datum.DefaultIfEmpty(0.01968503937007874 * view.Scale).Max();
+var maxGap = gaps.DefaultIfEmpty(0.01968503937007874 * view.Scale).Max();
 foreach (var e in new FilteredElementCollector(doc, view.Id).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>())
 {
 var ld = e.GetLinkDocument();

@@ -13,7 +13,7 @@ namespace Ixtavex.Revit
         {
             Dictionary<ElementId, (double X, double Y)> corners = new()
                 { [view.Id] = Origin(view), [twin.Id] = Origin(twin) };
-            HashSet<(ElementId, ElementId)> pairsAll = labels
+            HashSet<(ElementId, ElementId)> alreadyLabelled = labels
                 .SelectMany(l => Tagged(l).Select(t => (t.HostElementId, l.GetTypeId())))
                 .ToHashSet();
 
@@ -33,7 +33,7 @@ namespace Ixtavex.Revit
                 if (ec is null || (cat is not null && ec.Id != cat.Id)) continue;
                 XYZ? anchor = Anchor(e!, twin);
                 if (anchor is null) continue;
-                (double dx, double dy) = Blocked(twin, anchor);
+                (double dx, double dy) = FromCorner(twin, anchor);
                 List<(IndependentTag, Element, XYZ, double)> insts = Shown(ec.Id)
                     .Select(o => (t, o.Inst, o.At, Math.Pow(o.Item3.X - dx, 2) + Math.Pow(o.Item3.Y - dy, 2)))
                     .Where(o => o.Item4 <= 1.6404199475065615).ToList();
@@ -41,7 +41,7 @@ namespace Ixtavex.Revit
                 twins.AddRange(insts);
             }
             List<ElementId> kinds = [.. shown.Keys];
-            List<(IndependentTag Tag, Element Inst, XYZ At)> labeled = [];
+            List<(IndependentTag Tag, Element Inst, XYZ At)> pairs = [];
             HashSet<(ElementId Host, ElementId Type)> taken = new();
             HashSet<ElementId> paired = new();
             int tagged = 0;
@@ -54,31 +54,31 @@ namespace Ixtavex.Revit
                     paired.Add(t.Id);
                     // A pair that already has a label among the given labels counts as done; only
                     // pairs without one are queued to be placed.
-                    if (pairsAll.Contains((e.Id, t.GetTypeId()))) tagged++; else labeled.Add((t, e, at));
+                    if (alreadyLabelled.Contains((e.Id, t.GetTypeId()))) tagged++; else pairs.Add((t, e, at));
                 }
             foreach (ElementId id in twins.Select(o => o.Tag.Id).Distinct()
                 .Where(id => !paired.Contains(id)))
                 Miss("a twin label whose elements here all went to nearer twin labels", id);
             // Hosts that are already labelled or were just paired are not reported as unlabelled.
-            HashSet<ElementId> hosts = taken.Select(h => h.Host).Concat(pairsAll.Select(h => h.Item1))
+            HashSet<ElementId> hosts = taken.Select(h => h.Host).Concat(alreadyLabelled.Select(h => h.Item1))
                 .ToHashSet();
             foreach (var (e, at, _) in kinds
                 .SelectMany(k => shown[k].Where(o => o.Inst.Category is not null && o.Inst.Category.Id == k))
                 .Where(o => !hosts.Contains(o.Inst.Id) && Drawing(o.Inst)))
                 Miss("no twin label: not labelled", e.Id);
-            List<(Line Curve, ReferenceArray Refs, DimensionType Type, Dimension Twin)> labelled = [];
+            List<(Line Curve, ReferenceArray Refs, DimensionType Type, Dimension Twin)> dimensions = [];
             List<ElementId> orphans = [];
-            (double X, double Y) patchedAt = default;
+            (double X, double Y) orphansAt = default;
             if (cat is null && ids is null)
             {
                 List<Element> before = new FilteredElementCollector(doc)
                     .OwnedByView(twin.Id).WhereElementIsNotElementType().ToList();
                 List<Dimension> dims = before.OfType<Dimension>().Where(d => d is not SpotDimension).ToList();
-                Dictionary<ElementId, Element> fixed_ = new();
-                HashSet<ElementId> fixedElem = new();
+                Dictionary<ElementId, Element> matches = new();
+                HashSet<ElementId> matchedHere = new();
                 // A twin reference's key with the element here that it was paired with.
                 string Keys(Reference r) =>
-                    $"{(fixed_.TryGetValue(r.ElementId, out var f) ? f.Id : r.ElementId)}|{Key(r)}";
+                    $"{(matches.TryGetValue(r.ElementId, out var f) ? f.Id : r.ElementId)}|{Key(r)}";
                 // Each drawn element referenced by a dimension is snapped to its closest match
                 // within the same squared limit, nearest first. Both sides are matched at most
                 // once, so no two elements share a counterpart.
@@ -86,15 +86,15 @@ namespace Ixtavex.Revit
                     .Select(doc.GetElement).OfType<Element>().GroupBy(e => e.Id).Select(g => g.First())
                     .Where(Drawing).SelectMany(e => Snap(e))
                     .Where(s => s.Item3 <= 1.6404199475065615).OrderBy(s => s.Item3))
-                    if (!fixed_.ContainsKey(d.Id) && fixedElem.Add(o.Id)) fixed_[d.Id] = o;
-                HashSet<string> twinDims = new FilteredElementCollector(doc).OwnedByView(view.Id)
+                    if (!matches.ContainsKey(d.Id) && matchedHere.Add(o.Id)) matches[d.Id] = o;
+                HashSet<string> dimsHere = new FilteredElementCollector(doc).OwnedByView(view.Id)
                     .OfClass(typeof(Dimension)).Cast<Dimension>().Select(Key).ToHashSet();
                 foreach (Dimension d in dims)
-                    if (!d.References.Cast<Reference>().Any(r => !fixed_.ContainsKey(r.ElementId)) && d.Curve is Line curve)
+                    if (!d.References.Cast<Reference>().Any(r => !matches.ContainsKey(r.ElementId)) && d.Curve is Line curve)
                     {
                         // A dimension with the same key already in the view is counted as done,
                         // not copied again.
-                        if (twinDims.Contains(Key(d,
+                        if (dimsHere.Contains(Key(d,
                             d.References.Cast<Reference>().Select(Keys))))
                             tagged++;
                         else
@@ -103,8 +103,8 @@ namespace Ixtavex.Revit
                             try
                             {
                                 List<(Reference o, Reference t)> map = d.References.Cast<Reference>()
-                                    .Select(r => (o: r, t: fixed_.TryGetValue(r.ElementId!, out Element f)
-                                        && f.Id == twin.Id ? r : Translate(r, fixed_[r.ElementId!], twin))).ToList();
+                                    .Select(r => (o: r, t: matches.TryGetValue(r.ElementId!, out Element f)
+                                        && f.Id == twin.Id ? r : Translate(r, matches[r.ElementId!], twin))).ToList();
                                 // All references must translate to a face with the same key, or
                                 // the whole dimension is skipped. Partial reference arrays are
                                 // never built.
@@ -114,7 +114,7 @@ namespace Ixtavex.Revit
                                     continue;
                                 }
                                 foreach (var (_, to) in map) refs.Append(to);
-                                labelled.Add((Line.CreateBound(Move(curve.Origin),
+                                dimensions.Add((Line.CreateBound(Move(curve.Origin),
                                     Move(curve.Origin + curve.Direction)), refs,
                                     (DimensionType)doc.GetElement(d.GetTypeId()), d));
                             }
@@ -129,27 +129,27 @@ namespace Ixtavex.Revit
                 // Only the first point of each drawn element is used to find its copy.
                 List<(string Key, (double X, double Y) Drawn)> held = new FilteredElementCollector(doc)
                     .OwnedByView(view.Id).WhereElementIsNotElementType()
-                    .Where(Drawing).Select(e => (Key: Other(e), At: Points(e).FirstOrDefault())).Where(x => x.At is not null)
+                    .Where(Drawing).Select(e => (Key: SignatureOf(e), At: Points(e).FirstOrDefault())).Where(x => x.At is not null)
                     .Select(x => (x.Key, Drawn: P(x.At!, view))).ToList();
-                List<(double X, double Y)> dug = [];
+                List<(double X, double Y)> orphanPoints = [];
                 foreach (Element e in before.Where(Drawing))
                 {
                     XYZ? near = Anchor(e, twin);
                     if (near is null) continue;
-                    (double X, double Y) q = Blocked(twin, near);
+                    (double X, double Y) q = FromCorner(twin, near);
                     // A drawn twin element counts as already present when an element with the same
                     // key lies within 0.1 of its expected spot, offset by the view's corner. Each
                     // match is removed so it cannot be claimed twice.
-                    int match = held.FindIndex(h => h.Key == Other(e)
+                    int match = held.FindIndex(h => h.Key == SignatureOf(e)
                         && Math.Sqrt(Math.Pow(h.Drawn.X - q.X - corners[view.Id].X, 2)
                             + Math.Pow(h.Drawn.Y - q.Y - corners[view.Id].Y, 2)) <= 0.1);
                     if (match >= 0) { held.RemoveAt(match); tagged++; continue; }
                     orphans.Add(e.Id);
-                    dug.Add((q.X + corners[view.Id].X, q.Y + corners[view.Id].Y));
+                    orphanPoints.Add((q.X + corners[view.Id].X, q.Y + corners[view.Id].Y));
                 }
-                // patchedAt stays at its default (0, 0) when nothing is orphaned. Otherwise it is
+                // orphansAt stays at its default (0, 0) when nothing is orphaned. Otherwise it is
                 // the mean position of the orphans.
-                if (dug.Count > 0) patchedAt = (dug.Average(p => p.X), dug.Average(p => p.Y));
+                if (orphanPoints.Count > 0) orphansAt = (orphanPoints.Average(p => p.X), orphanPoints.Average(p => p.Y));
             }
 
             bool Drawing(Element e) =>
@@ -164,15 +164,15 @@ namespace Ixtavex.Revit
             IEnumerable<(Element Inst, XYZ At, (double X, double Y))> Shown(ElementId c) =>
                 shown.TryGetValue(c, out var list) ? list : shown[c] = new FilteredElementCollector(doc, view.Id)
                     .OfCategoryId(c).WhereElementIsNotElementType().Select(e => (Inst: e, At: Anchor(e, view)))
-                    .Where(x => x.At is not null).Select(x => (x.Inst, x.At, Blocked(view, x.At))).ToList();
+                    .Where(x => x.At is not null).Select(x => (x.Inst, x.At, FromCorner(view, x.At))).ToList();
 
             // The drawn elements here like a twin's drawn element, each with its squared distance
             // from the twin's place.
             IEnumerable<(Element, Element, double)> Snap(Element e) => Anchor(e, twin) is not { } a ? [] :
                 new FilteredElementCollector(doc).OwnedByView(view.Id).WhereElementIsNotElementType()
-                    .Where(o => Drawing(o) && Other(o) == Other(e)).Select(o => (o, at: Anchor(o, view))).Where(x => x.at is not null)
-                    .Select(x => (e, x.o, Math.Pow(Blocked(view, x.at).X - Blocked(twin, a).X, 2)
-                        + Math.Pow(Blocked(view, x.at).Y - Blocked(twin, a).Y, 2)));
+                    .Where(o => Drawing(o) && SignatureOf(o) == SignatureOf(e)).Select(o => (o, at: Anchor(o, view))).Where(x => x.at is not null)
+                    .Select(x => (e, x.o, Math.Pow(FromCorner(view, x.at).X - FromCorner(twin, a).X, 2)
+                        + Math.Pow(FromCorner(view, x.at).Y - FromCorner(twin, a).Y, 2)));
 
             // The reference on the element here that is like the twin's reference: the element
             // itself, or its first curve or face of the same kind.
@@ -189,7 +189,7 @@ namespace Ixtavex.Revit
             XYZ Move(XYZ p) => p + Faced(view, new XYZ(corners[view.Id].X - corners[twin.Id].X,
                 corners[view.Id].Y - corners[twin.Id].Y, 0));
 
-            string Other(Element e) => Signature(e, view);
+            string SignatureOf(Element e) => Signature(e, view);
 
             IEnumerable<XYZ> Points(Element e) => e switch
             {
@@ -199,14 +199,14 @@ namespace Ixtavex.Revit
             };
 
             // A point in a view, relative to that view's corner.
-            (double X, double Y) Blocked(View v, XYZ p) =>
+            (double X, double Y) FromCorner(View v, XYZ p) =>
                 (P(p, v).Item1 - corners[v.Id].X, P(p, v).Item2 - corners[v.Id].Y);
 
             // Each miss reason reports its full count but at most five ids.
-            return new Twinned(labeled,
+            return new Twinned(pairs,
                 tagged, missed.Select(m => new { m.Key,
                     Count = m.Value.Count, Ids = m.Value.Take(5) }).ToList<object>(), twin,
-                labelled, orphans, patchedAt);
+                dimensions, orphans, orphansAt);
         }
         /// A reference's key without the element: what it is to, a face, a curve or the whole.
         static string Key(Reference r) => r.ElementReferenceType.ToString();
