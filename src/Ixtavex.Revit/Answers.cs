@@ -81,14 +81,13 @@ public static partial class Answers
 
     public static void Watch(Autodesk.Revit.ApplicationServices.ControlledApplication app)
     {
-        EventHandler<DocumentClosingEventArgs> gone = (s, e) =>
+        app.DocumentClosing += (s, e) =>
         {
             // The change number and cached model are forgotten together, so a reopened document
             // starts with a fresh build.
             PluginRuntime.Changes.TryRemove(Key(e.Document), out _);
             Models.Remove(Key(e.Document));
         };
-        app.DocumentClosing += gone;
         // Saving under a new name changes the key, so the old change number is dropped.
         app.DocumentSavingAs += (s, e) => PluginRuntime.Changes.TryRemove(Key(e.Document), out _);
     }
@@ -249,10 +248,10 @@ public static partial class Answers
     static string Row(Model m, Element e)
     {
         var value = Columns.ToDictionary(c => c.Out, c => Query.Field(e, c.From, null));
-        var candidate = Query.Type(e);
-        var pairs = e.Parameters.Cast<Parameter>().Concat(candidate?.Parameters.Cast<Parameter>() ?? []).ToList();
+        var type = Query.Type(e);
+        var parameters = e.Parameters.Cast<Parameter>().Concat(type?.Parameters.Cast<Parameter>() ?? []).ToList();
         // Only parameters named in `Params` are written, one value per name.
-        value["params"] = pairs.Where(p => m.Params.Contains(p.Definition.Name))
+        value["params"] = parameters.Where(p => m.Params.Contains(p.Definition.Name))
             .GroupBy(p => p.Definition.Name)
             .ToDictionary(g => g.Key, g => Query.Value(g.Skip(1).Any() ? Query.Param(e, g.Key) : g.First()));
         value["uniqueId"] = e.UniqueId;
@@ -286,10 +285,10 @@ public static partial class Answers
         var cid = Query.Id(e.Category.Id);
         // Name resolution is nearly the file's longest single cost, and a
         // category has one answer for every element it holds.
-        if (!m.Listed.TryGetValue(cid, out var owned))
-            m.Listed[cid] = owned = Query.Named(e.Document.Settings.Categories.Cast<Autodesk.Revit.DB.Category>().ToList(), e.Category.Name) is { } resolved
+        if (!m.Listed.TryGetValue(cid, out var listed))
+            m.Listed[cid] = listed = Query.Named(e.Document.Settings.Categories.Cast<Autodesk.Revit.DB.Category>().ToList(), e.Category.Name) is { } resolved
                 && resolved.Id.Equals(e.Category.Id);
-        if (!owned) value["unlisted"] = true;
+        if (!listed) value["unlisted"] = true;
         Flags(e, value);
         if (m.Owned.TryGetValue(Query.Id(e.Id), out var under)) value["partOf"] = under;
         else if (!value.ContainsKey("other") && Internal(e)) value["internal"] = true;
@@ -300,13 +299,13 @@ public static partial class Answers
         // The old reads are dropped before the new ones are recorded. Otherwise `ReadBy` would
         // keep readers for references this row no longer holds.
         Unindex(m, id);
-        var connectors = (pairs.Where(p => p.StorageType == StorageType.ElementId).Select(p => p.AsElementId())
-            .Concat(new[] { e.GetTypeId(), Query.LevelOf(e), (candidate as FamilySymbol)?.Family.Id ?? ElementId.InvalidElementId })
+        var reads = (parameters.Where(p => p.StorageType == StorageType.ElementId).Select(p => p.AsElementId())
+            .Concat(new[] { e.GetTypeId(), Query.LevelOf(e), (type as FamilySymbol)?.Family.Id ?? ElementId.InvalidElementId })
             .Concat(Query.Systems(e).SelectMany(s => new[] { s.Id, s.GetTypeId() })))
             .Select(Query.Id).Concat((value["connectedTo"] as List<long> ?? [])).Concat((value["joined"] as List<long> ?? []))
             .Where(r => r > 0 && r != id).Distinct().ToArray();
-        m.Reads[id] = connectors;
-        foreach (var c in connectors)
+        m.Reads[id] = reads;
+        foreach (var c in reads)
         {
             if (!m.ReadBy.TryGetValue(c, out var readers)) m.ReadBy[c] = readers = [];
             readers.Add(id);
@@ -341,12 +340,12 @@ public static partial class Answers
             row["owner"] = owner;
         // The last phase counts as the default. An element created in it and never demolished gets
         // no `phase` entry.
-        var drawn = d.Phases.Size > 0 ? d.Phases[d.Phases.Size - 1].Id : ElementId.InvalidElementId;
+        var lastPhase = d.Phases.Size > 0 ? d.Phases[d.Phases.Size - 1].Id : ElementId.InvalidElementId;
         var born = e.CreatedPhaseId;
         var died = e.DemolishedPhaseId;
         // An element with a valid created phase other than the last one, or with any demolished
         // phase, is reported.
-        if (born != ElementId.InvalidElementId && born != drawn || died != ElementId.InvalidElementId)
+        if (born != ElementId.InvalidElementId && born != lastPhase || died != ElementId.InvalidElementId)
             row["phase"] = new { from = d.GetElement(born)?.Name, to = d.GetElement(died)?.Name };
         if (Print.Option(e.DesignOption) is { } option) row["designOption"] = option;
     }
