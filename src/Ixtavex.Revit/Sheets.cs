@@ -61,12 +61,12 @@ public static class Sheets
   var all = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().ToList();
   // New views go where the views stand on the first of these sheets that
   // already has some, so the set lines up. It changes nothing already there.
-  var last = rows.Select(row => all.FirstOrDefault(s => Same(s.SheetNumber, PluginRuntime.GetRequiredString(row, "number"))))
+  var goBy = rows.Select(row => all.FirstOrDefault(s => Same(s.SheetNumber, PluginRuntime.GetRequiredString(row, "number"))))
    .FirstOrDefault(s => s?.GetAllViewports().Count > 0);
   // Spots are the go-by sheet's viewport centres, read top row first and then left to right. Y is
   // rounded to 0.1 so centres a hair apart count as one row: 0.74 and 0.76 both sort as 0.8.
-  var spots = last == null ? null
-   : last.GetAllViewports().Select(id => ((Viewport)doc.GetElement(id)).GetBoxCenter())
+  var spots = goBy == null ? null
+   : goBy.GetAllViewports().Select(id => ((Viewport)doc.GetElement(id)).GetBoxCenter())
     .OrderByDescending(c => Math.Round(c.Y, 1)).ThenBy(c => c.X).ToList();
 
   context.Transact("Ixtavex sheets", () =>
@@ -161,13 +161,12 @@ public static class Sheets
   var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                .ToDictionary(s => s.SheetNumber, StringComparer.OrdinalIgnoreCase);
   var problems = new List<object>();
-  var work = new List<(ViewSheet Sheet, string GoBy, string? Title, JsonObject? Fields)>();
+  var work = new List<(ViewSheet Sheet, string Number, string? Title, JsonObject? Fields)>();
   foreach (var row in like["sheets"]?.AsArray().Select(r => r!.AsObject()) ?? [])
   {
    var from = PluginRuntime.GetRequiredString(row, "from");
-   var goBy = PluginRuntime.GetRequiredString(row, "number");
-   var fromSheetView = from;
-   if (sheets.TryGetValue(goBy, out var existing))
+   var number = PluginRuntime.GetRequiredString(row, "number");
+   if (sheets.TryGetValue(number, out var existing))
    {
     var kept = new List<string>();
     var block = TitleBlockOn(doc, existing);
@@ -175,10 +174,10 @@ public static class Sheets
     // block second.
     Element[] on = block == null ? [existing] : [existing, block];
     Fill(on, row["fields"] as JsonObject, kept);
-    problems.Add(new { sheet = from, copy = goBy, id = ModelCheck.Id(existing.Id),
-     why = "this number is already a sheet: only fields given are set", copied = Left(on, fromSheetView), kept });
+    problems.Add(new { sheet = from, copy = number, id = ModelCheck.Id(existing.Id),
+     why = "this number is already a sheet: only fields given are set", copied = Left(on, from), kept });
    }
-   else work.Add((context.FindSheet(from), goBy, PluginRuntime.GetOptionalString(row, "title"), row["fields"] as JsonObject));
+   else work.Add((context.FindSheet(from), number, PluginRuntime.GetOptionalString(row, "title"), row["fields"] as JsonObject));
   }
 
   // Where each go-by viewport sits, so its copy lands in the same place.
@@ -192,15 +191,15 @@ public static class Sheets
   // Null when no go-by sheet shows a plan with a level; CopyView then leaves section and elevation
   // crops where they are.
   var rise = level.Elevation - floor?.Elevation;
-  var sheetNames = new FilteredElementCollector(doc).OfClass(typeof(View)).Select(v => v.Name)
+  var viewNames = new FilteredElementCollector(doc).OfClass(typeof(View)).Select(v => v.Name)
    .ToHashSet(StringComparer.OrdinalIgnoreCase);
   // Each copy by the name of the view it was made from, so markers can be
   // pointed at it afterwards.
   var copies = new Dictionary<string, View>(StringComparer.OrdinalIgnoreCase);
   // Viewports are not created inside the sheet loop. They are queued with their go-by viewport and
   // the sheet's own problem list, then placed afterwards.
-  var none = new List<(Viewport OldBox, ViewSheet On, View Copy, List<string> Problems)>();
-  foreach (var (from, goBy, title, fields) in work)
+  var queued = new List<(Viewport OldBox, ViewSheet On, View Copy, List<string> Problems)>();
+  foreach (var (from, number, title, fields) in work)
   {
    var old = TitleBlockOn(doc, from);
    var sheet = ViewSheet.Create(doc, old?.GetTypeId() ?? ElementId.InvalidElementId);
@@ -211,22 +210,22 @@ public static class Sheets
    var on = old == null ? [(Element)sheet] : new Element[] { sheet, TitleBlockOn(doc, sheet)! };
    // Sheet fields are copied before the number and name are set; CopyFields skips sheet number and
    // name, so these lines set them.
-   CopyFields(from, sheet, (from.SheetNumber, goBy), replaced, notCarried);
-   if (old != null) CopyFields(old, on[1], (from.SheetNumber, goBy), replaced, notCarried);
-   sheet.SheetNumber = goBy;
+   CopyFields(from, sheet, (from.SheetNumber, number), replaced, notCarried);
+   if (old != null) CopyFields(old, on[1], (from.SheetNumber, number), replaced, notCarried);
+   sheet.SheetNumber = number;
    sheet.Name = title ?? from.Name;
    Fill(on, fields, notCarried);
    var left = Left(on, from.SheetNumber);
 
    var movedTo = new Dictionary<string, string>();
    var kept = new List<string>();
-   foreach (var id in from.GetAllViewports().Select(doc.GetElement).Cast<Viewport>())
+   foreach (var viewport in from.GetAllViewports().Select(doc.GetElement).Cast<Viewport>())
    {
-    var view = (View)doc.GetElement(id.ViewId);
+    var view = (View)doc.GetElement(viewport.ViewId);
     // Legends are placed again as the same view, since a legend may sit on many sheets.
     var copy = view.ViewType == ViewType.Legend ? view : CopyView(doc, view, level, rise, notCarried);
     if (copy == null) continue;
-    none.Add((id, sheet, copy, notCarried));
+    queued.Add((viewport, sheet, copy, notCarried));
     if (copy == view)
     {
      kept.Add(view.Name);
@@ -238,30 +237,30 @@ public static class Sheets
     // name still differs from the original's.
     if (name == view.Name) name = $"{view.Name} - {level.Name}";
     var unique = name;
-    // sheetNames holds every view name in the model, so the suffix counts up to the first name
+    // viewNames holds every view name in the model, so the suffix counts up to the first name
     // free: "Plan (2)", then "Plan (3)".
-    for (var n = 2; sheetNames.Contains(unique); n++) unique = $"{name} ({n})";
+    for (var n = 2; viewNames.Contains(unique); n++) unique = $"{name} ({n})";
     copy.Name = unique;
-    sheetNames.Add(unique);
+    viewNames.Add(unique);
     movedTo[view.Name] = unique;
     copies[view.Name] = copy;
    }
    // The go-by's schedules, bar its title block's revision schedule.
-   foreach (var book in new FilteredElementCollector(doc).OwnedByView(from.Id)
+   foreach (var schedule in new FilteredElementCollector(doc).OwnedByView(from.Id)
              .OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>()
              .Where(s => !s.IsTitleblockRevisionSchedule))
    {
     // Schedules keep the go-by's insertion point.
-    ScheduleSheetInstance.Create(doc, sheet.Id, book.ScheduleId, book.Point);
-    kept.Add(doc.GetElement(book.ScheduleId).Name);
+    ScheduleSheetInstance.Create(doc, sheet.Id, schedule.ScheduleId, schedule.Point);
+    kept.Add(doc.GetElement(schedule.ScheduleId).Name);
    }
-   problems.Add(new { sheet = from.SheetNumber, copy = goBy, id = ModelCheck.Id(sheet.Id),
+   problems.Add(new { sheet = from.SheetNumber, copy = number, id = ModelCheck.Id(sheet.Id),
     moved = movedTo, kept, set = replaced.Distinct(), copied = left, leftOut = notCarried });
   }
 
   // Each view goes where its go-by sits, with the same viewport type,
   // rotation and detail number.
-  var boxes = none.Select(p => (p.OldBox,
+  var boxes = queued.Select(p => (p.OldBox,
    Viewport.Create(doc, p.On.Id, p.Copy.Id, centers[p.OldBox.Id])))
    .ToList();
   // Revit numbers new viewports in the order they are made and refuses a number another on the
@@ -280,7 +279,7 @@ public static class Sheets
   doc.Regenerate();
   // Only plans made in this run are searched, and only markers whose name matches a copied view's
   // original name are repointed.
-  foreach (var (box, on, copy, notCarried) in none.Where(p => p.Copy is ViewPlan && copies.ContainsValue(p.Copy)))
+  foreach (var (box, on, copy, notCarried) in queued.Where(p => p.Copy is ViewPlan && copies.ContainsValue(p.Copy)))
    foreach (var marker in new FilteredElementCollector(doc, copy.Id)
             .OfCategory(BuiltInCategory.OST_Viewers)
             .Where(m => copies.ContainsKey(m.Name)))
@@ -390,7 +389,7 @@ public static class Sheets
  }
 
  /// <summary>Every field the sheet being copied was set to, except what Revit will not write by hand.</summary>
- private static void CopyFields(Element from, Element to, (string Number, string GoBy) number,
+ private static void CopyFields(Element from, Element to, (string From, string To) number,
   List<string> replaced, List<string> notCarried)
  {
   // Only set, writable, typed values are copied; element ids are copied as they are, so they still
@@ -400,7 +399,7 @@ public static class Sheets
    if (f.Definition is InternalDefinition { BuiltInParameter: BuiltInParameter.SHEET_NUMBER or BuiltInParameter.SHEET_NAME }) continue;
    var onto = to.get_Parameter(f.Definition);
    // Every mention of the go-by's number in text is replaced with the new one, ignoring case.
-   var words = f.StorageType == StorageType.String ? Swap(f.AsString(), number.Number, number.GoBy) : null;
+   var words = f.StorageType == StorageType.String ? Swap(f.AsString(), number.From, number.To) : null;
    if (words != null && words != f.AsString()) replaced.Add($"{f.Definition.Name}: {f.AsString()} -> {words}");
    try
    {
