@@ -44,7 +44,7 @@ namespace Ixtavex.Revit
             List<(IndependentTag Tag, Element Inst, XYZ At)> pairs = [];
             HashSet<(ElementId Host, ElementId Type)> taken = new();
             HashSet<ElementId> paired = new();
-            int tagged = 0;
+            int already = 0;
             // Shortest distances go first, so each twin label takes its nearest element, and each
             // element and label type pair is used once. A label left with no element is reported
             // below.
@@ -54,7 +54,7 @@ namespace Ixtavex.Revit
                     paired.Add(t.Id);
                     // A pair that already has a label among the given labels counts as done; only
                     // pairs without one are queued to be placed.
-                    if (alreadyLabelled.Contains((e.Id, t.GetTypeId()))) tagged++; else pairs.Add((t, e, at));
+                    if (alreadyLabelled.Contains((e.Id, t.GetTypeId()))) already++; else pairs.Add((t, e, at));
                 }
             foreach (ElementId id in twins.Select(o => o.Tag.Id).Distinct()
                 .Where(id => !paired.Contains(id)))
@@ -71,13 +71,13 @@ namespace Ixtavex.Revit
             (double X, double Y) orphansAt = default;
             if (cat is null && ids is null)
             {
-                List<Element> before = new FilteredElementCollector(doc)
+                List<Element> onTwin = new FilteredElementCollector(doc)
                     .OwnedByView(twin.Id).WhereElementIsNotElementType().ToList();
-                List<Dimension> dims = before.OfType<Dimension>().Where(d => d is not SpotDimension).ToList();
+                List<Dimension> dims = onTwin.OfType<Dimension>().Where(d => d is not SpotDimension).ToList();
                 Dictionary<ElementId, Element> matches = new();
                 HashSet<ElementId> matchedHere = new();
                 // A twin reference's key with the element here that it was paired with.
-                string Keys(Reference r) =>
+                string KeyHere(Reference r) =>
                     $"{(matches.TryGetValue(r.ElementId, out var f) ? f.Id : r.ElementId)}|{Key(r)}";
                 // Each drawn element referenced by a dimension is snapped to its closest match
                 // within the same squared limit, nearest first. Both sides are matched at most
@@ -95,8 +95,8 @@ namespace Ixtavex.Revit
                         // A dimension with the same key already in the view is counted as done,
                         // not copied again.
                         if (dimsHere.Contains(Key(d,
-                            d.References.Cast<Reference>().Select(Keys))))
-                            tagged++;
+                            d.References.Cast<Reference>().Select(KeyHere))))
+                            already++;
                         else
                         {
                             ReferenceArray refs = new();
@@ -132,7 +132,7 @@ namespace Ixtavex.Revit
                     .Where(Drawing).Select(e => (Key: SignatureOf(e), At: Points(e).FirstOrDefault())).Where(x => x.At is not null)
                     .Select(x => (x.Key, Drawn: P(x.At!, view))).ToList();
                 List<(double X, double Y)> orphanPoints = [];
-                foreach (Element e in before.Where(Drawing))
+                foreach (Element e in onTwin.Where(Drawing))
                 {
                     XYZ? near = Anchor(e, twin);
                     if (near is null) continue;
@@ -143,7 +143,7 @@ namespace Ixtavex.Revit
                     int match = held.FindIndex(h => h.Key == SignatureOf(e)
                         && Math.Sqrt(Math.Pow(h.Drawn.X - q.X - corners[view.Id].X, 2)
                             + Math.Pow(h.Drawn.Y - q.Y - corners[view.Id].Y, 2)) <= 0.1);
-                    if (match >= 0) { held.RemoveAt(match); tagged++; continue; }
+                    if (match >= 0) { held.RemoveAt(match); already++; continue; }
                     orphans.Add(e.Id);
                     orphanPoints.Add((q.X + corners[view.Id].X, q.Y + corners[view.Id].Y));
                 }
@@ -204,7 +204,7 @@ namespace Ixtavex.Revit
 
             // Each miss reason reports its full count but at most five ids.
             return new Twinned(pairs,
-                tagged, missed.Select(m => new { m.Key,
+                already, missed.Select(m => new { m.Key,
                     Count = m.Value.Count, Ids = m.Value.Take(5) }).ToList<object>(), twin,
                 dimensions, orphans, orphansAt);
         }
