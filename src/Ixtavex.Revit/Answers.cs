@@ -377,7 +377,7 @@ public static partial class Answers
     }
 
     /// The area of a loop's bounding rectangle in plan.
-    internal static double Box(IEnumerable<Curve> loop)
+    internal static double BoxArea(IEnumerable<Curve> loop)
     {
         var pts = loop.SelectMany(c => c.Tessellate()).ToList();
         // For example, points spanning X 0..4 and Y 0..3 give an area of 12. Z is ignored.
@@ -453,7 +453,7 @@ public static partial class Answers
         // Loops are ordered by bounding-rectangle area, so the first one is taken as the outer
         // loop and the rest as holes.
         return e.Document.GetElement(sketch) is not Sketch s ? null
-            : s.Profile.Cast<CurveArray>().Select(l => l.Cast<Curve>().ToList()).OrderByDescending(Box)
+            : s.Profile.Cast<CurveArray>().Select(l => l.Cast<Curve>().ToList()).OrderByDescending(BoxArea)
                 .Select(l => Arcs.Points(l.SelectMany(Traced), true)).ToArray();
     }
 

@@ -122,7 +122,7 @@ public static partial class Print
         if (!scope.IsSketchEditingSupportedForSketchBasedElement(e.Id)
             || OwnSketch(e) is not Sketch sketch) return false;
         // The biggest loop is the outline; the rest are its openings.
-        var loops = sketch.Profile.Cast<CurveArray>().Select(l => l.Cast<Curve>().ToList()).OrderByDescending(Answers.Box).ToList();
+        var loops = sketch.Profile.Cast<CurveArray>().Select(l => l.Cast<Curve>().ToList()).OrderByDescending(Answers.BoxArea).ToList();
         var outer = loops[0]; var others = loops.Skip(1).SelectMany(l => l).ToList();   // none for a sketch of one loop
         try
         {
