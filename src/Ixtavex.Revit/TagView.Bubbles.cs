@@ -19,7 +19,7 @@ public XYZ at;
 /// Yields one label anchor per visible bubble end of each grid or level curve in the view, plus
 /// both ends of every grid in each loaded linked model.
 /// </summary>
-static System.Collections.Generic.IEnumerable<(Element e, double X, double Y, double gap)> Annotations(Document doc, View view)
+static System.Collections.Generic.IEnumerable<(Element e, double X, double Y, double gap)> Bubbles(Document doc, View view)
 {
 var gaps = new System.Collections.Generic.List<double>();
 foreach (var dp in new FilteredElementCollector(doc, view.Id)

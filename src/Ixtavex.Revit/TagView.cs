@@ -171,7 +171,7 @@ public static partial class TagView
                         { BuiltInCategory.OST_KeynoteTags, BuiltInCategory.OST_MaterialTags })))
                 .Where(e => !mine.Contains(e.Id)).Select(e => (e, t: Measure(doc, view, e, texts)))
                 .Where(x => x.t.HasValue).Select(x => (x.e, t: x.t!.Value))
-                .Concat(Annotations(doc, view).Select(h => (e: h.Item1, t: new Box(h.Item2 - h.Item4, h.Item3 - h.Item4, h.Item2 + h.Item4, h.Item3 + h.Item4)))).ToList();
+                .Concat(Bubbles(doc, view).Select(h => (e: h.Item1, t: new Box(h.Item2 - h.Item4, h.Item3 - h.Item4, h.Item2 + h.Item4, h.Item3 + h.Item4)))).ToList();
             if (look)
             {
                 // A look writes nothing: the whole group is undone before the boxes are returned.
