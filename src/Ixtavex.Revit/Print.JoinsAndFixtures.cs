@@ -121,7 +121,7 @@ public static partial class Print
         var ((face, _, p, normal), by) = near.SelectMany(Hit).OrderBy(x => x.Item1.Item2).FirstOrDefault();
         if (face is null) throw Bad($"{o["id"]}: no face within 300 mm of its point to place {o["type"]} on: give its host");
         Reference r = face.Reference;
-        if (by?.Category?.BuiltInCategory is BuiltInCategory b && (b == BuiltInCategory.OST_StructuralColumns || b == BuiltInCategory.OST_Columns) && (at - p).DotProduct(normal) > 1 / 304.8) { r = PlaneAt(normal); p = at; }
+        if (by?.Category?.BuiltInCategory is BuiltInCategory b && (b == BuiltInCategory.OST_StructuralColumns || b == BuiltInCategory.OST_Columns) && (at - p).DotProduct(normal) > 1 / MmPerFt) { r = PlaneAt(normal); p = at; }
         FamilyInstance f = c.Doc.Create.NewFamilyInstance(r, p, Math.Abs(normal.Z) > .9 ? Transform.CreateRotation(XYZ.BasisZ, deg).OfVector(XYZ.BasisX) : XYZ.BasisZ.CrossProduct(normal).Normalize(), c.Symbol(o));
         Parameter L = f.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
         if (L != null && !L.IsReadOnly) L.Set(c.LevelOf(o["level"]).Id);
@@ -130,7 +130,7 @@ public static partial class Print
         {
             string name = $"Ixtavex plane {normal.X:F6} {normal.Y:F6} {normal.Z:F6} {normal.DotProduct(at) * MmPerFt:F1}";
             XYZ up = Math.Abs(normal.Z) > .9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(normal);
-            ReferencePlane plane = new FilteredElementCollector(c.Doc).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>().FirstOrDefault(x => x.Name.StartsWith("Ixtavex plane ") && x.Normal.IsAlmostEqualTo(normal) && Math.Abs(x.Normal.DotProduct(at - x.BubbleEnd)) < 1 / 304.8);
+            ReferencePlane plane = new FilteredElementCollector(c.Doc).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>().FirstOrDefault(x => x.Name.StartsWith("Ixtavex plane ") && x.Normal.IsAlmostEqualTo(normal) && Math.Abs(x.Normal.DotProduct(at - x.BubbleEnd)) < 1 / MmPerFt);
             if (plane == null) { plane = c.Doc.Create.NewReferencePlane(at - up, at + up, normal.CrossProduct(up), null); if (plane.Normal.DotProduct(normal) < 0) plane.Flip(); plane.Name = name; }
             return plane.GetReference();
         }

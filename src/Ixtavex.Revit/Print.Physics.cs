@@ -86,7 +86,7 @@ public static partial class Print
         Document doc = c.Doc;
         IEnumerable<Body> links = from l in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)).Cast<RevitLinkInstance>()
                                   where l.GetLinkDocument() != null
-                                  from b in Bodies((Document)l.GetLinkDocument()!, l.GetTotalTransform())
+                                  from b in Bodies(l.GetLinkDocument()!, l.GetTotalTransform())
                                   select b;
         List<Body> all = Bodies(doc, Transform.Identity).Concat(links).ToList();
         // Only this document's elements are built here: a linked one may carry the same id number.

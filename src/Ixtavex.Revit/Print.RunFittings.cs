@@ -292,7 +292,7 @@ public static partial class Print
         // or cross takes the run pair first. Unconnected ends drop out, and ours is appended last.
         var arms = ends.OrderBy(k => k.CoordinateSystem.BasisZ.DotProduct(main.CoordinateSystem.BasisZ) switch
             { > 0.99 => 0, < -0.99 => 1, _ => 2 }).Select(k => Partner(k)).OfType<Connector>()
-            .Concat(ours is null ? Array.Empty<Connector>() : (IEnumerable<Connector>)new[] { ours }).ToList();
+            .Concat(ours is null ? Array.Empty<Connector>() : new[] { ours }).ToList();
         // The old fitting is deleted before the larger one is built, because its connectors still
         // hold the partners.
         doc.Delete(fitting.Id);
@@ -308,7 +308,7 @@ public static partial class Print
             catch (Autodesk.Revit.Exceptions.ApplicationException o)
             {
                 throw new JsonRpcDispatchException("REVIT.NO_FITTING",
-                    $"it lands on the junction at [{at.X * 304.8:F0}, {at.Y * 304.8:F0}, {at.Z * 304.8:F0}], " +
+                    $"it lands on the junction at [{at.X * MmPerFt:F0}, {at.Y * MmPerFt:F0}, {at.Z * MmPerFt:F0}], " +
                     $"and Revit could not make it a {(arms.Count == 4 ? "cross" : "tee")} with it ({o.Message.Trim()}): land it off that junction");
             }
             return arms[0].Owner is MEPCurve run ? (FamilyInstance)LagAs(run, new Element[] { made })[0] : made;

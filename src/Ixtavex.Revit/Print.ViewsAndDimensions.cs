@@ -82,7 +82,7 @@ public static partial class Print
 
     // a plan is on the level it was asked for
     static bool OnLevel(Ctx c, JsonObject o, Element e) =>
-        ((View)(ViewPlan)e).GenLevel?.Id == c.LevelOf(o["level"]).Id;
+        ((ViewPlan)e).GenLevel?.Id == c.LevelOf(o["level"]).Id;
 
     // --- the look layer: a plan looks as it was asked, template and crop and all (#9)
 

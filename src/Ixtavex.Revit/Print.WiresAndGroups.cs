@@ -49,7 +49,7 @@ public static partial class Print
             : c.Type(o).Id;
         // The middle vertex is pushed 300 mm (300/304.8 ft) sideways in plan. For example, a wire
         // from (0,0) to (10,0) ft gets its midpoint at (5, -0.984).
-        var clear = (b - a).CrossProduct(XYZ.BasisZ).Normalize() * (300 / 304.8);
+        var clear = (b - a).CrossProduct(XYZ.BasisZ).Normalize() * (300 / MmPerFt);
         return Wire.Create(doc, typeId, (In(c, o, "view")).Id, o["style"]?.GetValue<string>() is "chamfer" ? WiringType.Chamfer : WiringType.Arc,
             new List<XYZ> { a, (a + b) / 2 + clear, b }, from, to);
     }
@@ -58,7 +58,7 @@ public static partial class Print
     private static Dictionary<string, object?> ReadElectrical(Element e)
     {
         var doc = e.Document;
-        return (Element?)e switch
+        return e switch
         {
             ElectricalSystem c => new()
             {
@@ -136,7 +136,7 @@ public static partial class Print
         // plan offsets are compared, after turning by the instances' angle difference.
         if (a.Count != b.Count
             || a.Zip(b, (p, q) => turn.OfVector(p - a[0]) - (q - b[0]))
-                .Any(v => new XYZ(v.X, v.Y, 0).GetLength() > 1.0 / 304.8)) // a millimetre
+                .Any(v => new XYZ(v.X, v.Y, 0).GetLength() > 1.0 / MmPerFt)) // a millimetre
             throw new JsonRpcDispatchException("REVIT.GROUP_MIRRORED",
                 $"group {x.Name} (id {x.Id}) is a mirrored copy of the type {g.GroupType.Name}: Revit's API can't carry a member's change to it; change the member in Revit's Edit Group");
     }
