@@ -43,7 +43,7 @@ public static partial class Print
     };
 
     // How far a held end came to rest. A curve may slide along itself, so
-    // against its own locus, else an end that did not end where held is off (#90)
+    // against its own locus, else an end that did not end where held is off
     static double Moved(Element e, XYZ[] was)
     {
         var ends = At(e);
@@ -84,7 +84,7 @@ public static partial class Print
     static bool OnLevel(Ctx c, JsonObject o, Element e) =>
         ((ViewPlan)e).GenLevel?.Id == c.LevelOf(o["level"]).Id;
 
-    // --- the look layer: a plan looks as it was asked, template and crop and all (#9)
+    // --- the look layer: a plan looks as it was asked, template and crop and all
 
     static void Dress(Ctx c, JsonObject o, Element e)
     {
