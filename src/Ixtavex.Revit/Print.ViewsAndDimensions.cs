@@ -147,9 +147,9 @@ public static partial class Print
         var at = c.Xy(o["at"], 0);
         var m = ElevationMarker.CreateElevationMarker(c.Doc, Family(c, ViewFamily.Elevation), at,
             o["scale"]?.GetValue<int>() ?? 100);
-        var es = m.CreateElevation(c.Doc, In(c, o, "parent").Id, 0);
+        var elevation = m.CreateElevation(c.Doc, In(c, o, "parent").Id, 0);
         ElementTransformUtils.RotateElement(c.Doc, m.Id, Line.CreateBound(at, at + XYZ.BasisZ), o["settings"]?["facing"]?.GetValue<int>() * Math.PI / 2 ?? 0);
-        return es;
+        return elevation;
     }
 
     static Element MakeSection(Ctx c, JsonObject o)

@@ -18,12 +18,12 @@ public static partial class Print
         var made = sched is null;
         sched ??= PanelScheduleView.CreateInstanceView(doc, panel.Id);
         sched.GetCellsBySlotNumber(circuit.StartSlot, out var row, out var col);
-        sched.GetCellsBySlotNumber(slot, out var row2, out var col2);
+        sched.GetCellsBySlotNumber(slot, out var toRow, out var toCol);
         // An empty cell list means the panel has no such slot. CanMoveSlotTo is asked first so a
         // taken slot raises this error rather than failing inside MoveSlotTo.
-        if (row.Count is 0 || row2.Count is 0 || !sched.CanMoveSlotTo(row[0], col[0], row2[0], col2[0]))
+        if (row.Count is 0 || toRow.Count is 0 || !sched.CanMoveSlotTo(row[0], col[0], toRow[0], toCol[0]))
             throw Bad($"circuit {circuit.CircuitNumber} cannot take slot {slot} on {panel.Name}: it is taken or the panel has none");
-        sched.MoveSlotTo(row[0], col[0], row2[0], col2[0]);
+        sched.MoveSlotTo(row[0], col[0], toRow[0], toCol[0]);
         // A schedule made only to move the slot is deleted again, so the print leaves no new view
         // behind.
         if (made) doc.Delete(sched.Id);
@@ -98,8 +98,8 @@ public static partial class Print
     /// </summary>
     private static ElementId? Far(Wire w, int i) =>
         w.ConnectorManager.Connectors.Cast<Connector>().Where(k => k.ConnectorType is ConnectorType.End)
-            .OrderBy(k => k.Id).ElementAtOrDefault(i) is { } row
-            ? row.AllRefs.Cast<Connector>().FirstOrDefault(r => r.Owner.Id != w.Id)?.Owner.Id
+            .OrderBy(k => k.Id).ElementAtOrDefault(i) is { } end
+            ? end.AllRefs.Cast<Connector>().FirstOrDefault(r => r.Owner.Id != w.Id)?.Owner.Id
             : null;
 
     // a group keeps its member elements, so moving is retyping and moving the group's members
@@ -207,7 +207,7 @@ public static partial class Print
             }
             foreach (var p in parked)
             {
-                var (g, type, loose, pin, _, o) = p;
+                var (g, type, others, before, _, o) = p;
                 var oldType = g.GroupType;
                 var oldName = g.GroupType.Name;
                 var oldUid = g.UniqueId;
@@ -216,14 +216,14 @@ public static partial class Print
                 g.UngroupMembers();
                 // Regrouping makes a fresh type whose origin can differ from the old one. diff is
                 // that shift measured against the wanted spot.
-                var g2 = c.Doc.Create.NewGroup(oldMembers);
-                var newOrigin = Origin(g2);
+                var regrouped = c.Doc.Create.NewGroup(oldMembers);
+                var newOrigin = Origin(regrouped);
                 var diff = newOrigin - (o["at"] is { } at ? c.Xy(at, newOrigin.Z) : oldAt);
-                foreach (var (k, ids, turn) in loose)
+                foreach (var (k, ids, turn) in others)
                 {
                     // Instances leave the old type before it is deleted, so they are not removed
                     // with it.
-                    k.GroupType = g2.GroupType;
+                    k.GroupType = regrouped.GroupType;
                     // Each other instance gets the shift turned into its own rotation; height is
                     // ignored.
                     var v = Transform.CreateRotation(XYZ.BasisZ, turn).OfVector(new(diff.X, diff.Y, 0));
@@ -232,15 +232,15 @@ public static partial class Print
                     // A member is matched by its index in the old member list, and its copy in
                     // each instance takes over its link.
                     for (var j = 0; j < ids.Count; j++)
-                        if (oldMembers.IndexOf(pin[j]) is var s && s >= 0 && s < newMembers.Count)
+                        if (oldMembers.IndexOf(before[j]) is var s && s >= 0 && s < newMembers.Count)
                             c.Relink(ids[j], c.Doc.GetElement(newMembers[s]));
                 }
                 c.Doc.Delete(new List<ElementId> { oldType.Id, type.Id });
                 // The old name is set only after the old type is gone, since until then that type
                 // still holds it.
-                g2.GroupType.Name = oldName;
+                regrouped.GroupType.Name = oldName;
                 // References to the old group now resolve to the new one.
-                c.Relink(oldUid, g2);
+                c.Relink(oldUid, regrouped);
             }
         });
     }

@@ -173,7 +173,7 @@ public static partial class Print
                 "(duplicate it and set its Curtain Panel)");
             // Each named cell as its column and row, a merged one by its span
             // as `0-1,0-2`.
-            List<List<List<int>>> cells2 = [.. cells
+            List<List<List<int>>> spans = [.. cells
                 .Select(p => p.Key.Split(',').Select(n => n.Split('-').Select(int.Parse).ToList()).ToList())];
             // These are in the same order as `d`: 0 is the verticals and 1 is the horizontals.
             List<List<(CurtainGridLine L, double position)>> axis =
@@ -195,7 +195,7 @@ public static partial class Print
                         // A cell named by one column or row has first equal to last, so it never
                         // takes a segment off. "0-2,1" takes off the segments of vertical lines 0
                         // and 1 that lie in row 1.
-                        bool removing = cells2.Any(m => m[d][0] <= i && i < m[d].Last() && m[1 - d][0] <= n && n <= m[1 - d].Last());
+                        bool removing = spans.Any(m => m[d][0] <= i && i < m[d].Last() && m[1 - d][0] <= n && n <= m[1 - d].Last());
                         // Segments are matched by their midpoints. A segment changes only where it
                         // differs from what is wanted, so a skipped segment that no named cell
                         // covers is added back.
