@@ -112,7 +112,7 @@ public static partial class Print
     static Element OnFace(Ctx c, JsonObject o, XYZ at)
     {
         XYZ reach = new XYZ(1, 1, 1) * 300 / MmPerFt;
-        double deg = (o["settings"]?["rotation_deg"]?.GetValue<double>() ?? 0) * Math.PI / 180;
+        double radians = (o["settings"]?["rotation_deg"]?.GetValue<double>() ?? 0) * Math.PI / 180;
         Element host = o["host"] is null ? null : c.Host(o);
         bool InReach((Face, double, XYZ, XYZ) x) => o["host"] != null || x.Item2 < reach.X;
         IEnumerable<((Face, double, XYZ, XYZ), Element)> Hit(Element h) => Ixtavex.Revit.Place.Hits(h, at).Where(InReach).Select(x => (x, h));
@@ -122,9 +122,9 @@ public static partial class Print
         if (face is null) throw Bad($"{o["id"]}: no face within 300 mm of its point to place {o["type"]} on: give its host");
         Reference r = face.Reference;
         if (by?.Category?.BuiltInCategory is BuiltInCategory b && (b == BuiltInCategory.OST_StructuralColumns || b == BuiltInCategory.OST_Columns) && (at - p).DotProduct(normal) > 1 / MmPerFt) { r = PlaneAt(normal); p = at; }
-        FamilyInstance f = c.Doc.Create.NewFamilyInstance(r, p, Math.Abs(normal.Z) > .9 ? Transform.CreateRotation(XYZ.BasisZ, deg).OfVector(XYZ.BasisX) : XYZ.BasisZ.CrossProduct(normal).Normalize(), c.Symbol(o));
-        Parameter L = f.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
-        if (L != null && !L.IsReadOnly) L.Set(c.LevelOf(o["level"]).Id);
+        FamilyInstance f = c.Doc.Create.NewFamilyInstance(r, p, Math.Abs(normal.Z) > .9 ? Transform.CreateRotation(XYZ.BasisZ, radians).OfVector(XYZ.BasisX) : XYZ.BasisZ.CrossProduct(normal).Normalize(), c.Symbol(o));
+        Parameter level = f.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
+        if (level != null && !level.IsReadOnly) level.Set(c.LevelOf(o["level"]).Id);
         return f;
         Reference PlaneAt(XYZ normal)
         {
@@ -154,7 +154,7 @@ public static partial class Print
         var system = (at is not null
                 ? at.MEPSystem as MechanicalSystem
                 : new FilteredElementCollector(c.Doc).OfClass(typeof(MechanicalSystem)).Cast<MechanicalSystem>()
-                    .FirstOrDefault(s0 => s0.GetTypeId() == type.Id && s0.BaseEquipment is null))
+                    .FirstOrDefault(existing => existing.GetTypeId() == type.Id && existing.BaseEquipment is null))
             ?? MechanicalSystem.Create(c.Doc, type.Id);
         var more = new ConnectorSet();
         foreach (var k in Route.Ends(e).Where(k => k.Domain == Domain.DomainHvac)) more.Insert(k);

@@ -89,12 +89,12 @@ public static partial class Print
 			// the end goes before the start: both indexes were taken before any insert, and a
 			// point put in at the start would shift the end's index by one.
 			if (own?.Owner is not FamilyInstance {MEPModel: not MechanicalFitting} end) continue;
-			var (d, w, _) = SizeOf(own);
+			var (width, height, _) = SizeOf(own);
 			// a leg within about 0.8° of the face normal counts as already leaving straight. A 200
 			// mm face puts the corner 300 mm out.
 			if ((path[i == 0 ? 1 : i - 1] - own.Origin).Normalize().DotProduct(own.CoordinateSystem.BasisZ) < 0.9999)
 				path.Insert(i == 0 ? 1 : i,
-					own.Origin + own.CoordinateSystem.BasisZ * (100 / MmPerFt + Math.Max(d, w)));
+					own.Origin + own.CoordinateSystem.BasisZ * (100 / MmPerFt + Math.Max(width, height)));
 		}
 		var flexible = type is FlexPipeType or FlexDuctType;
 		// a flexible run is one curve through all the points, a rigid one a
@@ -110,8 +110,8 @@ public static partial class Print
 		foreach (var (i, ours) in new[] { (0, Route.EndOf(segs[0], path[0])), (1, Route.EndOf(segs.Last(), path[^1])) })
 			if (plugs[i] is Connector them && ours.Owner is FlexPipe or FlexDuct)
 				them.ConnectTo(ours);
-			else if (plugs[i] is Connector them0 && Route.Differ(them0, ours) && ours.Owner is not (FlexPipe or FlexDuct))
-				mine.Add(Neck(doc, them0, ours, type, system, level.Id, mine)); // a transition between them (an offset)
+			else if (plugs[i] is Connector plug && Route.Differ(plug, ours) && ours.Owner is not (FlexPipe or FlexDuct))
+				mine.Add(Neck(doc, plug, ours, type, system, level.Id, mine)); // a transition between them (an offset)
 			else if (plugs[i] is Connector)
 				mine.Add(Route.Join(doc, plugs[i], ours)); // joined straight to the open end
 			else if (main[i] is FamilyInstance hold)

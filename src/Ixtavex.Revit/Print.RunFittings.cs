@@ -65,11 +65,11 @@ public static partial class Print
             throw Bad($"junction {want} is not a pipe or duct fitting type");
         // An inactive symbol has to be activated before Revit can place it.
         if (!junction.IsActive) junction.Activate();
-        RoutingPreferenceManager rs = ((MEPCurveType)c.Doc.GetElement(main.GetTypeId())).RoutingPreferenceManager;
+        RoutingPreferenceManager routing = ((MEPCurveType)c.Doc.GetElement(main.GetTypeId())).RoutingPreferenceManager;
         // Putting the named fitting at index 0 makes it Revit's first junction choice for this
         // main's type. The finally block removes that same index, so the type's preferences are
         // restored even when make throws.
-        rs.AddRule(RoutingPreferenceRuleGroupType.Junctions, new RoutingPreferenceRule(junction.Id, "Ixtavex"), 0);
+        routing.AddRule(RoutingPreferenceRuleGroupType.Junctions, new RoutingPreferenceRule(junction.Id, "Ixtavex"), 0);
         try
         {
             Element[] made = make();
@@ -80,7 +80,7 @@ public static partial class Print
                     $"junction {want} has no fitting this size here: Revit gave {seat.Symbol.FamilyName}: {seat.Symbol.Name}");
             return made;
         }
-        finally { rs.RemoveRule(RoutingPreferenceRuleGroupType.Junctions, 0); }
+        finally { routing.RemoveRule(RoutingPreferenceRuleGroupType.Junctions, 0); }
     }
 
     private static Element[] Tee(Document doc, MEPCurve main, Connector branch, List<Element> mine)
@@ -305,11 +305,11 @@ public static partial class Print
                 made = arms.Count == 4 ? doc.Create.NewCrossFitting(arms[0], arms[1], arms[2], arms[3])
                                        : doc.Create.NewTeeFitting(arms[0], arms[1], arms[2]);
             }
-            catch (Autodesk.Revit.Exceptions.ApplicationException o)
+            catch (Autodesk.Revit.Exceptions.ApplicationException ex)
             {
                 throw new JsonRpcDispatchException("REVIT.NO_FITTING",
                     $"it lands on the junction at [{at.X * MmPerFt:F0}, {at.Y * MmPerFt:F0}, {at.Z * MmPerFt:F0}], " +
-                    $"and Revit could not make it a {(arms.Count == 4 ? "cross" : "tee")} with it ({o.Message.Trim()}): land it off that junction");
+                    $"and Revit could not make it a {(arms.Count == 4 ? "cross" : "tee")} with it ({ex.Message.Trim()}): land it off that junction");
             }
             return arms[0].Owner is MEPCurve run ? (FamilyInstance)LagAs(run, new Element[] { made })[0] : made;
         }
