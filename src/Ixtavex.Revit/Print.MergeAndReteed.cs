@@ -15,21 +15,21 @@ public static partial class Print
     internal static Connector EndOf(this MEPCurve c, XYZ near) => Route.EndOf(c, near);
     static void Merge(Ctx c, Connector a, Connector b)
     {
-        var far = !c.Linked(b.Owner) ? b : a;
+        var goneEnd = !c.Linked(b.Owner) ? b : a;
         // The segment whose owner is not linked (or a's, when b's is) is deleted, and the other
         // segment is stretched over it.
-        var (e, f, g) = !c.Linked(b.Owner) ? (a, (MEPCurve)a.Owner, (MEPCurve)far.Owner) : (b, (MEPCurve)b.Owner, (MEPCurve)far.Owner);
+        var (keptEnd, kept, gone) = !c.Linked(b.Owner) ? (a, (MEPCurve)a.Owner, (MEPCurve)goneEnd.Owner) : (b, (MEPCurve)b.Owner, (MEPCurve)goneEnd.Owner);
         // The deleted segment's far end is the end away from the shared joint. Its position and
         // partner are read before the delete invalidates it.
-        var h = g.Ends().OrderBy(k => k.Origin.DistanceTo(far.Origin)).Last();
-        var (i, j) = (h.Origin, Partner(h));
-        if (j != null) h.DisconnectFrom(j);
-        c.Doc.Delete(g.Id);
-        var d = ((LocationCurve)f.Location).Curve;
-        ((LocationCurve)f.Location).Curve = d.GetEndPoint(0).IsAlmostEqualTo(e.Origin)
-            ? Line.CreateBound(i, d.GetEndPoint(1))
-            : Line.CreateBound(d.GetEndPoint(0), i);
-        j?.ConnectTo(f.EndOf(i));
+        var farEnd = gone.Ends().OrderBy(k => k.Origin.DistanceTo(goneEnd.Origin)).Last();
+        var (farPoint, farPartner) = (farEnd.Origin, Partner(farEnd));
+        if (farPartner != null) farEnd.DisconnectFrom(farPartner);
+        c.Doc.Delete(gone.Id);
+        var curve = ((LocationCurve)kept.Location).Curve;
+        ((LocationCurve)kept.Location).Curve = curve.GetEndPoint(0).IsAlmostEqualTo(keptEnd.Origin)
+            ? Line.CreateBound(farPoint, curve.GetEndPoint(1))
+            : Line.CreateBound(curve.GetEndPoint(0), farPoint);
+        farPartner?.ConnectTo(kept.EndOf(farPoint));
     }
 
     static List<Element> Whole(Ctx c, List<Element> parts)
@@ -95,12 +95,12 @@ public static partial class Print
         foreach (var f in doomed) Refit(c, f, null);
         // Recorded segments that met a BreaksInto fitting are stretched to that fitting's point,
         // closing the gap it leaves.
-        foreach (var (p, q, s) in deferred)
+        foreach (var (piece, end, point) in deferred)
         {
-            var t = ((LocationCurve)p.Location).Curve;
-            ((LocationCurve)p.Location).Curve = t.GetEndPoint(0).IsAlmostEqualTo(q)
-                ? Line.CreateBound(s, t.GetEndPoint(1))
-                : Line.CreateBound(t.GetEndPoint(0), s);
+            var curve = ((LocationCurve)piece.Location).Curve;
+            ((LocationCurve)piece.Location).Curve = curve.GetEndPoint(0).IsAlmostEqualTo(end)
+                ? Line.CreateBound(point, curve.GetEndPoint(1))
+                : Line.CreateBound(curve.GetEndPoint(0), point);
         }
         return branches;
     }
@@ -108,34 +108,34 @@ public static partial class Print
     static void Reteed(Ctx c, string id, List<(Element, XYZ, XYZ)> branches)
     {
         var own = c.Own(id);
-        foreach (var (q, end, at) in branches.Where(b => b.Item1.IsValidObject))
+        foreach (var (branch, end, at) in branches.Where(b => b.Item1.IsValidObject))
         {
-            var w = q.Ends().FirstOrDefault(k => !k.IsConnected && k.Origin.DistanceTo(end) < Near);
-            if (w == null) continue;
+            var open = branch.Ends().FirstOrDefault(k => !k.IsConnected && k.Origin.DistanceTo(end) < Near);
+            if (open == null) continue;
             var peer = own.Select(c.Doc.GetElement).OfType<Element>().ToList();
-            var b = peer.OfType<FamilyInstance>().FirstOrDefault(f => f.Ends().Count() == 3
+            var tee = peer.OfType<FamilyInstance>().FirstOrDefault(f => f.Ends().Count() == 3
                     && ((LocationPoint)f.Location).Point.DistanceTo(at) < Near);
-            if (b != null) { own.AddRange(new[] { Refit(c, b, w) }.OfType<Element>().Select(x => x.UniqueId)); continue; }
-            var l = peer.OfType<MEPCurve>().FirstOrDefault(m =>
+            if (tee != null) { own.AddRange(new[] { Refit(c, tee, open) }.OfType<Element>().Select(x => x.UniqueId)); continue; }
+            var main = peer.OfType<MEPCurve>().FirstOrDefault(m =>
                 ((LocationCurve)m.Location).Curve.Distance(at) < Near);
-            if (l == null) continue;
-            var angle = ((Line)((LocationCurve)l.Location).Curve).Direction.AngleTo(w.CoordinateSystem.BasisZ) * 180d / Math.PI;
+            if (main == null) continue;
+            var angle = ((Line)((LocationCurve)main.Location).Curve).Direction.AngleTo(open.CoordinateSystem.BasisZ) * 180d / Math.PI;
             // Within 1 degree of square gets a tee. Anything else gets a wye at the acute angle,
             // so 135 degrees becomes 45.
             var perp = Math.Abs(angle - 90d) < 1d;
             // A fitting branch can't be teed directly, so a short stub (300 / MmPerFt) is drawn to
             // tee into.
-            var n = perp && w.Owner is FamilyInstance ? Route.Create(c.Doc, (MEPCurveType)c.Doc.GetElement(l.GetTypeId()),
-                (w.MEPSystem ?? l.MEPSystem)?.GetTypeId(), l.ReferenceLevel.Id, at,
-                at - w.CoordinateSystem.BasisZ * 300d / MmPerFt, SizeOf(w)) : null;
-            var parts = LagAs(l, perp
-                ? Tee(c.Doc, l, n == null ? w : n.EndOf(at), [])
-                : Wye(c.Doc, l, w, l.MEPSystem?.GetTypeId(), Math.Min(angle, 180d - angle), []));
+            var stub = perp && open.Owner is FamilyInstance ? Route.Create(c.Doc, (MEPCurveType)c.Doc.GetElement(main.GetTypeId()),
+                (open.MEPSystem ?? main.MEPSystem)?.GetTypeId(), main.ReferenceLevel.Id, at,
+                at - open.CoordinateSystem.BasisZ * 300d / MmPerFt, SizeOf(open)) : null;
+            var parts = LagAs(main, perp
+                ? Tee(c.Doc, main, stub == null ? open : stub.EndOf(at), [])
+                : Wye(c.Doc, main, open, main.MEPSystem?.GetTypeId(), Math.Min(angle, 180d - angle), []));
             own.AddRange(parts.Select(x => x.UniqueId));
-            if (n == null) continue;
+            if (stub == null) continue;
             // The stub is removed, and the tee's freed end is joined straight to the branch.
-            c.Doc.Delete(n.Id);
-            parts[0].Ends().First(e => !e.IsConnected).ConnectTo(w);
+            c.Doc.Delete(stub.Id);
+            parts[0].Ends().First(e => !e.IsConnected).ConnectTo(open);
         }
     }
 }
