@@ -18,7 +18,7 @@ public static partial class Print
     private static List<Element> Chain(Ctx c, Element head)
     {
         var joins = c.Joins().ToList();
-        bool Joined(XYZ p) => joins.Any(j => j.AprXyz(p));
+        bool Joined(XYZ p) => joins.Any(j => j.IsNear(p));
         var given = c.Given?.Where(r => r.Key != head.UniqueId)
             .SelectMany(r => r.Value!.AsArray().Select(n => n!.GetValue<string>()))
             .ToHashSet() ?? [];
@@ -108,12 +108,12 @@ public static partial class Print
         var path = o["path"]!.AsArray().Select(p => c.Xy(p, level.ProjectElevation + c.Ft(p[2])!.Value)).ToList();
         var type = c.Type(o) as MEPCurveType;
         var own = Parts(c, o["id"]!.GetValue<string>(), old);
-        if (old is not MEPCurve base_
-            || base_ is FlexPipe or FlexDuct
+        if (old is not MEPCurve first
+            || first is FlexPipe or FlexDuct
             || type == null
             || own.OfType<FamilyInstance>().Any(f => Route.Ends(f).Count() > 2))
             return false;
-        var legs = new List<MEPCurve> { base_ };
+        var legs = new List<MEPCurve> { first };
         var bends = new List<FamilyInstance>();
         while (true)
         {
@@ -133,7 +133,7 @@ public static partial class Print
             || own.OfType<MEPCurve>().Count() != legs.Count
             || legs.Select((m, i) => Reach(m, path[i], path[i + 1])).Any(d => d < 1 - 1e-4)) return false;
         // Cable trays and conduits carry no system type, so only pipes and ducts are retyped.
-        var system = type is CableTrayType or ConduitType ? null : Route.SystemType(doc, type, o["system"]?.GetValue<string>(), base_);
+        var system = type is CableTrayType or ConduitType ? null : Route.SystemType(doc, type, o["system"]?.GetValue<string>(), first);
         foreach (var m in legs)
             if (system != null && m.MEPSystem?.GetTypeId() != system)
                 switch (m)
@@ -151,27 +151,27 @@ public static partial class Print
             ElementTransformUtils.MoveElements(doc, own.Select(e => e.Id).ToList(), by);
         // The free-end positions are read here, before the bends move, because moving a bend drags
         // the leg ends attached to it.
-        var slide = new List<(MEPCurve m, bool far, XYZ nw, bool end)>
+        var slide = new List<(MEPCurve m, bool far, XYZ to, bool end)>
         {
             (legs[0], false, path[0], o["from"] == null),
             (legs[^1], true, path[^1], o["to"] == null),
-        }.Select(x => (x.m, far: Pick(Axis(x.m), x.far), x.nw, x.end)).ToList();
+        }.Select(x => (x.m, far: Pick(Axis(x.m), x.far), x.to, x.end)).ToList();
         for (var i = 0; i < bends.Count; i++)
             ElementTransformUtils.MoveElement(doc, bends[i].Id, path[i + 1] - ((LocationPoint)bends[i].Location).Point);
         doc.Regenerate();
-        foreach (var (m, far, nw, _) in slide.Where(x => x.end))
+        foreach (var (m, far, to, _) in slide.Where(x => x.end))
         {
             // The leg end nearest the recorded free end is replaced, whichever way the leg now
             // runs.
             var l = Axis(m);
             ((LocationCurve)m.Location).Curve = l.GetEndPoint(0).DistanceTo(far) < l.GetEndPoint(1).DistanceTo(far)
-                ? Line.CreateBound(nw, l.GetEndPoint(1)) : Line.CreateBound(l.GetEndPoint(0), nw);
+                ? Line.CreateBound(to, l.GetEndPoint(1)) : Line.CreateBound(l.GetEndPoint(0), to);
         }
         doc.Regenerate();
         // Each leg must end on its two path points: every leg is drawn along the path, so it starts
         // on the earlier point and ends on the later one.
-        return legs.Select((m, i) => (Axis(m), i)).All(m => m.Item1.GetEndPoint(0).AprXyz(path[m.i])
-            && m.Item1.GetEndPoint(1).AprXyz(path[m.i + 1]));
+        return legs.Select((m, i) => (Axis(m), i)).All(m => m.Item1.GetEndPoint(0).IsNear(path[m.i])
+            && m.Item1.GetEndPoint(1).IsNear(path[m.i + 1]));
     }
 
     // named runs by their written system, before the walk; the factory only writes the graph
@@ -192,11 +192,11 @@ public static partial class Print
     // the head's given and recorded pieces, then its connected chain, each once
     private static List<Element> Parts(Ctx c, string id, Element head)
     {
-        var tag = c.Given?[head.UniqueId] as JsonArray;
-        var ownId = (tag?.Select(n => n!.GetValue<string>()) ?? Enumerable.Empty<string>())
-            .Concat(c.Pieces.TryGetValue(id, out var gs) ? gs : [])
+        var given = c.Given?[head.UniqueId] as JsonArray;
+        var pieces = (given?.Select(n => n!.GetValue<string>()) ?? Enumerable.Empty<string>())
+            .Concat(c.Pieces.TryGetValue(id, out var ids) ? ids : [])
             .Select(c.Doc.GetElement).OfType<Element>();
-        return ownId.Concat(Chain(c, head)).GroupBy(x => x.Id).Select(g => g.First()).ToList();
+        return pieces.Concat(Chain(c, head)).GroupBy(x => x.Id).Select(g => g.First()).ToList();
     }
 
     /// <summary>
@@ -207,7 +207,7 @@ public static partial class Print
         => k.AllRefs.Cast<Connector>().FirstOrDefault(r => (r.ConnectorType & ConnectorType.Physical) != 0 && r.Owner.Id != k.Owner.Id);
 
     /// <summary>The same point to within <see cref="Near"/> (5 mm).</summary>
-    internal static bool AprXyz(this XYZ p, XYZ q) => p.DistanceTo(q) < Near;
+    internal static bool IsNear(this XYZ p, XYZ q) => p.DistanceTo(q) < Near;
 
     /// <summary>How well a leg runs along a to b: 1 along it either way, 0 across it.</summary>
     private static double Reach(MEPCurve m, XYZ a, XYZ b) => Math.Abs(Axis(m).Direction.DotProduct((b - a).Normalize()));
