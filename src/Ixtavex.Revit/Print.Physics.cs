@@ -21,7 +21,7 @@ public static partial class Print
         foreach (JsonObject o in objects.Where(o => Builder(o) is "rebar" or "area_rein" or "path"))
         {
             string id = o["id"]!.GetValue<string>();
-            if (c.Made.TryGetValue(id, out Element? e) && Outside(e) is { } who)
+            if (c.Made.TryGetValue(id, out Element? e) && Outside(e) is { } problem)
             {
                 // New reinforcement is deleted and reported without stopping the run; one naming
                 // an existing element must fail the whole run instead.
@@ -31,9 +31,9 @@ public static partial class Print
                     // Drop the deleted element so later steps do not use it.
                     c.Made.Remove(id);
                     c.Laps.Remove(id);
-                    failed.Add(new { id, failure = who });
+                    failed.Add(new { id, failure = problem });
                 }
-                else found[(id, "")] = id + ": " + who;
+                else found[(id, "")] = id + ": " + problem;
             }
         }
 
@@ -54,7 +54,7 @@ public static partial class Print
 
     // Whether the object accepts overlapping the element named id, giving a
     // reason.
-    static bool Why(JsonObject o, string id) =>
+    static bool Accepts(JsonObject o, string id) =>
         o["accepts"]?[id]?.GetValue<string>() is { Length: > 0 };
 
     // The element that an acceptance names. This is either an element of
@@ -99,7 +99,7 @@ public static partial class Print
             // The elements that the object accepts to overlap, each with a
             // reason. They may be in this document or in a linked one.
             List<(Element E, Transform T)> ok = [.. (o["accepts"]?.AsObject() ?? [])
-                .Where(kv => Why(o, kv.Key)).Select(kv => Accepted(c, kv.Key)).OfType<(Element, Transform)>()];
+                .Where(kv => Accepts(o, kv.Key)).Select(kv => Accepted(c, kv.Key)).OfType<(Element, Transform)>()];
             Line? line = (m.E.Location as LocationCurve)?.Curve as Line;
             // Steeper than 30 degrees counts as upright; a fixture or a curved run also counts as
             // upright.
@@ -120,7 +120,7 @@ public static partial class Print
                 // A pair is reported once. An overlap is allowed when either side accepts the
                 // other. Ceilings, roofs and walls are never checked.
                 if (found.ContainsKey(pair) || ok.Any(a => a.E.Id == x.E.Id && a.E.Document.Equals(x.E.Document))
-                    || x.E.Document.Equals(doc) && whose.TryGetValue(x.E.Id, out JsonObject? fixture) && Why(fixture, id)
+                    || x.E.Document.Equals(doc) && whose.TryGetValue(x.E.Id, out JsonObject? fixture) && Accepts(fixture, id)
                     || x.E.Category.BuiltInCategory is BuiltInCategory.OST_Ceilings
                         or BuiltInCategory.OST_Roofs or BuiltInCategory.OST_Walls) continue;
                 // An upright run that passes through a floor is not checked
@@ -170,14 +170,14 @@ public static partial class Print
         XYZ IN = lo + cut, OUT = hi - cut;
         foreach (Element bar in Own(e).Select(doc.GetElement))
         {
-            Rebar? top = bar as Rebar;
+            Rebar? rebar = bar as Rebar;
             // Elements that are neither Rebar nor RebarInSystem have no positions and are not
             // checked.
-            int count = top?.NumberOfBarPositions
+            int count = rebar?.NumberOfBarPositions
                 ?? (bar as RebarInSystem)?.NumberOfBarPositions ?? 0;
             double d = bar.get_Parameter(BuiltInParameter.REBAR_BAR_DIAMETER)?.AsDouble() ?? 0;
-            foreach (Curve line in Enumerable.Range(0, count).SelectMany(i => top != null
-                    ? top.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeOnlyPlanarCurves, i)
+            foreach (Curve line in Enumerable.Range(0, count).SelectMany(i => rebar != null
+                    ? rebar.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeOnlyPlanarCurves, i)
                     : ((RebarInSystem)bar).GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeOnlyPlanarCurves, i)))
             {
                 if (IsInHardware(line)) continue;
