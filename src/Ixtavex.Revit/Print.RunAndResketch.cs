@@ -22,14 +22,14 @@ public static partial class Print
         var objects = (p?["objects"]?.AsArray() ?? []).Select(n => n!.AsObject()).OrderBy(o => (int)o["order"]!).ToList();
         // Stairs and railings are built after the rest.
         var later = objects.Where(o => Builder(o) is "stair" or "railing").ToList();
-        var alreadyThere = objects.Where(o => Builder(o) == "run").ToList();
-        c.Runs.AddRange(alreadyThere);
+        var runs = objects.Where(o => Builder(o) == "run").ToList();
+        c.Runs.AddRange(runs);
         // Groups come down before anything else.
         var deletes = (p?["deletes"]?.AsArray() ?? []).Select(n => Old(doc, n!.AsObject())).OfType<Element>()
             .OrderBy(e => e is not Autodesk.Revit.DB.Group).ToList();
         using var g = new TransactionGroup(doc, "Ixtavex print");
         g.Start();
-        var placed = Held(doc, p, objects);
+        var held = Held(doc, p, objects);
         var parked = Park(ui, c, objects, deletes);
         // Keep whatever is already exactly right in place so a print that changed nothing changed nothing — but only
         // where the element still sits where the object says it does.
@@ -56,7 +56,7 @@ public static partial class Print
         var flitted = new List<string>();
         Laps(ui, c, failed, flitted);
         Unpark(ui, c, parked);
-        Dragged(placed);
+        Dragged(held);
         Named(ui, c);
         // Merges every transaction of the print into one undo step.
         g.Assimilate();
