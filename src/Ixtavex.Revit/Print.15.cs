@@ -260,11 +260,11 @@ public static partial class Print
     /// <summary>
     /// Looked up first, so the schema is built only once per session.
     /// </summary>
-    static Schema Placed() => Schema.Lookup(Placings) ?? Built();
+    static Schema Placed() => Schema.Lookup(PlacingSchemaGuid) ?? Built();
 
     static Schema Built()
     {
-        var builder = new SchemaBuilder(Placings);
+        var builder = new SchemaBuilder(PlacingSchemaGuid);
         builder.SetSchemaName("IxtavexRebarPlacing");
         builder.AddSimpleField("placing", typeof(string));
         return builder.Finish();

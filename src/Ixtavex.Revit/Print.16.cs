@@ -28,7 +28,7 @@ public static partial class Print
     // Laid by hand, precast did nothing to it. Walked slabs live in the schema.
     static string? Kept(Rebar rb)
     {
-        var s = Schema.Lookup(Placings);
+        var s = Schema.Lookup(PlacingSchemaGuid);
         var e = s is null ? null : rb.GetEntity(s);
         // A missing schema or entity means the bar carries no placing.
         return e is not null && e.IsValid() ? e.Get<string>("placing") : null;

@@ -68,7 +68,7 @@ public static partial class Print
         BuiltInCategory.OST_Ceilings,
     ];
     static readonly string[] Placing = ["layer", "along", "zone", "extend", "legs", "inset", "at", "lap"];
-    static readonly Guid Placings = Guid.Parse("62d4e7a1-3a2c-4c8b-9c1d-57a8e0a2f103");
+    static readonly Guid PlacingSchemaGuid = Guid.Parse("62d4e7a1-3a2c-4c8b-9c1d-57a8e0a2f103");
 
     static void Curtain(Ctx c, JsonObject o, Wall w)
     {
