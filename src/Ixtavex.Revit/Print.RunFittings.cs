@@ -46,10 +46,10 @@ public static partial class Print
         Document doc = main.Document;
         // Only ducts and pipes carry insulation, and only ducts carry linings. Any other main
         // copies nothing.
-        ICollection<ElementId> mine = main is Duct or Pipe
+        ICollection<ElementId> insulation = main is Duct or Pipe
             ? InsulationLiningBase.GetInsulationIds(doc, main.Id) : new List<ElementId>();
         ICollection<ElementId> linings = main is Duct ? InsulationLiningBase.GetLiningIds(doc, main.Id) : new List<ElementId>();
-        List<InsulationLiningBase> lags = mine.Concat(linings).Select(doc.GetElement).OfType<InsulationLiningBase>().ToList();
+        List<InsulationLiningBase> lags = insulation.Concat(linings).Select(doc.GetElement).OfType<InsulationLiningBase>().ToList();
         foreach (var fit in made.OfType<FamilyInstance>())
             foreach (InsulationLiningBase lag in lags)
                 if (lag is DuctLining) DuctLining.Create(doc, fit.Id, lag.GetTypeId(), lag.Thickness);

@@ -74,7 +74,7 @@ public static partial class Print
     {
         // Only a curtain wall given `settings` as an object; anything else is
         // left as it is.
-        if (w.WallType.Kind == WallKind.Curtain && o["settings"] is JsonObject k)
+        if (w.WallType.Kind == WallKind.Curtain && o["settings"] is JsonObject settings)
         {
             // Regenerate first so the grid reads what the wall is now.
             c.Doc.Regenerate();
@@ -84,7 +84,7 @@ public static partial class Print
             // or added so they sit where it says, in mm.
             foreach ((string side, bool horizontal) in new[] { ("verticals", false), ("horizontals", true) })
             {
-                if (k[side] is not JsonArray a)
+                if (settings[side] is not JsonArray a)
                 {
                     continue;
                 }
@@ -161,7 +161,7 @@ public static partial class Print
             }
 
             // Panels by cell, once the lines are settled.
-            if (k["panels"] is not JsonObject cells)
+            if (settings["panels"] is not JsonObject cells)
             {
                 return;
             }
