@@ -81,7 +81,7 @@ public static partial class Print {
             Dimension { DimensionShape: DimensionShape.Linear } d when e.Category?.BuiltInCategory == BuiltInCategory.OST_Dimensions => new Dictionary<string, object?> {
                 ["builder"] = "dimension", ["view"] = owner,
                 ["refs"] = d.References.Cast<Reference>().Select(doc.RefGid).ToList(), ["type"] = Type(d),
-                ["line"] = d.Curve is Line o ? new[] { Xy(o.Origin), Xy(o.Origin + o.Direction) } : null,
+                ["line"] = d.Curve is Line line ? new[] { Xy(line.Origin), Xy(line.Origin + line.Direction) } : null,
             },
             Dimension { DimensionShape: DimensionShape.Angular } d when e.Category?.BuiltInCategory == BuiltInCategory.OST_Dimensions => new Dictionary<string, object?> {
                 ["builder"] = "angular", ["view"] = owner,
@@ -101,8 +101,8 @@ public static partial class Print {
             DetailLine l => new Dictionary<string, object?> { ["builder"] = "detail_line", ["view"] = owner,
                 ["line"] = new[] { Xy(l.GeometryCurve.GetEndPoint(0)), Xy(l.GeometryCurve.GetEndPoint(1)) }, ["style"] = l.LineStyle?.Name },
             FilledRegion r => new Dictionary<string, object?> { ["builder"] = "region", ["view"] = owner, ["outline"] = Ring(r.GetBoundaries()[0]), ["type"] = Type(r) },
-            FamilyInstance { ViewSpecific: true, Location: LocationPoint i } when e.Category?.BuiltInCategory == BuiltInCategory.OST_DetailComponents =>
-                new Dictionary<string, object?> { ["builder"] = "component", ["view"] = owner, ["at"] = Xy(i.Point), ["type"] = Type((FamilyInstance)e) },
+            FamilyInstance { ViewSpecific: true, Location: LocationPoint location } when e.Category?.BuiltInCategory == BuiltInCategory.OST_DetailComponents =>
+                new Dictionary<string, object?> { ["builder"] = "component", ["view"] = owner, ["at"] = Xy(location.Point), ["type"] = Type(e) },
             RevisionCloud r => new Dictionary<string, object?> { ["builder"] = "cloud", ["view"] = owner, ["revision"] = doc.Gid(r.RevisionId), ["outline"] = Ring(r.GetSketchCurves()) },
             // Anything else may be electrical.
             _ => ReadElectrical(e),
