@@ -68,13 +68,13 @@ public static partial class Print
         BuiltInCategory.OST_Ceilings,
     ];
     static readonly string[] Placing = ["layer", "along", "zone", "extend", "legs", "inset", "at", "lap"];
-    static readonly Guid Placings = Guid.Parse("62d4e7a1-3a2c-4c8b-9c1d-57a8e0a2f103");
+    static readonly Guid PlacingSchemaGuid = Guid.Parse("62d4e7a1-3a2c-4c8b-9c1d-57a8e0a2f103");
 
     static void Curtain(Ctx c, JsonObject o, Wall w)
     {
         // Only a curtain wall given `settings` as an object; anything else is
         // left as it is.
-        if (w.WallType.Kind == WallKind.Curtain && o["settings"] is JsonObject k)
+        if (w.WallType.Kind == WallKind.Curtain && o["settings"] is JsonObject settings)
         {
             // Regenerate first so the grid reads what the wall is now.
             c.Doc.Regenerate();
@@ -84,7 +84,7 @@ public static partial class Print
             // or added so they sit where it says, in mm.
             foreach ((string side, bool horizontal) in new[] { ("verticals", false), ("horizontals", true) })
             {
-                if (k[side] is not JsonArray a)
+                if (settings[side] is not JsonArray a)
                 {
                     continue;
                 }
@@ -161,7 +161,7 @@ public static partial class Print
             }
 
             // Panels by cell, once the lines are settled.
-            if (k["panels"] is not JsonObject cells)
+            if (settings["panels"] is not JsonObject cells)
             {
                 return;
             }
@@ -173,7 +173,7 @@ public static partial class Print
                 "(duplicate it and set its Curtain Panel)");
             // Each named cell as its column and row, a merged one by its span
             // as `0-1,0-2`.
-            List<List<List<int>>> cells2 = [.. cells
+            List<List<List<int>>> spans = [.. cells
                 .Select(p => p.Key.Split(',').Select(n => n.Split('-').Select(int.Parse).ToList()).ToList())];
             // These are in the same order as `d`: 0 is the verticals and 1 is the horizontals.
             List<List<(CurtainGridLine L, double position)>> axis =
@@ -195,7 +195,7 @@ public static partial class Print
                         // A cell named by one column or row has first equal to last, so it never
                         // takes a segment off. "0-2,1" takes off the segments of vertical lines 0
                         // and 1 that lie in row 1.
-                        bool removing = cells2.Any(m => m[d][0] <= i && i < m[d].Last() && m[1 - d][0] <= n && n <= m[1 - d].Last());
+                        bool removing = spans.Any(m => m[d][0] <= i && i < m[d].Last() && m[1 - d][0] <= n && n <= m[1 - d].Last());
                         // Segments are matched by their midpoints. A segment changes only where it
                         // differs from what is wanted, so a skipped segment that no named cell
                         // covers is added back.

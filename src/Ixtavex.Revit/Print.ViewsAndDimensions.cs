@@ -43,7 +43,7 @@ public static partial class Print
     };
 
     // How far a held end came to rest. A curve may slide along itself, so
-    // against its own locus, else an end that did not end where held is off (#90)
+    // against its own locus, else an end that did not end where held is off
     static double Moved(Element e, XYZ[] was)
     {
         var ends = At(e);
@@ -82,9 +82,9 @@ public static partial class Print
 
     // a plan is on the level it was asked for
     static bool OnLevel(Ctx c, JsonObject o, Element e) =>
-        ((View)(ViewPlan)e).GenLevel?.Id == c.LevelOf(o["level"]).Id;
+        ((ViewPlan)e).GenLevel?.Id == c.LevelOf(o["level"]).Id;
 
-    // --- the look layer: a plan looks as it was asked, template and crop and all (#9)
+    // --- the look layer: a plan looks as it was asked, template and crop and all
 
     static void Dress(Ctx c, JsonObject o, Element e)
     {
@@ -147,9 +147,9 @@ public static partial class Print
         var at = c.Xy(o["at"], 0);
         var m = ElevationMarker.CreateElevationMarker(c.Doc, Family(c, ViewFamily.Elevation), at,
             o["scale"]?.GetValue<int>() ?? 100);
-        var es = m.CreateElevation(c.Doc, In(c, o, "parent").Id, 0);
+        var elevation = m.CreateElevation(c.Doc, In(c, o, "parent").Id, 0);
         ElementTransformUtils.RotateElement(c.Doc, m.Id, Line.CreateBound(at, at + XYZ.BasisZ), o["settings"]?["facing"]?.GetValue<int>() * Math.PI / 2 ?? 0);
-        return es;
+        return elevation;
     }
 
     static Element MakeSection(Ctx c, JsonObject o)

@@ -112,7 +112,7 @@ public static partial class Print
     static Element OnFace(Ctx c, JsonObject o, XYZ at)
     {
         XYZ reach = new XYZ(1, 1, 1) * 300 / MmPerFt;
-        double deg = (o["settings"]?["rotation_deg"]?.GetValue<double>() ?? 0) * Math.PI / 180;
+        double radians = (o["settings"]?["rotation_deg"]?.GetValue<double>() ?? 0) * Math.PI / 180;
         Element host = o["host"] is null ? null : c.Host(o);
         bool InReach((Face, double, XYZ, XYZ) x) => o["host"] != null || x.Item2 < reach.X;
         IEnumerable<((Face, double, XYZ, XYZ), Element)> Hit(Element h) => Ixtavex.Revit.Place.Hits(h, at).Where(InReach).Select(x => (x, h));
@@ -121,16 +121,16 @@ public static partial class Print
         var ((face, _, p, normal), by) = near.SelectMany(Hit).OrderBy(x => x.Item1.Item2).FirstOrDefault();
         if (face is null) throw Bad($"{o["id"]}: no face within 300 mm of its point to place {o["type"]} on: give its host");
         Reference r = face.Reference;
-        if (by?.Category?.BuiltInCategory is BuiltInCategory b && (b == BuiltInCategory.OST_StructuralColumns || b == BuiltInCategory.OST_Columns) && (at - p).DotProduct(normal) > 1 / 304.8) { r = PlaneAt(normal); p = at; }
-        FamilyInstance f = c.Doc.Create.NewFamilyInstance(r, p, Math.Abs(normal.Z) > .9 ? Transform.CreateRotation(XYZ.BasisZ, deg).OfVector(XYZ.BasisX) : XYZ.BasisZ.CrossProduct(normal).Normalize(), c.Symbol(o));
-        Parameter L = f.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
-        if (L != null && !L.IsReadOnly) L.Set(c.LevelOf(o["level"]).Id);
+        if (by?.Category?.BuiltInCategory is BuiltInCategory b && (b == BuiltInCategory.OST_StructuralColumns || b == BuiltInCategory.OST_Columns) && (at - p).DotProduct(normal) > 1 / MmPerFt) { r = PlaneAt(normal); p = at; }
+        FamilyInstance f = c.Doc.Create.NewFamilyInstance(r, p, Math.Abs(normal.Z) > .9 ? Transform.CreateRotation(XYZ.BasisZ, radians).OfVector(XYZ.BasisX) : XYZ.BasisZ.CrossProduct(normal).Normalize(), c.Symbol(o));
+        Parameter level = f.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
+        if (level != null && !level.IsReadOnly) level.Set(c.LevelOf(o["level"]).Id);
         return f;
         Reference PlaneAt(XYZ normal)
         {
             string name = $"Ixtavex plane {normal.X:F6} {normal.Y:F6} {normal.Z:F6} {normal.DotProduct(at) * MmPerFt:F1}";
             XYZ up = Math.Abs(normal.Z) > .9 ? XYZ.BasisX : XYZ.BasisZ.CrossProduct(normal);
-            ReferencePlane plane = new FilteredElementCollector(c.Doc).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>().FirstOrDefault(x => x.Name.StartsWith("Ixtavex plane ") && x.Normal.IsAlmostEqualTo(normal) && Math.Abs(x.Normal.DotProduct(at - x.BubbleEnd)) < 1 / 304.8);
+            ReferencePlane plane = new FilteredElementCollector(c.Doc).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>().FirstOrDefault(x => x.Name.StartsWith("Ixtavex plane ") && x.Normal.IsAlmostEqualTo(normal) && Math.Abs(x.Normal.DotProduct(at - x.BubbleEnd)) < 1 / MmPerFt);
             if (plane == null) { plane = c.Doc.Create.NewReferencePlane(at - up, at + up, normal.CrossProduct(up), null); if (plane.Normal.DotProduct(normal) < 0) plane.Flip(); plane.Name = name; }
             return plane.GetReference();
         }
@@ -154,7 +154,7 @@ public static partial class Print
         var system = (at is not null
                 ? at.MEPSystem as MechanicalSystem
                 : new FilteredElementCollector(c.Doc).OfClass(typeof(MechanicalSystem)).Cast<MechanicalSystem>()
-                    .FirstOrDefault(s0 => s0.GetTypeId() == type.Id && s0.BaseEquipment is null))
+                    .FirstOrDefault(existing => existing.GetTypeId() == type.Id && existing.BaseEquipment is null))
             ?? MechanicalSystem.Create(c.Doc, type.Id);
         var more = new ConnectorSet();
         foreach (var k in Route.Ends(e).Where(k => k.Domain == Domain.DomainHvac)) more.Insert(k);
