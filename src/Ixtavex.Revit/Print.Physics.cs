@@ -152,16 +152,22 @@ public static partial class Print
         if (host == null) return null;
         List<Solid> own = Solids(host.get_Geometry(new Options())).ToList();
         double cover = RebarHostData.GetRebarHostData(host)?.GetCommonCoverType()?.CoverDistance ?? 0;
+        BoundingBoxXYZ box = host.get_BoundingBox(null);
         // Joined elements are only looked up once a bar curve is actually tested.
         Lazy<List<Solid>> joined = new Lazy<List<Solid>>(() => [.. JoinGeometryUtils.GetJoinedElements(doc, host)
             .Select(doc.GetElement)
             .SelectMany(j => Solids(j.get_Geometry(new Options())))]);
-        (Transform f, _, _) = Frame(host, false);
+        (Transform f, XYZ lo, XYZ hi) = Frame(host, false);
         XYZ[] faces = [XYZ.Zero, f.BasisX, f.BasisX.Negate(), f.BasisY,
             f.BasisY.Negate(), f.BasisZ, f.BasisZ.Negate()];
         // The unshifted bar plus one copy moved by the cover toward each face of the host's frame;
         // with no cover type all seven are the same.
         List<Transform> shifts = [.. faces.Select(v => Transform.CreateTranslation(v * cover))];
+        // Whether the host's solids fill its box.
+        bool full = Math.Abs(own.Sum(s => s.Volume) - (hi - lo).X * (hi - lo).Y * (hi - lo).Z)
+            < 1e-3 * (hi - lo).X * (hi - lo).Y * (hi - lo).Z;
+        XYZ cut = new XYZ(1, 1, 1) * (cover - 1 / MmPerFt);
+        XYZ IN = lo + cut, OUT = hi - cut;
         foreach (Element bar in Own(e).Select(doc.GetElement))
         {
             Rebar? rebar = bar as Rebar;
