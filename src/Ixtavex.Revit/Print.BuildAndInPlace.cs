@@ -94,9 +94,9 @@ public static partial class Print {
     if (c.Resketched.Contains(old.Id)) {
       if (b == "opening") return true;
       var up = c.LevelOf(o["level"]);
-      var host = old.get_Parameter(BuiltInParameter.LEVEL_PARAM) ?? old.get_Parameter(BuiltInParameter.ROOF_BASE_LEVEL_PARAM);
+      var levelParam = old.get_Parameter(BuiltInParameter.LEVEL_PARAM) ?? old.get_Parameter(BuiltInParameter.ROOF_BASE_LEVEL_PARAM);
       // If the level cannot be written, the element is rebuilt instead.
-      if (old.LevelId != up.Id && (host == null || host.IsReadOnly || !host.Set(up.Id))) return false;
+      if (old.LevelId != up.Id && (levelParam == null || levelParam.IsReadOnly || !levelParam.Set(up.Id))) return false;
       if (old.GetTypeId() != c.Type(o).Id) old.ChangeTypeId(c.Type(o).Id);
       old.get_Parameter(Offset(old)).Set(c.Ft(o["offset"]) ?? 0);
       if (old is Floor) old.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL).Set(c.Flag(o, "structural") ? 1 : 0);
@@ -121,12 +121,12 @@ public static partial class Print {
       // falls through and may be rebuilt.
       if (o["rebuild"]?.GetValue<bool>() == false) {
         Autodesk.Revit.DB.XYZ corner(List<Autodesk.Revit.DB.XYZ> pts)
-          => pts.OrderBy(ks => Math.Round(ks.X * 304.8)).ThenBy(me => Math.Round(me.Y * 304.8)).First();
+          => pts.OrderBy(p => Math.Round(p.X * MmPerFt)).ThenBy(p => Math.Round(p.Y * MmPerFt)).First();
         var was = irr.BoundaryCurves.Cast<Curve>().Select(k => k.GetEndPoint(0)).ToList();
         var now = c.Loop(o["outline"], 0).Select(k => k.GetEndPoint(0)).ToList();
-        var an = corner(was);
-        var be = corner(now);
-        ElementTransformUtils.MoveElement(c.Doc, irr.Id, new XYZ(be.X - an.X, be.Y - an.Y, 0));
+        var oldCorner = corner(was);
+        var newCorner = corner(now);
+        ElementTransformUtils.MoveElement(c.Doc, irr.Id, new XYZ(newCorner.X - oldCorner.X, newCorner.Y - oldCorner.Y, 0));
         return true;
       }
     }
@@ -138,7 +138,7 @@ public static partial class Print {
     // Every other builder that reaches this point is rebuilt.
     if (b is not ("line" or "point" or "hosted" or "family_line")) return false;
     if (b == "hosted" && (old as FamilyInstance)?.Host?.Id != c.Host(o).Id) return false;
-    var lv2 = c.LevelOf(o["level"]);
+    var level = c.LevelOf(o["level"]);
     if (old.GetTypeId() != c.Type(o).Id) old.ChangeTypeId(c.Type(o).Id);
     var wall = old is Wall;
     var beam = b == "line" && old is not Wall;
@@ -146,7 +146,7 @@ public static partial class Print {
       case LocationCurve lc when beam:
         // A beam's curve carries its offset. Walls and instances take it through a parameter
         // below.
-        lc.Curve = OnAxis(c.CurveOf(o, lv2.ProjectElevation + (c.Ft(o["offset"]) ?? 0)));
+        lc.Curve = OnAxis(c.CurveOf(o, level.ProjectElevation + (c.Ft(o["offset"]) ?? 0)));
         break;
       // The drawn curve is compared at the wall's current Z, so an elevation change alone never
       // re-lays the line or frees its joins.
@@ -154,10 +154,10 @@ public static partial class Print {
         if (wall) Free(c, (Wall)old);
         // The drawn line is recorded so WallEnds can put the wall back on it after the joins are
         // restored.
-        lc.Curve = c.Lines[old.Id] = OnAxis(c.CurveOf(o, lv2.ProjectElevation));
+        lc.Curve = c.Lines[old.Id] = OnAxis(c.CurveOf(o, level.ProjectElevation));
         break;
       case LocationPoint lp:
-        lp.Point = c.Xy(o["at"], lv2.ProjectElevation);
+        lp.Point = c.Xy(o["at"], level.ProjectElevation);
         var spin = o["settings"]?["rotation_deg"]?.GetValue<double>();
         // The rotation is applied as the difference from the current angle. Giving 90 to an
         // element already at 90 does nothing.
@@ -168,15 +168,15 @@ public static partial class Print {
     }
     // Each kind keeps its base level in a different parameter. A missing or read-only one is left
     // alone.
-    var base_ = old.get_Parameter(wall ? BuiltInParameter.WALL_BASE_CONSTRAINT
+    var baseLevelParam = old.get_Parameter(wall ? BuiltInParameter.WALL_BASE_CONSTRAINT
                   : beam ? BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM
                   : BuiltInParameter.FAMILY_LEVEL_PARAM);
-    if (base_ != null && !base_.IsReadOnly) base_.Set(lv2.Id);
-    var src = wall ? old.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)
+    if (baseLevelParam != null && !baseLevelParam.IsReadOnly) baseLevelParam.Set(level.Id);
+    var offsetParam = wall ? old.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)
              : b == "point" ? Base(old)
              : b == "hosted" ? old.get_Parameter(BuiltInParameter.INSTANCE_ELEVATION_PARAM)
              : null;
-    src?.Set(c.Ft(o["offset"]) ?? 0);
+    offsetParam?.Set(c.Ft(o["offset"]) ?? 0);
     if (beam) Ends(old, c.Ft(o["offset"]) ?? 0);
     if (b == "hosted") Swing(c, o, (FamilyInstance)old);
     if (wall) { Top(c, o, (Wall)old); Curtain(c, o, (Wall)old); }
@@ -252,7 +252,7 @@ public static partial class Print {
     // walls as joined.
     new ScriptContext { UIApp = ui }.Transact("Ixtavex wall joins", () => {
       foreach (var (id, end) in c.Freed)
-        if (c.Doc.GetElement(id) is Wall was) WallUtils.AllowWallJoinAtEnd(was, end);
+        if (c.Doc.GetElement(id) is Wall wall) WallUtils.AllowWallJoinAtEnd(wall, end);
     });
     new ScriptContext { UIApp = ui }.Transact("Ixtavex wall lines", () => {
       foreach (var (id, was) in c.Lines) {

@@ -21,8 +21,7 @@ public static partial class Print
     private static Element MakeRoof(Ctx c, JsonObject o)
     {
         var on = c.LevelOf(o["level"]);
-        var lines = new ModelCurveArray();
-        var roof = c.Doc.Create.NewFootPrintRoof(c.Curves(o["outline"], on.ProjectElevation), on, (RoofType)c.Type(o), out lines);
+        var roof = c.Doc.Create.NewFootPrintRoof(c.Curves(o["outline"], on.ProjectElevation), on, (RoofType)c.Type(o), out _);
 
         roof.get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM).Set(c.Ft(o["offset"]).GetValueOrDefault());
 
@@ -57,8 +56,8 @@ public static partial class Print
         doc.Regenerate();
 
         // The area is placed at the average of the outline's corners and edge midpoints.
-        var n = c.Loop(o["outline"], 0).SelectMany(k => new[] { k.GetEndPoint(0), k.Evaluate(0.5, normalized: true) }).ToList();
-        var area = doc.Create.NewArea(plan, new UV(n.Average(p => p.X), n.Average(p => p.Y)));
+        var points = c.Loop(o["outline"], 0).SelectMany(k => new[] { k.GetEndPoint(0), k.Evaluate(0.5, normalized: true) }).ToList();
+        var area = doc.Create.NewArea(plan, new UV(points.Average(p => p.X), points.Average(p => p.Y)));
 
         Fill(area, o);
 
@@ -176,8 +175,8 @@ public static partial class Print
         var risers = By(BuiltInCategory.OST_StairsSketchRiserLines);
         // The outline is built at the sketch's own height, so the 3D comparisons in AsDrawn and
         // Nearest line up.
-        var on = lines[0].GeometryCurve.GetEndPoint(0).Z;
-        var loop = c.Loop(o["outline"], on).ToList();
+        var z = lines[0].GeometryCurve.GetEndPoint(0).Z;
+        var loop = c.Loop(o["outline"], z).ToList();
         var outer = Outer(lines);
         var arrow = o["settings"]?["slope_arrow"] as JsonArray;
         var drawn = AsDrawn(c, o, lines);
@@ -190,7 +189,7 @@ public static partial class Print
 
         static XYZ Mid(Curve k) => (k.GetEndPoint(0) + k.GetEndPoint(1)) * 0.5;
 
-        XYZ Middle(IEnumerable<Curve> ks) => ks.Select(Mid).Aggregate(XYZ.Zero, (@do, dx) => @do + dx) / ks.Count();
+        XYZ Middle(IEnumerable<Curve> ks) => ks.Select(Mid).Aggregate(XYZ.Zero, (sum, p) => sum + p) / ks.Count();
 
         if (!plain || loop.Count != outer.Count)
             throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", $"Revit's API redraws a ramp's outline line for line on one straight " +
@@ -198,19 +197,19 @@ public static partial class Print
                 "or reshape it in Revit (its type, levels and offsets still print)");
 
         var end = runs[0].GeometryCurve.GetEndPoint(0);
-        // Ties go to risers[0]. ris0 is the riser closer to the run's start point and ris1 the
-        // other, so the new run is drawn from the outline side chosen for ris0 to the one chosen
-        // for ris1.
-        var (ris0, ris1) = risers[0].GeometryCurve.Distance(end) <= risers[1].GeometryCurve.Distance(end) ? (risers[0], risers[1]) : (risers[1], risers[0]);
+        // Ties go to risers[0]. foot is the riser closer to the run's start point and head the
+        // other, so the new run is drawn from the outline side chosen for foot to the one chosen
+        // for head.
+        var (foot, head) = risers[0].GeometryCurve.Distance(end) <= risers[1].GeometryCurve.Distance(end) ? (risers[0], risers[1]) : (risers[1], risers[0]);
 
         // The riser nearer the run's start is its foot; a ramp drawn as printed whose slope
         // arrow starts nearer its foot needs nothing.
-        if (drawn && ris0.GeometryCurve.Distance(c.Xy(arrow![0], on)) <= ris1.GeometryCurve.Distance(c.Xy(arrow![0], on))) return;
+        if (drawn && foot.GeometryCurve.Distance(c.Xy(arrow![0], z)) <= head.GeometryCurve.Distance(c.Xy(arrow![0], z))) return;
 
-        var left = new Dictionary<CurveElement, Curve>();
+        var target = new Dictionary<CurveElement, Curve>();
 
         // One unit along each: a line's two ends are its own.
-        static XYZ Way(Curve dy) => (dy.GetEndPoint(1) - dy.GetEndPoint(0)).Normalize();
+        static XYZ Way(Curve k) => (k.GetEndPoint(1) - k.GetEndPoint(0)).Normalize();
 
         // A direction's parts along an axis and across it.
         static (double, double) Frame(XYZ axis, XYZ v) => (v.DotProduct(axis), v.DotProduct(XYZ.BasisZ.CrossProduct(axis)));
@@ -224,20 +223,20 @@ public static partial class Print
         // With a slope arrow, its first point picks the side for the foot and its second the side
         // for the head. Without one, each riser's middle is shifted by the gap between the two
         // outlines.
-        left[ris0] = Nearest(arrow is null ? Mid(ris0.GeometryCurve) + gap : c.Xy(arrow[0], on), null);
-        left[ris1] = Nearest(arrow is null ? Mid(ris1.GeometryCurve) + gap : c.Xy(arrow[1], on), null);
+        target[foot] = Nearest(arrow is null ? Mid(foot.GeometryCurve) + gap : c.Xy(arrow[0], z), null);
+        target[head] = Nearest(arrow is null ? Mid(head.GeometryCurve) + gap : c.Xy(arrow[1], z), null);
 
-        var dp = Way(runs[0].GeometryCurve);
-        var run = Line.CreateBound(Mid(left[ris0]), Mid(left[ris1]));
+        var oldWay = Way(runs[0].GeometryCurve);
+        var run = Line.CreateBound(Mid(target[foot]), Mid(target[head]));
 
         var before = Line.CreateBound(end, runs[0].GeometryCurve.GetEndPoint(1));
 
         // A boundary line keeps to its side of the run.
         foreach (var l in sides)
-            left[l] = Nearest(Mid(l.GeometryCurve) + Mid(left[ris0]) - Mid(ris0.GeometryCurve),
+            target[l] = Nearest(Mid(l.GeometryCurve) + Mid(target[foot]) - Mid(foot.GeometryCurve),
                 k => Math.Sign(before.Direction.CrossProduct(Mid(l.GeometryCurve) - end).Z) == Math.Sign(run.Direction.CrossProduct(Mid(k) - run.GetEndPoint(0)).Z));
 
-        foreach (var l in left)
+        foreach (var l in target)
         {
             // Each line's direction is split into parts along and across its run, old run for the
             // old line and new run for the new side. A negative dot product means the new side
@@ -245,7 +244,7 @@ public static partial class Print
             // an old run along +X and a riser along +Y the parts are (0, 1); with a new run along
             // +Y and a side along -X they are also (0, 1), giving a product of 1, so the side is
             // kept as it is.
-            var (t0, t1) = Frame(dp, Way(l.Key.GeometryCurve));
+            var (t0, t1) = Frame(oldWay, Way(l.Key.GeometryCurve));
             var (d0, d1) = Frame(run.Direction, Way(l.Value));
 
             l.Key.SetGeometryCurve(t0 * d0 + t1 * d1 < 0 ? l.Value.CreateReversed() : l.Value, true);
@@ -263,8 +262,8 @@ public static partial class Print
         var loop = c.Loop(o["outline"], lines[0].GeometryCurve.GetEndPoint(0).Z).ToList();
         var outer = Outer(lines);
 
-        // 1 / 304.8 ft is 1 mm, since Revit's internal length unit is the foot.
-        return outer.Count == loop.Count && outer.All(l => loop.Any(k => Same(k, l.GeometryCurve, 1d / 304.8)));
+        // 1 / MmPerFt ft is 1 mm, since Revit's internal length unit is the foot.
+        return outer.Count == loop.Count && outer.All(l => loop.Any(k => Same(k, l.GeometryCurve, 1d / MmPerFt)));
     }
 
     // A ramp of one run between two risers, all of straight lines.
@@ -289,7 +288,7 @@ public static partial class Print
         // This tolerance is 4 mm, about 0.0131 ft. A riser joins the outline only if it passes
         // this close to an end of a boundary line.
         outer.AddRange(lines.Where(l => l.Category?.BuiltInCategory == BuiltInCategory.OST_StairsSketchRiserLines
-            && ends.Any(e => l.GeometryCurve.Distance(e) <= 1d / 304.8 * 4)));
+            && ends.Any(e => l.GeometryCurve.Distance(e) <= 1d / MmPerFt * 4)));
 
         return outer;
     }
