@@ -81,32 +81,32 @@ public static partial class Print
         var row = face == "ties" && along == "width" ? "left" : face;
         var (f, lo, hi) = Frame(host, along == "across", row, dir);
 
-        var r = Bar(c, o).BarModelDiameter;
+        var diameter = Bar(c, o).BarModelDiameter;
         // Distance from the concrete face to a bar's centreline. For example, 40 mm cover and a 16
         // mm bar put the centreline 48 mm in.
-        var k = Cover(c, o, c.Host(o)) + r / 2;
+        var k = Cover(c, o, c.Host(o)) + diameter / 2;
         var layer = o["settings"]?["layer"]?.GetValue<int>() ?? 1;
         // Each further layer sits one bar diameter deeper than the one before it, measured from
         // the bottom for bottom and links rows and from the top otherwise.
-        var depth = row is "bottom" or "links" ? lo.Z + k + (layer - 1) * r : hi.Z - k - (layer - 1) * r;
+        var depth = row is "bottom" or "links" ? lo.Z + k + (layer - 1) * diameter : hi.Z - k - (layer - 1) * diameter;
         var sectional = face is "links" or "ties";
         var through = sectional ? (lo.Z + hi.Z) / 2 : depth;
         var polygon = zone?.Select(f.Inverse.OfPoint).Select(p => p.WithZ(through)).ToList();
         // A zone is widened by k here and narrowed by k again just below, so its own edges become
         // the outer bar lines.
-        var (loX, hiX) = polygon != null ? (polygon.Min(p => p.Y) - k, polygon.Max(p => p.Y) + k) : Span(host, f, new XYZ((lo.X + hi.X) / 2, 0, through), XYZ.BasisY, lo.Y, hi.Y);
+        var (edgeLo, edgeHi) = polygon != null ? (polygon.Min(p => p.Y) - k, polygon.Max(p => p.Y) + k) : Span(host, f, new XYZ((lo.X + hi.X) / 2, 0, through), XYZ.BasisY, lo.Y, hi.Y);
         var inset = sectional ? c.Ft(o["settings"]?["inset"]) ?? 0 : 0;
-        var (loY, hiY) = (loX + k + inset, hiX - k - inset);
+        var (loY, hiY) = (edgeLo + k + inset, edgeHi - k - inset);
                 // +1 when the bars lie in the lower half, so the normal and the end legs point
                 // towards the host's middle.
-                var up3 = depth < (lo.Z + hi.Z) / 2 ? 1 : -1;
-        var normal = f.BasisZ * up3 * (mirrored ? -1 : 1);
-        var along_ = sectional ? f.BasisX : f.BasisX.CrossProduct(normal);
+                var up = depth < (lo.Z + hi.Z) / 2 ? 1 : -1;
+        var normal = f.BasisZ * up * (mirrored ? -1 : 1);
+        var barNormal = sectional ? f.BasisX : f.BasisX.CrossProduct(normal);
         var at = sectional ? (loY + hiY) / 2 + (c.Ft(o["settings"]?["at"]) ?? 0)
-            : along_.DotProduct(f.BasisY) < 0 ? hiY : loY;
+            : barNormal.DotProduct(f.BasisY) < 0 ? hiY : loY;
         // The start gets a short leg towards the middle. The end's zero pad gives a zero-length
         // segment, which the filter below drops.
-        var pad = sectional ? Array.Empty<double>() : new[] { up3 * 0.04, 0.0 };
+        var pad = sectional ? Array.Empty<double>() : new[] { up * 0.04, 0.0 };
         var inPlane = polygon != null ? (polygon.Min(p => p.X) - k, polygon.Max(p => p.X) + k) : Span(host, f, new XYZ(0, at, through), XYZ.BasisX, lo.X, hi.X);
         var extend = o["settings"]?["extend"];
         var x = inPlane.Item1 + k - (c.Ft(extend?[0]) ?? 0);
@@ -123,11 +123,10 @@ public static partial class Print
             : new[] { new XYZ(x, at, depth + pad[0]), new XYZ(x, at, depth), new XYZ(x2, at, depth), new XYZ(x2, at, depth + pad[1]) };
         // Links without an inset follow the cut section's own outline instead of a plain
         // rectangle.
-        var rule = (face == "links" && inset == 0
+        return (face == "links" && inset == 0
             ? Round(host, f, (lo.X + hi.X) / 2, x, k)
             : path.Zip(path.Skip(1), (p, q) => (p, q)).Where(s => !s.p.IsAlmostEqualTo(s.q)).Select(s => Line.CreateBound(s.p, s.q) as Curve).ToList(),
-            along_, sectional ? x2 - x : hiY - loY, f, sectional);
-        return rule;
+            barNormal, sectional ? x2 - x : hiY - loY, f, sectional);
     }
 
     /// <summary>A link's loop: the host cut across at its middle, the largest edge loop of the cut face offset inside the cover
@@ -167,8 +166,8 @@ public static partial class Print
     static bool Away(Ctx c, Nodes.JsonObject o, Rebar rb)
     {
         // Only ends without an explicit start or end array are checked.
-        var make = new[] { 0, 1 }.Where(e => o["settings"]?[e == 0 ? "start" : "end"] is not Nodes.JsonArray).ToList();
-        if (make.Count == 0)
+        var free = new[] { 0, 1 }.Where(e => o["settings"]?[e == 0 ? "start" : "end"] is not Nodes.JsonArray).ToList();
+        if (free.Count == 0)
             return false;
         var (f, lo, _) = Frame(Part(c.Host(o), o), o["settings"]?["along"]?.GetValue<string>() == "across",
             o["settings"]?["face"]?.GetValue<string>(), null);
@@ -177,7 +176,7 @@ public static partial class Print
         c.Doc.Regenerate();
         var k = rb.GetTransformedCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, 0);
         var bar = f.Inverse.OfPoint(k.OrderByDescending(x => x.Length).First().Evaluate(0.5, true)).WithZ(lo.Z);
-        return make.Select(e => new XYZ(lo.X + (e == 0 ? 0.04 : 0.3), bar.Y + 0.15, lo.Z + 0.2)).Any(p => f.Inverse.OfPoint(p).IsAlmostEqualTo(bar));
+        return free.Select(e => new XYZ(lo.X + (e == 0 ? 0.04 : 0.3), bar.Y + 0.15, lo.Z + 0.2)).Any(p => f.Inverse.OfPoint(p).IsAlmostEqualTo(bar));
     }
 
     /// <summary>The same point at another height.</summary>

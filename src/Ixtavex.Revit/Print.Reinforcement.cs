@@ -67,8 +67,8 @@ public static partial class Print
             host is FamilyInstance or null ? (XYZ.BasisX, XYZ.BasisZ) :
             host is Floor f && HostObjectUtils.GetTopFaces(f).Select(f.GetGeometryObjectFromReference).OfType<PlanarFace>()
                 .FirstOrDefault()?.FaceNormal is { Z: < .9999 } n ? ((XYZ.BasisZ - n * n.Z).Normalize(), n) :
-            host is StairsRun run && Way(run) is var way && run.GetStairs().ActualRiserHeight / run.GetStairs().ActualTreadDepth is var ft
-                ? ((way + XYZ.BasisZ * ft).Normalize(), (XYZ.BasisZ - way * ft).Normalize()) :
+            host is StairsRun run && Way(run) is var way && run.GetStairs().ActualRiserHeight / run.GetStairs().ActualTreadDepth is var slope
+                ? ((way + XYZ.BasisZ * slope).Normalize(), (XYZ.BasisZ - way * slope).Normalize()) :
             host is StairsLanding landing ? (Way(Runs(landing.GetStairs())
                 .OrderBy(r => Math.Abs(r.TopElevation - landing.BaseElevation)).First()), XYZ.BasisZ) :
             (XYZ.BasisX, XYZ.BasisZ);
@@ -193,16 +193,16 @@ public static partial class Print
     /// Cover as asked, and what the host already came with by when it is not.
     static double Cover(Ctx c, JsonObject o, Element host)
     {
-        var host_ = RebarHostData.GetRebarHostData(host)
+        var hostData = RebarHostData.GetRebarHostData(host)
             ?? throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", $"{o["host"]} cannot host rebar");
         // With no cover asked, the host's common cover is returned, or 0 when its faces differ.
         if (c.Ft(o["settings"]?["cover"]) is not { } ft)
-            return host_.GetCommonCoverType()?.CoverDistance ?? 0;
-        if (host_.GetCommonCoverType() is null)
+            return hostData.GetCommonCoverType()?.CoverDistance ?? 0;
+        if (hostData.GetCommonCoverType() is null)
             throw new JsonRpcDispatchException("REVIT.INVALID_INPUT",
                 $"{o["host"]} has a cover of its own on each face; leave cover out to keep them");
         // An existing cover type within 1e-6 ft is reused before a new one is created.
-        host_.SetCommonCoverType(new FilteredElementCollector(c.Doc).OfClass(typeof(RebarCoverType)).Cast<RebarCoverType>()
+        hostData.SetCommonCoverType(new FilteredElementCollector(c.Doc).OfClass(typeof(RebarCoverType)).Cast<RebarCoverType>()
             .FirstOrDefault(t => Math.Abs(t.CoverDistance - ft) < 1e-6)
             ?? RebarCoverType.Create(c.Doc, $"Ixtavex {o["settings"]!["cover"]} mm", ft));
         return ft;

@@ -18,19 +18,19 @@ public static partial class Print
 {
   internal static List<(Element, List<Edge>)> On(Autodesk.Revit.DB.HostedSweep s)
   {
-    BoundingBoxXYZ range = s.get_BoundingBox(null);
+    BoundingBoxXYZ box = s.get_BoundingBox(null);
     // Pads the sweep's box by 10 mm on every side, converted to feet, so hosts whose faces just
     // touch the sweep still pass the box filter.
     Outline near = new(
-      range.Min - new XYZ(1, 1, 1) * 10 / MmPerFt, range.Max + new XYZ(1, 1, 1) * 10 / MmPerFt);
-    FilteredElementCollector a = new FilteredElementCollector(s.Document).WhereElementIsNotElementType();
-    List<BuiltInCategory> c = [
+      box.Min - new XYZ(1, 1, 1) * 10 / MmPerFt, box.Max + new XYZ(1, 1, 1) * 10 / MmPerFt);
+    FilteredElementCollector elements = new FilteredElementCollector(s.Document).WhereElementIsNotElementType();
+    List<BuiltInCategory> categories = [
       BuiltInCategory.OST_Floors, BuiltInCategory.OST_Roofs,
       (BuiltInCategory)(-2001390)
     ];
     // Hosts are sorted by id so the output order is stable; a host is kept only if at least one
     // edge has its midpoint inside the padded box and belongs to this sweep.
-    return a.WherePasses(new ElementMulticategoryFilter(c)).WherePasses(new BoundingBoxIntersectsFilter(near))
+    return elements.WherePasses(new ElementMulticategoryFilter(categories)).WherePasses(new BoundingBoxIntersectsFilter(near))
       .Where(h => h.Id != s.Id).OrderBy(h => Query.Id(h.Id)).Select(h => (h, EdgesOf(h).Where(e => near.Contains(
         e.AsCurve().Evaluate(0.5, true), 0) && Segment(s, e)).ToList())).Where(x => x.Item2.Count > 0).ToList();
   }
@@ -90,10 +90,10 @@ public static partial class Print
   internal static double[] PlanMm(XYZ q) => [Query.Mm(q.X), Query.Mm(q.Y)];
   internal static double[][] PlanPoints(IEnumerable<Curve> curves) => curves.SelectMany(k =>
   {
-    IList<XYZ> a = k.Tessellate();
+    IList<XYZ> points = k.Tessellate();
     // Tessellate returns both end points, so the last one is dropped to avoid repeating the point
     // shared with the next curve of a joined loop.
-    return a.Take(a.Count - 1);
+    return points.Take(points.Count - 1);
   }).Select(PlanMm).ToArray();
   /// <summary>
   /// Throws if the element is missing, is not a family instance or has no electrical connector.
@@ -132,22 +132,22 @@ public static partial class Print
   static (Autodesk.Revit.DB.Structure.Rebar, bool) LayBars(Ctx c, JsonObject o, Element host,
     Autodesk.Revit.DB.Structure.RebarBarType bar, bool mirrored)
   {
-    (List<Curve> row, XYZ out_, double stack, Transform basis, bool mirror) = Rule(c, o, mirrored);
-    Autodesk.Revit.DB.Structure.Rebar r = Bars(c, Shape(c, o), mirror ?
+    (List<Curve> curves, XYZ normal, double length, Transform basis, bool sectional) = Rule(c, o, mirrored);
+    Autodesk.Revit.DB.Structure.Rebar r = Bars(c, Shape(c, o), sectional ?
       Autodesk.Revit.DB.Structure.RebarStyle.StirrupTie :
-      Autodesk.Revit.DB.Structure.RebarStyle.Standard, bar, host, out_, row,
+      Autodesk.Revit.DB.Structure.RebarStyle.Standard, bar, host, normal, curves,
       Hook(c, o, 0), Hook(c, o, 1)) ??
       throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", "Revit made no bars from this rule");
-    Layout(o, r.GetShapeDrivenAccessor(), stack);
-    return (r, !mirror && Away(c, o, r));
+    Layout(o, r.GetShapeDrivenAccessor(), length);
+    return (r, !sectional && Away(c, o, r));
   }
   static List<XYZ> Points(IEnumerable<Curve> k, (List<Curve> Curves, XYZ Normal, double Length, Transform F, bool Sectional) rule) =>
-    k.SelectMany(x => new[] { x.GetEndPoint(0), x.GetEndPoint(1) }).Select(rule.Item4.Inverse.OfPoint).ToList();
+    k.SelectMany(x => new[] { x.GetEndPoint(0), x.GetEndPoint(1) }).Select(rule.F.Inverse.OfPoint).ToList();
   /// <summary>
-  /// Gives X min and max, plus Y min and max only when the rule's fifth item is true.
+  /// Gives X min and max, plus Y min and max only when the rule is sectional.
   /// </summary>
   static double[] Extents(List<XYZ> x, (List<Curve> Curves, XYZ Normal, double Length, Transform F, bool Sectional) rule) =>
-    [x.Min(p => p.X), x.Max(p => p.X), .. rule.Item5 ? new[] { x.Min(p => p.Y), x.Max(p => p.Y) } : []];
+    [x.Min(p => p.X), x.Max(p => p.X), .. rule.Sectional ? new[] { x.Min(p => p.Y), x.Max(p => p.Y) } : []];
   internal static (double, double) Key(XYZ p) => (Math.Round(p.X * MmPerFt), Math.Round(p.Y * MmPerFt));
 
   sealed record Drawing(
