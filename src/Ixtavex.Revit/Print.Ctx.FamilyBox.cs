@@ -24,17 +24,17 @@ public static partial class Print
             // Sizes arrive in millimetres and are converted to feet. They are width, depth and
             // height, or for a line-based box width and height.
             double[] size = spec["size"]!.AsArray().Select(n => n!.GetValue<double>() / MmPerFt).ToArray();
-            string end = line ? "Generic Model line based.rft" : "Generic Model.rft";
+            string template = line ? "Generic Model line based.rft" : "Generic Model.rft";
 
-            string tpl = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 "Autodesk", "RVT " + Doc.Application.VersionNumber, "Family Templates");
             // The search is recursive. The "Metric" variant is preferred because false sorts
             // first. A missing folder yields no match and the throw below.
-            string? file = (Directory.Exists(tpl) ? Directory.EnumerateFiles(tpl, "*.rft", SearchOption.AllDirectories) : Array.Empty<string>())
-                .Where(f => Path.GetFileName(f) is var n && (n == "Metric " + end || n == end))
+            string? file = (Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*.rft", SearchOption.AllDirectories) : Array.Empty<string>())
+                .Where(f => Path.GetFileName(f) is var n && (n == "Metric " + template || n == template))
                 .OrderBy(f => !Path.GetFileName(f).StartsWith("Metric")).FirstOrDefault();
             if (file is null)
-                throw new InvalidOperationException($"no {end} family template under {tpl} to make its box from");
+                throw new InvalidOperationException($"no {template} family template under {folder} to make its box from");
 
             // The family document is closed without saving in the finally block, whether or not
             // building succeeds.
@@ -78,11 +78,11 @@ public static partial class Print
                         // dimensioned.
                         fam.Regenerate();
                         // The dimension line runs one foot off the axis, parallel to it.
-                        Line walk = Line.CreateBound(axis * -half + along, axis * half + along);
-                        fam.FamilyCreate.NewDimension(view, walk, ReferenceArray(lower, upper)).FamilyLabel = Have(param, 2 * half);
+                        Line dimLine = Line.CreateBound(axis * -half + along, axis * half + along);
+                        fam.FamilyCreate.NewDimension(view, dimLine, ReferenceArray(lower, upper)).FamilyLabel = Have(param, 2 * half);
                         // The equality dimension keeps the centre plane midway, so changing the
                         // label grows the box evenly on both sides.
-                        fam.FamilyCreate.NewDimension(view, walk, ReferenceArray(lower, Center(axis)!, upper)).AreSegmentsEqual = true;
+                        fam.FamilyCreate.NewDimension(view, dimLine, ReferenceArray(lower, Center(axis)!, upper)).AreSegmentsEqual = true;
                         return (lower, upper);
                     }
                     ReferencePlane minus, plus;
@@ -92,10 +92,10 @@ public static partial class Print
                     if (!line) (minus, plus) = Pair(XYZ.BasisX, size[0] / 2, "Width");
                     else { minus = ends[0]; plus = ends.Last(); }
                     (ReferencePlane near, ReferencePlane far) = Pair(XYZ.BasisY, (line ? size[0] : size[1]) / 2, line ? "Width" : "Depth");
-                    var size3 = new[] { new XYZ(minus.BubbleEnd.X, near.BubbleEnd.Y, 0), new XYZ(plus.BubbleEnd.X, near.BubbleEnd.Y, 0),
+                    var corners = new[] { new XYZ(minus.BubbleEnd.X, near.BubbleEnd.Y, 0), new XYZ(plus.BubbleEnd.X, near.BubbleEnd.Y, 0),
                         new XYZ(plus.BubbleEnd.X, far.BubbleEnd.Y, 0), new XYZ(minus.BubbleEnd.X, far.BubbleEnd.Y, 0) };
                     var profile = new CurveArray();
-                    for (int i = 0; i < 4; i++) profile.Append(Line.CreateBound(size3[i], size3[(i + 1) % 4]));
+                    for (int i = 0; i < 4; i++) profile.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
                     var profiles = new CurveArrArray(); profiles.Append(profile);
                     // A negative height flips the sketch plane so the box extrudes downward. The
                     // extrusion depth and Height always take the absolute value.
@@ -111,11 +111,11 @@ public static partial class Print
                         fam.FamilyCreate.NewAlignment(view, plane.GetReference(), faces.First(f => f.FaceNormal.IsAlmostEqualTo(n)).Reference).IsLocked = true;
 
                     // A pipe connector unless the domain is duct, each on the end face of a short round bar.
-                    foreach (JsonNode? conductor in spec["connectors"]?.AsArray() ?? new JsonArray())
+                    foreach (JsonNode? connector in spec["connectors"]?.AsArray() ?? new JsonArray())
                     {
-                        XYZ at = Xy(conductor!["at"]!, conductor["at"]![2]!.GetValue<double>() / MmPerFt);
-                        XYZ dir = Xy(conductor["dir"]!, conductor["dir"]![2]!.GetValue<double>() / MmPerFt).Normalize();
-                        double r = conductor["size"]!.GetValue<double>() / 2 / MmPerFt;
+                        XYZ at = Xy(connector!["at"]!, connector["at"]![2]!.GetValue<double>() / MmPerFt);
+                        XYZ dir = Xy(connector["dir"]!, connector["dir"]![2]!.GetValue<double>() / MmPerFt).Normalize();
+                        double r = connector["size"]!.GetValue<double>() / 2 / MmPerFt;
                         // The disc sits two radii behind "at" and the bar is extruded two radii
                         // along dir, so its cap, the face whose normal is dir, lies exactly at
                         // "at". For a 100 mm connector, r is 50 mm and the bar runs from 100 mm
@@ -128,9 +128,9 @@ public static partial class Print
                         Extrusion bar = fam.FamilyCreate.NewExtrusion(true, sketches, SketchPlane.Create(fam, disc), 2 * r);
                         fam.Regenerate();
                         Reference cap = bar.get_Geometry(new Options { ComputeReferences = true }).OfType<Solid>().SelectMany(s => s.Faces.OfType<PlanarFace>()).First(f => f.FaceNormal.IsAlmostEqualTo(dir)).Reference;
-                        Element several = (conductor["domain"]?.GetValue<string>() == "duct" ? ConnectorElement.CreateDuctConnector(fam, Classed<DuctSystemType>(conductor["system"]?.GetValue<string>() ?? "", DuctSystemType.OtherAir), ConnectorProfileType.Round, cap)
-                                                                                             : ConnectorElement.CreatePipeConnector(fam, Classed<PipeSystemType>(conductor["system"]?.GetValue<string>() ?? "", PipeSystemType.OtherPipe), cap));
-                        several.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DIAMETER_PARAM).Set(2 * r);
+                        Element made = (connector["domain"]?.GetValue<string>() == "duct" ? ConnectorElement.CreateDuctConnector(fam, Classed<DuctSystemType>(connector["system"]?.GetValue<string>() ?? "", DuctSystemType.OtherAir), ConnectorProfileType.Round, cap)
+                                                                                             : ConnectorElement.CreatePipeConnector(fam, Classed<PipeSystemType>(connector["system"]?.GetValue<string>() ?? "", PipeSystemType.OtherPipe), cap));
+                        made.get_Parameter(BuiltInParameter.RBS_CONNECTOR_DIAMETER_PARAM).Set(2 * r);
                     }
                     // The transaction is committed before saving, since a document cannot be saved
                     // while a transaction is open.
@@ -153,9 +153,9 @@ public static partial class Print
             MEPSystemType? given = new FilteredElementCollector(Doc).OfClass(typeof(MEPSystemType)).Cast<MEPSystemType>()
                 .FirstOrDefault(t => string.Equals(t.Name, system, StringComparison.OrdinalIgnoreCase));
             // Without a matching system type, a name like "Supply Air" becomes "SupplyAir".
-            string said = given?.SystemClassification.ToString() ?? system.Replace(" ", "");
+            string text = given?.SystemClassification.ToString() ?? system.Replace(" ", "");
             // The first member in enum order whose name occurs in the text wins.
-            return Enum.GetValues(typeof(T)).Cast<T>().Where(t => said.IndexOf(t.ToString(), StringComparison.OrdinalIgnoreCase) >= 0).DefaultIfEmpty(other).First();
+            return Enum.GetValues(typeof(T)).Cast<T>().Where(t => text.IndexOf(t.ToString(), StringComparison.OrdinalIgnoreCase) >= 0).DefaultIfEmpty(other).First();
         }
     }
 }

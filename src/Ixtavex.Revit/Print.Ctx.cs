@@ -25,7 +25,7 @@ public static partial class Print
 
         public Ctx(Document doc, JsonObject? known)
         {
-            ati = known;
+            this.known = known;
 
             Doc = doc;
             Made = new Dictionary<string, Element>();
@@ -56,7 +56,7 @@ public static partial class Print
             // Inverts the known map, which runs from diagram id to UniqueId, into UniqueId to
             // diagram id. It is built once on first use, and a UniqueId listed under two ids makes
             // ToDictionary throw.
-            ids ??= ati?.Select(n => (node: n.Value!.GetValue<string>(), key: n.Key)).ToDictionary(n => n.node, n => n.key) ?? [];
+            ids ??= known?.Select(n => (node: n.Value!.GetValue<string>(), key: n.Key)).ToDictionary(n => n.node, n => n.key) ?? [];
             if (ids.TryGetValue(uid, out var id)) Made[id] = now;
         }
 
@@ -90,7 +90,7 @@ public static partial class Print
         {
             // Cached on first call. An element counts as linked if the diagram knew its UniqueId
             // or it was made in this run.
-            linked ??= ati?.Select(n => n.Value!.GetValue<string>()).ToHashSet() ?? [];
+            linked ??= known?.Select(n => n.Value!.GetValue<string>()).ToHashSet() ?? [];
             return linked.Contains(e.UniqueId) || Made.Values.Any(m => m.Id == e.Id);
         }
 
@@ -134,14 +134,14 @@ public static partial class Print
 
         public CurveArray Curves(JsonNode outline, double z)
         {
-            CurveArray Curve = new CurveArray();
-            foreach (Autodesk.Revit.DB.Curve S in Loop(outline, z)) Curve.Append(S);
-            return Curve;
+            CurveArray curves = new CurveArray();
+            foreach (Autodesk.Revit.DB.Curve k in Loop(outline, z)) curves.Append(k);
+            return curves;
         }
 
-        private JsonObject? ati;
+        private JsonObject? known;
 
-        public string? Uid(string id) { return ati?[id]?.GetValue<string>(); }
+        public string? Uid(string id) { return known?[id]?.GetValue<string>(); }
 
         /// <summary>
         /// Elements made in this run win over a lookup by UniqueId. The result is null when neither
@@ -162,10 +162,10 @@ public static partial class Print
 
         public FamilySymbol Symbol(JsonObject o)
         {
-            var S = (Type(o) as FamilySymbol) ?? throw new KeyNotFoundException(o["type"] + " is not a loadable family type");
+            var symbol = (Type(o) as FamilySymbol) ?? throw new KeyNotFoundException(o["type"] + " is not a loadable family type");
             // Revit needs an active symbol before instances of it are placed.
-            if (!S.IsActive) S.Activate();
-            return S;
+            if (!symbol.IsActive) symbol.Activate();
+            return symbol;
         }
 
         public T Named<T>(T e, JsonObject o) where T : Element
@@ -176,8 +176,8 @@ public static partial class Print
 
         public void Load(JsonNode families, List<object> failed)
         {
-            var pres = families?.AsObject() ?? new JsonObject();
-            foreach (var kv in pres.Where(k => !types.ContainsKey(k.Key)))
+            var listed = families?.AsObject() ?? new JsonObject();
+            foreach (var kv in listed.Where(k => !types.ContainsKey(k.Key)))
             {
                 // Takes the type name after the first ": ". For example, "Door: 900x2100" gives
                 // "900x2100".
@@ -191,7 +191,7 @@ public static partial class Print
                     // Added so later Type lookups in this run find the loaded type.
                     types[kv.Key] = symbol;
                 }
-                catch (Exception E) when (Refused(E)) { failed.Add(("setup", kv.Key + " is not in this model: " + E.Message)); }
+                catch (Exception ex) when (Refused(ex)) { failed.Add(("setup", kv.Key + " is not in this model: " + ex.Message)); }
             }
         }
     }
