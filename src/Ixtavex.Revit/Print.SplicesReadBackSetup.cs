@@ -114,8 +114,8 @@ public static partial class Print
     }
 
     /// <summary>
-    /// Everything placing one place gets Revit to say (Ixtavex.WherePlacingIs:
-    /// a new place is reviewed leaving, never only arriving).
+    /// Everything placing one place gets Revit to say (a new place is reviewed
+    /// leaving, never only arriving).
     /// </summary>
     internal static Dictionary<string, object?> Said(Element e)
     {
@@ -209,8 +209,7 @@ public static partial class Print
     }
 
     /// <summary>
-    /// The documents the setup names, each an enabled attempt of its own
-    /// (Ixtavex.RunningIsLearning).
+    /// The documents the setup names, each an enabled attempt of its own.
     /// </summary>
     static void Setup(Ctx c, JsonNode? s, List<object?> failed)
     {
@@ -224,24 +223,23 @@ public static partial class Print
                 double x = sp["x"]?.GetValue<double>() ?? Query.Mm(p.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble()),
                     y = sp["y"]?.GetValue<double>() ?? Query.Mm(p.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble()),
                     z = sp["elevation"]?.GetValue<double>() ?? Query.Mm(p.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble());
-                p.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).Set(x / 304.8);
-                p.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).Set(y / 304.8);
-                p.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).Set(z / 304.8);
+                p.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).Set(x / MmPerFt);
+                p.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).Set(y / MmPerFt);
+                p.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).Set(z / MmPerFt);
             });
 
         if (s["base_point"] is { } bp)
             failed.Attempt("base_point", () =>
             {
-                var p = BasePoint.GetProjectBasePoint(doc);
                 double x = bp["x"]?.GetValue<double>() ?? Query.Mm(pbp.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble()),
                     y = bp["y"]?.GetValue<double>() ?? Query.Mm(pbp.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble()),
                     z = bp["elevation"]?.GetValue<double>() ?? Query.Mm(pbp.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble());
                 // Input is in millimetres and the parameters in feet at 304.8 mm to a foot, so
                 // 3048 becomes 10.0. A missing coordinate keeps its current value, so only the
                 // given axes move.
-                pbp.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).Set(x / 304.8);
-                pbp.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).Set(y / 304.8);
-                pbp.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).Set(z / 304.8);
+                pbp.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).Set(x / MmPerFt);
+                pbp.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).Set(y / MmPerFt);
+                pbp.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).Set(z / MmPerFt);
             });
 
         if (s["true_north_deg"] is { } north)
@@ -258,7 +256,7 @@ public static partial class Print
 
         foreach (var m in s["materials"]?.AsArray() ?? new JsonArray())
         {
-            var name = m!["name"]!.GetValue<string>(); // let: WORK.md Made Of
+            var name = m!["name"]!.GetValue<string>();
             // A material that already exists is left as it is, colour included.
             if (Answers.Of<Material>(doc).All(e => e.Name != name))
                 failed.Attempt($"material {name}", () =>
@@ -379,10 +377,9 @@ public static partial class Print
 
     /// <summary>
     /// A record's places. "workset" and "phase" are names, each resolved
-    /// among the document's own (let: WORK.md Made Of); an unknown or
+    /// among the document's own; an unknown or
     /// depends-on-a-workset-not-yet-made name raises, and one is an
-    /// attempt's. The rest are parameters: how they travel is
-    /// P.md Form of a demand.
+    /// attempt's. The rest are parameters.
     /// </summary>
     static void Fields(Ctx c, JsonObject o, Element e)
     {
