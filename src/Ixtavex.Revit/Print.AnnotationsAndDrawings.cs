@@ -182,14 +182,14 @@ public static partial class Print
         var a = c.Xy(o["line"]![0], 0.0);
         var b = c.Xy(o["line"]![1], 0.0);
         // Moves the view's viewer when one depends on it, otherwise the view itself.
-        var vertical = v.GetDependentElements(new ElementCategoryFilter(BuiltInCategory.OST_Viewers)).FirstOrDefault() ?? v.Id;
+        var viewer = v.GetDependentElements(new ElementCategoryFilter(BuiltInCategory.OST_Viewers)).FirstOrDefault() ?? v.Id;
         var box = v.CropBox;
-        var n = box.Transform.OfPoint(new XYZ((box.Min.X + box.Max.X) / 2, 0, 0));
-        n = new XYZ(n.X, n.Y, 0);
+        var centre = box.Transform.OfPoint(new XYZ((box.Min.X + box.Max.X) / 2, 0, 0));
+        centre = new XYZ(centre.X, centre.Y, 0);
         // Turns the viewer about a vertical axis through the crop box's middle until its X axis
         // runs along the file's line. It then moves that middle onto the line's midpoint.
-        ElementTransformUtils.RotateElement(c.Doc, vertical, Line.CreateBound(n, n + XYZ.BasisZ), box.Transform.BasisX.AngleOnPlaneTo(b - a, XYZ.BasisZ));
-        ElementTransformUtils.MoveElement(c.Doc, vertical, (a + b) / 2 - n);
+        ElementTransformUtils.RotateElement(c.Doc, viewer, Line.CreateBound(centre, centre + XYZ.BasisZ), box.Transform.BasisX.AngleOnPlaneTo(b - a, XYZ.BasisZ));
+        ElementTransformUtils.MoveElement(c.Doc, viewer, (a + b) / 2 - centre);
         c.Doc.Regenerate();
         // The crop box is read again after regenerating because the rotation and move changed it.
         // The width is then set to the line's length around the middle: a line of length 10 gives

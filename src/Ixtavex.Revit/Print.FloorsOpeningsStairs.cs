@@ -4,8 +4,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Ixtavex.Core;
-using Any = System.Linq.Enumerable;
-using Arr = System.Collections.Generic.List<System.Collections.Generic.IEnumerable<System.Collections.Generic.IEnumerable<double>>>;
 using Draft = System.Collections.Generic.Dictionary<string, object?>;
 namespace Ixtavex.Revit;
 public static partial class Print {

@@ -1,4 +1,3 @@
-using System.Reflection.Metadata;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
@@ -6,9 +5,6 @@ using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.DB.Structure.StructuralSections;
 using Ixtavex.Core;
-using Document = Autodesk.Revit.DB.Document;
-using Element = Autodesk.Revit.DB.Element;
-using Y = Ixtavex.Revit.Query;
 
 namespace Ixtavex.Revit;
 
@@ -64,16 +60,16 @@ public static partial class Print
                 try
                 {
                     var was = Unpinned(o, Old(doc, o));
-                    // keep is true when an old element exists but can't be changed in place, so it
+                    // rebuild is true when an old element exists but can't be changed in place, so it
                     // must be deleted and built anew.
-                    var keep = was is not null && !InPlace(c, o, was);
-                    if (keep && o["rebuild"]?.GetValue<bool>() == false)
+                    var rebuild = was is not null && !InPlace(c, o, was);
+                    if (rebuild && o["rebuild"]?.GetValue<bool>() == false)
                         throw new InvalidOperationException(
                             "Revit can't change it in place here, and rebuilding it would take down what stands on it");
-                    var others = keep ? Remove(c, Loose(was)) : new();
+                    var others = rebuild ? Remove(c, Loose(was)) : new();
                     // The old element is reused only when it was changed in place; otherwise a new
                     // one is built.
-                    var made = was is not null && !keep ? was : InOption(o, Build(c, o));
+                    var made = was is not null && !rebuild ? was : InOption(o, Build(c, o));
                     Reteed(c, id, others);
                     Fields(c, o, made);
                     doc.Regenerate();
@@ -82,7 +78,7 @@ public static partial class Print
                     // Recorded only after Commit, so a refused object leaves no entry.
                     c.Made[id] = made;
                     c.MadeIds[id] = made.Id;
-                    if (keep) rebuilt.Add(id);
+                    if (rebuild) rebuilt.Add(id);
                 }
                 catch (Exception ex) when (Refused(ex))
                 {
@@ -111,16 +107,15 @@ public static partial class Print
                     $"past the {room} more deletes or rebuilds a print makes unasked. " +
                     "If that is meant, print again with confirm_deletes: true.");
 
-            foreach (var (id, team) in c.Pieces)
-                foreach (var piece in team.Select(doc.GetElement).OfType<Element>()) c.Whose[piece.Id] = id;
+            foreach (var (id, pieces) in c.Pieces)
+                foreach (var piece in pieces.Select(doc.GetElement).OfType<Element>()) c.Whose[piece.Id] = id;
             // Written after the pieces, so a made element maps to its own id even if it is also
             // listed as a piece.
             foreach (var (id, element) in c.Made) c.Whose[element.Id] = id;
 
             foreach (var id in c.Pieces.Keys.Union(c.Made.Keys))
             {
-                var rc = c.Get(id);
-                if (rc is MEPCurve run)
+                if (c.Get(id) is MEPCurve run)
                 {
                     var o = objects.FirstOrDefault(y => y["id"]!.GetValue<string>() == id);
                     // An id with no script object keeps the run's current Mark and Comments.
