@@ -61,7 +61,7 @@ public static partial class Print
         }
 
         rb.ScheduleMark = o["id"].GetValue<string>();
-        Place(rb, o);
+        TagPlacing(rb, o);
         if (o["settings"]?["lap"] != null)
             c.Laps[o["id"].GetValue<string>()] = o;
         return rb;
@@ -124,14 +124,14 @@ public static partial class Print
         // Links without an inset follow the cut section's own outline instead of a plain
         // rectangle.
         return (face == "links" && inset == 0
-            ? Round(host, f, (lo.X + hi.X) / 2, x, k)
+            ? LinkLoop(host, f, (lo.X + hi.X) / 2, x, k)
             : path.Zip(path.Skip(1), (p, q) => (p, q)).Where(s => !s.p.IsAlmostEqualTo(s.q)).Select(s => Line.CreateBound(s.p, s.q) as Curve).ToList(),
             barNormal, sectional ? x2 - x : hiY - loY, f, sectional);
     }
 
     /// <summary>A link's loop: the host cut across at its middle, the largest edge loop of the cut face offset inside the cover
     /// and moved to where the bars go.</summary>
-    static List<Curve> Round(Element host, Transform f, double mid, double x, double inset)
+    static List<Curve> LinkLoop(Element host, Transform f, double mid, double x, double inset)
     {
         var cut = Plane.CreateByNormalAndOrigin(f.BasisX, f.OfPoint(new XYZ(mid, 0, 0)));
         var solid = host is FamilyInstance fi ? fi.GetOriginalGeometry(new Options()).GetTransformed(fi.GetTotalTransform()) : host.get_Geometry(new Options());
@@ -206,7 +206,7 @@ public static partial class Print
 
         switch (old)
         {
-            case Rebar rb when rb.GetHostId() == host.Id && Group(rb).Count == 1 && Kept(rb) is var kept
+            case Rebar rb when rb.GetHostId() == host.Id && Group(rb).Count == 1 && PlacingOf(rb) is var kept
                 && (kept == null || kept == Placement(o)):
                 if (rb.GetTypeId() != c.Type(o).Id) rb.ChangeTypeId(c.Type(o).Id);
                 c.Doc.Regenerate();
@@ -234,7 +234,7 @@ public static partial class Print
                     return false;
                 // Layout and tag are applied only after every check has passed.
                 Layout(o, accessor, rule.Length);
-                Place(rb, o);
+                TagPlacing(rb, o);
                 if (o["settings"]?["lap"] != null)
                     c.Laps[o["id"].GetValue<string>()] = o;
                 return true;
@@ -259,9 +259,9 @@ public static partial class Print
     /// <summary>
     /// Looked up first, so the schema is built only once per session.
     /// </summary>
-    static Schema Placed() => Schema.Lookup(Placings) ?? Built();
+    static Schema PlacingSchema() => Schema.Lookup(Placings) ?? NewPlacingSchema();
 
-    static Schema Built()
+    static Schema NewPlacingSchema()
     {
         var builder = new SchemaBuilder(Placings);
         builder.SetSchemaName("IxtavexRebarPlacing");
@@ -271,9 +271,9 @@ public static partial class Print
 
     /// <summary>Tags a bar with the placing it was laid for, so a relay can tell its own bars from ones it didn't make and read
     /// back what chose their placing.</summary>
-    static void Place(Rebar rb, Nodes.JsonObject o)
+    static void TagPlacing(Rebar rb, Nodes.JsonObject o)
     {
-        var entity = new Entity(Placed());
+        var entity = new Entity(PlacingSchema());
         entity.Set("placing", Placement(o));
         rb.SetEntity(entity);
     }

@@ -26,7 +26,7 @@ public static partial class Print
         .Select(k => new KeyValuePair<string, JsonNode?>(k, o["settings"]![k]!.DeepClone()))).ToJsonString();
 
     // Laid by hand, precast did nothing to it. Walked slabs live in the schema.
-    static string? Kept(Rebar rb)
+    static string? PlacingOf(Rebar rb)
     {
         var s = Schema.Lookup(Placings);
         var e = s is null ? null : rb.GetEntity(s);
@@ -47,7 +47,7 @@ public static partial class Print
         var landing = o["settings"]?["landing"];
         List<Element> items = flight is not null
             ? [.. Runs(st)]
-            : st.GetStairsLandings().Select(((Element)st).Document.GetElement)
+            : st.GetStairsLandings().Select(st.Document.GetElement)
                 .OrderBy(l => ((StairsLanding)l).BaseElevation).ToList();
         // Numbering starts from 1. A value of 0, or neither flight nor landing given, gives index
         // −1 and throws. When both are given, flight wins.

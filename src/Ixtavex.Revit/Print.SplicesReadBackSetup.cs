@@ -142,7 +142,7 @@ public static partial class Print
                 var settings = Host(e, rebar.GetHostId());
                 // Kept settings are laid over the host settings. Layout, count, spacing and hooks
                 // are written after them and win over any same keys.
-                if (Kept(rebar) is { } kept)
+                if (PlacingOf(rebar) is { } kept)
                     foreach (var kv in JsonNode.Parse(kept)!.AsObject()) settings[kv.Key] = kv.Value?.DeepClone();
                 settings["layout"] = rule.ToString();
                 // Count is reported only for rules that fix a number. Spacing is reported for
@@ -303,7 +303,7 @@ public static partial class Print
         if (h is Autodesk.Revit.DB.Architecture.StairsRun run && run.GetStairs() is { } st)
             settings["flight"] = Runs(st).FindIndex(r => r.Id == run.Id) + 1;
         if (h is Autodesk.Revit.DB.Architecture.StairsLanding landing && landing.GetStairs() is { } sl)
-            settings["landing"] = sl.GetStairsLandings().Select(((Element)sl).Document.GetElement)
+            settings["landing"] = sl.GetStairsLandings().Select(sl.Document.GetElement)
                 .OrderBy(l => ((Autodesk.Revit.DB.Architecture.StairsLanding)l).BaseElevation).ToList().FindIndex(l => l.Id == landing.Id) + 1;
         return settings;
     }
