@@ -219,7 +219,7 @@ public static partial class Print
         // Elements held by any sketch are left out of the export.
         var sketched = new FilteredElementCollector(doc).OfClass(typeof(Sketch)).Cast<Sketch>().SelectMany(s => s.GetAllElements()).ToHashSet();
         return new FilteredElementCollector(doc).WhereElementIsNotElementType()
-            .Where(e => !sketched.Contains(e.Id)).Select(e => (e.UniqueId, Doc: Read(e))).Where(x => x.Doc is not null)
-            .ToDictionary(x => x.UniqueId, x => x.Doc!.Where(kv => kv.Value is not null and not System.Collections.ICollection { Count: 0 }).ToDictionary(kv => kv.Key, kv => kv.Value));
+            .Where(e => !sketched.Contains(e.Id)).Select(e => (e.UniqueId, Entry: Read(e))).Where(x => x.Entry is not null)
+            .ToDictionary(x => x.UniqueId, x => x.Entry!.Where(kv => kv.Value is not null and not System.Collections.ICollection { Count: 0 }).ToDictionary(kv => kv.Key, kv => kv.Value));
     }
 }
