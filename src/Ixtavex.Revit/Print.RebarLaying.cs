@@ -10,7 +10,7 @@ namespace Ixtavex.Revit;
 using Nodes = System.Text.Json.Nodes;
 
 /// <summary>Laying remembered reinforcement among bars Revit made too, what marks that tells one of its own, and choosing between
-/// editing it in place and rebuilding it (doc/revit.md, Bar marks).</summary>
+/// editing it in place and rebuilding it.</summary>
 public static partial class Print
 {
     /// <summary>A ramp's outer boundary chained into one path of points, or null when it has no boundary lines.</summary>
