@@ -170,7 +170,7 @@ namespace Ixtavex.Core
         /// <summary>Whether a path may be written: always when no project folders are given or outside a chat, otherwise only inside one of them.</summary>
         public static bool MayWrite(System.Text.Json.Nodes.JsonObject parameters, string path)
         {
-            var folders = (parameters?["allowed"] as System.Text.Json.Nodes.JsonArray);
+            var folders = parameters?["allowed"] as System.Text.Json.Nodes.JsonArray;
             return folders is null || Theirs || folders.Any(f => Within(path, (string)f));
         }
 
@@ -327,7 +327,7 @@ namespace Ixtavex.Core
                     return call.ReplaceNodes(args.Select(a => a.Expression), (_, e) => Guard("Typed", e, mine));
                 var paths = PathAt.TryGetValue(name, out var at)
                     ? args.Where((a, i) => a.NameColon is not null
-                        ? System.Text.RegularExpressions.Regex.IsMatch(((SimpleNameSyntax)a.NameColon.Name).Identifier.ValueText, "path|file|folder|name", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+                        ? System.Text.RegularExpressions.Regex.IsMatch(a.NameColon.Name.Identifier.ValueText, "path|file|folder|name", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
                         : i == at).Select(a => a.Expression).ToList()
                     : new List<ExpressionSyntax>();
                 var with = call.ReplaceNodes(paths, (_, e) => Guard("Inside", e, folders));
