@@ -125,7 +125,7 @@ namespace Ixtavex.Core
             "System.Data.DataTable.WriteXml", "System.Data.DataTable.WriteXmlSchema",
         };
 
-        private static readonly bool Theirs = Environment.GetEnvironmentVariable("IXTAVEX_CHAT") == null;
+        private static readonly bool OutsideChat = Environment.GetEnvironmentVariable("IXTAVEX_CHAT") == null;
 
         static readonly HashSet<string> DeniedCommands = new HashSet<string>(new[]
         {
@@ -171,7 +171,7 @@ namespace Ixtavex.Core
         public static bool MayWrite(System.Text.Json.Nodes.JsonObject parameters, string path)
         {
             var folders = parameters?["allowed"] as System.Text.Json.Nodes.JsonArray;
-            return folders is null || Theirs || folders.Any(f => Within(path, (string)f));
+            return folders is null || OutsideChat || folders.Any(f => Within(path, (string)f));
         }
 
         /// <summary>Throws if a path is outside the project folders; a value of a type named *Path cannot be checked and is refused.</summary>
