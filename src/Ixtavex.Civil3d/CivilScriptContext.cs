@@ -196,7 +196,7 @@ namespace Ixtavex.Civil3d {
           from.In.Count > 0 ? from.In.Min(p => p.Item2) - drop + inside : double.MaxValue);
         // The end falls by slope times plan length, and never sits higher than the far end's own
         // cover and floor limits. A slope of 0.01 over 40 m drops the centre 0.4.
-        double toInvert = Math.Min((fromInvert - slope * from.At.GetDistanceTo(to.At)),
+        double toInvert = Math.Min(fromInvert - slope * from.At.GetDistanceTo(to.At),
           Math.Min(to.Rim - outside, to.Floor + inside));
         pipe.StartPoint = new Point3d(from.At.X, from.At.Y, fromInvert);
         pipe.EndPoint = new Point3d(to.At.X, to.At.Y, toInvert);
