@@ -93,8 +93,8 @@ public static class Dbmod
 
         // Non-active drawings are read natively only after that check agreed; otherwise the result
         // is null.
-        return _trusted is true && Native.Value is var v2 && v2 != null
-            ? v2.Value.get(doc.Database.UnmanagedObject)
+        return _trusted is true && Native.Value is var native && native != null
+            ? native.Value.get(doc.Database.UnmanagedObject)
             : null;
     }
 
