@@ -110,7 +110,7 @@ namespace Ixtavex.Core
         string CurrentOperation,
         int QueueDepth);
 
-    /// <summary>Thrown by JsonRpcDispatcher to signal a JSON-RPC-level failure with a stable code.</summary>
+    /// <summary>Thrown by a dispatcher to signal a JSON-RPC-level failure with a stable code.</summary>
     public sealed class JsonRpcDispatchException : Exception
     {
         public JsonRpcDispatchException(string code, string message) : base(message)
