@@ -302,7 +302,7 @@ public static partial class Answers
         var reads = (parameters.Where(p => p.StorageType == StorageType.ElementId).Select(p => p.AsElementId())
             .Concat(new[] { e.GetTypeId(), Query.LevelOf(e), (type as FamilySymbol)?.Family.Id ?? ElementId.InvalidElementId })
             .Concat(Query.Systems(e).SelectMany(s => new[] { s.Id, s.GetTypeId() })))
-            .Select(Query.Id).Concat((value["connectedTo"] as List<long> ?? [])).Concat((value["joined"] as List<long> ?? []))
+            .Select(Query.Id).Concat(value["connectedTo"] as List<long> ?? []).Concat(value["joined"] as List<long> ?? [])
             .Where(r => r > 0 && r != id).Distinct().ToArray();
         m.Reads[id] = reads;
         foreach (var c in reads)

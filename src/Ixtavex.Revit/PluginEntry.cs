@@ -44,7 +44,7 @@ namespace Ixtavex.Revit
                 // ApplicationInitialized fires it reports no models. Unsaved documents have an
                 // empty PathName, so their title is reported instead, and linked models are left
                 // out.
-                CheckIn.Start("Revit", () => revit == null ? (IEnumerable<string>)Array.Empty<string>()
+                CheckIn.Start("Revit", () => revit == null ? Array.Empty<string>()
                     : revit.Documents.Cast<Document>().Where(d => !d.IsLinked).Select(d => d.PathName == "" ? d.Title : d.PathName));
                 // Each of these events refreshes the check-in so the reported model list follows
                 // opens, closes, new documents and save-as renames.

@@ -466,7 +466,7 @@ public static partial class TagView
             {
                 // CopyElements is skipped when there is nothing to copy, which keeps the empty
                 // case out of the Revit call.
-                var copies = like.Copies.Count == 0 ? (ICollection<ElementId>)new List<ElementId>() : ElementTransformUtils.CopyElements(like.View, like.Copies, view, Transform.Identity, new CopyPasteOptions());
+                var copies = like.Copies.Count == 0 ? new List<ElementId>() : ElementTransformUtils.CopyElements(like.View, like.Copies, view, Transform.Identity, new CopyPasteOptions());
                 // Copied positions are read after regenerating, so the anchors reflect the pasted
                 // elements.
                 doc.Regenerate();
