@@ -47,10 +47,10 @@ static class Spots {
         // The shoulder goes diagonally up-right, and the text sits one more leg to the right.
         var up = (view.RightDirection + view.UpDirection) * s; var right = up + view.RightDirection * s; Exception? skipped = null;
         var made = new List<SpotDimension>();
-        foreach (var (p, a) in Points(e, view)) {
+        foreach (var (reference, at) in Points(e, view)) {
             SpotDimension? d = null;
             try {
-                d = doc.Create.NewSpotElevation(view, p, a, a + up, a + right, a, leader);
+                d = doc.Create.NewSpotElevation(view, reference, at, at + up, at + right, at, leader);
                 if (type is not null) d.ChangeTypeId(type.Id);
                 made.Add(d);
             }

@@ -336,8 +336,8 @@ public static partial class TagView
         // A label without a leader must keep its anchor inside the target box. When no anchor
         // is found, any box is accepted.
         if (Bending(label) || HasLeader(label, leader)) return true;
-        var hand = label is SpotDimension s ? s.Origin : EdgePoint(label.Document, view, null, label);
-        return hand is null || to.Holds(P(hand, view));
+        var anchor = label is SpotDimension s ? s.Origin : EdgePoint(label.Document, view, null, label);
+        return anchor is null || to.Holds(P(anchor, view));
     }
 
     /// A move in the view's plane (right, up) as a model vector.
