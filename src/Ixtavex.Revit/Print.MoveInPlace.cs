@@ -183,7 +183,7 @@ public static partial class Print
         // Returning early avoids opening an empty transaction.
         if (runs.Count == 0) return;
         new ScriptContext { UIApp = ui }.Transact("Ixtavex system names",
-            () => runs.ForEach(x => Route.SystemClass(x.Item1)!.Name = x.Item2!));
+            () => runs.ForEach(x => Route.SystemElement(x.Item1)!.Name = x.Item2!));
     }
 
     // end of the axis: the far end, else the start

@@ -37,7 +37,7 @@ public static class Route
     }
 
     /// <summary>The element that carries a run's system name: the duct or piping system itself.</summary>
-    internal static Element? SystemClass(MEPSystem? system) => system;
+    internal static Element? SystemElement(MEPSystem? system) => system;
 
     /// <summary>"100" or "400x200", mm, to feet, and whether it is round.</summary>
     internal static (double A, double B, bool Round) Size(string mm)
