@@ -21,7 +21,8 @@ public static partial class Print
     private static Element MakeRoof(Ctx c, JsonObject o)
     {
         var on = c.LevelOf(o["level"]);
-        var roof = c.Doc.Create.NewFootPrintRoof(c.Curves(o["outline"], on.ProjectElevation), on, (RoofType)c.Type(o), out _);
+        var lines = new ModelCurveArray();
+        var roof = c.Doc.Create.NewFootPrintRoof(c.Curves(o["outline"], on.ProjectElevation), on, (RoofType)c.Type(o), out lines);
 
         roof.get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM).Set(c.Ft(o["offset"]).GetValueOrDefault());
 

@@ -231,6 +231,7 @@ public static partial class Print
         if (s["base_point"] is { } bp)
             failed.Attempt("base_point", () =>
             {
+                var p = BasePoint.GetProjectBasePoint(doc);
                 double x = bp["x"]?.GetValue<double>() ?? Query.Mm(pbp.get_Parameter(BuiltInParameter.BASEPOINT_EASTWEST_PARAM).AsDouble()),
                     y = bp["y"]?.GetValue<double>() ?? Query.Mm(pbp.get_Parameter(BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM).AsDouble()),
                     z = bp["elevation"]?.GetValue<double>() ?? Query.Mm(pbp.get_Parameter(BuiltInParameter.BASEPOINT_ELEVATION_PARAM).AsDouble());
