@@ -9,7 +9,7 @@ namespace Ixtavex.Revit;
 public static partial class Print
 {
     private sealed partial record Parked(Group Edited, GroupType Copy,
-        List<(Group inside, List<string> uids, double until)> Others,
+        List<(Group instance, List<string> uids, double turn)> Others,
         IList<ElementId> Before, bool Unique, JsonObject Entry);
 
     // What one run needs along the way: ids the diagram knew, elements made
@@ -94,7 +94,7 @@ public static partial class Print
             return linked.Contains(e.UniqueId) || Made.Values.Any(m => m.Id == e.Id);
         }
 
-        public List<(string wall, string on, IList<ElementId> after)> Alone { get; } = [];
+        public List<(string uid, string name, IList<ElementId> members)> Alone { get; } = [];
 
         // Settings are booleans natively in JSON, so they read as booleans.
         public bool Flag(JsonObject o, string key)

@@ -180,13 +180,13 @@ public static partial class Print
                 continue;
             }
             foreach (Group x in older) Same(g, x);
-            GroupType placed = (GroupType)g.GroupType.Duplicate($"{g.GroupType.Name} ({o["id"]})");
-            Parked p = new Parked(g, placed, older.Select(x => (x, x.GetMemberIds().Select(i => c.Doc.GetElement(i).UniqueId).ToList(),
+            GroupType copy = (GroupType)g.GroupType.Duplicate($"{g.GroupType.Name} ({o["id"]})");
+            Parked p = new Parked(g, copy, older.Select(x => (x, x.GetMemberIds().Select(i => c.Doc.GetElement(i).UniqueId).ToList(),
                 Turn(x) - Turn(g))).ToList(), g.GetMemberIds(), o["unique"]?.GetValue<bool>() ?? false, o);
             parked.Add(p);
             foreach ((Group x, List<string> was, double _) in p.Others)
             {
-                x.GroupType = placed;
+                x.GroupType = copy;
                 var now = x.GetMemberIds();
                 for (int i = 0; i < was.Count && i < now.Count; i++) c.Relink(was[i], c.Doc.GetElement(now[i]));
             }
