@@ -120,17 +120,17 @@ public static partial class Print
         FamilyInstance? wye = null;
         // The branch's tee at that size: made on a short riser along the branch, which is then deleted, and turned to the
         // branch's angle or its supplement.
-        FamilyInstance Conform((double Spin, double Turn, bool Bud) of, MEPCurve down, MEPCurve up)
+        FamilyInstance Conform((double Width, double Height, bool Round) size, MEPCurve down, MEPCurve up)
         {
-            FamilyInstance tee = TeeOn(of, down, up);
+            FamilyInstance tee = TeeOn(size, down, up);
             TeeTurned(tee);
             return tee;
         }
-        FamilyInstance TeeOn((double Spin, double Turn, bool Bud) of, MEPCurve down, MEPCurve up)
+        FamilyInstance TeeOn((double Width, double Height, bool Round) size, MEPCurve down, MEPCurve up)
         {
             MEPCurve riser = Route.Create(doc,
               type, system, main.ReferenceLevel.Id, at, at + (d - axis * d.DotProduct(axis)).Normalize() * 300 / MmPerFt,
-              of);
+              size);
             // Regenerate so the new riser's connectors exist before the tee is joined to them.
             doc.Regenerate();
             // The riser is deleted even when the tee cannot be made.
