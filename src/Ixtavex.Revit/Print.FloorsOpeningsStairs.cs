@@ -101,10 +101,10 @@ public static partial class Print {
  static (XYZ min, XYZ max) WallHole(Ctx c, JsonObject o) {
   if (((Wall)c.Host(o)).Location is LocationCurve { Curve: Line axis }) {
    var along = axis.Direction * (c.Ft(o["settings"]!["width"])!.Value / 2);
-   var across = c.Xy(o["at"], c.LevelOf(o["level"]).ProjectElevation + (c.Ft(o["offset"]) ?? 0));
+   var at = c.Xy(o["at"], c.LevelOf(o["level"]).ProjectElevation + (c.Ft(o["offset"]) ?? 0));
    // The box spans half the width each way along the wall axis. For a 4 ft width that is 2 ft
    // either side, and only the top corner is raised by the height.
-   return (across - along, across + along + XYZ.BasisZ * c.Ft(o["settings"]!["height"])!.Value);
+   return (at - along, at + along + XYZ.BasisZ * c.Ft(o["settings"]!["height"])!.Value);
   }
   // A curved wall has no axis to hold the opening against
   throw new Ixtavex.Core.JsonRpcDispatchException("REVIT.INVALID_INPUT", "a wall opening needs a straight wall");

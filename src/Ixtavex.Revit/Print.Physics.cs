@@ -108,7 +108,7 @@ public static partial class Print
             // unless the drawing shows it exposed. One that lies more than
             // 1 mm above the floor, outside walls, is reported.
             if (!upright && o["drain"]?.GetValue<bool>() == true && !(o["exposed"]?.GetValue<bool>() == true)
-                && m.E is MEPCurve below && below.ReferenceLevel is { } level
+                && m.E is MEPCurve drain && drain.ReferenceLevel is { } level
                 && m.Box.MinimumPoint.Z > level.ProjectElevation + 1 / MmPerFt
                 && InWalls(all.Where(w => w.E is Wall), line!) is var inWalls
                 && inWalls < line!.Length - 1 / MmPerFt)

@@ -179,8 +179,8 @@ public static partial class Print {
         doc.Regenerate();
         // The number is applied only when the circuit has a panel; without one, "number" is
         // ignored. GetValue<int> throws when "number" is not an integer.
-        if (o["number"]?.GetValue<int>() is { } n && circuit.BaseEquipment is { } to && circuit.StartSlot != n)
-            Renumber(doc, circuit, to, n);
+        if (o["number"]?.GetValue<int>() is { } n && circuit.BaseEquipment is { } panel && circuit.StartSlot != n)
+            Renumber(doc, circuit, panel, n);
         // The generic fields are applied after every circuit-specific change.
         Fields(c, o, e);
     }

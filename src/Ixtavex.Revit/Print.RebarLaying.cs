@@ -154,11 +154,11 @@ public static partial class Print
     {
         // The probe reaches one foot past each end of the given span so it crosses the whole
         // solid, and the outermost hits are kept.
-        var q = Line.CreateBound(f.OfPoint(at + axis * (lo - 1)), f.OfPoint(at + axis * (hi + 1)));
-        var t = ModelCheck.Solids(host.get_Geometry(new Options()))
-            .SelectMany(s => s.IntersectWithCurve(q, new SolidCurveIntersectionOptions { ResultType = SolidCurveIntersectionMode.CurveSegmentsInside }).OfType<Curve>())
+        var probe = Line.CreateBound(f.OfPoint(at + axis * (lo - 1)), f.OfPoint(at + axis * (hi + 1)));
+        var hits = ModelCheck.Solids(host.get_Geometry(new Options()))
+            .SelectMany(s => s.IntersectWithCurve(probe, new SolidCurveIntersectionOptions { ResultType = SolidCurveIntersectionMode.CurveSegmentsInside }).OfType<Curve>())
             .SelectMany(k => new[] { k.GetEndPoint(0), k.GetEndPoint(1) }).Select(p => f.Inverse.OfPoint(p).DotProduct(axis)).ToList();
-        return t.Count > 0 ? (t.Min(), t.Max()) : (lo, hi);
+        return hits.Count > 0 ? (hits.Min(), hits.Max()) : (lo, hi);
     }
 
     /// <summary>Checks a laid bar's ends that <c>settings.start</c> and <c>settings.end</c> leave free against its host's frame;

@@ -37,7 +37,7 @@ public static partial class Print
                 // Id and names are read before removal, because the element can't be queried once
                 // deleted.
                 var id = e.UniqueId;
-                (string Family, string Type) gone = (e.Category?.Name, e.Name);
+                (string Category, string Name) gone = (e.Category?.Name, e.Name);
                 sub.Start();
                 try
                 {
@@ -49,7 +49,7 @@ public static partial class Print
                 catch (Exception ex) when (Refused(ex))
                 {
                     sub.RollBack();
-                    failed.Add(new { id, error = $"not deleted: Revit refused it ({gone.Family} {gone.Type}): {ex.Message}" });
+                    failed.Add(new { id, error = $"not deleted: Revit refused it ({gone.Category} {gone.Name}): {ex.Message}" });
                 }
             }
             foreach (var o in objects.Except(later))

@@ -268,8 +268,8 @@ public static partial class Print
                 // group rolls back.
                 if (laps > 0 && group.Count < 2)
                     throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", $"Revit found {laps} laps but made none");
-                if (Outside(made) is { } far)
-                    throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", far);
+                if (Outside(made) is { } problem)
+                    throw new JsonRpcDispatchException("REVIT.INVALID_INPUT", problem);
                 sc.Transact($"Ixtavex lap marks {id}",
                     () => { for (int i = 0; i < group.Count; i++) ((Rebar)c.Doc.GetElement(group[i])).ScheduleMark = group.Count == 1 ? id : $"{id}-{i + 1}"; });
                 // The splice and the marks merge into one undo step, and c.Made then points at the

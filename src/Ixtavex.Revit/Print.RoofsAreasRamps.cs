@@ -127,16 +127,16 @@ public static partial class Print
 
         // The copy sits at zero offset. Its ids include the copied sketch elements, so the first
         // one that is a ramp is taken.
-        var kept = Autodesk.Revit.DB.ElementTransformUtils.CopyElement(c.Doc, r.Id, XYZ.Zero).Select(c.Doc.GetElement).First(IsRamp);
+        var copy = Autodesk.Revit.DB.ElementTransformUtils.CopyElement(c.Doc, r.Id, XYZ.Zero).Select(c.Doc.GetElement).First(IsRamp);
 
         // The copy is created in the view's phase, or failing that the last one, and is not demolished.
         var phase = (c.Doc.ActiveView?.get_Parameter(BuiltInParameter.VIEW_PHASE)?.AsElementId() is { } p && p != ElementId.InvalidElementId) ? p : c.Doc.Phases[c.Doc.Phases.Size - 1].Id;
-        kept.get_Parameter(BuiltInParameter.PHASE_CREATED).Set(phase);
-        kept.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED).Set(ElementId.InvalidElementId);
+        copy.get_Parameter(BuiltInParameter.PHASE_CREATED).Set(phase);
+        copy.get_Parameter(BuiltInParameter.PHASE_DEMOLISHED).Set(ElementId.InvalidElementId);
 
-        Reramp(c, o, kept);
+        Reramp(c, o, copy);
 
-        return kept;
+        return copy;
     }
 
     // Sets a ramp's type, levels and offsets and redraws its sketch; false, with the ramp left
