@@ -103,7 +103,7 @@ public static partial class Print
 				? FlexPipe.Create(doc, system, type.Id, level.Id, path)
 				: (MEPCurve)FlexDuct.Create(doc, system, type.Id, level.Id, path), type, size) }
 			: path.Zip(path.Skip(1), (a, b) => Route.Create(doc, type, system, level.Id, a, b, size)).ToList();
-		var mine = (segs.ToList<Element>());
+		var mine = segs.ToList<Element>();
 		var join = new List<(MEPCurve, XYZ)>();
 		for (var i = 1; i < segs.Count; i++)
 			mine.Add(Route.Bend(doc, Route.EndOf(segs[i - 1], path[i]), Route.EndOf(segs[i], path[i])));

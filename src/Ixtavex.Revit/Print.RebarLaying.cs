@@ -137,7 +137,7 @@ public static partial class Print
         var solid = host is FamilyInstance fi ? fi.GetOriginalGeometry(new Options()).GetTransformed(fi.GetTotalTransform()) : host.get_Geometry(new Options());
         var biggest = BooleanOperationsUtils.CutWithHalfSpace(
             ModelCheck.Solids(solid).Aggregate((a, b) => BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Union)), cut);
-        var outside = (PlanarFace)biggest.Faces.OfType<PlanarFace>().First(p => p.FaceNormal.IsAlmostEqualTo(-f.BasisX));
+        var outside = biggest.Faces.OfType<PlanarFace>().First(p => p.FaceNormal.IsAlmostEqualTo(-f.BasisX));
         // The longest loop is taken as the outer boundary, so openings in the section are ignored.
         var loop = outside.GetEdgesAsCurveLoops().OrderByDescending(l => l.GetExactLength()).First();
         loop.Flip();

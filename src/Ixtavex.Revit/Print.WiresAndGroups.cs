@@ -50,7 +50,7 @@ public static partial class Print
         // The middle vertex is pushed 300 mm (300/304.8 ft) sideways in plan. For example, a wire
         // from (0,0) to (10,0) ft gets its midpoint at (5, -0.984).
         var clear = (b - a).CrossProduct(XYZ.BasisZ).Normalize() * (300 / MmPerFt);
-        return Wire.Create(doc, typeId, (In(c, o, "view")).Id, o["style"]?.GetValue<string>() is "chamfer" ? WiringType.Chamfer : WiringType.Arc,
+        return Wire.Create(doc, typeId, In(c, o, "view").Id, o["style"]?.GetValue<string>() is "chamfer" ? WiringType.Chamfer : WiringType.Arc,
             new List<XYZ> { a, (a + b) / 2 + clear, b }, from, to);
     }
 
