@@ -50,7 +50,7 @@ public static partial class Print
         // The middle vertex is pushed 300 mm (300/304.8 ft) sideways in plan. For example, a wire
         // from (0,0) to (10,0) ft gets its midpoint at (5, -0.984).
         var clear = (b - a).CrossProduct(XYZ.BasisZ).Normalize() * (300 / MmPerFt);
-        return Wire.Create(doc, typeId, (In(c, o, "view")).Id, o["style"]?.GetValue<string>() is "chamfer" ? WiringType.Chamfer : WiringType.Arc,
+        return Wire.Create(doc, typeId, In(c, o, "view").Id, o["style"]?.GetValue<string>() is "chamfer" ? WiringType.Chamfer : WiringType.Arc,
             new List<XYZ> { a, (a + b) / 2 + clear, b }, from, to);
     }
 
@@ -180,13 +180,13 @@ public static partial class Print
                 continue;
             }
             foreach (Group x in older) Same(g, x);
-            GroupType placed = (GroupType)g.GroupType.Duplicate($"{g.GroupType.Name} ({o["id"]})");
-            Parked p = new Parked(g, placed, older.Select(x => (x, x.GetMemberIds().Select(i => c.Doc.GetElement(i).UniqueId).ToList(),
+            GroupType copy = (GroupType)g.GroupType.Duplicate($"{g.GroupType.Name} ({o["id"]})");
+            Parked p = new Parked(g, copy, older.Select(x => (x, x.GetMemberIds().Select(i => c.Doc.GetElement(i).UniqueId).ToList(),
                 Turn(x) - Turn(g))).ToList(), g.GetMemberIds(), o["unique"]?.GetValue<bool>() ?? false, o);
             parked.Add(p);
             foreach ((Group x, List<string> was, double _) in p.Others)
             {
-                x.GroupType = placed;
+                x.GroupType = copy;
                 var now = x.GetMemberIds();
                 for (int i = 0; i < was.Count && i < now.Count; i++) c.Relink(was[i], c.Doc.GetElement(now[i]));
             }
